@@ -1,0 +1,11 @@
+namespace Selrinor
+{
+	public class ArqPremiumStorageConstants
+	{
+		public static string ErrorDomain {
+			get {
+				return "ArqPremiumStorageErrorDomain";
+			}
+		}
+	}
+}

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Selrinor
+{
+  /// <summary>
+  /// Ordered list of child nodes; equality compares elements in order.
+  /// </summary>
+  public class ArrayNode : PListNode
+    {
+        private List<PListNode> list = new List<PListNode>();
+
+        public void Add(PListNode node) { list.Add(node); }
+
+        public PListNodeType GetNodeType()
+        {
+            return PListNodeType.PLN_ARRAY;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null || !(obj is ArrayNode)) return false;
+            return (obj as ArrayNode).list.SequenceEqual(list);
+        }
+
+        public override int GetHashCode()
+        {
+            // The hash uses the list's reference, so arrays that are Equal can hash differently.
+            return list.GetHashCode();
+        }
+
+        public int Size { get { return list.Count; } }
+
+        public PListNode GetPListNodeAtIndex(int i)
+        {
+            return list[i];
+        }
+
+
+
+
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Selrinor
+{
+	public class Computer
+	{
+		public static string GetName() {
+			return Environment.MachineName;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Selrinor
+{
+public class KeychainFactory
+{
+	public static Keychain GetKeychain()
+	{
+		return new RemoteKeychain();
+	}
+}
+}

@@ -1,0 +1,35 @@
+namespace Selrinor {
+	partial class OAuth2Form {
+		private System.ComponentModel.IContainer components = null;
+
+		protected override void Dispose(bool disposing) {
+			if (disposing && (components != null)) {
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
+		private void InitializeComponent() {
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(OAuth2Form));
+			this.webBrowser = new System.Windows.Forms.WebBrowser();
+			this.SuspendLayout();
+			this.webBrowser.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.webBrowser.Location = new System.Drawing.Point(0, 0);
+			this.webBrowser.MinimumSize = new System.Drawing.Size(20, 20);
+			this.webBrowser.Name = "webBrowser";
+			this.webBrowser.Size = new System.Drawing.Size(762, 739);
+			this.webBrowser.TabIndex = 0;
+			this.webBrowser.Navigated += new System.Windows.Forms.WebBrowserNavigatedEventHandler(this.webBrowser_Navigated);
+			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+			this.ClientSize = new System.Drawing.Size(762, 739);
+			this.Controls.Add(this.webBrowser);
+			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Name = "OAuth2Form";
+			this.Text = "Sign In";
+			this.ResumeLayout(false);
+		}
+
+		private System.Windows.Forms.WebBrowser webBrowser;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Selrinor
+{
+    public class SFTPServerConstants
+    {
+        public static string ErrorDomain { get { return "SFTPServerErrorDomain"; } }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Selrinor
+{
+    /// <summary>
+    /// Ordered list of plist values; equality compares elements pairwise in order.
+    /// </summary>
+    public class ArrayNode : PListNode
+    {
+        private List<PListNode> list = new List<PListNode>();
+
+        public void Add(PListNode node)
+        {
+            list.Add(node);
+        }
+
+        public PListNodeType GetNodeType()
+        {
+            return PListNodeType.PLN_ARRAY;
+        }
+
+        public int Size
+        {
+            get { return list.Count; }
+        }
+
+        /// <summary>
+        /// An index outside 0..Size-1 throws ArgumentOutOfRangeException.
+        /// </summary>
+        public PListNode GetPListNodeAtIndex(int i)
+        {
+            return list[i];
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null || !(obj is ArrayNode))
+            {
+                return false;
+            } 
+            return (obj as ArrayNode).list.SequenceEqual(this.list);
+        }
+
+        /// <summary>
+        /// This hash is the list object's own reference hash, so it is not derived from the
+        /// elements that Equals compares.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return this.list.GetHashCode();
+        }
+    }
+}

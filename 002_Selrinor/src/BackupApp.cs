@@ -1,0 +1,17 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace Selrinor {
+    public class BackupApp {
+        /// <summary>
+        /// Reads the file version of the entry executable, not of this assembly, on every access.
+        /// </summary>
+        public static string AppVersion {
+            get {
+                FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
+                string version = versionInfo.FileVersion;
+                return version;
+            }
+        }
+    }
+}

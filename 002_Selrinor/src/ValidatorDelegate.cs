@@ -1,0 +1,8 @@
+namespace Selrinor {
+    public interface ValidatorDelegate {
+        /// <summary>
+        /// Receives free-text status updates.
+        /// </summary>
+        void ValidatorStatusDidChange(string theStatus);
+    }
+}
