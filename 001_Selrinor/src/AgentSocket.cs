@@ -146,7 +146,7 @@ namespace Selrinor
 			// command. A missing or wrongly typed field throws, and the catch below turns that
 			// into an FError instead of letting it escape.
 			try {
-		        JToken obj = JSONSerialization.JTokenWithData(data, out error);
+		        JToken obj = JSONSerialization.JTokenWithData(data, ref error);
 		        if (obj == null) {
 		        	return false;
 		        }

@@ -23,6 +23,8 @@ namespace Selrinor
         public const Int32 ERROR_NOT_LICENSED = -5;
         public const Int32 ERROR_BUCKET_CONFIGURATION_CHANGED = -6;
         public const Int32 ERROR_ABORT_REQUESTED = -7;
+        public const Int32 FILE_NOT_FOUND = ERROR_NOT_FOUND;
+        public const Int32 USER_ABORTED = ERROR_ABORT_REQUESTED;
         public const Int32 ERROR_COULD_NOT_CONNECT_TO_AGENT = -9;
         public const Int32 ERROR_AGENT_COMMUNICATION = -10;
         public const Int32 ERROR_TIMEOUT = -11;

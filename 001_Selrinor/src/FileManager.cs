@@ -187,7 +187,7 @@ namespace Selrinor
             // OpenOrCreate does not truncate, so a new write that is shorter than the existing
             // file leaves its old tail in place.
             FileMode fileMode = (append ? FileMode.Append : FileMode.OpenOrCreate);
-            return _localFileManagerImpl.OpenFile (thePath, fileMode, FileAccess.Write, FileShare.None, ref error);
+            return _localFileManagerImpl.OpenFile (thePath, fileMode, ref error);
         }
         public bool TouchFile (string thePath, ref FError error)
         {

@@ -482,7 +482,7 @@ namespace Selrinor
                     }
 
                     // Notify delegate of upload progress.
-                    if (!theDTD.DataTransferDidUploadBytes(bytesRead, ref error))
+                    if (!theDTD.DataTransferDidUploadBytes((ulong)bytesRead, ref throttle, ref error))
                     {
                         return false;
                     }

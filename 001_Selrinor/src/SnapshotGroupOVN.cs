@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Security.Principal;
-using Arq.Crypto;
 using Newtonsoft.Json.Linq;
 using Resources = Arq.Properties.Resources;
 

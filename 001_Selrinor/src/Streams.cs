@@ -75,6 +75,15 @@ namespace Selrinor
         }
 
 
+        public static bool CopyFromStreamToStream(Stream theFrom, long offset, long length, Stream theTo, ref FError error)
+        {
+            return CopyFromStreamToStream(theFrom, "input stream", offset, length, theTo, "output stream", ref error);
+        }
+        public static bool CopyFromStreamToStream(Stream theFrom, long length, Stream theTo, ref FError error)
+        {
+            return CopyFromStreamToStream(theFrom, "input stream", length, theTo, "output stream", ref error);
+        }
+
         /// <summary>
         /// Requires a seekable source, since setting Position throws otherwise.
         /// </summary>

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using Pri.LongPath;
 using log4net;
 
 namespace Selrinor {

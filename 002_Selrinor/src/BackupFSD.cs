@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Net.NetworkInformation;
-using Selrinor.Library;
 using log4net;
 using Newtonsoft.Json.Linq;
 
@@ -252,6 +251,13 @@ namespace Selrinor {
         }
 
         public void DataTransferDidFail() { }
+
+        public HTTPThrottle DataTransferDelegateHTTPThrottle() {
+            HTTPThrottle throttle = null;
+            FError error = null;
+            this.agentWorkerThread.AWTDataDidTransfer(ref throttle, ref error);
+            return throttle;
+        }
 
         #endregion
 

@@ -1,6 +1,5 @@
 namespace Selrinor {
     using System;
-    using Selrinor.Library;
 
     /// <summary>
     /// Holds the settings for one backup run. ComputerUUID is fixed at construction, and the other

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Timers;
-using Selrinor.Library;
 using log4net;
 
 namespace Selrinor {

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Reflection;
 using System.Web;
 using Selrinor;
-using Arq.AWS;
 
 namespace Selrinor {
 	public class BucketFileScanner : IDisposable {

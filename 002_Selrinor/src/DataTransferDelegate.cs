@@ -9,5 +9,6 @@ namespace Selrinor
         bool DataTransferDidUploadBytes(ulong theCount, ref HTTPThrottle theHTTPThrottle, ref FError error);
         bool DataTransferDidDownloadBytes(ulong theCount, ref HTTPThrottle theHTTPThrottle, ref FError error);
         void DataTransferDidFail();
+        HTTPThrottle DataTransferDelegateHTTPThrottle();
     }
 }

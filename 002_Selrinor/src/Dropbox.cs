@@ -5,7 +5,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Pri.LongPath;
 using log4net;
 using System.Reflection;
 using Newtonsoft.Json;

@@ -15,6 +15,7 @@ namespace Selrinor
 		bool ItemExistsAtPath(string thePath, ref bool isDirectory);
 		bool RemoveItemAtPath(string thePath, ref FError error);
 		bool MoveItem(string theFromPath, string theToPath, ref FError error);
+		bool CopyDirectory(string theFromDir, string theToDir, ref FError error);
 		List<Stat> ListDirectory(string thePath, ref FError error);
 		List<string> GetContentsOfDirectory(string thePath, ref FError error);
 		FileStream OpenFile(string thePath, FileMode theMode, ref FError error);

@@ -187,6 +187,14 @@ namespace Selrinor
             }
         }
 
+        public HTTPThrottle DataTransferDelegateHTTPThrottle()
+        {
+            lock (lockObject)
+            {
+                return ((FileScannerDelegate)(fsd.Target)).DataTransferDelegateHTTPThrottle();
+            }
+        }
+
         public void DataTransferDidFail()
         {
             lock (lockObject)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using System.IO;
-using Brameto.Spaces;
 using log4net;
 using System.Reflection;
 

@@ -136,6 +136,15 @@ namespace Selrinor
 			return true;
 		}
 
+		public bool CopyDirectory(string theFromDir, string theToDir, ref FError error){
+			var winFromDir = Strings.GetWindowsPath(theFromDir, ref error);
+			var winToDir = winFromDir == null ? null : Strings.GetWindowsPath(theToDir, ref error);
+			if(winToDir == null || !ConnectNetworkVolume(theFromDir, winFromDir, ref error) || !ConnectNetworkVolume(theToDir, winToDir, ref error)){
+				return false;
+			}
+			return new LocalFileManagerImpl().CopyDirectory(theFromDir, theToDir, ref error);
+		}
+
 		public List<Stat> ListDirectory(string thePath, ref FError error){
 			var ret = new List<Stat>();
 			var winPath = Strings.GetWindowsPath(thePath, ref error);

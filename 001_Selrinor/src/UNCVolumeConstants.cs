@@ -1,0 +1,7 @@
+namespace Selrinor
+{
+    public static class UNCVolumeConstants
+    {
+        public const string ErrorDomain = "UNCVolumeErrorDomain";
+    }
+}
