@@ -26,31 +26,11 @@ namespace Selrinor
         private string accessToken;
         
         /// <summary>
-        /// Hashes length bytes of stream starting at offset and leaves stream.Position after the
-        /// last byte read. Reading stops early if the stream ends, so a short stream hashes fewer
-        /// bytes without error. For example, length 150000 is read as 65536 + 65536 + 18928.
+        /// Dropbox's content hash (see DropboxHash) of length bytes of stream from offset, in hex.
         /// </summary>
         public static string HashData (MemoryStream stream, long offset, long length)
         {
-            stream.Position = offset;
-            DropboxContentHasher hasher = new DropboxContentHasher ();
-            long totalBytesRead = 0;
-            byte[] buf = new byte[BUFSIZE];
-            while (totalBytesRead < length) {
-                long bytesToRead = length - totalBytesRead;
-                if (bytesToRead > BUFSIZE) {
-                    bytesToRead = BUFSIZE;
-                }
-                int bytesRead = stream.Read (buf, 0, (int)bytesToRead);
-                if (bytesRead <= 0) {
-                    break;
-                }
-                hasher.TransformBlock (buf, 0, bytesRead, buf, 0);
-                totalBytesRead += bytesRead;
-            }
-            // The final block is empty because all data already went through TransformBlock.
-            hasher.TransformFinalBlock (new byte[0], 0, 0);
-            return Strings.HexStringWithBytes (hasher.Hash);
+            return Strings.HexStringWithBytes (DropboxHash.ComputeHash (stream, offset, length));
         }
     
         public Dropbox (string theAccessToken)
