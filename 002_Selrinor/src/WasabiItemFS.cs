@@ -146,6 +146,18 @@ namespace Selrinor
 			item.Name = theName;
 			return item;
 		}
+		public bool MoveItem (Item theItem, string theNewName, Item theFromDirectoryItem, string theFromDir, Item theToDirectoryItem, string theToDir, TargetConnectionDelegate theTCD, ref FError error)
+		{
+			error = new FError (GetErrorDomain (), -1, "MoveItem not implemented");
+			return false;
+		}
+		/// <summary>
+		/// Wasabi has no archive storage class, so there is nothing to restore.
+		/// </summary>
+		public bool RestoreObject (string thePath, uint theDays, GlacierRetrievalTier theTier, ref bool alreadyRestoredOrRestoring, TargetConnectionDelegate theTCD, ref FError error)
+		{
+			return true;
+		}
 		public bool RemoveFileItem (Item theItem, string theFullPath, TargetConnectionDelegate theTCD, ref FError error)
 		{
 			theFullPath = Translate (theFullPath);
