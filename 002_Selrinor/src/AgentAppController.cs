@@ -41,7 +41,7 @@ namespace Selrinor
         public AgentAppController()
         {
             FError logError = null;
-            if (!HSLog.Init(ref logError))
+            if (!HSLog.Init(UserLibrary.GetArqUserLibraryPath(), ref logError))
             {
                 Console.WriteLine("failed to initialize logging" + logError.ToString());
             }
@@ -54,7 +54,7 @@ namespace Selrinor
             }
             else
             {
-                if (!HSLog.SetLogLevel((HSLog.HSLogLevel)logLevel, ref logError))
+                if (!HSLog.SetLogLevel((HSLogLevel)logLevel, ref logError))
                 {
                     log.Error("error setting log level: " + logError.Description);
                 }

@@ -112,7 +112,7 @@ namespace Selrinor
 
         private static string GetPath()
         {
-            return UserLibrary.GetSelrinorUserLibraryPath() + "/config/wirelessnetworks.json";
+            return UserLibrary.GetArqUserLibraryPath() + "/config/wirelessnetworks.json";
         }
 
         /// <summary>
