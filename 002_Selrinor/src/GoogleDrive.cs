@@ -193,12 +193,8 @@ namespace Selrinor
 				if (json["fileSize"] != null) {
 					item.FileSize = json.Value<ulong>("fileSize");
 				}
-				DateTime modified = DateTime.UtcNow;
-				FError dateError = null;
-				if (json["modifiedDate"] != null && !ISO8601Date.DateFromString(json.Value<string>("modifiedDate"), ref modified, ref dateError)) {
-					log.Error(dateError.Description);
-				}
-				item.UtcFileLastModified = modified;
+				// Json.NET reads the ISO 8601 date as a DateTime already.
+				item.UtcFileLastModified = json["modifiedDate"] != null ? ((DateTime)json["modifiedDate"]).ToUniversalTime() : DateTime.UtcNow;
 				if (json["md5Checksum"] != null) {
 					item.Checksum = "md5:" + json.Value<string>("md5Checksum");
 				}
