@@ -44,7 +44,7 @@ namespace Selrinor {
             FError error = null;
             // The log file is named by whole seconds since the reference date. Pruning later
             // parses each name back into a number, so nothing else may be put in this directory.
-            this.logPath = UserLibrary.GetSelrinorUserLibraryPath() + "/session_logs/" + (long)Dates.TimeIntervalSinceReferenceDate(DateTime.UtcNow);
+            this.logPath = UserLibrary.GetArqUserLibraryPath() + "/session_logs/" + (long)Dates.TimeIntervalSinceReferenceDate(DateTime.UtcNow);
             if (!FileManager.SharedFileManager.EnsureParentPathExistsForPath(this.logPath, ref error)) {
                 log.Error("failed to create directory for " + this.logPath + ": " + error);
             } else if (!this.DeleteExcessSessionLogs(Strings.GetStringByDeletingLastPathComponent(this.logPath), ref error)) {

@@ -54,7 +54,7 @@ namespace Selrinor {
                     string itemPath = Strings.GetStringByAppendingPathComponent(parentPath, name);
                     // A sibling whose state is not UpToDate breaks the rule that everything one
                     // level up is excluded, so the parent stays included.
-                    if (theBucket.GetStateForPath(itemPath, true) != EventedState.UpToDate) {
+                    if (theBucket.GetStateForPath(itemPath, true) != Bucket.PathState.Off) {
                         allItemsNextLevelUpAreOutOfDate = false;
                         break;
                     }
@@ -94,7 +94,7 @@ namespace Selrinor {
             // UpToDate, and stops at the first parent that does not.
             for (string p = thePath; !p.Equals(theBucket.LocalPath); p = Strings.GetStringByDeletingLastPathComponent(p)) {
                 string psp = Strings.GetStringByDeletingLastPathComponent(p);
-                if (theBucket.GetStateForPath(psp, true) != EventedState.UpToDate) {
+                if (theBucket.GetStateForPath(psp, true) != Bucket.PathState.Off) {
                     break;
                 }
                 toAdd.Add(p);

@@ -319,7 +319,7 @@ namespace Selrinor
 				}
 				string childPath = Strings.GetStringByAppendingPathComponent(thePath, name);
 				// The agent's own library folder and "/dev" are never counted or recorded.
-				if (childPath.Equals(UserLibrary.GetSelrinorUserLibraryPath()))
+				if (childPath.Equals(UserLibrary.GetArqUserLibraryPath()))
 				{
 					log.Info("skipping " + childPath);
 				}

@@ -579,8 +579,8 @@ namespace Selrinor {
         /// GetCacheDirectory, so it covers every computer's glacier packs for this target.
         /// </summary>
         public bool DeleteCachedPackFilesAndPackSetDatabases(ref FError error) {
-            string localPacksetsDir = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/" + this.target.UUID + "/" + this.computerUUID + "/packsets";
-            string glacierPacksetsDir = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/glacier/" + this.target.UUID + "/packsets";
+            string localPacksetsDir = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + this.target.UUID + "/" + this.computerUUID + "/packsets";
+            string glacierPacksetsDir = UserLibrary.GetArqUserLibraryPath() + "/Cache/glacier/" + this.target.UUID + "/packsets";
             
             string[] dirs = { localPacksetsDir, glacierPacksetsDir };
             foreach(string dir in dirs) {
@@ -598,7 +598,7 @@ namespace Selrinor {
         /// directory makes the listing fail and the method return false.
         /// </summary>
         public bool DeleteCachedBlobsPacks(ref FError error) {
-            string localPackSetsDir = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/" + this.target.UUID + "/" + this.computerUUID + "/packsets";
+            string localPackSetsDir = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + this.target.UUID + "/" + this.computerUUID + "/packsets";
             
             List<string> localPackSetsContents = FileManager.SharedFileManager.GetContentsOfDirectory(localPackSetsDir, ref error);
             if(localPackSetsContents == null) {
@@ -1035,7 +1035,7 @@ namespace Selrinor {
         
         private string GetCacheDirectory(Bucket.StorageType theStorageType, string thePackSetName) {
             string glacierDir = theStorageType == Bucket.StorageType.S3Glacier ? "/glacier" : "";
-            return UserLibrary.GetSelrinorUserLibraryPath() + "/Cache" + glacierDir + "/" + this.target.UUID + "/" + computerUUID + "/packsets/" + thePackSetName;
+            return UserLibrary.GetArqUserLibraryPath() + "/Cache" + glacierDir + "/" + this.target.UUID + "/" + computerUUID + "/packsets/" + thePackSetName;
         }
         
         private string GetS3PathForPackIdAndSuffix(PackId thePackId, string theSuffix, Bucket.StorageType theStorageType, ref FError error) {

@@ -234,6 +234,9 @@ namespace Selrinor {
                 return WriteDataAtomicallyToFile(theTempDir, memoryStream, 0L, data.Length, thePath, ref error);
             }
         }
+        public bool WriteDataAtomicallyToFile(string theTempDir, byte[] data, string theDescription, string thePath, ref FError error) {
+            return WriteDataAtomicallyToFile(theTempDir, data, thePath, ref error);
+        }
         public bool WriteDataAtomicallyToFile(string theTempDir, MemoryStream stream, long offset, long length, string thePath, ref FError error) {
             bool ret = TransferFromStreamAtomicallyToFile(theTempDir, stream, offset, length, thePath, ref error);
             if (!ret) {

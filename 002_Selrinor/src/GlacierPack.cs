@@ -32,7 +32,7 @@ namespace Selrinor
 
             // The first two characters of the SHA1 form a subfolder, so "ab12..." is stored under
             // ".../ab/12...". This throws if the SHA1 is shorter than two characters.
-            localPath = UserLibrary.GetSelrinorUserLibraryPath () + "/Cache/" + theTarget.UUID + "/" + computerUUID + "/glacier_packsets/" + packSetName + "/" + packSHA1.Substring (0, 2) + "/" + packSHA1.Substring (2);
+            localPath = UserLibrary.GetArqUserLibraryPath () + "/Cache/" + theTarget.UUID + "/" + computerUUID + "/glacier_packsets/" + packSetName + "/" + packSHA1.Substring (0, 2) + "/" + packSHA1.Substring (2);
         }
 
         public string PackSHA1 { get { return packSHA1; } }

@@ -79,7 +79,7 @@ namespace Selrinor {
             dateToResumeRequesting = DateTime.UtcNow;
             // The skip-file root is named after the current time, so each run gets its own set of
             // marker files.
-            skipFilesRoot = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/RestoreJobSkipFiles/" +
+            skipFilesRoot = UserLibrary.GetArqUserLibraryPath() + "/Cache/RestoreJobSkipFiles/" +
                             Dates.TimeIntervalSinceReferenceDate(DateTime.UtcNow);
 		    jobUUID = System.Guid.NewGuid().ToString();
 		}
@@ -833,7 +833,7 @@ namespace Selrinor {
 	        // The first two characters of the archive id form a subdirectory, so an id shorter
 	        // than 2 characters makes Substring throw. For example, "abcdef" maps to
 	        // ".../ab/cdef".
-	        return UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/RestoreJobData/" + 
+	        return UserLibrary.GetArqUserLibraryPath() + "/Cache/RestoreJobData/" + 
                 paramSet.Bucket.ComputerUUID + "/" + jobUUID + "/" + theArchiveId.Substring(0, 2) + "/" + theArchiveId.Substring(2);
 	    }
 

@@ -84,7 +84,7 @@ namespace Selrinor {
         
         private bool GetObjectsVersion(ref int objectsVersion, ref FError error) {
             using (MemoryStream ms = new MemoryStream()) {
-                if (!this.oneDriveRemoteFS.GetContentsOfFile(this.objectsVersionPath, ms, (HTTPThrottle)null, this.fileScannerDelegate.Target as FileScannerDelegate, ref error)) {
+                if (!this.oneDriveRemoteFS.GetContentsOfFile(this.objectsVersionPath, ms, (DataTransferDelegate)null, this.fileScannerDelegate.Target as FileScannerDelegate, ref error)) {
                     return false;
                 }
 
@@ -108,7 +108,7 @@ namespace Selrinor {
         private bool StoreObjectsVersion(ref FError error) {
             string json = JsonConvert.SerializeObject(new Dictionary<string, object>() { { "objects_version", CURRENT_OBJECTS_VERSION } });
             using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json))) {
-                return this.oneDriveRemoteFS.CreateFileAtomically(ms, 0, ms.Length, this.objectsVersionPath, (HTTPThrottle)null, this.fileScannerDelegate.Target as FileScannerDelegate, ref error) != null;
+                return this.oneDriveRemoteFS.CreateFileAtomically(ms, 0, ms.Length, this.objectsVersionPath, (DataTransferDelegate)null, this.fileScannerDelegate.Target as FileScannerDelegate, ref error) != null;
             }
         }
         

@@ -13,6 +13,7 @@ namespace Selrinor {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static double STATUS_UPDATE_INTERVAL_SECONDS = 5; // 5 seconds
         private static readonly string ErrorDomain = "S3UsageCalculatorErrorDomain";
+        public const int ERR_MISSING_PACK_INDEX_FILE_FOR_PACK_FILE = FError.ERROR_MISSING_PACK_INDEX;
 
         public static string GetErrorDomain() {
             return ErrorDomain;

@@ -157,7 +157,7 @@ namespace Selrinor {
                 // The cache folder may still be held open just after ClearAllCachedData, so the
                 // remove is tried once more after a second. A second failure is only logged, and
                 // the method still returns true.
-                var cacheDir = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/" + theTarget.UUID;
+                var cacheDir = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + theTarget.UUID;
                 if (!FileManager.SharedFileManager.RemoveItemAtPath(cacheDir, ref faError)) {
                     log.Debug("failed to delete cache directory (retrying) " + cacheDir + ": " + faError.Description);
                     Thread.Sleep(1000);
@@ -283,7 +283,7 @@ namespace Selrinor {
         #region internal
 
         string GetTargetsDir() {
-            return UserLibrary.GetSelrinorUserLibraryPath() + "/config/targets";
+            return UserLibrary.GetArqUserLibraryPath() + "/config/targets";
         }
         private static int CompareTargetsByUUID(Target x, Target y) {
             return x.UUID.CompareTo(y.UUID);

@@ -19,7 +19,7 @@ namespace Selrinor {
         private TargetItemsDB() {}
         private TargetItemsDB Init(string theTargetUUID, ref FError error) {
             targetUUID = theTargetUUID;
-            dbPath = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/" + theTargetUUID + "/items.db";
+            dbPath = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + theTargetUUID + "/items.db";
             // SQLite does not create missing directories, so the per-target folder must exist
             // before the file is opened.
             if (!FileManager.SharedFileManager.EnsureParentPathExistsForPath(dbPath, ref error)) {

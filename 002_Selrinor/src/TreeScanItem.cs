@@ -50,18 +50,18 @@ namespace Selrinor
 			}
 			if (this.oldTreeBlobKey != null) {
 				FError tempErr = null;
-				FError tempErr2;
-				this.oldTree = this.bucketFileScanner.GetRepo().GetTree(this.oldTreeBlobKey, out tempErr2);
+				FError tempErr2 = null;
+				this.oldTree = this.bucketFileScanner.GetRepo().GetTree(this.oldTreeBlobKey, ref tempErr2);
 				if (this.oldTree == null) {
 					// For codes -40, -2 or an encryption-domain error, the message is replaced
 					// with one naming the local path, keeping the original domain and code.
 					if (tempErr2.Code == -40 || tempErr2.Domain.Equals(ObjectEncryptor.GetErrorDomain()) || tempErr2.Code == -2) {
 						tempErr = tempErr2;
-						tempErr2 = new FError(tempErr.Domain, tempErr.Code, "Unable to load previous backup's directory data for " + Strings.GetWindowsPath(this.path, out tempErr));
+						tempErr2 = new FError(tempErr.Domain, tempErr.Code, "Unable to load previous backup's directory data for " + Strings.GetWindowsPath(this.path, ref tempErr));
 					}
 					// A failure to record the error aborts the whole scan; otherwise scanning goes
 					// on without the old data.
-					if (!theFSD.FileScannerErrorWasAdded(tempErr2, null, out tempErr)) {
+					if (!theFSD.FileScannerErrorWasAdded(tempErr2, null, ref tempErr)) {
 						return false;
 					}
 					
@@ -76,9 +76,9 @@ namespace Selrinor
 			// A single-file tree stores its one node under the name "." instead of a file name.
 			if (this.singleFileTree) {
 				// this is called for reparse points, because they have a custom bucket rule and can't have sibling files
-				ret = this.ProcessSingleFile(out error);
+				ret = this.ProcessSingleFile(ref error);
 			} else {
-				ret = this.ProcessDirectory(theFSD, out error);
+				ret = this.ProcessDirectory(theFSD, ref error);
 			}
 			return ret;
 		}
@@ -86,13 +86,13 @@ namespace Selrinor
 			return this.itemsToPrependToQueue;
 		}
 		
-		private bool ProcessSingleFile(out FError error) {
+		private bool ProcessSingleFile(ref FError error) {
 			Node oldNode = null;
 			if (this.oldTree != null) {
 				oldNode = this.oldTree.GetChildNodeWithName(".");
 			}
 			
-			Stat stat = FileManager.SharedFileManager.GetStat(this.path, out error);
+			Stat stat = FileManager.SharedFileManager.GetStat(this.path, ref error);
 			if (stat == null) {
 				return false;
 			}
@@ -103,9 +103,9 @@ namespace Selrinor
 			return true;
 		}
 		
-		private bool ProcessDirectory(FileScannerDelegate theFSD, out FError error) {
+		private bool ProcessDirectory(FileScannerDelegate theFSD, ref FError error) {
 			TreeScanItem.log.Debug("scanning directory " + path);
-			if (!this.bucketFileScanner.CheckFreeSpace(out error)) {
+			if (!this.bucketFileScanner.CheckFreeSpace(ref error)) {
 				return false;
 			}
 			
@@ -120,7 +120,7 @@ namespace Selrinor
 				}
 			}
 			
-			Stat directoryStat = FileManager.SharedFileManager.GetStat(this.path, out error);
+			Stat directoryStat = FileManager.SharedFileManager.GetStat(this.path, ref error);
 			if (directoryStat == null) {
 				return false;
 			}
@@ -133,14 +133,14 @@ namespace Selrinor
 			this.bucketFileScanner.SetCurrentDirectory(path);
 			// The save item is queued even when the scan failed or was aborted, so the pushed tree
 			// is still closed out.
-			bool ret = this.Process(theFSD, mdt, directoryStat, out error);
+			bool ret = this.Process(theFSD, mdt, directoryStat, ref error);
 			TreeSaveScanItem treeSaveScanItem = new TreeSaveScanItem(this.bucketFileScanner, this.path, mdt, this.parentMutableTree);
 			this.itemsToPrependToQueue.Add(treeSaveScanItem);
 			
 			return ret;			
 		}
 		
-		private bool Process(FileScannerDelegate theFSD, MutableTree theMutableTree, Stat theStat, out FError error) {
+		private bool Process(FileScannerDelegate theFSD, MutableTree theMutableTree, Stat theStat, ref FError error) {
 			// When not traversing, the reparse point is recorded as an empty directory rather than
 			// omitted.
 			if (theStat.IsReparsePoint && !traverseReparsePoint) {
@@ -149,7 +149,7 @@ namespace Selrinor
 				error = null;
 				return true;
 			}
-			List<Stat> children = FileManager.SharedFileManager.ListDirectory(this.path, out error);
+			List<Stat> children = FileManager.SharedFileManager.ListDirectory(this.path, ref error);
 			if (children == null) {
 				// A reparse point that cannot be listed is kept as an empty directory and counts
 				// as success; any other listing failure fails the scan.
@@ -192,7 +192,7 @@ namespace Selrinor
 
 			// remove child nodes which have been excluded
 			foreach (string mutableTreeChildNodeName in theMutableTree.ChildNodeNames) {
-				if (this.bucketFileScanner.GetBucket().GetStateForPath(Strings.GetStringByAppendingPathComponent(path, mutableTreeChildNodeName), false) == BackupSet.EXCLUDED) {
+				if (this.bucketFileScanner.GetBucket().GetStateForPath(Strings.GetStringByAppendingPathComponent(path, mutableTreeChildNodeName), false) == Bucket.PathState.Off) {
 					theMutableTree.RemoveChildForNodeName(mutableTreeChildNodeName);
 				}
 			}
@@ -200,7 +200,7 @@ namespace Selrinor
 			bool ret = true;
 			foreach (string childStatName in childStatNames) {
 				// periodically check if we need to pause
-				if (!this.bucketFileScanner.PauseIfNecessary(out error)) {
+				if (!this.bucketFileScanner.PauseIfNecessary(ref error)) {
 					ret = false;
 					break;
 				}
@@ -217,10 +217,10 @@ namespace Selrinor
 				bool skip = false;
 				// Skipped names are also removed from the tree so they don't stay over from the
 				// old backup.
-				if (childPath.Equals(UserLibrary.GetSelrinorUserLibraryPath())) {
-					TreeScanItem.log.Debug("skipping " + UserLibrary.GetSelrinorUserLibraryPath());
+				if (childPath.Equals(UserLibrary.GetArqUserLibraryPath())) {
+					TreeScanItem.log.Debug("skipping " + UserLibrary.GetArqUserLibraryPath());
 					skip = true;
-				} else if (this.bucketFileScanner.GetBucket().GetStateForPath(childPath, false) == BackupSet.EXCLUDED) {
+				} else if (this.bucketFileScanner.GetBucket().GetStateForPath(childPath, false) == Bucket.PathState.Off) {
 					TreeScanItem.log.Debug("skipping file excluded by user: " + childPath);
 					skip = true;
 				} else if (childPath.Equals("/C/pagefile.sys")) {

@@ -25,9 +25,9 @@ namespace Selrinor
 			return "TreeValidateItemErrorDomain";
 		}
 		
-		public List<ValidateItem> GetNextValidateItems(Repo theRepo, out FError error) {
-			FError tempErr;
-			Tree tree = theRepo.GetTree(this.treeBlobKey, out tempErr);
+		public List<ValidateItem> GetNextValidateItems(Repo theRepo, ref FError error) {
+			FError tempErr = null;
+			Tree tree = theRepo.GetTree(this.treeBlobKey, ref tempErr);
 			if (tree == null) {
 				error = new FError(this.GetErrorDomain(), -1, "Error loading directory metadata from backup record: " + tempErr.Description);
 				// Code -2 means the tree is absent, so only other load failures delete it as
@@ -36,8 +36,8 @@ namespace Selrinor
 					TreeValidateItem.log.Debug("tree " + this.treeBlobKey.SHA1 + " not found");
 				} else {
 					TreeValidateItem.log.Debug("deleting broken tree: " + this.treeBlobKey.SHA1);
-					FError error2;
-					if (!theRepo.DeleteTree(this.treeBlobKey, out error2)) {
+					FError error2 = null;
+					if (!theRepo.DeleteTree(this.treeBlobKey, ref error2)) {
 						TreeValidateItem.log.Error("failed to delete broken tree " + this.treeBlobKey.SHA1 + ": " + error2.Description);
 					}
 				}
@@ -46,7 +46,7 @@ namespace Selrinor
 			
 			List<ValidateItem> ret = new List<ValidateItem>();
 			
-			Stat stat = FileManager.SharedFileManager.GetStat(this.path, out error);
+			Stat stat = FileManager.SharedFileManager.GetStat(this.path, ref error);
 			// A tree whose only child is "." was saved for a single file, not a directory.
 			if (tree.ChildNodeNames.Count == 1 && tree.ChildNodeNames[0].Equals(".")) {
 				if (stat == null) {
@@ -65,7 +65,7 @@ namespace Selrinor
 					return ret;
 				}
 				
-				List<Stat> diskStats = FileManager.SharedFileManager.ListDirectory(this.path, out error);
+				List<Stat> diskStats = FileManager.SharedFileManager.ListDirectory(this.path, ref error);
 				if (diskStats == null) {
 					if (stat.IsReparsePoint) {
 						log.Info("skipping ReparsePoint " + path);

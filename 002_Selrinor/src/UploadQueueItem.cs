@@ -32,9 +32,9 @@ namespace Selrinor
 		/// <summary>
 		/// Returns null with error set if any field fails to read.
 		/// </summary>
-		public static UploadQueueItem NewItemFromInputStream(Stream theStream, out FError error) {
+		public static UploadQueueItem NewItemFromInputStream(Stream theStream, ref FError error) {
 			UploadQueueItem ret = new UploadQueueItem();
-			return ret.Init(theStream, out error);
+			return ret.Init(theStream, ref error);
 		}
 		
 		private UploadQueueItem() {}
@@ -53,31 +53,31 @@ namespace Selrinor
 			return this;
 		}
 		
-		private UploadQueueItem Init(Stream theStream, out FError error) {
-			uint itemTypeUInt;
-			if (!IntegerIO.ReadUInt32(out itemTypeUInt, theStream, out error)) {
+		private UploadQueueItem Init(Stream theStream, ref FError error) {
+			uint itemTypeUInt = 0;
+			if (!IntegerIO.ReadUInt32(ref itemTypeUInt, theStream, ref error)) {
 				return null;
 			}
 			// The type value is cast without checking, so an unknown value passes here and is
 			// rejected later in the worker.
 			this.itemType = (UploadQueueItemType)itemTypeUInt;
 			
-			if (!StringIO.Read(out path, theStream, out error)) {
+			if (!StringIO.Read(ref path, theStream, ref error)) {
 				return null;
 			}
-			if (!IntegerIO.ReadUInt64(out offset, theStream, out error)) {
+			if (!IntegerIO.ReadUInt64(ref offset, theStream, ref error)) {
 				return null;
 			}
-			if (!IntegerIO.ReadUInt64(out length, theStream, out error)) {
+			if (!IntegerIO.ReadUInt64(ref length, theStream, ref error)) {
 				return null;
 			}
-			uint blobKeyCompressionTypeUInt;
-			if (!IntegerIO.ReadUInt32(out blobKeyCompressionTypeUInt, theStream, out error)) {
+			uint blobKeyCompressionTypeUInt = 0;
+			if (!IntegerIO.ReadUInt32(ref blobKeyCompressionTypeUInt, theStream, ref error)) {
 				return null;
 			}
 			// Field order must match ToData: type, path, offset, length, compression type, blob
 			// key.
-			if (!BlobKeyIO.Read(out blobKey, theStream, 22, (BlobKey.BlobKeyCompressionType)blobKeyCompressionTypeUInt, out error)) {
+			if (!BlobKeyIO.Read(ref blobKey, theStream, 22, (BlobKey.BlobKeyCompressionType)blobKeyCompressionTypeUInt, ref error)) {
 				return null;
 			}
 			return this;

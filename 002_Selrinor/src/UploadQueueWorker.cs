@@ -66,15 +66,15 @@ namespace Selrinor
 						}
 						UploadQueueWorker.log.Error("error reading item from queue: " + error);
 					} else {
-						FError tempErr;
+						FError tempErr = null;
 						UploadQueueWorker.log.Debug("got UploadQueueItem: " + item);
-						if (!this.ProcessItem(item, out error)) {
-							if (!this.bucketFileScanner.UploadQueueWorkerDidFailToProcessItem(item, error, out tempErr)) {
+						if (!this.ProcessItem(item, ref error)) {
+							if (!this.bucketFileScanner.UploadQueueWorkerDidFailToProcessItem(item, error, ref tempErr)) {
 								UploadQueueWorker.log.Error("unexpected error (exiting thread): " + tempErr);
 								break;
 							}
 						} else {
-							if (!this.bucketFileScanner.UploadQueueDidProcessItem(item, out tempErr)) {
+							if (!this.bucketFileScanner.UploadQueueDidProcessItem(item, ref tempErr)) {
 								UploadQueueWorker.log.Error("unexpected error (exiting thread): " + tempErr);
 								break;
 							}
@@ -97,9 +97,9 @@ namespace Selrinor
 			UploadQueueWorker.log.Debug(Thread.CurrentThread.Name + " exiting");
 		}
 
-		private bool ProcessItem(UploadQueueItem uqi, out FError error) {
+		private bool ProcessItem(UploadQueueItem uqi, ref FError error) {
 			if (uqi.ItemType.Equals(UploadQueueItem.UploadQueueItemType.UploadQueueItemTypeFileChunk)) {
-				if (!this.ProcessFileChunkItem(uqi, out error)) {
+				if (!this.ProcessFileChunkItem(uqi, ref error)) {
 					return false;
 				}
 			} else {
@@ -109,16 +109,16 @@ namespace Selrinor
 			return true;
 		}
 		
-		private bool ProcessFileChunkItem(UploadQueueItem uqi, out FError error) {
+		private bool ProcessFileChunkItem(UploadQueueItem uqi, ref FError error) {
 			try {
-				Stream ifs = FileManager.SharedFileManager.CreateFileInputStream(uqi.Path, out error);
+				Stream ifs = FileManager.SharedFileManager.CreateFileInputStream(uqi.Path, ref error);
 				if (ifs == null) {
 					return false;
 				}
 				using (ifs) {
 					this.fileDataBuffer.SetLength(0);
 					// Error -4 from the copy is reported as a changed file, not a failure.
-					if (!Streams.CopyFromStreamToStream(ifs, (long)uqi.Offset, (long)uqi.Length, this.fileDataBuffer, out error)) {
+					if (!Streams.CopyFromStreamToStream(ifs, (long)uqi.Offset, (long)uqi.Length, this.fileDataBuffer, ref error)) {
 						if (error.Code != -4) {
 							return false;
 						}
@@ -129,11 +129,11 @@ namespace Selrinor
 						// before the key; version 2 hashes the plain data.
 						if (this.repo.ObjectEncryptorVersion == 1) {
 							this.compressedDataBuffer.SetLength(0);
-							if (!MemoryStreams.CompressIntoBuffer(this.fileDataBuffer, 0, this.fileDataBuffer.Length, Repo.DefaultBlobKeyCompressionType, this.compressedDataBuffer, out error)) {
+							if (!MemoryStreams.CompressIntoBuffer(this.fileDataBuffer, 0, this.fileDataBuffer.Length, Repo.DefaultBlobKeyCompressionType, this.compressedDataBuffer, ref error)) {
 								return false;
 							}
 							this.encryptedDataBuffer.SetLength(0);
-							if (!repo.EncryptV1DataIntoBuffer(this.compressedDataBuffer, 0, this.compressedDataBuffer.Length, this.encryptedDataBuffer, out error)) {
+							if (!repo.EncryptV1DataIntoBuffer(this.compressedDataBuffer, 0, this.compressedDataBuffer.Length, this.encryptedDataBuffer, ref error)) {
 								return false;
 							}
 							dataBlobKey = repo.GetBlobKeyForV1Data(this.encryptedDataBuffer, 0, this.encryptedDataBuffer.Length, Repo.DefaultBlobKeyCompressionType);
@@ -149,7 +149,7 @@ namespace Selrinor
 							log.Debug("uploading " + uqi);
 							bool packSetFinished = false;
 							if (this.repo.ObjectEncryptorVersion == 1) {
-								if (!repo.PutBlobKeyAndV1CompressedEncryptedData(dataBlobKey, this.encryptedDataBuffer, 0, this.encryptedDataBuffer.Length, out packSetFinished, this.fileScannerDelegate.Target as FileScannerDelegate, out error)) {
+								if (!repo.PutBlobKeyAndV1CompressedEncryptedData(dataBlobKey, this.encryptedDataBuffer, 0, this.encryptedDataBuffer.Length, ref packSetFinished, this.fileScannerDelegate.Target as FileScannerDelegate, ref error)) {
 									return false;
 								}
 							} else {
@@ -157,7 +157,7 @@ namespace Selrinor
 								this.encryptedDataBuffer.SetLength(0);
 								if (!repo.PutBlobKeyAndV2Data(dataBlobKey, this.fileDataBuffer, 0, this.fileDataBuffer.Length, 
 								    this.compressedDataBuffer, this.encryptedDataBuffer, 
-								    out packSetFinished, this.fileScannerDelegate.Target as FileScannerDelegate, out error)) {
+								    ref packSetFinished, this.fileScannerDelegate.Target as FileScannerDelegate, ref error)) {
 									return false;
 								}
 							}

@@ -35,7 +35,7 @@ namespace Selrinor
         {
             // One database file per target under the user library's Cache folder. The target UUID
             // goes into the path as given.
-            this.dbPath = UserLibrary.GetSelrinorUserLibraryPath() + "/Cache/" + theTargetUUID + "/validated_sha1s.db";
+            this.dbPath = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + theTargetUUID + "/validated_sha1s.db";
             this.db = this.InitDB(ref error);
             if (db == null) {
                 return null;
