@@ -141,9 +141,13 @@ namespace Selrinor
 				// replaces it when written.
 				FError smallPackError = null;
 				PackId sourcePackId = packSetDB.GetFirstPackIdWithPackSizeBelow(MaxPackFileSizeBytes / 2, ref smallPackError);
-				packBuilder = PackBuilder.NewPackBuilder(fark, storageType, packSetName, sourcePackId, objectEncryptor, savePacksToCache, ref error);
-				if (packBuilder == null) {
-					return false;
+				if (sourcePackId == null) {
+					packBuilder = new PackBuilder(fark, storageType, packSetName, savePacksToCache);
+				} else {
+					packBuilder = PackBuilder.NewPackBuilder(fark, storageType, packSetName, sourcePackId, objectEncryptor, savePacksToCache, ref error);
+					if (packBuilder == null) {
+						return false;
+					}
 				}
 			}
 			if (!packBuilder.AddData(stream, offset, length, theSHA1, theEncryptionVersion, ref error)) {

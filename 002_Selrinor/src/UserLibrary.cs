@@ -7,7 +7,7 @@ namespace Selrinor
     /// Resolves the agent's data folder, machine-wide by default or under the user's roaming
     /// profile.
     /// </summary>
-    class UserLibrary
+    public class UserLibrary
     {
         public static bool UsePerUserFolder {
             get
