@@ -278,7 +278,7 @@ namespace Selrinor {
             }
 
             if (useSpecificNetInterfaces) {
-                if (!SelrinorNetInterface.IsCurrentNetInterfaceSelected()) {
+                if (!ArqNetInterface.IsCurrentNetInterfaceSelected()) {
                     String msg = "None of the allowed network interfaces are available. See the Network settings in Selrinor's preferences.";
                     // The fallback message is kept when the interface set or its primary interface
                     // cannot be found.
