@@ -122,7 +122,7 @@ public class B2FolderLister
 		// Checked on every try, so a bad path fails with code -1, which is not retried unless the
 		// error counts as transient.
 		if (!directoryPath.StartsWith("/")) {
-			error.SetError(B2.GetErrorDomain(), -1, "invalid directory -- must start with '/'");
+			error = new FError(B2.GetErrorDomain(), -1, "invalid directory -- must start with '/'");
 			return null;
 		}
 		
@@ -196,7 +196,7 @@ public class B2FolderLister
 					}
 					return items;
 				} catch (Exception e) {
-					error.SetError(B2.GetErrorDomain(), -1, "error parsing response: " + e.ToString());
+					error = new FError(B2.GetErrorDomain(), -1, "error parsing response: " + e.ToString());
 					return null;
 				}
 			}
