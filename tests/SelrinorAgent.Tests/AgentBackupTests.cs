@@ -18,6 +18,7 @@ public class AgentTestLibrary
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
         UserLibrary.UsePerUserFolder = true;
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 
     public static string NewDir(string theName)
@@ -148,6 +149,12 @@ public class BackupAndRestoreTests
         Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
         Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
 
+        // A second backup after a change stores only what changed and tops up the packs.
+        files["nested/b.txt"] = Encoding.UTF8.GetBytes("changed nested file line\n");
+        File.WriteAllBytes(Path.Combine(source, "nested/b.txt"), files["nested/b.txt"]);
+        Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
+        Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
+
         // Nothing is stored in the clear at the target.
         foreach (string stored in Directory.GetFiles(Uris.GetPath(target.Endpoint), "*", SearchOption.AllDirectories)) {
             Assert.DoesNotContain("nested file line", File.ReadAllText(stored));
@@ -163,6 +170,7 @@ public class BackupAndRestoreTests
             Assert.True(head != null, "" + error);
             commit = repo.GetCommit(head, ref error);
             Assert.True(commit != null && commit.IsComplete, "" + error);
+            Assert.NotNull(commit.ParentCommitBlobKey);
         }
 
         string restoreDir = Path.Combine(AgentTestLibrary.NewDir("restore"), "restored");
