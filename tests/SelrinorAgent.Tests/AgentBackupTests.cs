@@ -7,18 +7,21 @@ using Selrinor;
 using Xunit;
 
 // The agent's user library and keychain sit in a temp folder for the whole test run, as with
-// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME.
+// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME. The folder of the
+// previous run is removed first.
 public class AgentTestLibrary
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests");
 
     static AgentTestLibrary()
     {
+        if (Directory.Exists(Root)) {
+            Directory.Delete(Root, true);
+        }
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
         UserLibrary.UsePerUserFolder = true;
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 
     public static string NewDir(string theName)
