@@ -30,7 +30,7 @@ namespace Selrinor
 			// webSocketPort will come from Config file
 			_webSocketPort = ArqConfig.DefaultWebSocketPort;
 			FError err = null;
-			ArqConfig config = ArqConfig.NewFromFile(out err);
+			ArqConfig config = ArqConfig.NewFromFile(ref err);
 			if (config == null) {
 				log.Error("error reading arq config: " + (err != null ? err.ToString() : null));
 			} else {
@@ -45,7 +45,7 @@ namespace Selrinor
 			}
 
 			err = null;
-			_apiAuthenticator = APIAuthenticator.NewWithAppPassword(thePassword, out err);
+			_apiAuthenticator = APIAuthenticator.NewWithAppPassword(thePassword, ref err);
 			if (_apiAuthenticator == null) {
 				log.Error("failed to configure API authentication: " + err.Description);
 				this.Listener.AgentSocketConnectDidFail(this, err);
@@ -127,7 +127,7 @@ namespace Selrinor
 			// before they are read below. It throws if the control's handle has not been created
 			// or has been disposed.
 			_control.Invoke(new Action(() =>
-				ret = this.DoProcessMessage(data, out myError)
+				ret = this.DoProcessMessage(data, ref myError)
 			));
 			if (!ret) {
 				error = myError;
@@ -140,7 +140,7 @@ namespace Selrinor
 		/// parsed, the command is unknown, or a field is missing; otherwise it returns true after
 		/// calling exactly one Listener method.
 		/// </summary>
-		private bool DoProcessMessage(byte[] data, out FError error)
+		private bool DoProcessMessage(byte[] data, ref FError error)
 		{
 			// Every message is an object with a "command" string plus fields specific to that
 			// command. A missing or wrongly typed field throws, and the catch below turns that

@@ -17,7 +17,7 @@ namespace Selrinor {
 		private TreeListView _treeListView;
 		private JObject _bucketJSON;
 		private JObject _commitJSON;
-		private Arq5Commit _commit;
+		private Selrinor5Commit _commit;
 		private JObject _previousCommitJSON;
 		private string _planUUID;
 		private StorageLocation _storageLocation;
@@ -83,7 +83,7 @@ namespace Selrinor {
 			_storageLocation = theSL;
 			_encryptionPassword = theEncryptionPassword;
 			
-			_commit = new Arq5Commit (_commitJSON);
+			_commit = new Selrinor5Commit (_commitJSON);
 			Title = "Backup: " + _commit.CreationDateUtc.ToLocalTime().ToString ("g");
 			// An in-progress record still gets a title, just with a suffix; for example, 3 failed
 			// files add " (3 errors)" and 1 adds " (1 error)".
@@ -99,7 +99,7 @@ namespace Selrinor {
 			// tree.
 			BlobKey prevTreeBlobKey = null;
 			if (_previousCommitJSON != null) {
-				Arq5Commit prevCommit = new Arq5Commit (_previousCommitJSON);
+				Selrinor5Commit prevCommit = new Selrinor5Commit (_previousCommitJSON);
 				prevTreeBlobKey = prevCommit.TreeBlobKey;
             }
 			

@@ -9,6 +9,7 @@ using System.Text;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using BlobKeyCompressionType = Selrinor.BlobKey.BlobKeyCompressionType;
 
 namespace Selrinor
 {
@@ -32,15 +33,15 @@ namespace Selrinor
         {
             this.treeVersion = 4;
             this.isTree = false;
-            this.uncompressedDataSize = theStat.Length();
+            this.uncompressedDataSize = theStat.Length;
             this.dataBlobKeys = theDataBlobKeys;
 
             FError error = null;
-            DateTime? dt = theStat.LastWriteTimeUtc(ref error);
+            DateTime? dt = theStat.LastWriteTimeUtc;
             // A failed lookup leaves mtime at 0 and only logs it. Construction still goes on.
             if (dt == null)
             {
-                log.Error("failed to get last write time for " + theStat.Name() + ": " + error.Description);
+                log.Error("failed to get last write time for " + theStat.Name + ": " + error.Description);
             }
             else
             {
@@ -52,10 +53,10 @@ namespace Selrinor
             }
             // The file's creation time goes into ctime, not createTime. The createTime fields stay
             // 0.
-            dt = theStat.CreationTimeUtc(ref error);
+            dt = theStat.CreationTimeUtc;
             if (dt == null)
             {
-                log.Error("failed to get creation time for " + theStat.Name() + ": " + error.Description);
+                log.Error("failed to get creation time for " + theStat.Name + ": " + error.Description);
                 // On failure ctime stays 0. Nothing else remains to set, so the early return skips
                 // no other field.
                 return;
@@ -110,13 +111,13 @@ namespace Selrinor
             // 1500.9, which truncates to 1500.
             long mtime = (long)(mtime_sec + Mtime_nsec / 1e9);
             FError error = null;
-            DateTime? lwtUtc = info.LastWriteTimeUtc(ref error);
+            DateTime? lwtUtc = info.LastWriteTimeUtc;
             if (lwtUtc == null)
             {
-                log.Error("error getting last write time of " + info.Name() + ": " + error.Description);
+                log.Error("error getting last write time of " + info.Name + ": " + error.Description);
                 return false;
             }
-            return (long)Dates.TimeIntervalSince1970(lwtUtc.Value) == mtime && uncompressedDataSize == info.Length();
+            return (long)Dates.TimeIntervalSince1970(lwtUtc.Value) == mtime && uncompressedDataSize == info.Length;
         }
         /// <summary>
         /// Compares the stored ctime with the file's creation time, to the whole second. A failed
@@ -126,10 +127,10 @@ namespace Selrinor
         {
             long ctime = (long)(Ctime_sec + Ctime_nsec / 1e9);
             FError error = null;
-            DateTime? ctimeUtc = info.CreationTimeUtc(ref error);
+            DateTime? ctimeUtc = info.CreationTimeUtc;
             if (ctimeUtc == null)
             {
-                log.Error("error getting creation time of " + info.Name() + ": " + error.Description);
+                log.Error("error getting creation time of " + info.Name + ": " + error.Description);
                 return false;
             }
             return (long)Dates.TimeIntervalSince1970(ctimeUtc.Value) == ctime;

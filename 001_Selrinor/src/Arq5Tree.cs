@@ -8,6 +8,7 @@ using log4net;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using BlobKeyCompressionType = Selrinor.BlobKey.BlobKeyCompressionType;
 
 namespace Selrinor
 {
@@ -278,10 +279,10 @@ namespace Selrinor
         public bool CtimeMatchesStat(Stat info) {
             long packedCtime = (long)(Ctime_sec + Ctime_nsec / 1e+09);
             FError error = null;
-            DateTime? statCtime = info.CreationTimeUtc(ref error);
+            DateTime? statCtime = info.CreationTimeUtc;
             if (!statCtime.HasValue) {
                 // A stat failure counts as a mismatch rather than an error.
-                log.Error("error getting creation time of " + info.Name() + ": " + error.Description);
+                log.Error("error getting creation time of " + info.Name + ": " + error.Description);
                 return false;
             }
             return (long)Dates.TimeIntervalSince1970(statCtime.Value) == packedCtime;
@@ -512,8 +513,8 @@ namespace Selrinor
                 if (!BooleanIO.Read(ref aclIsCompressed, theStream, ref error)) {
                     return null;
                 }
-                xattrsCompressionType = xattrsIsCompressed ? BlobKeyCompressionType.BlobKeyCompressionGZip : BlobKeyCompressionType.BlobKeyCompressionNone;
-                aclCompressionType = aclIsCompressed ? BlobKeyCompressionType.BlobKeyCompressionGZip : BlobKeyCompressionType.BlobKeyCompressionNone;
+                xattrsCompressionType = xattrsIsCompressed ? BlobKeyCompressionType.BlobKeyCompressionGzip : BlobKeyCompressionType.BlobKeyCompressionNone;
+                aclCompressionType = aclIsCompressed ? BlobKeyCompressionType.BlobKeyCompressionGzip : BlobKeyCompressionType.BlobKeyCompressionNone;
             }
             if (_treeVersion >= 19) {
                 uint xattrsIsCompressed = 0;

@@ -29,13 +29,13 @@ namespace Selrinor
 				title += " (in progress)";
 			}
 
-			// In progress takes priority over errors; errors at Warning severity or above get the
+			// In progress takes priority over errors; errors at Moderate severity or above get the
 			// red icon, and lower severities get the orange one.
 			TreeViewIcon icon = TreeViewIcon.CheckCircle;
 			if (!_backupRecord.IsComplete) {
 				icon = TreeViewIcon.MinusCircle;
 			} else if (_backupRecord.BackupRecordErrors.Count > 0) {
-				icon = _backupRecord.MaxErrorSeverity () >= BackupRecord.BackupRecordError.Severity.Warning ? TreeViewIcon.ExclamationCircle : TreeViewIcon.ExclamationCircleOrange;
+				icon = _backupRecord.MaxErrorSeverity () >= ActivityErrorSeverity.Moderate ? TreeViewIcon.ExclamationCircle : TreeViewIcon.ExclamationCircleOrange;
 			}
 
 			_treeNode = new TreeNode (title, icon.Index, icon.Index);

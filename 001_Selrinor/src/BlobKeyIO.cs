@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using BlobKeyCompressionType = Selrinor.BlobKey.BlobKeyCompressionType;
+using Arq5StorageType = Selrinor.Bucket.StorageType;
 
 namespace Selrinor
 {
@@ -74,7 +76,7 @@ namespace Selrinor
             if (sha1 == null) {
                 blobKey = null;
             } else {
-                blobKey = BlobKey.New(storageType, archiveId, archiveSize, archiveUploadedDate, sha1, stretchKey, theCompressionType, ref error);
+                blobKey = BlobKey.newBlobKey(storageType, archiveId, archiveSize, archiveUploadedDate, sha1, stretchKey, theCompressionType, ref error);
                 if (blobKey == null) {
                     return false;
                 }

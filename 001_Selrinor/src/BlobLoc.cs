@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using log4net;
 using System.Reflection;
+using CompressionType = Selrinor.BlobKey.BlobKeyCompressionType;
 
 namespace Selrinor
 {

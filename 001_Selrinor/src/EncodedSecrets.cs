@@ -13,11 +13,12 @@ public class EncodedSecrets {
         "DROPBOX_CLIENT_SECRET_PLACEHOLDER", // DROPBOX_CLIENT_SECRET
         "GOOGLE_CLOUD_STORAGE_CLIENT_SECRET_PLACEHOLDER", // GOOGLE_CLOUD_STORAGE_CLIENT_SECRET
         "PCLOUD_CLIENT_SECRET_PLACEHOLDER", // PCLOUD_CLIENT_SECRET
-        "GOOGLE_DRIVE_CLIENT_SECRET_WEB_JULY_2024_PLACEHOLDER" // GOOGLE_DRIVE_CLIENT_SECRET_WEB_JULY_2024
+        "GOOGLE_DRIVE_CLIENT_SECRET_WEB_JULY_2024_PLACEHOLDER", // GOOGLE_DRIVE_CLIENT_SECRET_WEB_JULY_2024
+        "ONEDRIVE_CLIENT_SECRET_PLACEHOLDER" // ONEDRIVE_CLIENT_SECRET
     };
 
     /// <summary>
-    /// The indexes 0 to 6 follow the order of the array entries above.
+    /// The indexes 0 to 7 follow the order of the array entries above.
     /// </summary>
     public static string AmazonDriveClientSecret => secretsArray[0];
     public static string MSGraphClientSecret => secretsArray[1];
@@ -26,4 +27,5 @@ public class EncodedSecrets {
     public static string GoogleCloudStorageClientSecret => secretsArray[4];
     public static string PCloudClientSecret => secretsArray[5];
     public static string GoogleDriveClientSecretWebJuly2024 => secretsArray[6];
+    public static string OneDriveClientSecret => secretsArray[7];
 }

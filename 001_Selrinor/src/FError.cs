@@ -77,6 +77,10 @@ namespace Selrinor
         public const Int32 ERROR_CONNECTION = -138;
         public const Int32 ATTEMPTED_TO_WRITE_NULLS = -139;
         public const Int32 ERROR_UPDATE_NOT_INCLUDED_IN_LICENSE = -140;
+        public const Int32 ERROR_REMOTE_ACCESS_DISABLED = -52;
+        // The agent's version is not covered by the license: shown as the update-not-included alert.
+        public const Int32 ERROR_BACKUP_LICENSE_MISMATCH = ERROR_UPDATE_NOT_INCLUDED_IN_LICENSE;
+        public const Int32 ERROR_AGENT_CONNECTION_ERROR = ERROR_CONNECTION;
         public const Int32 ERROR_UPLOADED_FILE_CHECKSUM_DOES_NOT_MATCH = -141;
 
 

@@ -35,6 +35,12 @@ namespace Selrinor
             return value == null ? 0 : value.Value<int>();
         }
 
+        public static int? IntValueOrNull(this JToken theJSON, string theKey)
+        {
+            JToken value = Get(theJSON, theKey);
+            return value == null ? (int?)null : value.Value<int>();
+        }
+
         public static long LongValue(this JToken theJSON, string theKey)
         {
             return LongValueOrNull(theJSON, theKey) ?? 0;
@@ -86,6 +92,12 @@ namespace Selrinor
         {
             JToken value = Get(theJSON, theKey);
             return value == null ? new List<string>() : value.Select(t => t.Value<string>()).ToList();
+        }
+
+        public static Dictionary<string, object> DictionaryValue(this JToken theJSON, string theKey)
+        {
+            JToken value = Get(theJSON, theKey);
+            return value == null ? null : value.ToObject<Dictionary<string, object>>();
         }
     }
 }

@@ -29,9 +29,9 @@ namespace Selrinor
         //
         public MainForm()
         {
-            // Set first so code that runs during construction and needs ArqForm.Shared finds this
+            // Set first so code that runs during construction and needs MainForm.Shared finds this
             // instance.
-            ArqForm.Shared = this;
+            MainForm.Shared = this;
             this.InitializeComponent();
             // Forces the window handle to exist before the controller is created. This lets Invoke
             // and BeginInvoke target this form even before it is shown.

@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Diagnostics;
 using log4net;
-using ArqAgentAPI;
 
 namespace Selrinor {
     public partial class MainForm : ArqForm {

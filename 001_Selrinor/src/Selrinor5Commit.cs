@@ -7,6 +7,8 @@ using log4net;
 using System.Web;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using BlobKeyCompressionType = Selrinor.BlobKey.BlobKeyCompressionType;
+using Selrinor5StorageType = Selrinor.Bucket.StorageType;
 
 namespace Selrinor {
     /// <summary>
@@ -88,7 +90,7 @@ namespace Selrinor {
                     log.Error("IGNORING EXTRA PARENT COMMIT BLOB KEY!");
                     continue;
                 }
-                theParentCommitBlobKey = BlobKey.New(sha1, Selrinor5StorageType.S3, isStretch, BlobKeyCompressionType.BlobKeyCompressionNone, ref error);
+                theParentCommitBlobKey = BlobKey.newBlobKey(sha1, Selrinor5StorageType.S3, isStretch, BlobKeyCompressionType.BlobKeyCompressionNone, ref error);
                 if (theParentCommitBlobKey == null) {
                     log.Error("failed to create parent commit BlobKey with sha1 " + sha1 + ": " + error?.ToString());
                     return null;
@@ -124,7 +126,7 @@ namespace Selrinor {
                 // value.
                 treeBlobKeyCompressionType = (BlobKeyCompressionType)ui32;
             }
-            BlobKey theTreeBlobKey = BlobKey.New(theTreeSHA1, Selrinor5StorageType.S3, treeIsStretch, treeBlobKeyCompressionType, ref error);
+            BlobKey theTreeBlobKey = BlobKey.newBlobKey(theTreeSHA1, Selrinor5StorageType.S3, treeIsStretch, treeBlobKeyCompressionType, ref error);
             if (theTreeBlobKey == null) {
                 log.Debug("failed to create tree BlobKey with sha1 " + theTreeSHA1 + ": " + error?.ToString());
                 return null;

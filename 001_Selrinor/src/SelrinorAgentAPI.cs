@@ -7,8 +7,8 @@ using log4net;
 using Newtonsoft.Json.Linq;
 
 namespace Selrinor {
-    public class SelrinorAgentAPI {
-        public static SelrinorAgentAPI Shared {get{return _shared;}}
+    public class ArqAgentAPI {
+        public static ArqAgentAPI Shared {get{return _shared;}}
         public int AgentRequestPort {get{return _agentRequestPort;}}
 
         public string Password() {
@@ -44,7 +44,7 @@ namespace Selrinor {
             byte[] resp = ExecuteRequest("/api/v1/login", "POST", parms, ref error);
             return resp != null;
         }
-        public JObject LoadSelrinor5Settings(ref FError error) {
+        public JObject LoadArq5Settings(ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             byte[] resp = ExecuteRequest("/api/v1/loadSelrinor5Settings", "POST", parms, ref error);
             if (resp == null) {
@@ -564,7 +564,7 @@ namespace Selrinor {
             twoFactorAuthenticationRequired = JObjects.BoolValue(o, "twoFactorAuthenticationRequired");
             return ret;
         }
-        public bool ConvertToSelrinorPremiumTrialWithPasswordAndRegionName(string theAccountPassword, string theSelrinorPremiumStorageRegionName, ref FError error) {
+        public bool ConvertToArqPremiumTrialWithPasswordAndRegionName(string theAccountPassword, string theSelrinorPremiumStorageRegionName, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["selrinorPremiumAccountPassword"] = theAccountPassword;
             parms["storageRegionName"] = theSelrinorPremiumStorageRegionName;
@@ -623,7 +623,7 @@ namespace Selrinor {
             }
             return resp as JObject;
         }
-        public JObject ActivateSelrinorPremiumLicenseCode(string theLicenseCode, string thePassword, string theTwoFactorAuthenticationCode, ref FError error) {
+        public JObject ActivateArqPremiumLicenseCode(string theLicenseCode, string thePassword, string theTwoFactorAuthenticationCode, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["licenseCode"] = theLicenseCode;
             parms["selrinorPremiumPassword"] = thePassword;
@@ -830,7 +830,7 @@ namespace Selrinor {
         /// startCommitSHA1 is left out when it is null, so that null asks for the first page. The
         /// limit is always sent.
         /// </summary>
-        public JObject Selrinor5Commits(long theSLDbId, string thePlanUUID, string theEncryptionPassword, string theBucketUUID, string theStartCommitSHA1, long theLimit, ref FError error) {
+        public JObject Arq5Commits(long theSLDbId, string thePlanUUID, string theEncryptionPassword, string theBucketUUID, string theStartCommitSHA1, long theLimit, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["storageLocationId"] = theSLDbId;
             parms["planUUID"] = thePlanUUID;
@@ -893,7 +893,7 @@ namespace Selrinor {
             }
             return new Activity(respJSON as JObject);
         }
-        public Activity Selrinor5Restore(Dictionary<string,object> theParams, ref FError error) {
+        public Activity Arq5Restore(Dictionary<string,object> theParams, ref FError error) {
             JToken respJSON = ExecuteJSONRequestWithURI("/api/v2/selrinor5Restore", "POST", theParams, ref error);
             if (respJSON == null) {
                 return null;
@@ -919,7 +919,7 @@ namespace Selrinor {
         /// attempt's error goes into its own variable so that it is not confused with errors from
         /// the caching calls. Those caching errors go straight to the caller's error.
         /// </summary>
-        public Selrinor5Tree Selrinor5Tree(BlobKey theBlobKey, string theBackupPlanUUID, string theBackupFolderUUID, long theStorageLocationDbId, string theEncryptionPassword, ref FError error) {
+        public Arq5Tree Arq5Tree(BlobKey theBlobKey, string theBackupPlanUUID, string theBackupFolderUUID, long theStorageLocationDbId, string theEncryptionPassword, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["blobKey"] = theBlobKey.ToJSON();
             parms["planUUID"] = theBackupPlanUUID;
@@ -939,7 +939,7 @@ namespace Selrinor {
                 // Wait until finished:
                 for (;;) {
                     System.Threading.Thread.Sleep(5000);
-                    JObject status = SelrinorAgentAPI.Shared.IndexCachingStatus(theStorageLocationDbId, theBackupPlanUUID, theBackupFolderUUID, ref error);
+                    JObject status = ArqAgentAPI.Shared.IndexCachingStatus(theStorageLocationDbId, theBackupPlanUUID, theBackupFolderUUID, ref error);
                     if (status == null) {
                         return null;
                     }
@@ -960,7 +960,7 @@ namespace Selrinor {
             }
             // The raw bytes, not a parsed JToken, are handed to the browse-JSON factory, which
             // reports its own parse failures through error.
-            return Selrinor.Selrinor5Tree.NewWithBrowseJSONData(jsonData, ref error);
+            return Selrinor.Arq5Tree.NewWithBrowseJSONData(jsonData, ref error);
         }
         /// <summary>
         /// The log is read as UTF-8. LF line endings are then turned into CRLF for Windows text
@@ -1055,7 +1055,7 @@ namespace Selrinor {
             byte[] resp = ExecuteRequest("/api/v1/backups/clearCache", "POST", parms, ref error);
             return resp != null;
         }
-        public BackupPlan BackupPlanWithSelrinor5BucketsAdded(long theBackupPlanDbId, ref FError error) {
+        public BackupPlan BackupPlanWithArq5BucketsAdded(long theBackupPlanDbId, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["planDbId"] = theBackupPlanDbId;
             JToken respJSON = ExecuteJSONRequestWithURI("/api/v1/backups/addSelrinor5Buckets", "POST", parms, ref error);
@@ -1213,7 +1213,7 @@ namespace Selrinor {
             }
             return respJSON as JObject;
         }
-        public JObject SelrinorPremiumStoredSize(string thePlanUUID, ref FError error) {
+        public JObject ArqPremiumStoredSize(string thePlanUUID, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             parms["planUUID"] = thePlanUUID;
 
@@ -1298,12 +1298,12 @@ namespace Selrinor {
             byte[] resp = ExecuteRequest("/api/v1/appUpdate/install", "POST", parms, ref error);
             return resp != null;
         }
-        public bool CheckForRenewedSelrinor7License(ref FError error) {
+        public bool CheckForRenewedArq7License(ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             byte[] resp = ExecuteRequest("/api/v1/selrinor7License/renew", "POST", parms, ref error);
             return resp != null;
         }
-        public JObject Selrinor5License(ref FError error) {
+        public JObject Arq5License(ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
             JToken respJSON = ExecuteJSONRequestWithURI("/api/v1/selrinor5License", "POST", parms, ref error);
             if (respJSON == null) {
@@ -1426,16 +1426,16 @@ namespace Selrinor {
         /// The static initialiser runs the constructor, which reads the config file and builds the
         /// authenticator the first time the type is touched.
         /// </summary>
-        private static SelrinorAgentAPI _shared = new SelrinorAgentAPI();
-        private int _agentRequestPort = SelrinorConfig.DefaultAgentRequestPort;
+        private static ArqAgentAPI _shared = new ArqAgentAPI();
+        private int _agentRequestPort = ArqConfig.DefaultAgentRequestPort;
         /// <summary>
         /// The constructor is private because the class is reached only through Shared. The port
-        /// falls back to SelrinorConfig.DefaultAgentRequestPort when the config file cannot be
+        /// falls back to ArqConfig.DefaultAgentRequestPort when the config file cannot be
         /// read, so a missing config still yields a usable client on the default port.
         /// </summary>
-        private SelrinorAgentAPI() {
+        private ArqAgentAPI() {
             FError error = null;
-            SelrinorConfig config = SelrinorConfig.NewFromFile(ref error);
+            ArqConfig config = ArqConfig.NewFromFile(ref error);
             if (config == null) {
                 log.Error("error reading selrinor config: " + (error?.ToString()));
             } else {

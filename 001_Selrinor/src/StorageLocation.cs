@@ -162,7 +162,7 @@ namespace Selrinor {
         public string RegionDescription() {
             string description = null;
             // RegionName must be non-null for premium locations, since Equals is called on it.
-            if (ProviderType.Equals(Selrinor.ProviderType.SELRINOR_PREMIUM)) {
+            if (ProviderType.Equals(Selrinor.ProviderType.ARQ_PREMIUM)) {
                 if (RegionName.Equals("US-EAST1")) {
                     description = "US (South Carolina)";
                 }
@@ -208,7 +208,7 @@ namespace Selrinor {
         /// </summary>
         public string ProviderTypeDisplayName() {
             string ret = "unknown storage location type";
-            if (ProviderType.Equals(Selrinor.ProviderType.SELRINOR_PREMIUM)) {
+            if (ProviderType.Equals(Selrinor.ProviderType.ARQ_PREMIUM)) {
                 ret = "Selrinor Cloud Storage";
             }
             else if (ProviderType.Equals(Selrinor.ProviderType.S3)) {

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using Newtonsoft.Json.Linq;
 
 using Selrinor;
 
@@ -104,6 +106,37 @@ namespace Selrinor {
             this.sha1Bytes = theSHA1Bytes;
             this.stretchEncryptionKey = theStretchEncryptionKey;
             this.compressionType = theCompressionType;
+        }
+
+        /// <summary>
+        /// Reads the form ToJSON writes; the archive fields may be absent.
+        /// </summary>
+        public BlobKey(JToken theJSON) {
+            FError error = null;
+            this.sha1Bytes = Strings.HexStringToByteArray((string)theJSON["sha1"], ref error);
+            this.storageType = (Bucket.StorageType)(int)theJSON["storageType"];
+            this.archiveId = (string)theJSON["archiveId"];
+            this.archiveSize = (ulong?)theJSON["archiveSize"] ?? 0;
+            double? uploaded = (double?)theJSON["archiveUploadedDate"];
+            this.archiveUploadedDate = uploaded.HasValue ? Dates.UtcDateWithTimeIntervalSince1970(uploaded.Value) : (DateTime?)null;
+            this.stretchEncryptionKey = (bool)theJSON["stretchEncryptionKey"];
+            this.compressionType = (BlobKeyCompressionType)(int)theJSON["compressionType"];
+        }
+
+        public Dictionary<string, object> ToJSON() {
+            Dictionary<string, object> ret = new Dictionary<string, object>();
+            ret["sha1"] = this.SHA1;
+            ret["storageType"] = (int)this.storageType;
+            if (this.archiveId != null) {
+                ret["archiveId"] = this.archiveId;
+                ret["archiveSize"] = this.archiveSize;
+            }
+            if (this.archiveUploadedDate.HasValue) {
+                ret["archiveUploadedDate"] = Dates.TimeIntervalSince1970(this.archiveUploadedDate.Value);
+            }
+            ret["stretchEncryptionKey"] = this.stretchEncryptionKey;
+            ret["compressionType"] = (int)this.compressionType;
+            return ret;
         }
 
         /// <summary>

@@ -44,6 +44,15 @@ namespace Selrinor {
             return null;
         }
 
+        public static WasabiRegion GetWasabiRegionWithName(string theRegionName) {
+            foreach (WasabiRegion region in AllRegions) {
+                if (region.regionName.Equals(theRegionName)) {
+                    return region;
+                }
+            }
+            return null;
+        }
+
         public static WasabiRegion GetWasabiRegionWithS3Endpoint(Uri theEndpoint) {
             if (!theEndpoint.Scheme.Equals("https")
                 && !theEndpoint.Scheme.Equals("http")) {
