@@ -261,7 +261,7 @@ namespace Selrinor
                         }
                     }
 
-                    bool isActiveBackupPlan = false;
+                    bool supportsValidateNow = false;
                     bool supportsValidateNowAndClearCache = false;
                     if (this._mainWindowController.SelectedOVN is ActiveBackupOVN)
                     {
@@ -271,7 +271,7 @@ namespace Selrinor
                             StorageLocation storageLocation = this._mainWindowController.StorageLocationsById[abovn.BackupPlan.StorageLocationDbId.Value];
                             // Validation is shown only for folder, sftp and pcloud locations.
                             // Clear cache is shown for every provider except arqpremium.
-                            isActiveBackupPlan = storageLocation.ProviderType.Equals("folder") || storageLocation.ProviderType.Equals("sftp") || storageLocation.ProviderType.Equals("pcloud");
+                            supportsValidateNow = storageLocation.ProviderType.Equals("folder") || storageLocation.ProviderType.Equals("sftp") || storageLocation.ProviderType.Equals("pcloud");
                             supportsValidateNowAndClearCache = !storageLocation.ProviderType.Equals("arqpremium");
                         }
                         catch (Exception e)
@@ -279,7 +279,7 @@ namespace Selrinor
                             log.Error("error checking ActiveBackupOVN: " + e.Message);
                         }
                     }
-                    this.validateBackupDataNowToolStripMenuItem.Visible = isActiveBackupPlan;
+                    this.validateBackupDataNowToolStripMenuItem.Visible = supportsValidateNow;
                     this.clearCacheToolStripMenuItem.Visible = supportsValidateNowAndClearCache;
 
                     if (this._mainWindowController.SelectedOVN is StorageLocationOVN)

@@ -6,8 +6,6 @@ using System.Windows.Forms;
 
 namespace Selrinor {
     public partial class MainForm : ArqForm {
-        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
-
         private void activityErrorsCopyPathButton_Click(object sender, EventArgs e) {
             // A context-menu click passes the right-clicked row, while any other sender passes -1
             // and leaves the choice of rows to TargetedActivityErrors.

@@ -2523,7 +2523,7 @@ namespace Selrinor
             this.ClientSize = new System.Drawing.Size(891, 648);
             this.Controls.Add(this.splitContainer1);
             this.Controls.Add(this.menuStrip1);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.Icon = Arq.Properties.Resources.AppIcon;
             this.MainMenuStrip = this.menuStrip1;
             this.Margin = new System.Windows.Forms.Padding(2);
             this.MinimumSize = new System.Drawing.Size(550, 460);
