@@ -358,8 +358,9 @@ namespace Selrinor
 			};
 		}
 
-		// Keeps the newest record of each of the last retainHours hours, retainDays days,
-		// retainWeeks weeks and retainMonths months (and always the newest of all).
+		// Keeps every record of the last retainHours hours, then the newest record of each day for
+		// retainDays days, of each week for retainWeeks weeks and of each month for retainMonths
+		// months (and always the newest of all).
 		private void ApplyRetention(StoredActivity a, StoredPlan thePlan, StoredLocation sl)
 		{
 			JObject plan;
@@ -377,7 +378,7 @@ namespace Selrinor
 					DateTime t = Dates.UtcDateWithTimeIntervalSince1970(records[i].Value<double>("creationDate")).ToLocalTime();
 					double hours = (now - t).TotalHours;
 					bool keep = i == 0;
-					keep |= hours < JObjects.IntValue(plan, "retainHours") && periods.Add("h" + t.ToString("yyyyMMddHH"));
+					keep |= hours < JObjects.IntValue(plan, "retainHours");
 					keep |= hours < JObjects.IntValue(plan, "retainDays") * 24 && periods.Add("d" + t.ToString("yyyyMMdd"));
 					keep |= hours < JObjects.IntValue(plan, "retainWeeks") * 24 * 7 && periods.Add("w" + t.AddDays(-(int)t.DayOfWeek).ToString("yyyyMMdd"));
 					keep |= hours < JObjects.IntValue(plan, "retainMonths") * 24 * 31 && periods.Add("m" + t.ToString("yyyyMM"));

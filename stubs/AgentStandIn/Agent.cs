@@ -72,7 +72,11 @@ namespace Selrinor
 				a.JSON["finishedTime"] = Now();
 			}
 			ApplyLogLevel();
-			SetAppPassword(_state.AppPassword);
+			if (_state.DerivedAppPassword == null) {
+				SetAppPassword("password");
+			}
+			FError error = null;
+			_authenticator = APIAuthenticator.NewWithDerivedAppPassword(Convert.FromBase64String(_state.DerivedAppPassword), ref error);
 			RegisterSettingsHandlers();
 			RegisterStorageHandlers();
 			RegisterBackupHandlers();
@@ -106,27 +110,24 @@ namespace Selrinor
 			_listener?.Close();
 		}
 
+		// Keeps only the derived keys: what the request HMAC and the socket's Basic auth check.
 		private void SetAppPassword(string thePassword)
 		{
+			DerivedKeyPairCache.KeyPair keys = DerivedKeyPairCache.Shared.GetPBKDF2SHA256DerivedKeys(thePassword, APIAuthenticator.Salt, APIAuthenticator.APP_PASSWORD_DERIVATION_ROUNDS);
+			byte[] derived = keys.EncryptionKey.Concat(keys.HMACKey).ToArray();
 			FError error = null;
-			APIAuthenticator auth = APIAuthenticator.NewWithAppPassword(thePassword, ref error);
-			if (auth == null) {
-				throw new AgentError(-1, error.Description);
-			}
+			APIAuthenticator auth = APIAuthenticator.NewWithDerivedAppPassword(derived, ref error);
 			lock (_lock) {
-				_state.AppPassword = thePassword;
+				_state.DerivedAppPassword = Bytes.EncodeBase64(derived);
 				_authenticator = auth;
 			}
 		}
 
 		private string DerivedAppPassword()
 		{
-			string password;
 			lock (_lock) {
-				password = _state.AppPassword;
+				return _state.DerivedAppPassword;
 			}
-			DerivedKeyPairCache.KeyPair keys = DerivedKeyPairCache.Shared.GetPBKDF2SHA256DerivedKeys(password, APIAuthenticator.Salt, APIAuthenticator.APP_PASSWORD_DERIVATION_ROUNDS);
-			return Bytes.EncodeBase64(keys.EncryptionKey.Concat(keys.HMACKey).ToArray());
 		}
 
 		private void ApplyLogLevel()

@@ -9,8 +9,9 @@ namespace Selrinor
 	public class StandInState
 	{
 		public long NextId = 1;
-		// The app signs with "password" while no app password is set (ClearAppPassword sets it back).
-		public string AppPassword = "password";
+		// Base64 of the app password's 64-byte derived key pair (null: "password", which the app
+		// signs with while no app password is set; ClearAppPassword sets it back).
+		public string DerivedAppPassword;
 		public int LogLevel = (int)3; // INFO
 		public bool AutoUpdate;
 		public bool NotifyAfterExpiration;
