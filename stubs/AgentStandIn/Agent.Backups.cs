@@ -240,7 +240,7 @@ namespace Selrinor
 				if (JObjects.BoolValue(bfp, "skipDuringBackup")) {
 					continue;
 				}
-				string localPath = JObjects.StringValue(bfp, "localPath") ?? Strings.GetStringByAppendingPathComponent(JObjects.StringValue(bfp, "localMountPoint"), JObjects.StringValue(bfp, "relativePath"));
+				string localPath = JObjects.StringValue(bfp, "localPath") ?? JoinPath(JObjects.StringValue(bfp, "localMountPoint"), JObjects.StringValue(bfp, "relativePath"));
 				if (localPath == null || !Directory.Exists(NativePath(localPath))) {
 					if (!JObjects.BoolValue(bfp, "skipIfNotMounted")) {
 						AddError(a, (localPath ?? "folder") + " not found", localPath, "/", folder.Name);

@@ -146,7 +146,7 @@ namespace Selrinor
 				if (BackupStore.ReadSet(sl.Root, uuid) == null) {
 					throw AgentError.NotFound("backup set " + uuid);
 				}
-				string destination = Strings.GetStringByAppendingPathComponent(JObjects.StringValue(r.Params["destinationParams"], "path"), uuid);
+				string destination = JoinPath(JObjects.StringValue(r.Params["destinationParams"], "path"), uuid);
 				StoredActivity a = NewActivity("download", "", "Downloading backup set to " + destination, null, uuid);
 				Run(a, "Downloaded", delegate { CopyFolder(a, Path.Combine(sl.Root, uuid), NativePath(destination)); });
 				return Snapshot(a);

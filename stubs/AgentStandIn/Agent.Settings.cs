@@ -200,7 +200,7 @@ namespace Selrinor
 		private static JArray FolderNodes(JObject theParams)
 		{
 			string mountPoint = JObjects.StringValue(theParams, "mountPoint");
-			string path = JObjects.StringValue(theParams, "path") ?? Strings.GetStringByAppendingPathComponent(mountPoint, JObjects.StringValue(theParams, "relativePath") ?? "");
+			string path = JObjects.StringValue(theParams, "path") ?? JoinPath(mountPoint, JObjects.StringValue(theParams, "relativePath") ?? "");
 			if (path == null) {
 				throw new AgentError(-1, "missing parameter path");
 			}
@@ -211,7 +211,7 @@ namespace Selrinor
 			JArray ret = new JArray();
 			try {
 				foreach (FileSystemInfo info in dir.GetFileSystemInfos().OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)) {
-					string childPath = Strings.GetStringByAppendingPathComponent(path, info.Name);
+					string childPath = JoinPath(path, info.Name);
 					JObject node = new JObject { ["path"] = childPath, ["title"] = info.Name, ["isDirectory"] = info is DirectoryInfo,
 						["isReparsePoint"] = (info.Attributes & FileAttributes.ReparsePoint) != 0, ["isCloudReparsePoint"] = false };
 					if (mountPoint != null) {

@@ -22,7 +22,7 @@ namespace Selrinor
 				if (volume == null) {
 					throw AgentError.NotFound("volume " + diskIdentifier);
 				}
-				return AddFolderLocation(Strings.GetStringByAppendingPathComponent(volume.Value<string>("mountPoint"), JObjects.StringValue(r.Params, "relativePath") ?? ""), JObjects.StringValue(r.Params, "name"));
+				return AddFolderLocation(JoinPath(volume.Value<string>("mountPoint"), JObjects.StringValue(r.Params, "relativePath") ?? ""), JObjects.StringValue(r.Params, "name"));
 			});
 			Register("POST", "/api/v1/addS3StorageLocation", r => AddS3Location(r, ProviderType.S3, "s3.amazonaws.com", JObjects.StringValue(r.Params, "regionName")));
 			Register("POST", "/api/v1/addWasabiStorageLocation", r => AddS3Location(r, ProviderType.WASABI, "s3.wasabisys.com", JObjects.StringValue(r.Params, "regionName")));

@@ -305,6 +305,15 @@ namespace Selrinor
 			return path;
 		}
 
+		// Strings.GetStringByAppendingPathComponent makes "//x" of "/" and "x".
+		private static string JoinPath(string thePath, string theComponent)
+		{
+			if (string.IsNullOrEmpty(theComponent) || theComponent == "/") {
+				return thePath;
+			}
+			return thePath == null ? null : thePath.TrimEnd('/') + "/" + theComponent.TrimStart('/');
+		}
+
 		private static string UnixPath(string theNativePath)
 		{
 			FError error = null;

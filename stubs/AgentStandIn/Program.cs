@@ -4,12 +4,11 @@
 //
 //   AgentStandIn.exe [--dir DIR]
 //
-// DIR is the app's support folder (where arqconfig.json sits); by default the same one the app
-// uses: "Arq7" under the user's application data folder, in the app's Unix-style form.
+// DIR is the app's support folder, where arqconfig.json sits: by default the app's own
+// (ArqConstants.Shared.ApplicationSupportDir); --dir points at another one (e.g. for tests).
 using System;
 using System.IO;
 using System.Threading;
-using log4net;
 using Newtonsoft.Json.Linq;
 
 namespace Selrinor
@@ -28,27 +27,36 @@ namespace Selrinor
 					return 2;
 				}
 			}
+			// The ports the app uses: those of its arqconfig.json, ArqConfig's defaults without one.
 			FError error = null;
+			int requestPort = ArqConfig.DefaultAgentRequestPort, webSocketPort = ArqConfig.DefaultWebSocketPort;
 			if (dir == null) {
-				dir = Strings.GetUnixPathForWindowsPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Arq7"), ref error);
-			}
-			string nativeDir = Strings.GetWindowsPath(dir, ref error) ?? dir;
-
-			// The ports the app reads from its arqconfig.json (ArqConfig's defaults when absent).
-			int requestPort = 49050, webSocketPort = 49051;
-			string configPath = Path.Combine(nativeDir, "arqconfig.json");
-			if (File.Exists(configPath)) {
-				JObject config = JSONSerialization.JObjectWithData(File.ReadAllBytes(configPath), ref error);
+				dir = ArqConstants.Shared.ApplicationSupportDir;
+				ArqConfig config = ArqConfig.NewFromFile(ref error);
+				if (config != null) {
+					requestPort = config.AgentRequestPort;
+					webSocketPort = config.WebSocketPort;
+				} else if (error.Code != FError.ERROR_NOT_FOUND) {
+					Console.Error.WriteLine(error.Description);
+					return 1;
+				}
+			} else if (File.Exists(Path.Combine(Strings.TryGetWindowsPath(dir), "arqconfig.json"))) {
+				JObject config = JSONSerialization.JObjectWithData(File.ReadAllBytes(Path.Combine(Strings.TryGetWindowsPath(dir), "arqconfig.json")), ref error);
 				if (config == null) {
-					Console.Error.WriteLine(configPath + ": " + error.Description);
+					Console.Error.WriteLine(error.Description);
 					return 1;
 				}
 				requestPort = config["agentRequestPort"] != null ? JObjects.IntValue(config, "agentRequestPort") : requestPort;
 				webSocketPort = config["webSocketPort"] != null ? JObjects.IntValue(config, "webSocketPort") : webSocketPort;
 			}
 
-			Agent agent = new Agent(Path.Combine(nativeDir, "AgentStandIn"));
-			agent.Start(requestPort, webSocketPort);
+			Agent agent = new Agent(Path.Combine(Strings.TryGetWindowsPath(dir), "AgentStandIn"));
+			try {
+				agent.Start(requestPort, webSocketPort);
+			} catch (Exception e) {
+				Console.Error.WriteLine("cannot listen on ports " + requestPort + " and " + webSocketPort + ": " + e.Message);
+				return 1;
+			}
 			ManualResetEvent stop = new ManualResetEvent(false);
 			Console.CancelKeyPress += delegate (object sender, ConsoleCancelEventArgs e) {
 				e.Cancel = true;
