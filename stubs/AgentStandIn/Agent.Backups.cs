@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -175,7 +176,8 @@ namespace Selrinor
 				["isEncrypted"] = JObjects.BoolValue(json, "isEncrypted"), ["backupSetVersion"] = "7",
 				["encryptionCheck"] = password == null ? null : EncryptionCheck(password, thePlan.UUID), ["backupPlanJSON"] = json
 			});
-			foreach (JProperty folder in (json["backupFolderPlansByUUID"] as JObject ?? new JObject()).Properties()) {
+			// An all-drives folder gets one backup folder per volume when it is backed up.
+			foreach (JProperty folder in (json["backupFolderPlansByUUID"] as JObject ?? new JObject()).Properties().Where(f => !JObjects.BoolValue(f.Value, "allDrives"))) {
 				BackupStore.WriteFolder(sl.Root, thePlan.UUID, new JObject {
 					["uuid"] = folder.Name, ["name"] = JObjects.StringValue(folder.Value, "name") ?? JObjects.StringValue(folder.Value, "localPath"),
 					["localPath"] = folder.Value["localPath"], ["storageClass"] = folder.Value["blobStorageClass"], ["migratedFromArq60"] = false, ["migratedFromArq5"] = false
@@ -234,41 +236,25 @@ namespace Selrinor
 			}
 			foreach (JProperty folder in (plan["backupFolderPlansByUUID"] as JObject ?? new JObject()).Properties()) {
 				JObject bfp = (JObject)folder.Value;
-				if (a.AbortRequested) {
-					return;
-				}
 				if (JObjects.BoolValue(bfp, "skipDuringBackup")) {
 					continue;
 				}
-				string localPath = JObjects.StringValue(bfp, "localPath") ?? JoinPath(JObjects.StringValue(bfp, "localMountPoint"), JObjects.StringValue(bfp, "relativePath"));
-				if (localPath == null || !Directory.Exists(NativePath(localPath))) {
-					if (!JObjects.BoolValue(bfp, "skipIfNotMounted")) {
-						AddError(a, (localPath ?? "folder") + " not found", localPath, "/", folder.Name);
-					}
+				if (!JObjects.BoolValue(bfp, "allDrives")) {
+					BackUpFolder(a, thePlan.UUID, plan, sl, folder.Name, bfp, JObjects.StringValue(bfp, "localPath") ?? JoinPath(JObjects.StringValue(bfp, "localMountPoint"), JObjects.StringValue(bfp, "relativePath")));
 					continue;
 				}
-				Log(a, "Backing up " + localPath);
-				List<JObject> records = BackupStore.Records(sl.Root, thePlan.UUID, folder.Name);
-				JObject previous = records.FirstOrDefault();
-				Walk walk = new Walk { Activity = a, Root = sl.Root, PlanUUID = thePlan.UUID, FolderUUID = folder.Name, LocalPath = localPath,
-					Excludes = Excludes(bfp), Ignored = new HashSet<string>(JObjects.StringListValue(bfp, "ignoredRelativePaths").Select(p => "/" + p.Trim('/'))),
-					ListFiles = JObjects.BoolValue(plan, "includeFileListInActivityLog") };
-				JObject node = BackUpFolder(walk, NativePath(localPath), "", previous?["node"] as JObject);
-				if (a.AbortRequested) {
-					return;
+				// All drives: a backup folder of its own for each volume that is not excluded.
+				HashSet<string> excluded = new HashSet<string>((bfp["excludedDrives"] as JArray ?? new JArray()).Select(d => JObjects.StringValue(d, "diskIdentifier")));
+				foreach (JObject volume in Volumes().Where(v => !excluded.Contains(v.Value<string>("diskIdentifier")))) {
+					string folderUUID;
+					using (MD5 md5 = MD5.Create()) {
+						folderUUID = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(folder.Name + volume.Value<string>("diskIdentifier")))).ToString().ToUpperInvariant();
+					}
+					BackupStore.WriteFolder(sl.Root, thePlan.UUID, new JObject {
+						["uuid"] = folderUUID, ["name"] = volume["name"], ["localPath"] = volume["mountPoint"], ["storageClass"] = bfp["blobStorageClass"], ["migratedFromArq60"] = false, ["migratedFromArq5"] = false
+					});
+					BackUpFolder(a, thePlan.UUID, plan, sl, folderUUID, bfp, volume.Value<string>("mountPoint"));
 				}
-				long created = Math.Max(Now(), previous == null ? 0 : (long)previous.Value<double>("creationDate") + 1);
-				JObject record = new JObject {
-					["version"] = 101, ["arqVersion"] = AppVersion(), ["backupFolderUUID"] = folder.Name, ["backupPlanUUID"] = thePlan.UUID,
-					["creationDate"] = created, ["isComplete"] = true, ["backupPlanJSON"] = plan,
-					["backupRecordErrors"] = new JArray(ErrorsFor(a, folder.Name)), ["localPath"] = localPath, ["localMountPoint"] = bfp["localMountPoint"],
-					["diskIdentifier"] = bfp["diskIdentifier"], ["volumeName"] = bfp["localMountPoint"], ["storageClass"] = JObjects.StringValue(bfp, "blobStorageClass") ?? "STANDARD",
-					["copiedFromSnapshot"] = false, ["copiedFromCommit"] = false, ["node"] = node, ["nodeTreeVersion"] = 4, ["archived"] = false,
-					["relativePath"] = BackupStore.RecordRelativePath(thePlan.UUID, folder.Name, created)
-				};
-				BackupStore.WriteRecord(sl.Root, record);
-				Log(a, "Created backup record " + record.Value<string>("relativePath"));
-				Push("arqServerBackupRecordWasCreated", new JObject { ["storageLocationDbId"] = sl.Id, ["json"] = record });
 			}
 			lock (_lock) {
 				thePlan.JSON["lastBackedUp"] = Now();
@@ -279,28 +265,62 @@ namespace Selrinor
 			Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = thePlan.JSON });
 		}
 
+		// Walks one folder and leaves its backup record (none when the job is stopped).
+		private void BackUpFolder(StoredActivity a, string thePlanUUID, JObject plan, StoredLocation sl, string theFolderUUID, JObject bfp, string localPath)
+		{
+			if (a.AbortRequested) {
+				return;
+			}
+			if (localPath == null || !Directory.Exists(NativePath(localPath))) {
+				if (!JObjects.BoolValue(bfp, "skipIfNotMounted")) {
+					AddError(a, (localPath ?? "folder") + " not found", localPath, "/", theFolderUUID);
+				}
+				return;
+			}
+			Log(a, "Backing up " + localPath);
+			List<JObject> records = BackupStore.Records(sl.Root, thePlanUUID, theFolderUUID);
+			JObject previous = records.FirstOrDefault();
+			Walk walk = new Walk { Activity = a, Root = sl.Root, PlanUUID = thePlanUUID, FolderUUID = theFolderUUID, LocalPath = localPath,
+				Excludes = Excludes(bfp), Ignored = new HashSet<string>(JObjects.StringListValue(bfp, "ignoredRelativePaths").Select(p => "/" + p.Trim('/'))),
+				ListFiles = JObjects.BoolValue(plan, "includeFileListInActivityLog") };
+			JObject node = WalkFolder(walk, NativePath(localPath), "", previous?["node"] as JObject);
+			if (a.AbortRequested) {
+				return;
+			}
+			long created = Math.Max(Now(), previous == null ? 0 : (long)previous.Value<double>("creationDate") + 1);
+			JObject record = new JObject {
+				["version"] = 101, ["arqVersion"] = AppVersion(), ["backupFolderUUID"] = theFolderUUID, ["backupPlanUUID"] = thePlanUUID,
+				["creationDate"] = created, ["isComplete"] = true, ["backupPlanJSON"] = plan,
+				["backupRecordErrors"] = new JArray(ErrorsFor(a, theFolderUUID)), ["localPath"] = localPath, ["localMountPoint"] = bfp["localMountPoint"],
+				["diskIdentifier"] = bfp["diskIdentifier"], ["volumeName"] = bfp["localMountPoint"], ["storageClass"] = JObjects.StringValue(bfp, "blobStorageClass") ?? "STANDARD",
+				["copiedFromSnapshot"] = false, ["copiedFromCommit"] = false, ["node"] = node, ["nodeTreeVersion"] = 4, ["archived"] = false,
+				["relativePath"] = BackupStore.RecordRelativePath(thePlanUUID, theFolderUUID, created)
+			};
+			BackupStore.WriteRecord(sl.Root, record);
+			Log(a, "Created backup record " + record.Value<string>("relativePath"));
+			Push("arqServerBackupRecordWasCreated", new JObject { ["storageLocationDbId"] = sl.Id, ["json"] = record });
+		}
+
 		private class Walk
 		{
 			public StoredActivity Activity;
 			public string Root, PlanUUID, FolderUUID, LocalPath;
-			public List<Regex> Excludes;
+			public Func<string, string, bool> Excludes;
 			public HashSet<string> Ignored;
 			public bool ListFiles;
 		}
 
-		// Wildcard excludes match the name, or the whole path when they hold a slash; regex excludes
-		// match the whole path.
-		private static List<Regex> Excludes(JObject theFolderPlan)
+		// The plan's own exclude rules (BackupPlan.ExcludeExpression) and regex excludes on the path.
+		private static Func<string, string, bool> Excludes(JObject theFolderPlan)
 		{
-			List<Regex> ret = JObjects.StringListValue(theFolderPlan, "wildcardExcludes")
-				.Select(w => new Regex("^" + (w.Contains("/") ? "" : "(.*/)?") + Regex.Escape(w).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase)).ToList();
-			ret.AddRange(JObjects.StringListValue(theFolderPlan, "regexExcludes").Select(x => new Regex(x)));
-			return ret;
+			List<BackupPlan.ExcludeExpression> wildcards = JObjects.StringListValue(theFolderPlan, "wildcardExcludes").Select(w => new BackupPlan.ExcludeExpression(w)).ToList();
+			List<Regex> regexes = JObjects.StringListValue(theFolderPlan, "regexExcludes").Select(x => new Regex(x)).ToList();
+			return (path, name) => wildcards.Any(w => w.Matches(path, name)) || regexes.Any(x => x.IsMatch(path));
 		}
 
 		// Returns the folder's node, its tree stored; counts each file as it goes and calls it
 		// uploaded when it is new or changed since the previous record.
-		private JObject BackUpFolder(Walk w, string theDir, string theRelativePath, JObject thePreviousNode)
+		private JObject WalkFolder(Walk w, string theDir, string theRelativePath, JObject thePreviousNode)
 		{
 			JObject previousTree = thePreviousNode != null && JObjects.BoolValue(thePreviousNode, "isTree")
 				? BackupStore.GetTree(w.Root, w.PlanUUID, thePreviousNode["treeBlobLoc"].Value<string>("blobIdentifier")) : null;
@@ -318,13 +338,13 @@ namespace Selrinor
 				}
 				string relativePath = theRelativePath + "/" + info.Name;
 				string path = w.LocalPath.TrimEnd('/') + relativePath;
-				if (w.Ignored.Contains(relativePath) || w.Excludes.Any(x => x.IsMatch(path))) {
+				if (w.Ignored.Contains(relativePath) || w.Excludes(path, info.Name)) {
 					continue;
 				}
 				JObject previous = previousTree?["childNodesByName"]?[info.Name] as JObject;
 				JObject node;
 				if (info is DirectoryInfo && (info.Attributes & FileAttributes.ReparsePoint) == 0) {
-					node = BackUpFolder(w, info.FullName, relativePath, previous);
+					node = WalkFolder(w, info.FullName, relativePath, previous);
 				} else {
 					long length = info is FileInfo ? ((FileInfo)info).Length : 0;
 					node = NodeFor(info, length, 1);
