@@ -69,8 +69,10 @@ namespace Selrinor
 			foreach (StoredActivity a in _state.Activities.Where(a => !a.IsFinished)) {
 				a.JSON["aborted"] = true;
 				a.JSON["abortReason"] = "the agent stopped";
+				a.JSON["message"] = "Stopped";
 				a.JSON["finishedTime"] = Now();
 			}
+			Save();
 			ApplyLogLevel();
 			if (_state.DerivedAppPassword == null) {
 				SetAppPassword("password");
