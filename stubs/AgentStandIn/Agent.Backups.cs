@@ -68,6 +68,32 @@ namespace Selrinor
 				Plan(JObjects.LongValue(r.Params, "planDbId"));
 				throw AgentError.NotFound("version 5 backup data");
 			});
+			// Debug tools: thin the records as if some days had passed; fill a plan with a record per
+			// day for the last 30 days (copies of each folder's latest record).
+			Register("POST", "/api/v1/backups/thinBackupRecords", r => {
+				StoredPlan plan = Plan(JObjects.LongValue(r.Params, "backupPlanId"));
+				StoredLocation sl = Location(JObjects.LongValue(plan.JSON, "storageLocationId"));
+				long days = JObjects.LongValue(r.Params, "days");
+				StoredActivity a = NewActivity("backup", "retention", "Thinning backup records as of " + days + " days from now", plan.Id, plan.UUID);
+				Run(a, "Finished", delegate { ApplyRetention(a, plan, sl, DateTime.Now.AddDays(days)); });
+				return null;
+			});
+			Register("POST", "/api/v1/backups/createTestBackupRecords", r => {
+				StoredPlan plan = Plan(JObjects.LongValue(r.Params, "backupPlanId"));
+				StoredLocation sl = Location(JObjects.LongValue(plan.JSON, "storageLocationId"));
+				foreach (JObject folder in BackupStore.Folders(sl.Root, plan.UUID)) {
+					JObject latest = BackupStore.Records(sl.Root, plan.UUID, folder.Value<string>("uuid")).FirstOrDefault();
+					for (int day = 1; latest != null && day <= 30; day++) {
+						JObject record = (JObject)latest.DeepClone();
+						long created = (long)latest.Value<double>("creationDate") - day * 86400;
+						record["creationDate"] = created;
+						record["relativePath"] = BackupStore.RecordRelativePath(plan.UUID, folder.Value<string>("uuid"), created);
+						BackupStore.WriteRecord(sl.Root, record);
+						Push("arqServerBackupRecordWasCreated", new JObject { ["storageLocationDbId"] = sl.Id, ["json"] = record });
+					}
+				}
+				return null;
+			});
 			Register("POST", "/api/v1/nextBackupTimeForBackupPlan", r => {
 				JObject ret = new JObject();
 				long? id = JObjects.LongValueOrNull(r.Params, "id");
@@ -217,7 +243,7 @@ namespace Selrinor
 					return;
 				}
 				if (theSubType == "backup" || theSubType == "validate" || theSubType == "retention") {
-					ApplyRetention(a, thePlan, sl);
+					ApplyRetention(a, thePlan, sl, DateTime.Now);
 				}
 				if (theSubType == "validate") {
 					Validate(a, thePlan.UUID, sl);
@@ -381,7 +407,7 @@ namespace Selrinor
 		// Keeps every record of the last retainHours hours, then the newest record of each day for
 		// retainDays days, of each week for retainWeeks weeks and of each month for retainMonths
 		// months (and always the newest of all).
-		private void ApplyRetention(StoredActivity a, StoredPlan thePlan, StoredLocation sl)
+		private void ApplyRetention(StoredActivity a, StoredPlan thePlan, StoredLocation sl, DateTime theNow)
 		{
 			JObject plan;
 			lock (_lock) {
@@ -390,13 +416,12 @@ namespace Selrinor
 			if (JObjects.BoolValue(plan, "retainAll")) {
 				return;
 			}
-			DateTime now = DateTime.Now;
 			foreach (JObject folder in BackupStore.Folders(sl.Root, thePlan.UUID)) {
 				HashSet<string> periods = new HashSet<string>();
 				List<JObject> records = BackupStore.Records(sl.Root, thePlan.UUID, folder.Value<string>("uuid"));
 				for (int i = 0; i < records.Count; i++) {
 					DateTime t = Dates.UtcDateWithTimeIntervalSince1970(records[i].Value<double>("creationDate")).ToLocalTime();
-					double hours = (now - t).TotalHours;
+					double hours = (theNow - t).TotalHours;
 					bool keep = i == 0;
 					keep |= hours < JObjects.IntValue(plan, "retainHours");
 					keep |= hours < JObjects.IntValue(plan, "retainDays") * 24 && periods.Add("d" + t.ToString("yyyyMMdd"));

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace Selrinor
@@ -35,8 +36,8 @@ namespace Selrinor
 			// and accepts none.
 			foreach (string uri in new[] { "refreshLicense", "deactivateLicense", "licenseInfo", "lastIncludedVersion", "activateSelrinor7LicenseCode",
 					"activateSelrinorPremiumLicenseCode", "activateLegacyLicenseJSON", "startSelrinor7Trial", "selrinor5License", "selrinor7License/renew",
-					"convertToSelrinorPremiumTrial", "accounts/emailVerificationRequired", "selrinorPremiumStoredSize" }) {
-				Register("POST", "/api/v1/" + uri, r => { throw new AgentError(FError.ERROR_NOT_LICENSED, "The agent stand-in cannot reach a licence server; no licence can be activated, checked or changed."); });
+					"convertToSelrinorPremiumTrial", "accounts/emailVerificationRequired", "accounts/setPassword", "accounts/verifyPassword", "selrinorPremiumStoredSize" }) {
+				Register("POST", "/api/v1/" + uri, r => { throw new AgentError(FError.ERROR_NOT_LICENSED, "The agent stand-in has no licence or account server; no licence, trial or account can be activated, checked or changed."); });
 			}
 
 			Register("GET", "/api/v1/settings", r => Settings());
@@ -74,6 +75,45 @@ namespace Selrinor
 				return null;
 			});
 			Register("POST", "/api/v1/appUpdate/check", r => { throw new AgentError(-1, "No update server is configured for the agent stand-in."); });
+			Register("POST", "/api/v1/settings/sendLogFile", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
+			Register("POST", "/api/v1/cacheUsage/send", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
+			// The stand-in's cache is its own data folder: the report sums it up by subfolder.
+			Register("POST", "/api/v1/cacheUsage/start", r => {
+				JObject report = new JObject { ["finished"] = false, ["message"] = "Counting " + _dataDir };
+				lock (_lock) {
+					_cacheUsage = report;
+				}
+				new Thread(delegate () {
+					foreach (DirectoryInfo dir in new DirectoryInfo(_dataDir).GetDirectories()) {
+						long bytes = dir.EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+						lock (_lock) {
+							if (_cacheUsage != report) {
+								return;
+							}
+							report[dir.Name] = bytes;
+						}
+					}
+					lock (_lock) {
+						report["finished"] = true;
+						report["message"] = "Done";
+					}
+				}) { IsBackground = true }.Start();
+				return null;
+			});
+			Register("GET", "/api/v1/cacheUsage/status", r => {
+				lock (_lock) {
+					if (_cacheUsage == null) {
+						throw AgentError.NotFound("cache usage report");
+					}
+					return _cacheUsage.DeepClone();
+				}
+			});
+			Register("POST", "/api/v1/cacheUsage/cancel", r => {
+				lock (_lock) {
+					_cacheUsage = null;
+				}
+				return null;
+			});
 			Register("POST", "/api/v1/googleOAuthCode", r => {
 				lock (_lock) {
 					string code = _state.GoogleOAuthCode;
@@ -140,6 +180,8 @@ namespace Selrinor
 				return null;
 			});
 		}
+
+		private JObject _cacheUsage;
 
 		private static string AppVersion()
 		{

@@ -62,6 +62,37 @@ namespace Selrinor
 					});
 			});
 
+			Register("POST", "/api/v1/updateS3CompatibleStorageLocation", r => {
+				StoredLocation sl = Location(JObjects.LongValue(r.Params, "storageLocationId"));
+				string service = Host(Required(r, "serverURL")), account = Required(r, "accessKeyId"), secret = Required(r, "secretAccessKey"), bucket = Required(r, "bucketName");
+				CheckAccount(service, account, secret, true);
+				string root = Path.Combine(_dataDir, "cloud", Escaped(service), Escaped(account), Escaped(bucket));
+				if (!Directory.Exists(root)) {
+					throw AgentError.NotFound("bucket " + bucket);
+				}
+				lock (_lock) {
+					sl.Root = root;
+					sl.Secret = secret;
+					sl.JSON["hostname"] = service;
+					sl.JSON["regionName"] = r.Params["region"];
+					sl.JSON["username"] = account;
+					sl.JSON["path"] = "/" + bucket;
+				}
+				LocationWasModified(sl);
+				return sl.JSON;
+			});
+			Register("POST", "/api/v1/itemsByNameAtStorageLocation", r => {
+				StoredLocation sl = Location(JObjects.LongValue(r.Params, "storageLocationId"));
+				DirectoryInfo dir = new DirectoryInfo(BackupStore.NativePath(sl.Root, Required(r, "relativePath")));
+				if (!dir.Exists) {
+					throw AgentError.NotFound(JObjects.StringValue(r.Params, "relativePath"));
+				}
+				JObject items = new JObject();
+				foreach (FileSystemInfo info in dir.GetFileSystemInfos()) {
+					items[info.Name] = new JObject { ["isDirectory"] = info is DirectoryInfo, ["size"] = info is FileInfo ? ((FileInfo)info).Length : 0 };
+				}
+				return new JObject { ["itemsByName"] = items };
+			});
 			Register("POST", "/api/v1/b2Buckets", r => new JArray(Buckets("b2", Required(r, "keyId"), Required(r, "applicationKey"), true)
 				.Select(b => new JObject { ["bucketName"] = b, ["bucketId"] = b, ["bucketType"] = "allPrivate" })));
 			Register("POST", "/api/v1/s3BucketNames", r => new JArray(Buckets(Host(Required(r, "url")), Required(r, "accessKeyId"), Required(r, "secretAccessKey"), true)));
