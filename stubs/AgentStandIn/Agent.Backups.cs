@@ -61,7 +61,7 @@ namespace Selrinor
 				}
 				WriteBackupSet(plan);
 				Save();
-				Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = plan.JSON });
+				Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = Copy(plan.JSON) });
 				return null;
 			});
 			Register("POST", "/api/v1/backups/addSelrinor5Buckets", r => {
@@ -182,8 +182,8 @@ namespace Selrinor
 			}
 			WriteBackupSet(plan);
 			Save();
-			Push(id == null ? "arqServerBackupPlanWasAdded" : "arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = json });
-			return json;
+			Push(id == null ? "arqServerBackupPlanWasAdded" : "arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = Copy(json) });
+			return Copy(json);
 		}
 
 		// The backup set of a plan in its storage location, which outlives the plan (it can be
@@ -288,7 +288,7 @@ namespace Selrinor
 				thePlan.JSON["hasBeenRun"] = true;
 			}
 			Save();
-			Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = thePlan.JSON });
+			Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = Copy(thePlan.JSON) });
 		}
 
 		// Walks one folder and leaves its backup record (none when the job is stopped).
@@ -308,7 +308,7 @@ namespace Selrinor
 			JObject previous = records.FirstOrDefault();
 			Walk walk = new Walk { Activity = a, Root = sl.Root, PlanUUID = thePlanUUID, FolderUUID = theFolderUUID, LocalPath = localPath,
 				Excludes = Excludes(bfp), Ignored = new HashSet<string>(JObjects.StringListValue(bfp, "ignoredRelativePaths").Select(p => "/" + p.Trim('/'))),
-				ListFiles = JObjects.BoolValue(plan, "includeFileListInActivityLog") };
+				ListFiles = JObjects.BoolValue(plan, "includeFileListInActivityLog"), Skipped = new HashSet<string>(OtherMountPoints(NativePath(localPath))) { sl.Root, _dataDir } };
 			JObject node = WalkFolder(walk, NativePath(localPath), "", previous?["node"] as JObject);
 			if (a.AbortRequested) {
 				return;
@@ -333,7 +333,17 @@ namespace Selrinor
 			public string Root, PlanUUID, FolderUUID, LocalPath;
 			public Func<string, string, bool> Excludes;
 			public HashSet<string> Ignored;
+			public HashSet<string> Skipped;   // the storage location, the stand-in's data, other file systems
 			public bool ListFiles;
+		}
+
+		// A walk stays on its own file system (Unix hosts list their mounts in /proc/mounts).
+		private static IEnumerable<string> OtherMountPoints(string theRoot)
+		{
+			if (!File.Exists("/proc/mounts")) {
+				return new string[0];
+			}
+			return File.ReadAllLines("/proc/mounts").Select(l => l.Split(' ')).Where(f => f.Length > 1).Select(f => f[1].Replace("\\040", " ")).Where(m => m != theRoot);
 		}
 
 		// The plan's own exclude rules (BackupPlan.ExcludeExpression) and regex excludes on the path.
@@ -367,20 +377,28 @@ namespace Selrinor
 				if (w.Ignored.Contains(relativePath) || w.Excludes(path, info.Name)) {
 					continue;
 				}
+				if (w.Skipped.Contains(info.FullName)) {
+					continue;
+				}
 				JObject previous = previousTree?["childNodesByName"]?[info.Name] as JObject;
 				JObject node;
-				if (info is DirectoryInfo && (info.Attributes & FileAttributes.ReparsePoint) == 0) {
-					node = WalkFolder(w, info.FullName, relativePath, previous);
-				} else {
-					long length = info is FileInfo ? ((FileInfo)info).Length : 0;
-					node = NodeFor(info, length, 1);
-					bool changed = previous == null || JObjects.LongValue(previous, "itemSize") != length
-						|| JObjects.LongValue(previous, "modificationTime_sec") != node.Value<long>("modificationTime_sec")
-						|| JObjects.LongValue(previous, "modificationTime_nsec") != node.Value<long>("modificationTime_nsec");
-					Progress(w.Activity, path, length, changed);
-					if (w.ListFiles) {
-						Log(w.Activity, (changed ? "uploaded " : "unchanged ") + path);
+				try {
+					if (info is DirectoryInfo && (info.Attributes & FileAttributes.ReparsePoint) == 0) {
+						node = WalkFolder(w, info.FullName, relativePath, previous);
+					} else {
+						long length = info is FileInfo ? ((FileInfo)info).Length : 0;
+						node = NodeFor(info, length, 1);
+						bool changed = previous == null || JObjects.LongValue(previous, "itemSize") != length
+							|| JObjects.LongValue(previous, "modificationTime_sec") != node.Value<long>("modificationTime_sec")
+							|| JObjects.LongValue(previous, "modificationTime_nsec") != node.Value<long>("modificationTime_nsec");
+						Progress(w.Activity, path, length, changed);
+						if (w.ListFiles) {
+							Log(w.Activity, (changed ? "uploaded " : "unchanged ") + path);
+						}
 					}
+				} catch (Exception e) {
+					AddError(w.Activity, path + ": " + e.Message, path, relativePath, w.FolderUUID);
+					continue;
 				}
 				children[info.Name] = node;
 				size += node.Value<long>("itemSize");

@@ -19,7 +19,7 @@ namespace Selrinor
 			Register("GET", "/api/v1/activities/all", r => {
 				long limit = JObjects.LongValue(r.Params, "limit");
 				lock (_lock) {
-					IEnumerable<JObject> all = _state.Activities.Select(a => a.JSON).Reverse();
+					IEnumerable<JToken> all = _state.Activities.Select(a => a.JSON.DeepClone()).Reverse();
 					return new JArray(limit > 0 ? all.Take((int)limit) : all);
 				}
 			});
@@ -30,7 +30,7 @@ namespace Selrinor
 			Register("GET", "/api/v1/activities/errors/*", r => {
 				StoredActivity a = Activity(r.Args[0]);
 				lock (_lock) {
-					return new JObject { ["activityErrors"] = new JArray(a.Errors) };
+					return new JObject { ["activityErrors"] = new JArray(a.Errors.Select(e => e.DeepClone())) };
 				}
 			});
 			Register("POST", "/api/v1/restore/abort", r => {
@@ -102,7 +102,7 @@ namespace Selrinor
 					_state.BackupPlans.Add(new StoredPlan { JSON = plan, EncryptionPassword = password });
 				}
 				Save();
-				Push("arqServerBackupPlanWasAdded", new JObject { ["backupPlan"] = plan });
+				Push("arqServerBackupPlanWasAdded", new JObject { ["backupPlan"] = Copy(plan) });
 				return null;
 			});
 			// Deleted sets of S3 and Google Cloud Storage locations stay recoverable (the
@@ -235,7 +235,7 @@ namespace Selrinor
 			if (destination == null) {
 				throw new AgentError(-1, "missing destination path");
 			}
-			string source = JObjects.StringValue(record, "localPath").TrimEnd('/') + (selected == "/" ? "" : selected);
+			string source = JoinPath(JObjects.StringValue(record, "localPath"), selected);
 			bool overwrite = JObjects.BoolValue(theParams, "overwriteExistingFiles");
 			long? planDbId;
 			lock (_lock) {

@@ -24,9 +24,9 @@ namespace Selrinor
 						["logLevel"] = _state.LogLevel,
 						["appInfo"] = new JObject { ["appVersion"] = AppVersion(), ["computerName"] = Environment.MachineName, ["userName"] = Environment.UserName },
 						["arqLicenseResult"] = new JObject { ["error"] = JObject.FromObject(new FError(ERROR_DOMAIN, FError.ERROR_NOT_FOUND, "no licence").ToJSON()) },
-						["storageLocationsResult"] = new JObject { ["storageLocations"] = new JArray(_state.StorageLocations.Select(l => l.JSON)) },
-						["latestBackupActivities"] = new JObject { ["latestActivities"] = new JArray(LatestBackupActivities()) },
-						["allBackupsResult"] = new JObject { ["allBackups"] = new JArray(_state.BackupPlans.Select(p => p.JSON)) }
+						["storageLocationsResult"] = new JObject { ["storageLocations"] = new JArray(_state.StorageLocations.Select(l => l.JSON.DeepClone())) },
+						["latestBackupActivities"] = new JObject { ["latestActivities"] = new JArray(LatestBackupActivities().Select(a => a.DeepClone())) },
+						["allBackupsResult"] = new JObject { ["allBackups"] = new JArray(_state.BackupPlans.Select(p => p.JSON.DeepClone())) }
 					};
 				}
 			});

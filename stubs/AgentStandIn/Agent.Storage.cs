@@ -79,7 +79,7 @@ namespace Selrinor
 					sl.JSON["path"] = "/" + bucket;
 				}
 				LocationWasModified(sl);
-				return sl.JSON;
+				return Copy(sl.JSON);
 			});
 			Register("POST", "/api/v1/itemsByNameAtStorageLocation", r => {
 				StoredLocation sl = Location(JObjects.LongValue(r.Params, "storageLocationId"));
@@ -190,7 +190,7 @@ namespace Selrinor
 		private void LocationWasModified(StoredLocation theLocation)
 		{
 			Save();
-			Push("arqServerStorageLocationWasModified", new JObject { ["storageLocation"] = theLocation.JSON });
+			Push("arqServerStorageLocationWasModified", new JObject { ["storageLocation"] = Copy(theLocation.JSON) });
 		}
 
 		private JObject AddFolderLocation(string thePath, string theName)
@@ -242,8 +242,8 @@ namespace Selrinor
 				_state.StorageLocations.Add(new StoredLocation { JSON = sl, Root = theRoot, Secret = theSecret });
 			}
 			Save();
-			Push("arqServerStorageLocationWasAdded", new JObject { ["storageLocation"] = sl });
-			return sl;
+			Push("arqServerStorageLocationWasAdded", new JObject { ["storageLocation"] = Copy(sl) });
+			return Copy(sl);
 		}
 
 		private void CheckAccount(string theService, string theAccount, string theSecret, bool theCheckSecret)

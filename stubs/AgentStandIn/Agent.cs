@@ -268,6 +268,14 @@ namespace Selrinor
 			}
 		}
 
+		// What a response or message carries: a copy, as jobs go on changing the state.
+		private JObject Copy(JObject theJSON)
+		{
+			lock (_lock) {
+				return (JObject)theJSON.DeepClone();
+			}
+		}
+
 		private void Save()
 		{
 			lock (_lock) {
