@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Selrinor;
 using Xunit;
 
+[Collection("ArqAgentAPI")]
 public class AgentBackupRestoreTests : IDisposable
 {
     private readonly AgentStandInProcess _agent = new AgentStandInProcess();

@@ -1,11 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Selrinor;
 
-// Runs stubs/AgentStandIn (the stand-in for the agent the app talks to) for one test, on the
-// app's ports on localhost, with a folder of its own; it is stopped when the test ends.
+// Runs stubs/AgentStandIn (the stand-in for the agent the app talks to) for one test on free
+// loopback ports, with a folder of its own, and points the app's ArqAgentAPI.Shared at it (app
+// password "password"); the stand-in is stopped when the test ends. Tests using it belong to the
+// "ArqAgentAPI" collection, as they share that client.
 public sealed class AgentStandInProcess : IDisposable
 {
     public string Dir { get; }
@@ -15,27 +20,36 @@ public sealed class AgentStandInProcess : IDisposable
     {
         Dir = Path.Combine(Path.GetTempPath(), "agentstandin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
-        // The stand-in takes the ports from the same arqconfig.json the app's ArqAgentAPI read.
-        string appConfig = Path.Combine(Strings.TryGetWindowsPath(ArqConstants.Shared.ApplicationSupportDir), "arqconfig.json");
-        if (File.Exists(appConfig)) {
-            File.Copy(appConfig, Path.Combine(Dir, "arqconfig.json"));
-        }
+        int requestPort = FreePort(), webSocketPort = FreePort();
+        File.WriteAllText(Path.Combine(Dir, "arqconfig.json"), "{\"agentRequestPort\":" + requestPort + ",\"webSocketPort\":" + webSocketPort + "}");
+
         // <root>/tests/Selrinor.Tests/bin/<configuration>/net48/ -> <root>/stubs/AgentStandIn/bin/<configuration>/net48/
         DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         string exe = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "AgentStandIn", "bin", output.Parent.Name, output.Name, "AgentStandIn.exe");
         bool mono = Type.GetType("Mono.Runtime") != null;
-        ProcessStartInfo info = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--dir \"" + Dir + "\"") {
+        _process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--dir \"" + Dir + "\"") {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        _process = Process.Start(info);
+        });
         _process.OutputDataReceived += delegate { };
         _process.ErrorDataReceived += delegate { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
+
+        typeof(ArqAgentAPI).GetField("_agentRequestPort", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ArqAgentAPI.Shared, requestPort);
+        ArqAgentAPI.Shared.SetPassword("password");
         FError error = null;
         for (int i = 0; i < 100 && !_process.HasExited && !ArqAgentAPI.Shared.LogIn(ref error); i++) {
             Thread.Sleep(100);
         }
+    }
+
+    private static int FreePort()
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public void Dispose()
