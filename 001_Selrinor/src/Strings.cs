@@ -65,7 +65,7 @@ namespace Selrinor
             if (string.IsNullOrEmpty(thePath)) {
                 return theComponent;
             }
-            return GetStringByDeletingTrailingSlash(thePath) + "/" + (theComponent ?? "").TrimStart('/');
+            return GetStringByAppendingTrailingSlash(GetStringByDeletingTrailingSlash(thePath)) + (theComponent ?? "").TrimStart('/');
         }
 
         public static string GetLastPathComponent(string thePath)
