@@ -258,7 +258,7 @@ namespace Selrinor
             {
                 summaryStatusMessage = "Paused until " + PauseConfig.SharedPauseConfig.ResumeDate.ToString("g");
             }
-            else if (backupWorker.ActivityType != BackupWorker.ActivityTypeNone)
+            else if (backupWorker.ActivityType != BackupWorkerActivityType.kBackupWorkerActivityIdle)
             {
                 ulong scanned = backupWorker.Scanned;
                 ulong uploaded = backupWorker.Uploaded;
