@@ -43,9 +43,13 @@ namespace Selrinor {
 
         public Dictionary<string, Item> GetItemsByName(Item theDirectoryItem, string theDirectoryPath, TargetConnectionDelegate theTCD, ref bool duplicatesWereMerged, ref FError error) {
             duplicatesWereMerged = false;
+            // A missing directory lists as empty, as with the SFTP backend.
             bool isDir = false;
-            if (!FileManager.SharedFileManager.ItemExistsAtPath(theDirectoryPath, ref isDir) || !isDir) {
-                error = new FError(GetErrorDomain(), FError.ERROR_NOT_FOUND, theDirectoryPath + " not found");
+            if (!FileManager.SharedFileManager.ItemExistsAtPath(theDirectoryPath, ref isDir)) {
+                return new Dictionary<string, Item>();
+            }
+            if (!isDir) {
+                error = new FError(GetErrorDomain(), -1, theDirectoryPath + " is not a directory");
                 return null;
             }
             List<Stat> stats = FileManager.SharedFileManager.ListDirectory(theDirectoryPath, ref error);

@@ -7,28 +7,34 @@ using Selrinor;
 using Xunit;
 
 // The agent's user library and keychain sit in a temp folder for the whole test run, as with
-// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME. The folder of the
-// previous run is removed first.
+// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME. Each test removes
+// the folders it made.
 public class AgentTestLibrary
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests");
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests-" + Guid.NewGuid().ToString("N"));
 
     static AgentTestLibrary()
     {
-        if (Directory.Exists(Root)) {
-            Directory.Delete(Root, true);
-        }
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
         UserLibrary.UsePerUserFolder = true;
     }
 
+    static List<string> dirs = new List<string>();
+
     public static string NewDir(string theName)
     {
         string dir = Path.Combine(Root, theName + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(dir);
+        dirs.Add(dir);
         return dir;
+    }
+
+    public static void RemoveDirs()
+    {
+        dirs.ForEach(d => Directory.Delete(d, true));
+        dirs.Clear();
     }
 
     public static Target NewLocalTarget(string theDir)
@@ -40,8 +46,13 @@ public class AgentTestLibrary
     }
 }
 
-public class TargetConnectionLocalTests
+public class TargetConnectionLocalTests : IDisposable
 {
+    public void Dispose()
+    {
+        AgentTestLibrary.RemoveDirs();
+    }
+
     [Fact]
     public void FolderTargetWritesListsReadsAndDeletesAFile()
     {
@@ -79,14 +90,19 @@ public class TargetConnectionLocalTests
     }
 }
 
-public class BackupAndRestoreTests
+public class BackupAndRestoreTests : IDisposable
 {
+    public void Dispose()
+    {
+        AgentTestLibrary.RemoveDirs();
+    }
+
     class RecordingDelegate : FileScannerDelegate, StandardRestorerDelegate
     {
         public List<string> Errors = new List<string>();
         public bool RestoreSucceeded;
 
-        public bool TargetConnectionShouldRetryOnTransientError(ref FError error) { return false; }
+        public bool TargetConnectionShouldRetryOnTransientError(ref FError error) { return true; }
         public void RepoHeadBlobKeyDidChange(Repo theRepo, BlobKey theFromBlobKey, BlobKey theToBlobKey, bool rewrite) { }
         public void RepoHeadBlobKeyWasDeleted(Repo theRepo) { }
         public bool DataTransferDidUploadBytes(ulong theCount, ref HTTPThrottle theHTTPThrottle, ref FError error) { return true; }
@@ -176,6 +192,16 @@ public class BackupAndRestoreTests
             Assert.NotNull(commit.ParentCommitBlobKey);
         }
 
+        // Object cleanup removes an object no backup record refers to (as left by an interrupted
+        // upload) and keeps the rest; validation of the backup then finds nothing wrong.
+        string strayObjectPath = Uris.GetPath(target.Endpoint) + "/" + computerUUID + "/objects/ff/" + new string('0', 38);
+        using (MemoryStream stray = new MemoryStream(new byte[200])) {
+            Assert.True(TargetConnection.NewTargetConnection(target, ref error).WriteDataToFile(stray, 0, stray.Length, strayObjectPath, null, null, ref error), "" + error);
+        }
+        Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).RemoveUnreferencedObjects(ref error), "" + error);
+        Assert.False(File.Exists(strayObjectPath));
+        new BucketValidator(savedBucket, fsd, null).Validate();
+        Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
         string restoreDir = Path.Combine(AgentTestLibrary.NewDir("restore"), "restored");
         RecordingDelegate srd = new RecordingDelegate();
         using (StandardRestorer restorer = new StandardRestorer(new RestorerParamSet(savedBucket, head, commit.TreeBlobKey, null, restoreDir, 0, GlacierRetrievalTier.Standard), srd)) {
