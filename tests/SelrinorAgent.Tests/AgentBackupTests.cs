@@ -7,13 +7,17 @@ using Selrinor;
 using Xunit;
 
 // The agent's user library and keychain sit in a temp folder for the whole test run, as with
-// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME.
+// "-debug" (per-user folder), with the config folder moved by XDG_CONFIG_HOME. The folder of the
+// previous run is removed first.
 public class AgentTestLibrary
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-agent-tests");
 
     static AgentTestLibrary()
     {
+        if (Directory.Exists(Root)) {
+            Directory.Delete(Root, true);
+        }
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
@@ -148,6 +152,12 @@ public class BackupAndRestoreTests
         Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
         Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
 
+        // A second backup after a change stores only what changed and tops up the packs.
+        files["nested/b.txt"] = Encoding.UTF8.GetBytes("changed nested file line\n");
+        File.WriteAllBytes(Path.Combine(source, "nested/b.txt"), files["nested/b.txt"]);
+        Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
+        Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
+
         // Nothing is stored in the clear at the target.
         foreach (string stored in Directory.GetFiles(Uris.GetPath(target.Endpoint), "*", SearchOption.AllDirectories)) {
             Assert.DoesNotContain("nested file line", File.ReadAllText(stored));
@@ -163,6 +173,7 @@ public class BackupAndRestoreTests
             Assert.True(head != null, "" + error);
             commit = repo.GetCommit(head, ref error);
             Assert.True(commit != null && commit.IsComplete, "" + error);
+            Assert.NotNull(commit.ParentCommitBlobKey);
         }
 
         string restoreDir = Path.Combine(AgentTestLibrary.NewDir("restore"), "restored");
