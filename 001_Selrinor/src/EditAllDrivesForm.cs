@@ -55,9 +55,9 @@ namespace Selrinor
 			this.excludedDrivesListBox = new ListBox { Location = new Point(12, 32), Size = new Size(420, 80), TabIndex = 0 };
 			this.addButton = new Button { Text = "+", Location = new Point(12, 116), Size = new Size(30, 23), TabIndex = 1 };
 			this.removeButton = new Button { Text = "-", Location = new Point(46, 116), Size = new Size(30, 23), TabIndex = 2 };
-			this.wildcardExcludesLabel = new Label { Text = "Exclude files and folders matching (one per line, * and ? allowed):", Location = new Point(12, 150), AutoSize = true };
+			this.wildcardExcludesLabel = new Label { Text = "Exclude matching files and folders (one per line):", Location = new Point(12, 150), AutoSize = true };
 			this.wildcardExcludesTextBox = new TextBox { Location = new Point(12, 170), Size = new Size(420, 80), Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true, TabIndex = 3 };
-			this.regexExcludesLabel = new Label { Text = "Exclude paths matching regular expressions (one per line):", Location = new Point(12, 258), AutoSize = true };
+			this.regexExcludesLabel = new Label { Text = "Exclude paths matching regular expressions:", Location = new Point(12, 258), AutoSize = true };
 			this.regexExcludesTextBox = new TextBox { Location = new Point(12, 278), Size = new Size(420, 80), Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true, TabIndex = 4 };
 			this.okButton = new Button { Text = "OK", Location = new Point(276, 370), Size = new Size(75, 23), TabIndex = 5 };
 			this.cancelButton = new Button { Text = "Cancel", Location = new Point(357, 370), Size = new Size(75, 23), TabIndex = 6 };
