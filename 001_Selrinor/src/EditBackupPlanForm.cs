@@ -479,7 +479,7 @@ namespace Selrinor
 
 			this.okButton = new Button { Text = "OK", Size = new Size(75, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Location = new Point(516, 8) };
 			this.cancelButton = new Button { Text = "Cancel", Size = new Size(75, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Location = new Point(597, 8) };
-			this.buttonPanel = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+			this.buttonPanel = new Panel { Dock = DockStyle.Bottom, Size = new Size(684, 40) };
 			this.buttonPanel.Controls.AddRange(new Control[] { this.okButton, this.cancelButton });
 
 			this.SuspendLayout();
