@@ -168,10 +168,11 @@ public class BackupAndRestoreTests : IDisposable
         Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
         Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
 
-        // A second backup after a change stores only what changed and tops up the packs.
+        // A second backup after a change stores only what changed and tops up the packs; thinning
+        // keeps both records of this hour.
         files["nested/b.txt"] = Encoding.UTF8.GetBytes("changed nested file line\n");
         File.WriteAllBytes(Path.Combine(source, "nested/b.txt"), files["nested/b.txt"]);
-        Assert.True(new Committer(new BackupParamSet(target, computerUUID), fsd).Commit(ref error), "" + error);
+        Assert.True(new Committer(new BackupParamSet(target, computerUUID) { ThinBackups = true }, fsd).Commit(ref error), "" + error);
         Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
 
         // Nothing is stored in the clear at the target.
