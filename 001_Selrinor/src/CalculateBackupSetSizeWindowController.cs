@@ -38,21 +38,23 @@ namespace Selrinor
 		public void ShowModalWindow() {
 			// The worker starts once the window is up, so its BeginInvoke calls have a window
 			// handle to go to.
-			_form.Shown += delegate (object a, EventArgs b) { new Thread(delegate () {
-				FError myError = null;
-				bool ok = AddSizes("/" + _backupSetUUID, ref myError);
-				if (_stopped) {
-					return;
-				}
-				_form.BeginInvoke((Action)delegate () {
-					if (!ok) {
-						_progressLabel.Text = "Error: " + myError.Description;
-					} else {
-						_progressLabel.Text = "Total stored size: " + ByteSize.GetDescriptionForSize((ulong)_totalSize) + " in " + _fileCount + " files";
-					}
-				});
-			}).Start(); };
+			_form.Shown += delegate (object a, EventArgs b) { new Thread(Calculate).Start(); };
 			_form.ShowDialog(_parentForm);
+		}
+
+		private void Calculate() {
+			FError myError = null;
+			bool ok = AddSizes("/" + _backupSetUUID, ref myError);
+			if (_stopped) {
+				return;
+			}
+			_form.BeginInvoke((Action)delegate () {
+				if (!ok) {
+					_progressLabel.Text = "Error: " + myError.Description;
+				} else {
+					_progressLabel.Text = "Total stored size: " + ByteSize.GetDescriptionForSize((ulong)_totalSize) + " in " + _fileCount + " files";
+				}
+			});
 		}
 
 		private bool AddSizes(string theRelativePath, ref FError error) {

@@ -44,23 +44,25 @@ namespace Selrinor
 		public void ShowModalWindow() {
 			// The worker starts once the window is up, so its BeginInvoke calls have a window
 			// handle to go to.
-			_form.Shown += delegate (object a, EventArgs b) { new Thread(delegate () {
-				FError myError = null;
-				int deleted = 0;
-				bool ok = DeleteRecords(ref deleted, ref myError);
-				if (_stopped) {
-					return;
-				}
-				_form.BeginInvoke((Action)delegate () {
-					_form.Dismiss();
-					if (!ok) {
-						new AlertWindowController("Error", myError.Description).ShowModalDialog(_parentForm, null);
-					} else {
-						new AlertWindowController("Backup records deleted", deleted + " backup record" + (deleted == 1 ? " was" : "s were") + " deleted.").ShowModalDialog(_parentForm, null);
-					}
-				});
-			}).Start(); };
+			_form.Shown += delegate (object a, EventArgs b) { new Thread(Delete).Start(); };
 			_form.ShowDialog(_parentForm);
+		}
+
+		private void Delete() {
+			FError myError = null;
+			int deleted = 0;
+			bool ok = DeleteRecords(ref deleted, ref myError);
+			if (_stopped) {
+				return;
+			}
+			_form.BeginInvoke((Action)delegate () {
+				_form.Dismiss();
+				if (!ok) {
+					new AlertWindowController("Error", myError.Description).ShowModalDialog(_parentForm, null);
+				} else {
+					new AlertWindowController("Backup records deleted", deleted + " backup record" + (deleted == 1 ? " was" : "s were") + " deleted.").ShowModalDialog(_parentForm, null);
+				}
+			});
 		}
 
 		private bool DeleteRecords(ref int theDeletedCount, ref FError error) {
