@@ -29,18 +29,17 @@ namespace Selrinor
 
 			messageLabel = new Label();
 			messageLabel.Font = new Font(this.Font, FontStyle.Bold);
-			messageLabel.AutoSize = true;
-			messageLabel.MaximumSize = new Size(textWidth, 0);
 			messageLabel.Text = theWC.MessageText;
 			messageLabel.Location = new Point(MARGIN, MARGIN);
 			this.Controls.Add(messageLabel);
+			// Sized to the text wrapped at textWidth (Mono's AutoSize label does not wrap).
+			messageLabel.Size = new Size(textWidth, messageLabel.GetPreferredSize(new Size(textWidth, 0)).Height);
 
 			informativeLabel = new Label();
-			informativeLabel.AutoSize = true;
-			informativeLabel.MaximumSize = new Size(textWidth, 0);
 			informativeLabel.Text = theWC.InformativeText;
 			informativeLabel.Location = new Point(MARGIN, messageLabel.Bottom + MARGIN / 2);
 			this.Controls.Add(informativeLabel);
+			informativeLabel.Size = new Size(textWidth, informativeLabel.GetPreferredSize(new Size(textWidth, 0)).Height);
 
 			okButton = new Button();
 			okButton.Text = theWC.OKButtonTitle;

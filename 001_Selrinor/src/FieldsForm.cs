@@ -39,9 +39,11 @@ namespace Selrinor
 		}
 
 		public Label AddLabel(string theText) {
-			Label label = new Label { Text = theText, Location = new Point(LeftColumn, _y), AutoSize = true, MaximumSize = new Size(FullWidth, 0) };
+			Label label = new Label { Text = theText, Location = new Point(LeftColumn, _y) };
 			this.Controls.Add(label);
-			_y += label.PreferredSize.Height + 10;
+			// Sized to the text wrapped at FullWidth (Mono's AutoSize label does not wrap).
+			label.Size = new Size(FullWidth, label.GetPreferredSize(new Size(FullWidth, 0)).Height);
+			_y += label.Height + 10;
 			return label;
 		}
 
