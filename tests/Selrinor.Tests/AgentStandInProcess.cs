@@ -9,8 +9,9 @@ using Selrinor;
 
 // Runs stubs/AgentStandIn (the stand-in for the agent the app talks to) for one test on free
 // loopback ports, with a folder of its own, and points the app's ArqAgentAPI.Shared at it (app
-// password "password"); the stand-in is stopped when the test ends. Tests using it belong to the
-// "ArqAgentAPI" collection, as they share that client.
+// password "password"); the stand-in is stopped when the test ends. Dir is also the app's support
+// folder (AppUnderTest). Tests using it belong to the "ArqAgentAPI" collection, as they share that
+// client.
 public sealed class AgentStandInProcess : IDisposable
 {
     public string Dir { get; }
@@ -21,7 +22,8 @@ public sealed class AgentStandInProcess : IDisposable
         Dir = Path.Combine(Path.GetTempPath(), "agentstandin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
         int requestPort = FreePort(), webSocketPort = FreePort();
-        File.WriteAllText(Path.Combine(Dir, "arqconfig.json"), "{\"agentRequestPort\":" + requestPort + ",\"webSocketPort\":" + webSocketPort + "}");
+        // The app's config there: the stand-in's ports, and the licence agreement accepted on an earlier run.
+        File.WriteAllText(Path.Combine(Dir, "arqconfig.json"), "{\"agentRequestPort\":" + requestPort + ",\"webSocketPort\":" + webSocketPort + ",\"acceptedLicenseAgreementV5\":true}");
 
         // <root>/tests/Selrinor.Tests/bin/<configuration>/net48/ -> <root>/stubs/AgentStandIn/bin/<configuration>/net48/
         DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));

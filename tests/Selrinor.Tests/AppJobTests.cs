@@ -1,0 +1,151 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Selrinor;
+using Xunit;
+
+// The app's jobs run as a user runs them: the app started against the agent stand-in, its windows
+// and controllers driven through their buttons. What a job needs before it is set up through the
+// app's agent client.
+[Collection("ArqAgentAPI")]
+public class AppJobTests : System.IDisposable
+{
+    private readonly AgentStandInProcess _agent = new AgentStandInProcess();
+    private readonly AppUnderTest _app;
+
+    public AppJobTests()
+    {
+        _app = new AppUnderTest(_agent.Dir);
+    }
+
+    public void Dispose()
+    {
+        _app.Dispose();
+        _agent.Dispose();
+    }
+
+    // Add Storage Location... > attached disk or network share > a folder: the app adds it and
+    // lists it in the sidebar.
+    [Fact]
+    public void AddsAFolderStorageLocation()
+    {
+        string target = Folder("target");
+        _app.UI.Click("MainForm", "restoreOnlyModeNewStorageLocationButton");
+        _app.UI.Check("AddStorageLocationForm", "Attached disk or network share");
+        _app.UI.Click("AddStorageLocationForm", "Continue");
+        _app.UI.ChooseFolder(target);
+        _app.UI.Select("Storage Locations", "target");
+        Assert.Equal("target", _app.UI.Text("MainForm", "storageLocationNameLabel", "target"));
+    }
+
+    // The new-plan wizard with folders of one's own: an empty name gets the app's alert; with a
+    // name the plan is saved and shown.
+    [Fact]
+    public void SavesABackupPlanFromTheWizard()
+    {
+        string source = Folder("source");
+        AddStorageLocation();
+        _app.UI.Select("Storage Locations", "Target");
+        _app.UI.Call("NewBackupPlan");
+        _app.UI.Click("CreateBackupPlanForm", "Continue");
+        _app.UI.Check("CreateBackupPlanEncryptionForm", "Don't encrypt backups");
+        _app.UI.Click("CreateBackupPlanEncryptionForm", "Continue");
+        _app.UI.Click("AlertForm", "Continue Without Encryption");
+        _app.UI.Check("CreateBackupPlanFileSelectionsForm", "Let me choose folders");
+        _app.UI.Click("CreateBackupPlanFileSelectionsForm", "Continue");
+        _app.UI.Click("EditBackupPlanForm", "addFolderButton");
+        _app.UI.ChooseFolder(source);
+        _app.UI.Type("EditBackupPlanForm", "backupPlanNameTextBox", "");
+        _app.UI.Click("EditBackupPlanForm", "OK");
+        Assert.Contains("No name for backup plan", _app.UI.Texts("AlertForm"));
+        _app.UI.Click("AlertForm", "OK");
+        _app.UI.Type("EditBackupPlanForm", "backupPlanNameTextBox", "Docs");
+        _app.UI.Click("EditBackupPlanForm", "OK");
+        _app.UI.Select("Backup", "Docs");
+        Assert.Equal("1 item", _app.UI.Text("MainForm", "selectedItemsLabel", "item"));
+    }
+
+    // Back Up Now on a plan: the plan goes idle again and its activity shows what it backed up.
+    [Fact]
+    public void BacksUpAPlanAndShowsItsActivity()
+    {
+        SavePlan(AddStorageLocation(), Folder("source"));
+        _app.UI.Select("Backup", "Docs");
+        _app.UI.Click("MainForm", "startStopButton");
+        _app.UI.Text("MainForm", "backupPlanStatusLabel", "Idle");
+        _app.UI.Select("Activity", "");
+        Assert.StartsWith("finished successfully", _app.UI.Text("MainForm", "activityHeaderLabel", "finished"));
+        Assert.Equal("10 bytes, 2 files", _app.UI.Text("MainForm", "activityProcessedLabel", "files"));
+    }
+
+    // A file picked in a backup record, restored into another folder.
+    [Fact]
+    public void RestoresAFileFromABackupRecord()
+    {
+        BackUp(SavePlan(AddStorageLocation(), Folder("source")));
+        string restored = Folder("restored");
+        _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
+        _app.UI.SelectRecordItem("source", "sub", "b.txt");
+        _app.UI.Click("MainForm", "backupRecordRestoreButton");
+        _app.UI.Click("Restore", "Choose Folder...");
+        _app.UI.ChooseFolder(restored);
+        _app.UI.Click("Restore", "Restore");
+        string file = Path.Combine(restored, "b.txt");
+        for (int i = 0; i < 100 && !File.Exists(file); i++) {
+            Thread.Sleep(100);
+        }
+        Assert.Equal("world", File.ReadAllText(file));
+    }
+
+    // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
+    private string Folder(string theName)
+    {
+        string path = Path.Combine(_agent.Dir, theName);
+        Directory.CreateDirectory(path);
+        if (theName == "source") {
+            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
+            Directory.CreateDirectory(Path.Combine(path, "sub"));
+            File.WriteAllText(Path.Combine(path, "sub", "b.txt"), "world");
+        }
+        return path;
+    }
+
+    private StorageLocation AddStorageLocation()
+    {
+        FError error = null;
+        StorageLocation sl = ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref error);
+        Assert.NotNull(sl);
+        return sl;
+    }
+
+    private static BackupPlan SavePlan(StorageLocation theSL, string theFolder)
+    {
+        FError error = null;
+        BackupPlan plan = BackupPlan.NewWithDefaults();
+        plan.Name = "Docs";
+        plan.StorageLocationDbId = theSL.DbId;
+        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
+        folder.AllDrives = false;
+        folder.Name = Path.GetFileName(theFolder);
+        folder.LocalPath = theFolder;
+        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, null, null, ref error);
+        Assert.NotNull(saved);
+        return saved;
+    }
+
+    private static void BackUp(BackupPlan thePlan)
+    {
+        FError error = null;
+        Assert.True(ArqAgentAPI.Shared.StartBackupPlanWithDbId(thePlan.PlanDbId.Value, false, false, false, ref error));
+        for (int i = 0; i < 100; i++) {
+            JArray activities = ArqAgentAPI.Shared.AllActivitiesWithLimit(1, ref error);
+            if (activities.Count > 0 && new Activity(activities[0] as JObject).FinishedDateUtc.HasValue) {
+                return;
+            }
+            Thread.Sleep(100);
+        }
+        Assert.True(false, "the backup did not finish");
+    }
+}
