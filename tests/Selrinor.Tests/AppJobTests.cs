@@ -17,7 +17,12 @@ public class AppJobTests : System.IDisposable
 
     public AppJobTests()
     {
-        _app = new AppUnderTest(_agent.Dir);
+        try {
+            _app = new AppUnderTest(_agent.Dir);
+        } catch {
+            _agent.Dispose();
+            throw;
+        }
     }
 
     public void Dispose()
@@ -48,6 +53,8 @@ public class AppJobTests : System.IDisposable
         string source = Folder("source");
         AddStorageLocation();
         _app.UI.Select("Storage Locations", "Target");
+        // New Backup Plan is off in restore-only mode (the licence is refused): the wizard is
+        // started on the controller, behind the licence check.
         _app.UI.Call("NewBackupPlan");
         _app.UI.Click("CreateBackupPlanForm", "Continue");
         _app.UI.Check("CreateBackupPlanEncryptionForm", "Don't encrypt backups");

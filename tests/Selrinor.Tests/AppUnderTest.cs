@@ -34,8 +34,13 @@ public sealed class AppUnderTest : IDisposable
         });
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
-        UI.Check("Arq License", "Only restore files from existing backups");
-        UI.Click("Arq License", "Continue");
+        try {
+            UI.Check("Arq License", "Only restore files from existing backups");
+            UI.Click("Arq License", "Continue");
+        } catch {
+            Dispose();
+            throw;
+        }
     }
 
     // The app closes (a dialog a failed test left open ends with its UI thread), then its domain
