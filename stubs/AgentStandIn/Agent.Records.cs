@@ -167,8 +167,7 @@ namespace Selrinor
 			foreach (string uri in new[] { "/api/v1/selrinor5Commits", "/api/v1/selrinor5Tree", "/api/v1/cacheTreeIndexes", "/api/v1/treeIndexCachingStatus", "/api/v1/cancelTreeIndexCaching", "/api/v2/selrinor5Restore" }) {
 				Register("POST", uri, r => { throw AgentError.NotFound("version 5 backup data"); });
 			}
-			// No search is ever started (the app does not start one), so there is none to cancel.
-			Register("POST", "/api/v2/cancelSearch", r => null);
+			RegisterSearchHandlers();
 		}
 
 		private StoredActivity Activity(string theUUID)
