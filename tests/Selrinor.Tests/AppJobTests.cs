@@ -106,6 +106,27 @@ public class AppJobTests : System.IDisposable
         Assert.Equal("world", File.ReadAllText(file));
     }
 
+    // A file found by its name through the search box, restored into another folder.
+    [Fact]
+    public void SearchesForAFileAndRestoresIt()
+    {
+        BackUp(SavePlan(AddStorageLocation(), Folder("source")));
+        string restored = Folder("restored");
+        // The search box is off in restore-only mode: the search is started on the controller.
+        _app.UI.Call("Search", "b.t");
+        _app.UI.Text("MainForm", "statusLabel", "1 item found.");
+        _app.UI.SelectListItem("MainForm", "resultsListView", "b.txt");
+        _app.UI.Click("MainForm", "Restore...");
+        _app.UI.Click("Restore", "Choose Folder...");
+        _app.UI.ChooseFolder(restored);
+        _app.UI.Click("Restore", "Restore");
+        string file = Path.Combine(restored, "b.txt");
+        for (int i = 0; i < 100 && !File.Exists(file); i++) {
+            Thread.Sleep(100);
+        }
+        Assert.Equal("world", File.ReadAllText(file));
+    }
+
     // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
     private string Folder(string theName)
     {

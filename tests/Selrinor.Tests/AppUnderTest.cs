@@ -59,7 +59,8 @@ public sealed class AppUnderTest : IDisposable
 }
 
 // Acts in the app's domain on its UI thread, as a user would: waits for a window (by title or form
-// class) and a control in it (by field name or text), then clicks, checks or types.
+// class) and a control in it (by field name, in the window or its user controls, or by text), then
+// clicks, checks or types.
 public sealed class AppDriver : MarshalByRefObject
 {
     public override object InitializeLifetimeService()
@@ -97,10 +98,10 @@ public sealed class AppDriver : MarshalByRefObject
     }
 
     // A MainWindowController job the menus leave off in restore-only mode.
-    public void Call(string theMethod)
+    public void Call(string theMethod, params object[] theArgs)
     {
         object mwc = Field(MainForm.Shared, "_mainWindowController");
-        Post(() => mwc.GetType().GetMethod(theMethod, System.Type.EmptyTypes).Invoke(mwc, null));
+        Post(() => mwc.GetType().GetMethod(theMethod, theArgs.Select(a => a.GetType()).ToArray()).Invoke(mwc, theArgs));
     }
 
     // Waits until the control's text holds theText and returns the whole text.
@@ -166,6 +167,14 @@ public sealed class AppDriver : MarshalByRefObject
         }
     }
 
+    // Selects the row of a list that starts with theText.
+    public void SelectListItem(string theWindow, string theControl, string theText)
+    {
+        ListView list = (ListView)WaitForControl(theWindow, theControl);
+        ListViewItem item = Wait(() => list.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == theText));
+        Post(() => item.Selected = true);
+    }
+
     // Closes the app without its FormClosed handler, which would end the whole process.
     public void Quit()
     {
@@ -198,7 +207,9 @@ public sealed class AppDriver : MarshalByRefObject
         if (theWindow == null) {
             return null;
         }
-        return Field(theWindow, theControl) as Control ?? Descendants(theWindow).LastOrDefault(c => c.Text == theControl);
+        return Field(theWindow, theControl) as Control
+            ?? Descendants(theWindow).OfType<UserControl>().Select(c => Field(c, theControl) as Control).FirstOrDefault(c => c != null)
+            ?? Descendants(theWindow).LastOrDefault(c => c.Text == theControl);
     }
 
     private static object Field(object theObject, string theName)
