@@ -127,6 +127,20 @@ public class AppJobTests : System.IDisposable
         Assert.Equal("world", File.ReadAllText(file));
     }
 
+    // A licence code entered in the app: the agent refuses it, the app shows why and stays in
+    // restore-only mode.
+    [Fact]
+    public void EnteringALicenceCodeIsRefused()
+    {
+        _app.UI.Call("EnterLicenseCode");
+        _app.UI.Type("Enter License Code", "", "ABCD-1234"); // its one text box, still empty
+        _app.UI.Click("Enter License Code", "Activate");
+        Assert.Contains(_app.UI.Texts("AlertForm"), t => t.Contains("no licence"));
+        _app.UI.Click("AlertForm", "OK");
+        _app.UI.Click("Enter License Code", "Cancel");
+        Assert.StartsWith("Need to restore files?", _app.UI.Text("MainForm", "restoreOnlyModeNothingSelectedLabel", "restore"));
+    }
+
     // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
     private string Folder(string theName)
     {
