@@ -141,6 +141,26 @@ public class AppJobTests : System.IDisposable
         Assert.StartsWith("Need to restore files?", _app.UI.Text("MainForm", "restoreOnlyModeNothingSelectedLabel", "restore"));
     }
 
+    // Network Volumes > Add...: a share (here a folder of this machine written as //host/share)
+    // is tested, saved by the agent, and listed when the window is opened again.
+    [Fact]
+    public void AddsANetworkVolume()
+    {
+        string share = "/" + Folder("share");
+        string listed = share.Replace('/', '\\');
+        _app.UI.Call("ShowNetworkVolumes");
+        _app.UI.Click("NetworkVolumesForm", "addButton");
+        _app.UI.Type("AddNetworkVolumeForm", "uncPathTextBox", share);
+        _app.UI.Click("AddNetworkVolumeForm", "testButton");
+        Assert.Contains("Successfully connected to " + share, _app.UI.Texts("AlertForm"));
+        _app.UI.Click("AlertForm", "OK");
+        _app.UI.Click("AddNetworkVolumeForm", "okButton");
+        _app.UI.SelectListItem("NetworkVolumesForm", "listView", listed);
+        _app.UI.Click("NetworkVolumesForm", "closeButton");
+        _app.UI.Call("ShowNetworkVolumes");
+        _app.UI.SelectListItem("NetworkVolumesForm", "listView", listed);
+    }
+
     // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
     private string Folder(string theName)
     {
