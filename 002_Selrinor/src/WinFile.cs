@@ -1,5 +1,4 @@
 using System.IO;
-using Pri.LongPath;
 
 namespace Selrinor
 {
