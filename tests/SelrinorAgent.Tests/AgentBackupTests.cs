@@ -97,7 +97,7 @@ public class BackupAndRestoreTests : IDisposable
         AgentTestLibrary.RemoveDirs();
     }
 
-    class RecordingDelegate : FileScannerDelegate, StandardRestorerDelegate
+    internal class RecordingDelegate : FileScannerDelegate, StandardRestorerDelegate
     {
         public List<string> Errors = new List<string>();
         public bool RestoreSucceeded;
