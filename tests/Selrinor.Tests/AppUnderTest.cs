@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,8 @@ public sealed class AppDriver : MarshalByRefObject
     public void SetSupportDir(string theDir)
     {
         typeof(ArqConstants).GetProperty("ApplicationSupportDir").SetValue(ArqConstants.Shared, theDir);
+        // Its per-user settings (the window's position) too, where Mono keeps them.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", theDir);
     }
 
     public void Click(string theWindow, string theControl)
@@ -172,18 +175,30 @@ public sealed class AppDriver : MarshalByRefObject
     {
         ListView list = (ListView)WaitForControl(theWindow, theControl);
         ListViewItem item = Wait(() => list.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == theText));
-        Post(() => item.Selected = true);
+        Post(() => { list.SelectedItems.Clear(); item.Selected = true; });
     }
 
-    // Closes the app without its FormClosed handler, which would end the whole process.
-    public void Quit()
+    // The main window's position and size; theBounds moves and sizes it first, as a user would.
+    public Rectangle Bounds(Rectangle? theBounds)
+    {
+        if (theBounds != null) {
+            Post(() => MainForm.Shared.Bounds = theBounds.Value);
+        }
+        return (Rectangle)Wait(() => (object)MainForm.Shared.Bounds);
+    }
+
+    // Closes the app without its FormClosed handler, which would end the whole process; with
+    // theSave its FormClosing handler saves the window's position, as a user's close does.
+    public void Quit(bool theSave = false)
     {
         MainForm form = MainForm.Shared;
         if (form == null || !form.IsHandleCreated) {
             return;
         }
         form.BeginInvoke((Action)(() => {
-            form.FormClosing -= (FormClosingEventHandler)Delegate.CreateDelegate(typeof(FormClosingEventHandler), form, "MainForm_FormClosing");
+            if (!theSave) {
+                form.FormClosing -= (FormClosingEventHandler)Delegate.CreateDelegate(typeof(FormClosingEventHandler), form, "MainForm_FormClosing");
+            }
             form.FormClosed -= (FormClosedEventHandler)Delegate.CreateDelegate(typeof(FormClosedEventHandler), form, "MainForm_FormClosed");
             Application.Exit();
         }));
