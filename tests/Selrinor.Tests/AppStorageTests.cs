@@ -105,6 +105,8 @@ public class AppStorageTests : IDisposable
         _app.UI.Click("MainForm", "recoverBackupSetButton");
         _app.UI.Click("AlertForm", "Recover");
         _app.UI.Select("Storage Locations", "bucket", "Docs");
+        Finished("recover", docs.PlanUUID);
+        Assert.Null(ArqAgentAPI.Shared.BackupSummariesByPlanUUIDForStorageLocationDbId(s3.DbId.Value, ref _error)[docs.PlanUUID]["isDeletedBackupSet"]);
 
         string downloaded = Folder("downloaded");
         _app.UI.Select("Storage Locations", "appDataFolder", "Docs");
