@@ -240,15 +240,11 @@ namespace Selrinor
 			lock (_lock) {
 				planDbId = _state.BackupPlans.Where(p => p.UUID == uuid).Select(p => (long?)p.Id).FirstOrDefault();
 			}
-			StoredActivity a = NewActivity("restore", "", "Restoring " + source, planDbId, uuid);
-			lock (_lock) {
-				a.JSON["totalBytes"] = JObjects.LongValue(node, "itemSize");
-				a.JSON["totalFiles"] = JObjects.LongValue(node, "containedFilesCount");
-				a.JSON["restoreFromDate"] = record["creationDate"];
-				a.JSON["selectedKeys"] = new JArray(source);
-				a.JSON["restoreOption"] = JObjects.StringValue(theParams["destinationParams"], "restoreOption");
-				a.JSON["restoreDestination"] = destination;
-			}
+			StoredActivity a = NewActivity("restore", "", "Restoring " + source, planDbId, uuid, new JObject {
+				["totalBytes"] = JObjects.LongValue(node, "itemSize"), ["totalFiles"] = JObjects.LongValue(node, "containedFilesCount"),
+				["restoreFromDate"] = record["creationDate"], ["selectedKeys"] = new JArray(source),
+				["restoreOption"] = JObjects.StringValue(theParams["destinationParams"], "restoreOption"), ["restoreDestination"] = destination
+			});
 			Log(a, "Restoring " + source + " from the backup record of " + Dates.UtcDateWithTimeIntervalSince1970(record.Value<double>("creationDate")).ToLocalTime() + " to " + destination);
 			Run(a, "Restored", delegate { RestoreNode(a, sl.Root, uuid, node, NativePath(source), NativePath(destination), overwrite); });
 			return Snapshot(a);
@@ -313,7 +309,8 @@ namespace Selrinor
 
 		// Jobs: each is an activity that a thread updates and the socket reports.
 
-		private StoredActivity NewActivity(string theType, string theSubType, string theMessage, long? thePlanDbId, string theBackupSetUUID)
+		// theFields: what the job adds to the activity, there from its first update on.
+		private StoredActivity NewActivity(string theType, string theSubType, string theMessage, long? thePlanDbId, string theBackupSetUUID, JObject theFields = null)
 		{
 			long now = Now();
 			JObject json = new JObject {
@@ -324,6 +321,7 @@ namespace Selrinor
 			if (thePlanDbId != null) {
 				json["backupPlanDbId"] = thePlanDbId.Value;
 			}
+			json.Merge(theFields);
 			StoredActivity a = new StoredActivity { JSON = json };
 			lock (_lock) {
 				_state.Activities.Add(a);
