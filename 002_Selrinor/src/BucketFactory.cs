@@ -112,7 +112,7 @@ namespace Selrinor {
         private Bucket NewBucket(Target theTarget, TargetConnection theTargetConnection, string theComputerUUID, string theBucketUUID, string theEncryptionPassword, ref FError error) {
             // "BucketPL" must match the value SaveBucket passes, or the stored plists will not
             // decrypt.
-            ObjectEncryptor objectEncryptor = ObjectEncryptor.NewObjectEncryptor(theTarget, theComputerUUID, Encoding.ASCII.GetBytes("BucketPL"), (TargetConnectionDelegate)null, ref error);
+            ObjectEncryptor objectEncryptor = ObjectEncryptor.NewObjectEncryptor(theTarget, theComputerUUID, Encoding.ASCII.GetBytes("BucketPL"), (TargetConnectionDelegate)null, ref error, theEncryptionPassword);
             if (objectEncryptor == null) {
                 return null;
             }

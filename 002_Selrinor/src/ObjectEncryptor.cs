@@ -48,19 +48,20 @@ namespace Selrinor {
         /// <summary>
         /// theSalt, when given, takes the place of the target's salt for version 1 data. Reads the
         /// encryption dat file of the computer, or makes and saves one if the computer has no
-        /// backups on the target yet. A wrong password gives ERROR_INVALID_PASSWORD.
+        /// backups on the target yet. thePassword, when given, takes the place of the keychain's.
+        /// A wrong password gives ERROR_INVALID_PASSWORD.
         /// </summary>
-        public static ObjectEncryptor NewObjectEncryptor(Target theTarget, string theComputerUUID, byte[] theSalt, TargetConnectionDelegate theTCD, ref FError error) {
-            return new ObjectEncryptor().Init(theTarget, theComputerUUID, theSalt, theTCD, ref error);
+        public static ObjectEncryptor NewObjectEncryptor(Target theTarget, string theComputerUUID, byte[] theSalt, TargetConnectionDelegate theTCD, ref FError error, string thePassword = null) {
+            return new ObjectEncryptor().Init(theTarget, theComputerUUID, theSalt, theTCD, ref error, thePassword);
         }
 
         private ObjectEncryptor() {
         }
 
-        private ObjectEncryptor Init(Target theTarget, string theComputerUUID, byte[] theSalt, TargetConnectionDelegate theTCD, ref FError error) {
+        private ObjectEncryptor Init(Target theTarget, string theComputerUUID, byte[] theSalt, TargetConnectionDelegate theTCD, ref FError error, string thePassword) {
             this.target = theTarget;
             this.computerUUID = theComputerUUID;
-            string password = theTarget.GetEncryptionPasswordForComputerUUID(theComputerUUID, ref error);
+            string password = thePassword ?? theTarget.GetEncryptionPasswordForComputerUUID(theComputerUUID, ref error);
             if (password == null) {
                 return null;
             }

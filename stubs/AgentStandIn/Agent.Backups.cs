@@ -64,10 +64,6 @@ namespace Selrinor
 				Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = Copy(plan.JSON) });
 				return null;
 			});
-			Register("POST", "/api/v1/backups/addSelrinor5Buckets", r => {
-				Plan(JObjects.LongValue(r.Params, "planDbId"));
-				throw AgentError.NotFound("version 5 backup data");
-			});
 			// Debug tools: thin the records as if some days had passed; fill a plan with a record per
 			// day for the last 30 days (copies of each folder's latest record).
 			Register("POST", "/api/v1/backups/thinBackupRecords", r => {

@@ -163,10 +163,6 @@ namespace Selrinor
 				return Snapshot(a);
 			});
 
-			// Version 5 backup data is never made here, so none is found.
-			foreach (string uri in new[] { "/api/v1/selrinor5Commits", "/api/v1/selrinor5Tree", "/api/v1/cacheTreeIndexes", "/api/v1/treeIndexCachingStatus", "/api/v1/cancelTreeIndexCaching", "/api/v2/selrinor5Restore" }) {
-				Register("POST", uri, r => { throw AgentError.NotFound("version 5 backup data"); });
-			}
 			RegisterSearchHandlers();
 		}
 

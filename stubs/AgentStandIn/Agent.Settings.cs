@@ -30,7 +30,6 @@ namespace Selrinor
 					};
 				}
 			});
-			Register("POST", "/api/v1/loadSelrinor5Settings", r => { throw AgentError.NotFound("version 5 settings"); });
 
 			// Licences, trials and premium accounts: this stand-in has no licence server, makes no key
 			// and accepts none.

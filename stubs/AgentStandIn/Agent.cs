@@ -82,6 +82,7 @@ namespace Selrinor
 			RegisterSettingsHandlers();
 			RegisterStorageHandlers();
 			RegisterBackupHandlers();
+			RegisterArq5Handlers();
 		}
 
 		private string StatePath { get { return Path.Combine(_dataDir, "state.json"); } }

@@ -2,10 +2,12 @@
 // written for this project. It serves the app's SelrinorAgentAPI requests and AgentSocket messages
 // on the ports of the app's arqconfig.json and keeps its own state in <dir>/AgentStandIn.
 //
-//   AgentStandIn.exe [--dir DIR]
+//   AgentStandIn.exe [--dir DIR] [--v5-dir DIR]
 //
 // DIR is the app's support folder, where arqconfig.json sits: by default the app's own
 // (ArqConstants.Shared.ApplicationSupportDir); --dir points at another one (e.g. for tests).
+// --v5-dir is the application data folder in which the earlier agent (002, as with -debug) keeps
+// its library "Arq" and keychain, instead of the user's own (e.g. for tests).
 using System;
 using System.IO;
 using System.Threading;
@@ -18,12 +20,14 @@ namespace Selrinor
 		public static int Main(string[] args)
 		{
 			log4net.Config.BasicConfigurator.Configure();
-			string dir = null;
+			string dir = null, v5Dir = null;
 			for (int i = 0; i < args.Length; i++) {
 				if (args[i] == "--dir" && i + 1 < args.Length) {
 					dir = args[++i];
+				} else if (args[i] == "--v5-dir" && i + 1 < args.Length) {
+					v5Dir = args[++i];
 				} else {
-					Console.Error.WriteLine("usage: AgentStandIn.exe [--dir DIR]");
+					Console.Error.WriteLine("usage: AgentStandIn.exe [--dir DIR] [--v5-dir DIR]");
 					return 2;
 				}
 			}
@@ -50,6 +54,7 @@ namespace Selrinor
 				webSocketPort = config["webSocketPort"] != null ? JObjects.IntValue(config, "webSocketPort") : webSocketPort;
 			}
 
+			Agent.UseArq5Library(v5Dir);
 			Agent agent = new Agent(Path.Combine(Strings.TryGetWindowsPath(dir), "AgentStandIn"));
 			try {
 				agent.Start(requestPort, webSocketPort);

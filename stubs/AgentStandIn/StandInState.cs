@@ -31,6 +31,7 @@ namespace Selrinor
 		public string Root;           // the folder that holds its backup sets
 		public string Secret;
 		public bool DualStackHostname;
+		public string Arq5TargetUUID; // the earlier agent's target it was imported from
 		[JsonIgnore] public long Id { get { return JSON.Value<long>("id"); } }
 	}
 

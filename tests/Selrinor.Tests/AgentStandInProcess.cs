@@ -17,7 +17,8 @@ public sealed class AgentStandInProcess : IDisposable
     public string Dir { get; }
     private readonly Process _process;
 
-    public AgentStandInProcess()
+    // theV5Dir: the application data folder of the earlier agent's library and keychain (--v5-dir).
+    public AgentStandInProcess(string theV5Dir = null)
     {
         Dir = Path.Combine(Path.GetTempPath(), "agentstandin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
@@ -29,7 +30,7 @@ public sealed class AgentStandInProcess : IDisposable
         DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         string exe = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "AgentStandIn", "bin", output.Parent.Name, output.Name, "AgentStandIn.exe");
         bool mono = Type.GetType("Mono.Runtime") != null;
-        _process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--dir \"" + Dir + "\"") {
+        _process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--dir \"" + Dir + "\"" + (theV5Dir == null ? "" : " --v5-dir \"" + theV5Dir + "\"")) {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         });
         _process.OutputDataReceived += delegate { };

@@ -79,6 +79,12 @@ public sealed class AppDriver : MarshalByRefObject
         Post(() => button.PerformClick());
     }
 
+    public void ClickMenuItem(string theItem)
+    {
+        ToolStripItem item = Wait(() => Field(MainForm.Shared, theItem) as ToolStripItem);
+        Post(() => item.PerformClick());
+    }
+
     public void Check(string theWindow, string theControl)
     {
         Control control = WaitForControl(theWindow, theControl);
@@ -156,7 +162,13 @@ public sealed class AppDriver : MarshalByRefObject
     // selects the last one.
     public void SelectRecordItem(params string[] theNames)
     {
-        TreeListView list = (TreeListView)Wait(() => Find(MainForm.Shared, "backupRecordTreeListView"));
+        SelectTreeListItem("backupRecordTreeListView", theNames);
+    }
+
+    // The same in the main window's tree list theList.
+    public void SelectTreeListItem(string theList, params string[] theNames)
+    {
+        TreeListView list = (TreeListView)Wait(() => Find(MainForm.Shared, theList));
         for (int i = 0; i < theNames.Length; i++) {
             OLVListItem item = Wait(() => list.Items.Cast<OLVListItem>().FirstOrDefault(it => it.Text.EndsWith(theNames[i])));
             if (i < theNames.Length - 1) {
