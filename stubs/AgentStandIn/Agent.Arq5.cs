@@ -136,7 +136,8 @@ namespace Selrinor
 		}
 
 		// Each target of the earlier agent becomes a storage location, and its buckets the folders
-		// of a backup plan there. A target imported before is left as it is.
+		// of a backup plan there (when they cannot be read now, the plan asks for them when it is
+		// edited). A target imported before is left as it is.
 		private JObject ImportArq5Settings()
 		{
 			JArray errors = new JArray();
@@ -160,7 +161,11 @@ namespace Selrinor
 					plan.ScheduleJSON["minutesAfterHour"] = target.TargetSchedule.MinutesAfterHour;
 					plan.ScheduleJSON["timeOfDay"] = target.TargetSchedule.BackupHour.ToString("00") + ":00";
 					plan.BackupFolderPlansByUUID.Clear();
-					AddArq5Buckets(plan, target, computerUUID);
+					try {
+						AddArq5Buckets(plan, target, computerUUID);
+					} catch (AgentError) {
+						plan.NeedsArq5Buckets = true; // added when the plan is edited (addSelrinor5Buckets)
+					}
 					JObject json = JObject.FromObject(plan.ToJSON());
 					json["encryptionPassword"] = password;
 					SavePlan(json);
