@@ -51,12 +51,12 @@ public class AppArq5Tests : IDisposable
             app.UI.Select("Backup", "earlier");
             Assert.Equal("1 item", app.UI.Text("MainForm", "selectedItemsLabel", "item"));
 
-            app.UI.Select("Storage Locations", "earlier", Environment.UserName);
+            app.UI.Select("Storage Locations", "earlier", ": " + Environment.UserName);
             app.UI.Type("Encryption Password", "", "not the one");
             app.UI.Click("Encryption Password", "OK");
             app.UI.Type("Encryption Password", "", "correct horse");
             app.UI.Click("Encryption Password", "OK");
-            app.UI.Select("Storage Locations", "earlier", Environment.UserName, "source", "");
+            app.UI.Select("Storage Locations", "earlier", ": " + Environment.UserName, "source", "");
             app.UI.SelectTreeListItem("arq5CommitTreeListView", "source", "nested", "b.bin");
             app.UI.Click("MainForm", "arq5CommitRestoreButton");
             app.UI.Click("Restore", "Choose Folder...");

@@ -79,6 +79,7 @@ public sealed class AppDriver : MarshalByRefObject
         Post(() => button.PerformClick());
     }
 
+    // A main-window menu item, by its field name.
     public void ClickMenuItem(string theItem)
     {
         ToolStripItem item = Wait(() => Field(MainForm.Shared, theItem) as ToolStripItem);
