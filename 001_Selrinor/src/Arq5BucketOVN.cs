@@ -240,7 +240,9 @@ namespace Selrinor {
 					_treeNode.Nodes.Add(child.GetTreeNode());
 				}
 				if (_startCommitSHA1 != null) {
-					_children.Add(new LoadMoreArq5CommitsOVN(_mwc, this));
+					LoadMoreArq5CommitsOVN lmovn = new LoadMoreArq5CommitsOVN(_mwc, this);
+					_children.Add(lmovn);
+					_treeNode.Nodes.Add(lmovn.GetTreeNode());
 				}
 				if (result.ContainsKey("error")) {
 					FError anError = FError.NewFError(result["error"] as JObject);
