@@ -141,8 +141,11 @@ namespace Selrinor
 		private JObject ImportArq5Settings()
 		{
 			JArray errors = new JArray();
-			Agent5.TargetFactory.SharedTargetFactory.RefreshTargetList();
-			foreach (Agent5.Target target in Agent5.TargetFactory.SharedTargetFactory.GetSortedTargets()) {
+			List<Agent5.Target> targets = Agent5.TargetFactory.SharedTargetFactory.GetSortedTargets().ToList();
+			if (targets.Count == 0) {
+				throw AgentError.NotFound("version 5 settings in " + Agent5.UserLibrary.GetArqUserLibraryPath());
+			}
+			foreach (Agent5.Target target in targets) {
 				lock (_lock) {
 					if (_state.StorageLocations.Any(l => l.Arq5TargetUUID == target.UUID)) {
 						continue;
