@@ -45,11 +45,17 @@ namespace Selrinor
 			_treeNode.Expand();
 		}
 
-		/// <summary>A location not shown yet is added.</summary>
+		/// <summary>A location not shown yet is added; an inactive one (removed) is dropped.</summary>
 		public void StorageLocationWasModified(StorageLocation theStorageLocation)
 		{
 			StorageLocationOVN slovn = ChildWithDbId(theStorageLocation.DbId);
-			if (slovn == null) {
+			if (!theStorageLocation.Active) {
+				if (slovn != null) {
+					_children.Remove(slovn);
+					_treeNode.Nodes.Remove(slovn.GetTreeNode());
+					_mwc.SelectedOVN = null;
+				}
+			} else if (slovn == null) {
 				Add(theStorageLocation);
 			} else {
 				slovn.StorageLocation = theStorageLocation;

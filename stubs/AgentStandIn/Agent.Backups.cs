@@ -26,8 +26,10 @@ namespace Selrinor
 						running.AbortRequested = true;
 					}
 					_state.BackupPlans.Remove(plan);
+					plan.JSON["active"] = false;
 				}
 				Save();
+				Push("arqServerBackupPlanWasModified", new JObject { ["backupPlan"] = Copy(plan.JSON) });
 				return null;
 			});
 			Register("POST", "/api/v1/backups/start", r => {

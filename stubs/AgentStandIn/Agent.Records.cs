@@ -288,7 +288,10 @@ namespace Selrinor
 					AddError(a, theSource + " changed after the backup; its current contents were restored", theSource, null, null);
 				}
 				Directory.CreateDirectory(Path.GetDirectoryName(theDestination));
-				File.Copy(theSource, theDestination, true);
+				// Restored to where it is: the file is already there (a copy onto itself would empty it).
+				if (Path.GetFullPath(theSource) != Path.GetFullPath(theDestination)) {
+					File.Copy(theSource, theDestination, true);
+				}
 				Progress(a, theDestination, source.Length, false);
 			} catch (Exception e) {
 				AddError(a, e.Message, theSource, null, null);

@@ -31,7 +31,7 @@ namespace Selrinor
 			Register("POST", "/api/v1/addStorjStorageLocation", r => AddS3Location(r, ProviderType.STORJ, Host(Required(r, "endpoint")), null));
 			Register("POST", "/api/v1/addS3CompatibleStorageLocation", r => {
 				r.Params["createBucket"] = false;
-				return AddS3Location(r, ProviderType.S3_COMPATIBLE, Host(Required(r, "serverURL")), JObjects.StringValue(r.Params, "region"));
+				return AddS3Location(r, ProviderType.S3_COMPATIBLE, Host(Required(r, "serverURL")), JObjects.StringValue(r.Params, "region"), Required(r, "serverURL"));
 			});
 			Register("POST", "/api/v1/addB2StorageLocation", r => AddCloudLocation(ProviderType.B2, "b2", Required(r, "keyId"), Required(r, "applicationKey"), true,
 				Required(r, "bucketName"), JObjects.BoolValue(r.Params, "createBucket"), new JObject { ["username"] = r.Params["keyId"] }));
@@ -39,7 +39,7 @@ namespace Selrinor
 				Required(r, "bucketName"), JObjects.BoolValue(r.Params, "createBucket"), new JObject { ["username"] = r.Params["emailAddress"], ["regionName"] = r.Params["regionName"] }));
 			Register("POST", "/api/v1/addGoogleDriveStorageLocation", r => {
 				bool appData = JObjects.BoolValue(r.Params, "useAppData");
-				return AddCloudLocation(ProviderType.GOOGLE_DRIVE, "googledrive", Required(r, "emailAddress"), Required(r, "refreshToken"), false,
+				return AddCloudLocation(ProviderType.GOOGLE_DRIVE, "googledrive", JObjects.StringValue(r.Params, "emailAddress") ?? "default", Required(r, "refreshToken"), false,
 					appData ? "appDataFolder" : "My Drive", true, new JObject { ["username"] = r.Params["emailAddress"], ["path"] = appData ? "/me/appDataFolder" : "/" });
 			});
 			Register("POST", "/api/v1/addDropboxStorageLocation", r => AddCloudLocation(ProviderType.DROPBOX, "dropbox", "default", Required(r, "secret"), false, "Dropbox", true, new JObject { ["path"] = "/" }));
@@ -73,7 +73,7 @@ namespace Selrinor
 				lock (_lock) {
 					sl.Root = root;
 					sl.Secret = secret;
-					sl.JSON["hostname"] = service;
+					SetServer(sl.JSON, Required(r, "serverURL"));
 					sl.JSON["regionName"] = r.Params["region"];
 					sl.JSON["username"] = account;
 					sl.JSON["path"] = "/" + bucket;
@@ -135,8 +135,9 @@ namespace Selrinor
 						throw new AgentError(-1, "The backup plan \"" + JObjects.StringValue(user.JSON, "name") + "\" uses this storage location. Remove the plan first.");
 					}
 					_state.StorageLocations.Remove(sl);
+					sl.JSON["active"] = false;
 				}
-				Save();
+				LocationWasModified(sl);
 				return null;
 			});
 			Register("POST", "/api/v1/storageLocations/setDualStackHostname", r => {
@@ -207,11 +208,14 @@ namespace Selrinor
 			}, root, null);
 		}
 
-		private JObject AddS3Location(Request theReq, string theProvider, string theService, string theRegion)
+		private JObject AddS3Location(Request theReq, string theProvider, string theService, string theRegion, string theServerURL = null)
 		{
 			JObject fields = new JObject { ["hostname"] = theService, ["username"] = theReq.Params["accessKeyId"] };
 			if (theRegion != null) {
 				fields["regionName"] = theRegion;
+			}
+			if (theServerURL != null) {
+				SetServer(fields, theServerURL);
 			}
 			return AddCloudLocation(theProvider, theService, Required(theReq, "accessKeyId"), Required(theReq, "secretAccessKey"), true,
 				Required(theReq, "bucketName"), JObjects.BoolValue(theReq.Params, "createBucket"), fields);
@@ -276,11 +280,28 @@ namespace Selrinor
 
 		private static string Host(string theURL)
 		{
+			return URL(theURL).Host;
+		}
+
+		private static Uri URL(string theURL)
+		{
 			Uri uri;
 			if (!Uri.TryCreate(theURL.Contains("://") ? theURL : "https://" + theURL, UriKind.Absolute, out uri)) {
 				throw new AgentError(-1, "invalid URL " + theURL);
 			}
-			return uri.Host;
+			return uri;
+		}
+
+		// hostname, port (where the URL names one) and useSSL as a server URL gives them.
+		private static void SetServer(JObject theJSON, string theURL)
+		{
+			Uri uri = URL(theURL);
+			theJSON["hostname"] = uri.Host;
+			theJSON["useSSL"] = uri.Scheme == Uri.UriSchemeHttps;
+			theJSON.Remove("port");
+			if (!uri.IsDefaultPort) {
+				theJSON["port"] = uri.Port;
+			}
 		}
 	}
 }

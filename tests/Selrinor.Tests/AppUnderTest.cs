@@ -152,6 +152,12 @@ public sealed class AppDriver : MarshalByRefObject
         Post(() => node.TreeView.SelectedNode = node);
     }
 
+    // Waits until the sidebar group theGroup lists no node whose text ends with theText.
+    public void WaitUntilGone(string theGroup, string theText)
+    {
+        Wait(() => MainForm.Shared.SourceTreeView.Nodes.Cast<TreeNode>().First(n => n.Text == theGroup).Nodes.Cast<TreeNode>().Any(n => n.Text.EndsWith(theText)) ? null : "gone");
+    }
+
     // Opens the shown backup record's tree along the items whose names end with theNames and
     // selects the last one.
     public void SelectRecordItem(params string[] theNames)
