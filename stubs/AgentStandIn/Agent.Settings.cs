@@ -75,8 +75,28 @@ namespace Selrinor
 				return null;
 			});
 			Register("POST", "/api/v1/appUpdate/check", r => { throw new AgentError(-1, "No update server is configured for the agent stand-in."); });
-			Register("POST", "/api/v1/settings/sendLogFile", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
-			Register("POST", "/api/v1/cacheUsage/send", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
+			// Support is the maker's service: what is sent to it is kept in <data dir>/sent. The log
+			// sent is the stand-in's activity logs.
+			Register("POST", "/api/v1/settings/sendLogFile", r => {
+				string log = "Reply to: " + Required(r, "emailAddress") + "\n";
+				lock (_lock) {
+					foreach (string file in Directory.GetFiles(Path.Combine(_dataDir, "logs")).OrderBy(f => File.GetLastWriteTimeUtc(f))) {
+						log += "\n" + Path.GetFileName(file) + ":\n" + File.ReadAllText(file);
+					}
+				}
+				Sent("log.txt", log);
+				return null;
+			});
+			Register("POST", "/api/v1/cacheUsage/send", r => {
+				JObject report;
+				lock (_lock) {
+					if (_cacheUsage == null) {
+						throw AgentError.NotFound("cache usage report");
+					}
+					report = new JObject { ["emailAddress"] = Required(r, "emailAddress"), ["cacheUsage"] = _cacheUsage.DeepClone() };
+				}
+				return new JObject { ["result"] = "The report was sent to support (kept in " + Sent("cache-usage.json", report.ToString()) + ")." };
+			});
 			// The stand-in's cache is its own data folder: the report sums it up by subfolder.
 			Register("POST", "/api/v1/cacheUsage/start", r => {
 				JObject report = new JObject { ["finished"] = false, ["message"] = "Counting " + _dataDir };
@@ -182,6 +202,14 @@ namespace Selrinor
 		}
 
 		private JObject _cacheUsage;
+
+		private string Sent(string theName, string theText)
+		{
+			string path = Path.Combine(_dataDir, "sent", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-" + theName);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllText(path, theText);
+			return path;
+		}
 
 		private static string AppVersion()
 		{

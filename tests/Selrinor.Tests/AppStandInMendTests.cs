@@ -60,6 +60,19 @@ public class AppStandInMendTests : System.IDisposable
         Assert.Equal("world", File.ReadAllText(Path.Combine(source, "sub", "b.txt")));
     }
 
+    // Send Agent Log to Support: the app says it was sent, and the stand-in holds the log it sent.
+    [Fact]
+    public void SendsTheAgentLog()
+    {
+        _app.UI.Call("SendAgentLogToSupport");
+        _app.UI.Click("Send Agent Log to Support", "OK"); // the "only when directed" message box
+        _app.UI.Type("Send Agent Log to Support", "", "me@example.com"); // its one text box, still empty
+        _app.UI.Click("Send Agent Log to Support", "Send");
+        Assert.Contains("Your agent log was sent to support.", _app.UI.Texts("AlertForm"));
+        string[] sent = Directory.GetFiles(Path.Combine(_agent.Dir, "AgentStandIn", "sent"));
+        Assert.StartsWith("Reply to: me@example.com", File.ReadAllText(sent.Single()));
+    }
+
     // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
     private string Folder(string theName)
     {
