@@ -5,10 +5,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
+using System.Xml;
 using Newtonsoft.Json.Linq;
 
 namespace Selrinor
@@ -74,7 +76,16 @@ namespace Selrinor
 				Save();
 				return null;
 			});
-			Register("POST", "/api/v1/appUpdate/check", r => { throw new AgentError(-1, "No update server is configured for the agent stand-in."); });
+			// The maker's update feed (the agent's AppcastUriBuilder.AppcastUriString): is its
+			// version newer than the stand-in's?
+			Register("POST", "/api/v1/appUpdate/check", r => {
+				XmlDocument appcast = new XmlDocument();
+				using (WebClient client = new WebClient()) {
+					appcast.LoadXml(client.DownloadString("https://updates.example/download/arq5windows.xml"));
+				}
+				XmlAttribute version = appcast.SelectSingleNode("rss/channel/item/enclosure")?.Attributes["sparkle:version"];
+				return new JObject { ["updateAvailable"] = version != null && new Version(version.Value) > new Version(AppVersion()) };
+			});
 			// Support is the maker's service: what is sent to it is kept in <data dir>/sent. The log
 			// sent is the stand-in's activity logs.
 			Register("POST", "/api/v1/settings/sendLogFile", r => {
