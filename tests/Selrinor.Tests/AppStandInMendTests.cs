@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -8,7 +10,7 @@ using Xunit;
 // Jobs of the app that went wrong against the agent stand-in, run as a user runs them: the app
 // started against the stand-in and driven through its windows.
 [Collection("ArqAgentAPI")]
-public class AppStandInMendTests : System.IDisposable
+public class AppStandInMendTests : IDisposable
 {
     private readonly AgentStandInProcess _agent = new AgentStandInProcess();
     private readonly AppUnderTest _app;
@@ -128,5 +130,63 @@ public class AppStandInMendTests : System.IDisposable
             Thread.Sleep(100);
         }
         Assert.True(false, "the " + theType + " did not finish");
+    }
+}
+
+// Cloud sign-in in the app, against the sign-in stand-in of stubs/CloudStandIn: the app is started
+// with the proxy and CA that CloudStandInProcess sets up for this process.
+[Collection("ArqAgentAPI")]
+public class AppCloudSignInTests : IDisposable
+{
+    private readonly CloudStandInProcess _cloud = new CloudStandInProcess();
+    private readonly AgentStandInProcess _agent = new AgentStandInProcess();
+    private readonly AppUnderTest _app;
+
+    public AppCloudSignInTests()
+    {
+        try {
+            _app = new AppUnderTest(_agent.Dir);
+        } catch {
+            _agent.Dispose();
+            _cloud.Dispose();
+            throw;
+        }
+    }
+
+    public void Dispose()
+    {
+        _app.Dispose();
+        _agent.Dispose();
+        _cloud.Dispose();
+    }
+
+    // Add Storage Location... > Google Drive: the sign-in URL copied into a browser (here this
+    // test's request), Google's redirect lands on the agent's request port, the app swaps the code
+    // for a refresh token and adds the location with it.
+    [Fact]
+    public void AddsAGoogleDriveStorageLocation()
+    {
+        _app.UI.Click("MainForm", "restoreOnlyModeNewStorageLocationButton");
+        _app.UI.Check("AddStorageLocationForm", "Google Drive");
+        _app.UI.Click("AddStorageLocationForm", "Continue");
+        _app.UI.Click("Authorize Arq at Google", "copyURLButton");
+        using (WebResponse page = WebRequest.Create(_app.UI.ClipboardText()).GetResponse()) {
+        }
+        _app.UI.Select("Storage Locations", "My Drive");
+        string token = File.ReadAllLines(Path.Combine(_cloud.Dir, "oauth", "refresh_tokens")).Single();
+        Assert.Contains(token, File.ReadAllText(Path.Combine(_agent.Dir, "AgentStandIn", "state.json")));
+    }
+}
+
+// This run's folder, as CloudStandInProcess (linked from the agent tests) names it: the cloud
+// stand-ins' folders, and the config folder (XDG_CONFIG_HOME) whose Mono trust store gets their CA.
+public static class AgentTestLibrary
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "selrinor-app-tests-" + Guid.NewGuid().ToString("N"));
+
+    static AgentTestLibrary()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
     }
 }

@@ -124,6 +124,12 @@ public sealed class AppDriver : MarshalByRefObject
         });
     }
 
+    // The text the app put on the clipboard (a user pastes it elsewhere).
+    public string ClipboardText()
+    {
+        return Wait(() => Clipboard.ContainsText() ? Clipboard.GetText() : null);
+    }
+
     // Opens the folder picker's tree down to thePath and chooses it.
     public void ChooseFolder(string thePath)
     {

@@ -21,7 +21,7 @@ public sealed class CloudStandInProcess : IDisposable
         Dir = Path.Combine(AgentTestLibrary.Root, "cloud-" + Guid.NewGuid().ToString("N"));
         Port = FreePort();
         // <root>/tests/SelrinorAgent.Tests/bin/<configuration>/net48/ -> <root>/stubs/CloudStandIn/bin/<configuration>/net48/
-        DirectoryInfo output = new FileInfo(typeof(CloudStandInProcess).Assembly.Location).Directory;
+        DirectoryInfo output = new FileInfo(new Uri(typeof(CloudStandInProcess).Assembly.CodeBase).LocalPath).Directory; // not a shadow copy's
         string exe = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "CloudStandIn", "bin", output.Parent.Name, output.Name, "CloudStandIn.exe");
         string args = "\"" + exe + "\" --dir \"" + Dir + "\" --port " + Port;
         foreach (string option in theOptions) {
