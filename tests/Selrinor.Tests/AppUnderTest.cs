@@ -131,6 +131,12 @@ public sealed class AppDriver : MarshalByRefObject
         });
     }
 
+    // The text the app put on the clipboard (a user pastes it elsewhere).
+    public string ClipboardText()
+    {
+        return Wait(() => Clipboard.ContainsText() ? Clipboard.GetText() : null);
+    }
+
     // Opens the folder picker's tree down to thePath and chooses it.
     public void ChooseFolder(string thePath)
     {
@@ -160,6 +166,12 @@ public sealed class AppDriver : MarshalByRefObject
             Post(() => found.Expand());
         }
         Post(() => node.TreeView.SelectedNode = node);
+    }
+
+    // Waits until the sidebar group theGroup lists no node whose text ends with theText.
+    public void WaitUntilGone(string theGroup, string theText)
+    {
+        Wait(() => MainForm.Shared.SourceTreeView.Nodes.Cast<TreeNode>().First(n => n.Text == theGroup).Nodes.Cast<TreeNode>().Any(n => n.Text.EndsWith(theText)) ? null : "gone");
     }
 
     // Opens the shown backup record's tree along the items whose names end with theNames and
