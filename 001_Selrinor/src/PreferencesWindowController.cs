@@ -302,16 +302,18 @@ namespace Selrinor
         }
 
         /// <summary>
-        /// Reuses the setters, so each changed value is sent back to the agent; when the values
-        /// match the fields nothing is sent.
+        /// Shows the agent's values without sending them back: a message sent before a newer
+        /// change arrives after it, and must not undo that change in the agent.
         /// </summary>
         public void ArqAgentConfigDidChange (JObject theArqAgentConfigJSON)
         {
-            AutoUpdate = JObjects.BoolValue (theArqAgentConfigJSON, "autoUpdate");
+            _autoUpdate = JObjects.BoolValue (theArqAgentConfigJSON, "autoUpdate");
+            AutoUpdateDidChange (this, new EventArgs ());
             int logLevel = JObjects.IntValue (theArqAgentConfigJSON, "logLevel");
             // Only DEBUG maps to index 1; any other level, including a missing key read as 0,
             // shows as index 0.
-            SelectedLogLevelIndex = logLevel == (int)HSLogLevel.DEBUG ? 1 : 0;
+            _selectedLogLevelIndex = logLevel == (int)HSLogLevel.DEBUG ? 1 : 0;
+            SelectedLogLevelIndexDidChange (this, new EventArgs ());
             bool settingsManagedByGroup = JObjects.BoolValue (theArqAgentConfigJSON, "settingsManagedByGroup");
             SettingsEditable = !settingsManagedByGroup;
         }
