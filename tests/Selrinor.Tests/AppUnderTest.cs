@@ -20,7 +20,8 @@ public sealed class AppUnderTest : IDisposable
     private readonly AppDomain _domain;
     private readonly Thread _thread;
 
-    public AppUnderTest(string theSupportDir)
+    // theAppPasswords: typed in turn where the app asks for its app password.
+    public AppUnderTest(string theSupportDir, params string[] theAppPasswords)
     {
         _domain = AppDomain.CreateDomain("Selrinor", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
         UI = (AppDriver)_domain.CreateInstanceAndUnwrap(typeof(AppDriver).Assembly.FullName, typeof(AppDriver).FullName);
@@ -35,6 +36,10 @@ public sealed class AppUnderTest : IDisposable
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
         try {
+            foreach (string password in theAppPasswords) {
+                UI.Type("Arq App Password", "", password);
+                UI.Click("Arq App Password", "OK");
+            }
             UI.Check("Arq License", "Only restore files from existing backups");
             UI.Click("Arq License", "Continue");
         } catch {
@@ -139,13 +144,13 @@ public sealed class AppDriver : MarshalByRefObject
         Click("Select Folder", "okButton");
     }
 
-    // Opens the sidebar along the nodes whose texts end with theTexts and selects the last one.
+    // Opens the sidebar along the nodes whose texts end (or start) with theTexts and selects the last one.
     public void Select(params string[] theTexts)
     {
         TreeNode node = null;
         foreach (string text in theTexts) {
             TreeNode parent = node;
-            node = Wait(() => (parent == null ? MainForm.Shared.SourceTreeView.Nodes : parent.Nodes).Cast<TreeNode>().FirstOrDefault(n => !(n.Tag is LoadingNode) && n.Text.EndsWith(text)));
+            node = Wait(() => (parent == null ? MainForm.Shared.SourceTreeView.Nodes : parent.Nodes).Cast<TreeNode>().FirstOrDefault(n => !(n.Tag is LoadingNode) && (n.Text.EndsWith(text) || n.Text.StartsWith(text))));
             TreeNode found = node;
             Post(() => found.Expand());
         }
@@ -172,7 +177,29 @@ public sealed class AppDriver : MarshalByRefObject
     {
         ListView list = (ListView)WaitForControl(theWindow, theControl);
         ListViewItem item = Wait(() => list.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == theText));
-        Post(() => item.Selected = true);
+        Post(() => { list.SelectedItems.Clear(); item.Selected = true; });
+    }
+
+    // Picks what a user picks rather than types: a tab, a number, an item of a list or combo box.
+    public void Pick(string theWindow, string theControl, string theText)
+    {
+        Control control = WaitForControl(theWindow, theControl);
+        Post(() => {
+            if (control is TabControl) {
+                ((TabControl)control).SelectedTab = ((TabControl)control).TabPages.Cast<TabPage>().First(p => p.Text == theText);
+            } else if (control is NumericUpDown) {
+                ((NumericUpDown)control).Value = decimal.Parse(theText);
+            } else if (control is ListBox) {
+                ((ListBox)control).SelectedItem = theText;
+            } else {
+                ((ComboBox)control).SelectedItem = theText;
+            }
+        });
+    }
+
+    public bool IsChecked(string theWindow, string theControl)
+    {
+        return Wait(() => Find(Window(theWindow), theControl) as CheckBox).Checked;
     }
 
     // Closes the app without its FormClosed handler, which would end the whole process.
