@@ -28,7 +28,7 @@ public class AppPlanTests : System.IDisposable
 
     public void Dispose()
     {
-        _app.Dispose();
+        _app?.Dispose();
         _agent.Dispose();
     }
 
@@ -52,6 +52,7 @@ public class AppPlanTests : System.IDisposable
         _app.UI.Click("Settings", "closeButton");
 
         _app.Dispose();
+        _app = null;
         _app = new AppUnderTest(_agent.Dir, "wrong", "secret");
         _app.UI.Call("ShowPreferences");
         Assert.Equal("Debug", _app.UI.Text("Settings", "logLevelComboBox", "Debug"));
