@@ -1,11 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Selrinor;
+using Xunit;
 
 // Runs stubs/AgentStandIn (the stand-in for the agent the app talks to) for one test on free
 // loopback ports, with a folder of its own, and points the app's ArqAgentAPI.Shared at it (app
@@ -46,7 +49,66 @@ public sealed class AgentStandInProcess : IDisposable
         }
     }
 
-    private static int FreePort()
+    // A folder in the stand-in's folder; "source" holds a.txt and sub/b.txt.
+    public string Folder(string theName)
+    {
+        string path = Path.Combine(Dir, theName);
+        Directory.CreateDirectory(path);
+        if (theName == "source") {
+            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
+            Directory.CreateDirectory(Path.Combine(path, "sub"));
+            File.WriteAllText(Path.Combine(path, "sub", "b.txt"), "world");
+        }
+        return path;
+    }
+
+    public StorageLocation AddStorageLocation()
+    {
+        FError error = null;
+        StorageLocation sl = ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref error);
+        Assert.NotNull(sl);
+        return sl;
+    }
+
+    // A plan backing up theFolder, encrypted when thePassword is given.
+    public BackupPlan SavePlan(StorageLocation theSL, string theFolder, string theName = "Docs", string thePassword = null)
+    {
+        FError error = null;
+        BackupPlan plan = BackupPlan.NewWithDefaults();
+        plan.Name = theName;
+        plan.StorageLocationDbId = theSL.DbId;
+        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
+        folder.AllDrives = false;
+        folder.Name = Path.GetFileName(theFolder);
+        folder.LocalPath = theFolder;
+        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, thePassword, null, ref error);
+        Assert.NotNull(saved);
+        return saved;
+    }
+
+    public void BackUp(BackupPlan thePlan)
+    {
+        FError error = null;
+        Assert.True(ArqAgentAPI.Shared.StartBackupPlanWithDbId(thePlan.PlanDbId.Value, false, false, false, ref error));
+        WaitForActivity("backup", thePlan.PlanUUID);
+    }
+
+    // Waits until the latest activity is a finished one of theType (and of theSetUUID's set).
+    public void WaitForActivity(string theType, string theSetUUID = null)
+    {
+        FError error = null;
+        for (int i = 0; i < 200; i++) {
+            JArray activities = ArqAgentAPI.Shared.AllActivitiesWithLimit(1, ref error);
+            Activity latest = activities.Count > 0 ? new Activity(activities[0] as JObject) : null;
+            if (latest != null && latest.ActivityType == theType && (theSetUUID == null || latest.BackupSetUUID == theSetUUID) && latest.FinishedDateUtc.HasValue) {
+                return;
+            }
+            Thread.Sleep(100);
+        }
+        Assert.Fail("the " + theType + " did not finish");
+    }
+
+    public static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -36,7 +36,7 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void AddsAFolderStorageLocation()
     {
-        string target = Folder("target");
+        string target = _agent.Folder("target");
         _app.UI.Click("MainForm", "restoreOnlyModeNewStorageLocationButton");
         _app.UI.Check("AddStorageLocationForm", "Attached disk or network share");
         _app.UI.Click("AddStorageLocationForm", "Continue");
@@ -50,8 +50,8 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void SavesABackupPlanFromTheWizard()
     {
-        string source = Folder("source");
-        AddStorageLocation();
+        string source = _agent.Folder("source");
+        _agent.AddStorageLocation();
         _app.UI.Select("Storage Locations", "Target");
         // New Backup Plan is off in restore-only mode (the licence is refused): the wizard is
         // started on the controller, behind the licence check.
@@ -78,7 +78,7 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void BacksUpAPlanAndShowsItsActivity()
     {
-        SavePlan(AddStorageLocation(), Folder("source"));
+        _agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source"));
         _app.UI.Select("Backup", "Docs");
         _app.UI.Click("MainForm", "startStopButton");
         _app.UI.Text("MainForm", "backupPlanStatusLabel", "Idle");
@@ -91,8 +91,8 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void RestoresAFileFromABackupRecord()
     {
-        BackUp(SavePlan(AddStorageLocation(), Folder("source")));
-        string restored = Folder("restored");
+        _agent.BackUp(_agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source")));
+        string restored = _agent.Folder("restored");
         _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
         _app.UI.SelectRecordItem("source", "sub", "b.txt");
         _app.UI.Click("MainForm", "backupRecordRestoreButton");
@@ -110,8 +110,8 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void SearchesForAFileAndRestoresIt()
     {
-        BackUp(SavePlan(AddStorageLocation(), Folder("source")));
-        string restored = Folder("restored");
+        _agent.BackUp(_agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source")));
+        string restored = _agent.Folder("restored");
         // The search box is off in restore-only mode: the search is started on the controller.
         _app.UI.Call("Search", "b.t");
         _app.UI.Text("MainForm", "statusLabel", "1 item found.");
@@ -146,7 +146,7 @@ public class AppJobTests : System.IDisposable
     [Fact]
     public void AddsANetworkVolume()
     {
-        string share = "/" + Folder("share");
+        string share = "/" + _agent.Folder("share");
         string listed = share.Replace('/', '\\');
         _app.UI.Call("ShowNetworkVolumes");
         _app.UI.Click("NetworkVolumesForm", "addButton");
@@ -159,55 +159,5 @@ public class AppJobTests : System.IDisposable
         _app.UI.Click("NetworkVolumesForm", "closeButton");
         _app.UI.Call("ShowNetworkVolumes");
         _app.UI.SelectListItem("NetworkVolumesForm", "listView", listed);
-    }
-
-    // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
-    private string Folder(string theName)
-    {
-        string path = Path.Combine(_agent.Dir, theName);
-        Directory.CreateDirectory(path);
-        if (theName == "source") {
-            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
-            Directory.CreateDirectory(Path.Combine(path, "sub"));
-            File.WriteAllText(Path.Combine(path, "sub", "b.txt"), "world");
-        }
-        return path;
-    }
-
-    private StorageLocation AddStorageLocation()
-    {
-        FError error = null;
-        StorageLocation sl = ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref error);
-        Assert.NotNull(sl);
-        return sl;
-    }
-
-    private static BackupPlan SavePlan(StorageLocation theSL, string theFolder)
-    {
-        FError error = null;
-        BackupPlan plan = BackupPlan.NewWithDefaults();
-        plan.Name = "Docs";
-        plan.StorageLocationDbId = theSL.DbId;
-        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
-        folder.AllDrives = false;
-        folder.Name = Path.GetFileName(theFolder);
-        folder.LocalPath = theFolder;
-        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, null, null, ref error);
-        Assert.NotNull(saved);
-        return saved;
-    }
-
-    private static void BackUp(BackupPlan thePlan)
-    {
-        FError error = null;
-        Assert.True(ArqAgentAPI.Shared.StartBackupPlanWithDbId(thePlan.PlanDbId.Value, false, false, false, ref error));
-        for (int i = 0; i < 100; i++) {
-            JArray activities = ArqAgentAPI.Shared.AllActivitiesWithLimit(1, ref error);
-            if (activities.Count > 0 && new Activity(activities[0] as JObject).FinishedDateUtc.HasValue) {
-                return;
-            }
-            Thread.Sleep(100);
-        }
-        Assert.True(false, "the backup did not finish");
     }
 }

@@ -65,10 +65,10 @@ public class AppPlanTests : System.IDisposable
     [Fact]
     public void EditsABackupPlanAndShowsItAgain()
     {
-        string source = Folder("source");
-        SavePlan(AddStorageLocation(), "secret", source);
+        string source = _agent.Folder("source");
+        _agent.SavePlan(_agent.AddStorageLocation(), source, "Docs", "secret");
         string mail = Path.Combine(_agent.Dir, "mail"); // aiosmtpd makes the Maildir
-        int port = FreePort();
+        int port = AgentStandInProcess.FreePort();
         Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox \"" + mail + "\"") { UseShellExecute = false });
         try {
             const string W = "EditBackupPlanForm";
@@ -146,8 +146,8 @@ public class AppPlanTests : System.IDisposable
     [Fact]
     public void RunsThePlanActions()
     {
-        string source = Folder("source");
-        SavePlan(AddStorageLocation(), null, source);
+        string source = _agent.Folder("source");
+        _agent.SavePlan(_agent.AddStorageLocation(), source, "Docs", null);
         foreach (string[] action in new[] { new[] { "BackUpAndValidateNow", "Validate" }, new[] { "ApplyRetentionSettings", "Retention" }, new[] { "RemoveUnreferencedData", "Cleanup" } }) {
             _app.UI.Select("Backup", "Docs");
             _app.UI.Call(action[0]);
@@ -177,8 +177,8 @@ public class AppPlanTests : System.IDisposable
     [Fact]
     public void ShowsAnActivitysErrorsAndExcludesOne()
     {
-        string gone = Folder("gone");
-        SavePlan(AddStorageLocation(), null, gone);
+        string gone = _agent.Folder("gone");
+        _agent.SavePlan(_agent.AddStorageLocation(), gone, "Docs", null);
         Directory.Delete(gone);
         _app.UI.Select("Backup", "Docs");
         _app.UI.Click("MainForm", "startStopButton");
@@ -195,45 +195,5 @@ public class AppPlanTests : System.IDisposable
             Thread.Sleep(100);
         }
         Assert.True(false, "no exclusion was added");
-    }
-
-    private string Folder(string theName)
-    {
-        string path = Path.Combine(_agent.Dir, theName);
-        Directory.CreateDirectory(path);
-        if (theName == "source") {
-            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
-        }
-        return path;
-    }
-
-    private StorageLocation AddStorageLocation()
-    {
-        FError error = null;
-        return ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref error);
-    }
-
-    private static BackupPlan SavePlan(StorageLocation theSL, string theEncryptionPassword, string theFolder)
-    {
-        FError error = null;
-        BackupPlan plan = BackupPlan.NewWithDefaults();
-        plan.Name = "Docs";
-        plan.StorageLocationDbId = theSL.DbId;
-        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
-        folder.AllDrives = false;
-        folder.Name = Path.GetFileName(theFolder);
-        folder.LocalPath = theFolder;
-        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, theEncryptionPassword, null, ref error);
-        Assert.NotNull(saved);
-        return saved;
-    }
-
-    private static int FreePort()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -35,7 +35,7 @@ public class AppStandInMendTests : IDisposable
     [Fact]
     public void RemovesAPlanAndAStorageLocation()
     {
-        SavePlan(AddStorageLocation(), Folder("source"));
+        _agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source"));
         _app.UI.Select("Backup", "Docs");
         _app.UI.Click("MainForm", "removeBackupPlanButton");
         _app.UI.Click("AlertForm", "Remove");
@@ -50,15 +50,15 @@ public class AppStandInMendTests : IDisposable
     [Fact]
     public void RestoresAFileOverItself()
     {
-        string source = Folder("source");
-        BackUp(SavePlan(AddStorageLocation(), source));
+        string source = _agent.Folder("source");
+        _agent.BackUp(_agent.SavePlan(_agent.AddStorageLocation(), source));
         _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
         _app.UI.SelectRecordItem("source", "sub", "b.txt");
         _app.UI.Click("MainForm", "backupRecordRestoreButton");
         _app.UI.Check("Restore", "Its original location");
         _app.UI.Check("Restore", "Replace existing files");
         _app.UI.Click("Restore", "Restore");
-        Wait("restore");
+        _agent.WaitForActivity("restore");
         Assert.Equal("world", File.ReadAllText(Path.Combine(source, "sub", "b.txt")));
     }
 
@@ -73,63 +73,6 @@ public class AppStandInMendTests : IDisposable
         Assert.Contains("Your agent log was sent to support.", _app.UI.Texts("AlertForm"));
         string[] sent = Directory.GetFiles(Path.Combine(_agent.Dir, "AgentStandIn", "sent"));
         Assert.StartsWith("Reply to: me@example.com", File.ReadAllText(sent.Single()));
-    }
-
-    // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
-    private string Folder(string theName)
-    {
-        string path = Path.Combine(_agent.Dir, theName);
-        Directory.CreateDirectory(path);
-        if (theName == "source") {
-            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
-            Directory.CreateDirectory(Path.Combine(path, "sub"));
-            File.WriteAllText(Path.Combine(path, "sub", "b.txt"), "world");
-        }
-        return path;
-    }
-
-    private StorageLocation AddStorageLocation()
-    {
-        FError error = null;
-        StorageLocation sl = ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref error);
-        Assert.NotNull(sl);
-        return sl;
-    }
-
-    private static BackupPlan SavePlan(StorageLocation theSL, string theFolder)
-    {
-        FError error = null;
-        BackupPlan plan = BackupPlan.NewWithDefaults();
-        plan.Name = "Docs";
-        plan.StorageLocationDbId = theSL.DbId;
-        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
-        folder.AllDrives = false;
-        folder.Name = Path.GetFileName(theFolder);
-        folder.LocalPath = theFolder;
-        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, null, null, ref error);
-        Assert.NotNull(saved);
-        return saved;
-    }
-
-    private static void BackUp(BackupPlan thePlan)
-    {
-        FError error = null;
-        Assert.True(ArqAgentAPI.Shared.StartBackupPlanWithDbId(thePlan.PlanDbId.Value, false, false, false, ref error));
-        Wait("backup");
-    }
-
-    // Waits until the latest activity is a finished one of theType.
-    private static void Wait(string theType)
-    {
-        FError error = null;
-        for (int i = 0; i < 100; i++) {
-            JArray activities = ArqAgentAPI.Shared.AllActivitiesWithLimit(1, ref error);
-            if (activities.Count > 0 && JObjects.StringValue(activities[0], "type") == theType && new Activity(activities[0] as JObject).FinishedDateUtc.HasValue) {
-                return;
-            }
-            Thread.Sleep(100);
-        }
-        Assert.True(false, "the " + theType + " did not finish");
     }
 }
 

@@ -28,7 +28,7 @@ public class AppStorageTests : IDisposable
     [Fact]
     public void RenamesEditsAndRemovesStorageLocations()
     {
-        SavePlan(AddStorageLocation(), "Docs", null);
+        _agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source"), "Docs", null);
         Assert.NotNull(ArqAgentAPI.Shared.AddS3StorageLocation("KEY1", "secret", "bucket", true, "us-east-1", ref _error));
         Start();
         _app.UI.Select("Storage Locations", "Target");
@@ -65,9 +65,9 @@ public class AppStorageTests : IDisposable
     public void AdoptsSizesUploadsDeletesRecoversAndDownloadsBackupSets()
     {
         StorageLocation s3 = ArqAgentAPI.Shared.AddS3StorageLocation("KEY1", "secret", "bucket", true, "us-east-1", ref _error);
-        BackupPlan docs = SavePlan(s3, "Docs", null), secret = SavePlan(s3, "Secret", "pass");
+        BackupPlan docs = _agent.SavePlan(s3, _agent.Folder("source"), "Docs", null), secret = _agent.SavePlan(s3, _agent.Folder("source"), "Secret", "pass");
         foreach (BackupPlan plan in new[] { docs, secret }) {
-            BackUp(plan);
+            _agent.BackUp(plan);
             Assert.True(ArqAgentAPI.Shared.DeleteBackupPlanWithDbId(plan.PlanDbId.Value, ref _error));
         }
         Assert.NotNull(ArqAgentAPI.Shared.AddGoogleDriveStorageLocation("me@example.com", "token", true, ref _error));
@@ -94,26 +94,26 @@ public class AppStorageTests : IDisposable
         _app.UI.Click("MainForm", "uploadBackupSetButton");
         _app.UI.Click("AlertForm", "Select Backup Set Folder");
         _app.UI.ChooseFolder(set);
-        Finished("upload", docs.PlanUUID);
+        _agent.WaitForActivity("upload", docs.PlanUUID);
 
         _app.UI.Select("Storage Locations", "bucket", "Docs");
         _app.UI.Click("MainForm", "deleteBackupSetButton");
         _app.UI.Click("AlertForm", "Delete");
-        Finished("delete", docs.PlanUUID);
+        _agent.WaitForActivity("delete", docs.PlanUUID);
         Start(); // the sidebar loads the sets again
         _app.UI.Select("Storage Locations", "bucket", "Docs (deleted - recoverable)");
         _app.UI.Click("MainForm", "recoverBackupSetButton");
         _app.UI.Click("AlertForm", "Recover");
         _app.UI.Select("Storage Locations", "bucket", "Docs");
-        Finished("recover", docs.PlanUUID);
+        _agent.WaitForActivity("recover", docs.PlanUUID);
         Assert.Null(ArqAgentAPI.Shared.BackupSummariesByPlanUUIDForStorageLocationDbId(s3.DbId.Value, ref _error)[docs.PlanUUID]["isDeletedBackupSet"]);
 
-        string downloaded = Folder("downloaded");
+        string downloaded = _agent.Folder("downloaded");
         _app.UI.Select("Storage Locations", "appDataFolder", "Docs");
         _app.UI.Click("MainForm", "downloadBackupSetButton");
         _app.UI.Click("AlertForm", "Continue");
         _app.UI.ChooseFolder(downloaded);
-        Finished("download", docs.PlanUUID);
+        _agent.WaitForActivity("download", docs.PlanUUID);
         Assert.Equal(setFiles, Directory.GetFiles(Path.Combine(downloaded, docs.PlanUUID), "*", SearchOption.AllDirectories).Length);
     }
 
@@ -122,11 +122,11 @@ public class AppStorageTests : IDisposable
     [Fact]
     public void RestoresAFolderAndDeletesBackupRecords()
     {
-        StorageLocation sl = AddStorageLocation();
-        BackupPlan plan = SavePlan(sl, "Docs", null);
-        BackUp(plan);
+        StorageLocation sl = _agent.AddStorageLocation();
+        BackupPlan plan = _agent.SavePlan(sl, _agent.Folder("source"), "Docs", null);
+        _agent.BackUp(plan);
         Assert.True(ArqAgentAPI.Shared.CreateTestBackupRecords(plan.PlanDbId.Value, ref _error)); // one a day for 30 days before
-        string restored = Folder("restored");
+        string restored = _agent.Folder("restored");
         Start();
         _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
         _app.UI.SelectRecordItem("source", "sub");
@@ -175,57 +175,6 @@ public class AppStorageTests : IDisposable
             _app.Dispose();
         }
         _app = new AppUnderTest(_agent.Dir);
-    }
-
-    // A folder in the test's folder; "source" holds a.txt and sub/b.txt.
-    private string Folder(string theName)
-    {
-        string path = Path.Combine(_agent.Dir, theName);
-        Directory.CreateDirectory(path);
-        if (theName == "source") {
-            File.WriteAllText(Path.Combine(path, "a.txt"), "hello");
-            Directory.CreateDirectory(Path.Combine(path, "sub"));
-            File.WriteAllText(Path.Combine(path, "sub", "b.txt"), "world");
-        }
-        return path;
-    }
-
-    private StorageLocation AddStorageLocation()
-    {
-        StorageLocation sl = ArqAgentAPI.Shared.AddFolderStorageLocationWithPath(Folder("target"), "Target", ref _error);
-        Assert.NotNull(sl);
-        return sl;
-    }
-
-    // A plan backing up "source", encrypted when thePassword is given.
-    private BackupPlan SavePlan(StorageLocation theSL, string theName, string thePassword)
-    {
-        BackupPlan plan = BackupPlan.NewWithDefaults();
-        plan.Name = theName;
-        plan.StorageLocationDbId = theSL.DbId;
-        BackupFolderPlan folder = plan.BackupFolderPlansByUUID.Values.First();
-        folder.AllDrives = false;
-        folder.Name = "source";
-        folder.LocalPath = Folder("source");
-        BackupPlan saved = ArqAgentAPI.Shared.SaveBackupPlan(plan, thePassword, null, ref _error);
-        Assert.NotNull(saved);
-        return saved;
-    }
-
-    private void BackUp(BackupPlan thePlan)
-    {
-        Assert.True(ArqAgentAPI.Shared.StartBackupPlanWithDbId(thePlan.PlanDbId.Value, false, false, false, ref _error));
-        Finished("backup", thePlan.PlanUUID);
-    }
-
-    // Waits until the latest activity is theType's of the set and has finished.
-    private void Finished(string theType, string theSetUUID)
-    {
-        WaitUntil(() => {
-            JArray activities = ArqAgentAPI.Shared.AllActivitiesWithLimit(1, ref _error);
-            Activity latest = activities.Count > 0 ? new Activity(activities[0] as JObject) : null;
-            return latest != null && latest.ActivityType == theType && latest.BackupSetUUID == theSetUUID && latest.FinishedDateUtc.HasValue;
-        });
     }
 
     // The text of theWindow's control that holds theText, once one does.
