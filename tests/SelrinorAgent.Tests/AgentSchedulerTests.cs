@@ -107,4 +107,39 @@ public class AgentSchedulerTests : IDisposable
             smtp.WaitForExit(5000);
         }
     }
+
+    // The target's pre-flight program runs with its arguments before the backup (the file it makes
+    // is backed up), its post-flight program after it; a pre-flight program that is not there
+    // stops the backup before any folder.
+    [Fact]
+    public void PreAndPostFlightProgramsRunAroundTheBackup()
+    {
+        string source = AgentTestLibrary.NewDir("source");
+        string scripts = AgentTestLibrary.NewDir("scripts");
+        File.WriteAllText(Path.Combine(scripts, "made.txt"), "by pre-flight");
+        using (ScheduledBackup backup = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", source)) {
+            FError error = null;
+            Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
+            backup.Target.RunPreflightExe = true;
+            backup.Target.PreflightExe = "/bin/no-such-program";
+            backup.Target.PreflightExeArgs = "\"" + scripts + "/made.txt\" \"" + source + "/made.txt\"";
+            backup.Target.RunPostflightExe = true;
+            backup.Target.PostflightExe = "/bin/cp";
+            backup.Target.PostflightExeArgs = "\"" + source + "/made.txt\" \"" + scripts + "/after.txt\"";
+            Assert.True(TargetFactory.SharedTargetFactory.SaveTarget(backup.Target, ref error), "" + error);
+            string log = backup.RunBackup();
+            Assert.Contains("Failed to execute  /bin/no-such-program", log);
+            Assert.DoesNotContain("Backup session for", log);
+
+            backup.Target.PreflightExe = "/bin/cp";
+            Assert.True(TargetFactory.SharedTargetFactory.SaveTarget(backup.Target, ref error), "" + error);
+            log = backup.RunBackup();
+            Assert.True(log.IndexOf("Successfully executed /bin/cp \"" + scripts) < log.IndexOf("Backup session for " + source + " ended"), log);
+            Assert.True(log.IndexOf("Backup session for " + source + " ended") < log.IndexOf("Successfully executed /bin/cp \"" + source), log);
+            Assert.Equal("by pre-flight", File.ReadAllText(Path.Combine(scripts, "after.txt")));
+            string restored = AgentTestLibrary.NewDir("restore") + "/restored";
+            Assert.Empty(backup.Restore(restored));
+            Assert.Equal("by pre-flight", File.ReadAllText(Path.Combine(restored, "made.txt")));
+        }
+    }
 }
