@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Selrinor;
+using WebSocketSharp;
 using Xunit;
 
 public class AgentSchedulerTests : IDisposable
@@ -140,6 +142,62 @@ public class AgentSchedulerTests : IDisposable
             string restored = AgentTestLibrary.NewDir("restore") + "/restored";
             Assert.Empty(backup.Restore(restored));
             Assert.Equal("by pre-flight", File.ReadAllText(Path.Combine(restored, "made.txt")));
+        }
+    }
+
+    // A client of the agent's WebSocket server is pushed the backup's status changes: the running
+    // backup, then idle with the next backup's time once it has finished. A wrong service path
+    // gets no connection.
+    [Fact]
+    public void WebSocketServerPushesTheBackupsStatusChanges()
+    {
+        string source = AgentTestLibrary.NewDir("source");
+        File.WriteAllText(Path.Combine(source, "a.txt"), "pushed");
+        using (ScheduledBackup backup = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", source)) {
+            FError error = null;
+            Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
+            DateTime start = DateTime.UtcNow;
+            backup.MakeBackupDue();
+            // The agent starts without the target, so the client is connected before it is saved.
+            File.Delete(Path.Combine(UserLibrary.GetArqUserLibraryPath(), "config", "targets", backup.Target.UUID + ".target"));
+            backup.StartAgent();
+            List<BackupJobStatus> statuses = new List<BackupJobStatus>();
+            using (WebSocket wrong = new WebSocket("ws://localhost:49031/Agent"))
+            using (WebSocket client = new WebSocket("ws://localhost:49031/ArqAgent")) {
+                client.OnMessage += (s, e) => {
+                    MemoryStream ms = new MemoryStream(e.RawData);
+                    string name = null;
+                    FError readError = null;
+                    if (StringIO.Read(ref name, ms, ref readError) && name == "BackupJobStatusDidChange") {
+                        lock (statuses) {
+                            statuses.Add(BackupJobStatus.NewBackupJobStatus(ms, ref readError));
+                        }
+                    }
+                };
+                for (int i = 0; i < 100 && client.ReadyState != WebSocketState.Open; i++) {
+                    Thread.Sleep(100);
+                    client.Connect();
+                }
+                Assert.Equal(WebSocketState.Open, client.ReadyState);
+                wrong.Connect();
+                Assert.NotEqual(WebSocketState.Open, wrong.ReadyState);
+
+                string logs = Path.Combine(UserLibrary.GetArqUserLibraryPath(), "session_logs");
+                HashSet<string> before = new HashSet<string>(Directory.Exists(logs) ? Directory.GetFiles(logs) : new string[0]);
+                Assert.True(TargetFactory.SharedTargetFactory.SaveTarget(backup.Target, ref error), "" + error);
+                ScheduledBackup.WaitForSessionLog(logs, before, "ended backup session");
+                for (int i = 0; i < 100 && !statuses.Any(s => s.StatusMessage.StartsWith("Next backup:")); i++) {
+                    Thread.Sleep(100);
+                }
+            }
+            lock (statuses) {
+                Assert.Contains(statuses, s => s.ActivityType == BackupWorkerActivityType.kBackupWorkerActivityBackup);
+                BackupJobStatus last = statuses.Last();
+                Assert.Equal(BackupWorkerActivityType.kBackupWorkerActivityIdle, last.ActivityType);
+                Assert.StartsWith("Next backup:", last.StatusMessage);
+                Assert.True(last.LastBackupDateUtc > start, "" + last);
+                Assert.Equal(0u, last.ErrorCount);
+            }
         }
     }
 }
