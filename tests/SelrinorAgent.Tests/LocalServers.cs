@@ -1,0 +1,85 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+// A server a test starts for itself: on 127.0.0.1 at a free port, with its files in a temp folder;
+// Dispose stops it by its process id and removes the folder.
+public class LocalServer : IDisposable
+{
+    public int Port;
+    public string Dir;
+    int pid;
+
+    public static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    static string TestProjectDir([CallerFilePath] string thePath = "")
+    {
+        return Path.GetDirectoryName(thePath);
+    }
+
+    LocalServer(string theName)
+    {
+        Port = FreePort();
+        Dir = Path.Combine(Path.GetTempPath(), theName + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Dir);
+    }
+
+    void Start(string theFileName, string theArguments)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo(theFileName, theArguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        Process process = Process.Start(psi);
+        pid = process.Id;
+        process.OutputDataReceived += (s, e) => { };
+        process.ErrorDataReceived += (s, e) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        for (int i = 0; i < 100; i++) {
+            try {
+                using (TcpClient client = new TcpClient()) {
+                    client.Connect(IPAddress.Loopback, Port);
+                    return;
+                }
+            } catch (SocketException) {
+                if (process.HasExited) {
+                    break;
+                }
+                Thread.Sleep(100);
+            }
+        }
+        Dispose();
+        throw new Exception(theFileName + " did not start listening on port " + Port);
+    }
+
+    // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
+    // takes the access key ID "S3RVER" with the secret "S3RVER".
+    public static LocalServer StartS3rver(string theBucket)
+    {
+        LocalServer server = new LocalServer("s3rver");
+        string script = Path.Combine(TestProjectDir(), "node_modules", "s3rver", "bin", "s3rver.js");
+        server.Start("node", "\"" + script + "\" -d \"" + server.Dir + "\" -a 127.0.0.1 -p " + server.Port + " --configure-bucket " + theBucket);
+        return server;
+    }
+
+    public void Dispose()
+    {
+        try {
+            Process process = Process.GetProcessById(pid);
+            process.Kill();
+            process.WaitForExit(5000);
+        } catch (Exception) {
+            // It had already stopped.
+        }
+        Directory.Delete(Dir, true);
+    }
+}
