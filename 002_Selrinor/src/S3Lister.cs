@@ -133,7 +133,9 @@ namespace Selrinor
                 string marker = null;
                 List<Item> list = new List<Item>();
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(document.NameTable);
-                nsmgr.AddNamespace("a", "http://s3.amazonaws.com/doc/2006-03-01/");
+                // The namespace the server answered in: AWS's is "http://s3.amazonaws.com/doc/2006-03-01/",
+                // some S3-compatible servers use another URI.
+                nsmgr.AddNamespace("a", document.DocumentElement.NamespaceURI);
                 XmlNodeList list2 = document.SelectNodes("//a:ListBucketResult/a:IsTruncated", nsmgr);
                 // A missing IsTruncated element ends the paging loop.
                 if (list2.Count == 0)

@@ -102,8 +102,9 @@ namespace Selrinor {
 
 			string queryString = theConn.RequestQueryString;
 			if (queryString != null) {
-				// Only these subresources are signed. Any other query string is left out of the
-				// string to sign.
+				// The URI's query starts with "?". Only these subresources are signed. Any other
+				// query string is left out of the string to sign.
+				queryString = queryString.TrimStart('?');
 				if (queryString.Equals("acl") || queryString.Equals("logging") || queryString.Equals("torrent") || queryString.Equals("location") || queryString.Equals("lifecycle") || queryString.Equals("restore") || queryString.Equals("delete")) {
 					sb.Append("?");
 					sb.Append(queryString);
