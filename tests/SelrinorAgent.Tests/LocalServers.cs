@@ -71,6 +71,26 @@ public class LocalServer : IDisposable
         return server;
     }
 
+    // Debian's OpenSSH sshd with its own config and host key in the temp folder, for this user
+    // with the RSA key it makes there (KeyPath) and no password; SFTP is sshd's internal-sftp.
+    public string KeyPath;
+
+    public static LocalServer StartSshd()
+    {
+        LocalServer server = new LocalServer("sshd");
+        server.KeyPath = Path.Combine(server.Dir, "id_rsa");
+        foreach (string key in new[] { "ed25519 -f \"" + server.Dir + "/host_key\"", "rsa -b 3072 -f \"" + server.KeyPath + "\"" }) {
+            Process.Start(new ProcessStartInfo("ssh-keygen", "-q -N \"\" -t " + key) { UseShellExecute = false }).WaitForExit();
+        }
+        File.WriteAllText(Path.Combine(server.Dir, "sshd_config"), string.Join("\n", "ListenAddress 127.0.0.1", "Port " + server.Port,
+            "HostKey " + server.Dir + "/host_key", "PidFile none", "AuthorizedKeysFile " + server.KeyPath + ".pub", "StrictModes no",
+            "UsePAM no", "PasswordAuthentication no", "KbdInteractiveAuthentication no", "Subsystem sftp internal-sftp") + "\n");
+        // sshd wants its privilege separation folder, which the machine's sshd service would make.
+        Directory.CreateDirectory("/run/sshd");
+        server.Start("/usr/sbin/sshd", "-D -e -f \"" + server.Dir + "/sshd_config\"");
+        return server;
+    }
+
     public void Dispose()
     {
         try {
