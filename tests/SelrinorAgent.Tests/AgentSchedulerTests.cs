@@ -200,4 +200,36 @@ public class AgentSchedulerTests : IDisposable
             }
         }
     }
+
+    // With the network interfaces restricted to one that is not this machine's primary interface,
+    // a backup to an SFTP server stops before it starts; restricted to the primary one, it runs.
+    [Fact]
+    public void NetworkInterfaceRestrictionStopsARemoteBackup()
+    {
+        string source = AgentTestLibrary.NewDir("source");
+        File.WriteAllText(Path.Combine(source, "a.txt"), "remote");
+        FError error = null;
+        NetInterface primary = NetInterfaceSet.NewNetInterfaceSet(ref error).GetPrimaryInterface();
+        Assert.True(primary != null, "this machine has no primary network interface");
+        using (LocalServer sshd = LocalServer.StartSshd())
+        using (ScheduledBackup backup = new ScheduledBackup(new Uri("sftp://" + Environment.UserName + "@127.0.0.1:" + sshd.Port + sshd.Dir + "/backups"), sshd.KeyPath, source)) {
+            Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
+            Assert.True(ArqNetInterface.SetSelectedNetInterfaces(new List<NetInterface> { new NetInterface("lo", "Loopback") }, ref error), "" + error);
+            Assert.True(AppConfig.Shared.SetUseSpecificNetworkInterfaces(true, ref error), "" + error);
+            try {
+                string log = backup.RunBackup();
+                Assert.Contains("is not configured to use network interface '" + primary.Name + "'", log);
+                Assert.DoesNotContain("Backup session for", log);
+
+                Assert.True(ArqNetInterface.SetSelectedNetInterfaces(new List<NetInterface> { primary }, ref error), "" + error);
+                log = backup.RunBackup();
+                Assert.DoesNotContain("error", log);
+                string restored = AgentTestLibrary.NewDir("restore") + "/restored";
+                Assert.Empty(backup.Restore(restored));
+                Assert.Equal("remote", File.ReadAllText(Path.Combine(restored, "a.txt")));
+            } finally {
+                AppConfig.Shared.SetUseSpecificNetworkInterfaces(false, ref error);
+            }
+        }
+    }
 }
