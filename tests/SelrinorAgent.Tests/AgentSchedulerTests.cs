@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -52,28 +49,6 @@ public class AgentSchedulerTests : IDisposable
         }
     }
 
-    // Debian's aiosmtpd on 127.0.0.1 at a free port, keeping what it receives in a maildir in a
-    // temp folder; returns the process (stop it by its id).
-    static Process StartSmtpServer(string theMailDir, out int thePort)
-    {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        thePort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + thePort + " -c aiosmtpd.handlers.Mailbox \"" + theMailDir + "\"") { UseShellExecute = false });
-        for (int i = 0; i < 100; i++) {
-            try {
-                using (TcpClient client = new TcpClient("127.0.0.1", thePort)) {
-                    return smtp;
-                }
-            } catch (SocketException) {
-                Thread.Sleep(100);
-            }
-        }
-        smtp.Kill();
-        throw new TimeoutException("the SMTP server did not start");
-    }
-
     // After a backup the agent mails its report to the SMTP server of the app config's email
     // settings; with the port left out it sends nothing and logs why.
     [Fact]
@@ -81,32 +56,28 @@ public class AgentSchedulerTests : IDisposable
     {
         string source = AgentTestLibrary.NewDir("source");
         File.WriteAllText(Path.Combine(source, "a.txt"), "mailed");
-        string mailDir = AgentTestLibrary.NewDir("mail") + "/box";
-        Process smtp = StartSmtpServer(mailDir, out int port);
-        try {
-            using (ScheduledBackup backup = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", source)) {
-                FError error = null;
-                Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
-                EmailConfig email = new EmailConfig { SendEmail = true, FromAddress = "agent@example.com", ToAddress = "owner@example.com", Subject = "Nightly", SMTPHostname = "127.0.0.1" };
-                Assert.True(AppConfig.Shared.SetEmailConfig(email, ref error), "" + error);
+        using (LocalServer smtp = LocalServer.StartSmtp())
+        using (ScheduledBackup backup = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", source)) {
+            FError error = null;
+            Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
+            EmailConfig email = new EmailConfig { SendEmail = true, FromAddress = "agent@example.com", ToAddress = "owner@example.com", Subject = "Nightly", SMTPHostname = "127.0.0.1" };
+            Assert.True(AppConfig.Shared.SetEmailConfig(email, ref error), "" + error);
+            try {
                 backup.RunBackup();
                 Assert.Contains("missing SMTP port", File.ReadAllText(Path.Combine(UserLibrary.GetArqUserLibraryPath(), "log", "SelrinorAgentLog.txt")));
-                Assert.Empty(Directory.GetFiles(Path.Combine(mailDir, "new")));
+                Assert.Empty(Directory.GetFiles(smtp.Dir + "/mail/new"));
 
-                email = new EmailConfig { SendEmail = true, FromAddress = "agent@example.com", ToAddress = "owner@example.com", Subject = "Nightly", SMTPHostname = "127.0.0.1", SMTPPort = port };
+                email.SMTPPort = smtp.Port;
                 Assert.True(AppConfig.Shared.SetEmailConfig(email, ref error), "" + error);
                 backup.RunBackup();
-                string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(mailDir, "new")).Single());
+                string mail = File.ReadAllText(Directory.GetFiles(smtp.Dir + "/mail/new").Single());
                 Assert.Contains("To: owner@example.com", mail);
                 Assert.Contains("Subject: Nightly (0 errors)", mail);
                 string body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\n\n"))));
                 Assert.Contains("Backup session for " + source + " ended", body);
+            } finally {
+                AppConfig.Shared.SetEmailConfig(new EmailConfig(), ref error);
             }
-        } finally {
-            FError error = null;
-            AppConfig.Shared.SetEmailConfig(new EmailConfig(), ref error);
-            smtp.Kill();
-            smtp.WaitForExit(5000);
         }
     }
 

@@ -63,6 +63,15 @@ public class LocalServer : IDisposable
 
     // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
     // takes the access key ID "S3RVER" with the secret "S3RVER".
+    // Debian's aiosmtpd (python3-aiosmtpd, for the system's python3), keeping each message it
+    // receives in the maildir <Dir>/mail.
+    public static LocalServer StartSmtp()
+    {
+        LocalServer server = new LocalServer("smtp");
+        server.Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + server.Port + " -c aiosmtpd.handlers.Mailbox \"" + server.Dir + "/mail\"");
+        return server;
+    }
+
     public static LocalServer StartS3rver(string theBucket)
     {
         LocalServer server = new LocalServer("s3rver");
