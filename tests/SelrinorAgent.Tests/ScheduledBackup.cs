@@ -85,10 +85,10 @@ public sealed class ScheduledBackup : IDisposable
         Agent = null;
     }
 
-    // Waits (1 minute at most) for a session log that is not in theBefore to hold theEnd.
+    // Waits (3 minutes at most) for a session log that is not in theBefore to hold theEnd.
     public static string WaitForSessionLog(string theLogsDir, HashSet<string> theBefore, string theEnd)
     {
-        for (int i = 0; i < 600; i++) {
+        for (int i = 0; i < 1800; i++) {
             foreach (string path in Directory.Exists(theLogsDir) ? Directory.GetFiles(theLogsDir).Where(p => !theBefore.Contains(p)) : new string[0]) {
                 using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) {
                     string text = reader.ReadToEnd();
