@@ -5,10 +5,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
+using System.Xml;
 using Newtonsoft.Json.Linq;
 
 namespace Selrinor
@@ -73,9 +75,38 @@ namespace Selrinor
 				Save();
 				return null;
 			});
-			Register("POST", "/api/v1/appUpdate/check", r => { throw new AgentError(-1, "No update server is configured for the agent stand-in."); });
-			Register("POST", "/api/v1/settings/sendLogFile", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
-			Register("POST", "/api/v1/cacheUsage/send", r => { throw new AgentError(-1, "No support server is configured for the agent stand-in."); });
+			// The maker's update feed (the agent's AppcastUriBuilder.AppcastUriString): is its
+			// version newer than the stand-in's?
+			Register("POST", "/api/v1/appUpdate/check", r => {
+				XmlDocument appcast = new XmlDocument();
+				using (WebClient client = new WebClient()) {
+					appcast.LoadXml(client.DownloadString("https://updates.example/download/arq5windows.xml"));
+				}
+				XmlAttribute version = appcast.SelectSingleNode("rss/channel/item/enclosure")?.Attributes["sparkle:version"];
+				return new JObject { ["updateAvailable"] = version != null && new Version(version.Value) > new Version(AppVersion()) };
+			});
+			// Support is the maker's service: what is sent to it is kept in <data dir>/sent. The log
+			// sent is the stand-in's activity logs.
+			Register("POST", "/api/v1/settings/sendLogFile", r => {
+				string log = "Reply to: " + Required(r, "emailAddress") + "\n";
+				lock (_lock) {
+					foreach (string file in Directory.GetFiles(Path.Combine(_dataDir, "logs")).OrderBy(f => File.GetLastWriteTimeUtc(f))) {
+						log += "\n" + Path.GetFileName(file) + ":\n" + File.ReadAllText(file);
+					}
+				}
+				Sent("log.txt", log);
+				return null;
+			});
+			Register("POST", "/api/v1/cacheUsage/send", r => {
+				JObject report;
+				lock (_lock) {
+					if (_cacheUsage == null) {
+						throw AgentError.NotFound("cache usage report");
+					}
+					report = new JObject { ["emailAddress"] = Required(r, "emailAddress"), ["cacheUsage"] = _cacheUsage.DeepClone() };
+				}
+				return new JObject { ["result"] = "The report was sent to support (kept in " + Sent("cache-usage.json", report.ToString()) + ")." };
+			});
 			// The stand-in's cache is its own data folder: the report sums it up by subfolder.
 			Register("POST", "/api/v1/cacheUsage/start", r => {
 				JObject report = new JObject { ["finished"] = false, ["message"] = "Counting " + _dataDir };
@@ -181,6 +212,14 @@ namespace Selrinor
 		}
 
 		private JObject _cacheUsage;
+
+		private string Sent(string theName, string theText)
+		{
+			string path = Path.Combine(_dataDir, "sent", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + "-" + theName);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllText(path, theText);
+			return path;
+		}
 
 		private static string AppVersion()
 		{
