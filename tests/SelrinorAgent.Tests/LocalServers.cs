@@ -44,7 +44,7 @@ public class LocalServer : IDisposable
         process.ErrorDataReceived += (s, e) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        for (int i = 0; i < 100; i++) {
+        for (int i = 0; i < 300; i++) {
             try {
                 using (TcpClient client = new TcpClient()) {
                     client.Connect(IPAddress.Loopback, Port);
