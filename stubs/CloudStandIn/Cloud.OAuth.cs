@@ -25,6 +25,21 @@ namespace Selrinor
 			Register("accounts.google.com", "GET", "/o/oauth2/v2/auth", Authorize);
 			RegisterTokenEndpoint("accounts.google.com", "/o/oauth2/token");
 			RegisterTokenEndpoint("www.googleapis.com", "/oauth2/v4/token");
+			// Microsoft (the agent's MSGraphRequest; the app's OneDrive sign-in), Amazon, Dropbox
+			// (the app's pasted code). --access-token TOKEN: a bearer token known from the start
+			// (a Dropbox target's secret is one).
+			Register("login.live.com", "GET", "/oauth20_authorize.srf", Authorize);
+			Register("login.microsoftonline.com", "GET", "/common/oauth2/v2.0/authorize", Authorize);
+			Register("www.amazon.com", "GET", "/ap/oa", Authorize);
+			Register("www.dropbox.com", "GET", "/oauth2/authorize", Authorize);
+			RegisterTokenEndpoint("login.live.com", "/oauth20_token.srf");
+			RegisterTokenEndpoint("login.microsoftonline.com", "/common/oauth2/v2.0/token");
+			RegisterTokenEndpoint("api.amazon.com", "/auth/o2/token");
+			RegisterTokenEndpoint("api.dropbox.com", "/oauth2/token");
+			RegisterTokenEndpoint("api.dropboxapi.com", "/oauth2/token");
+			foreach (string token in Options("access-token")) {
+				_accessTokens.Add(token);
+			}
 		}
 
 		public void RegisterTokenEndpoint(string theHost, string thePath)

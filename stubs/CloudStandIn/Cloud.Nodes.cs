@@ -1,0 +1,210 @@
+// Storage shared by the cloud stand-in's services, written for this project: NodeStore keeps
+// id-addressed folders and files (Google Drive, Amazon Drive) as <id>.json (name, parent, kind,
+// dates) and <id>.data (the bytes) in a folder; PathStore keeps path-addressed ones (Dropbox,
+// Microsoft Graph) as plain folders and files. Sizes and hashes are computed from the bytes held.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace Selrinor
+{
+	public class NodeStore
+	{
+		private readonly string _dir;
+
+		public NodeStore(string theDir, string theRootId)
+		{
+			_dir = theDir;
+			Directory.CreateDirectory(_dir);
+			if (Get(theRootId) == null) {
+				Put(new JObject { ["id"] = theRootId, ["name"] = "", ["parent"] = null, ["folder"] = true, ["modified"] = DateTime.UtcNow });
+			}
+		}
+
+		public JObject Get(string theId)
+		{
+			string file = Path.Combine(_dir, theId + ".json");
+			lock (this) {
+				return theId.IndexOfAny(new[] { '/', '\\' }) < 0 && File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null;
+			}
+		}
+
+		public void Put(JObject theNode)
+		{
+			lock (this) {
+				File.WriteAllText(Path.Combine(_dir, (string)theNode["id"] + ".json"), theNode.ToString());
+			}
+		}
+
+		public JObject Add(string theName, string theParentId, bool theIsFolder, byte[] theData)
+		{
+			JObject node = new JObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = theName, ["parent"] = theParentId, ["folder"] = theIsFolder };
+			if (theData != null) {
+				SetData(node, theData);
+			}
+			node["modified"] = DateTime.UtcNow;
+			Put(node);
+			return node;
+		}
+
+		public byte[] Data(JObject theNode)
+		{
+			string file = Path.Combine(_dir, (string)theNode["id"] + ".data");
+			return File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+		}
+
+		public void SetData(JObject theNode, byte[] theData)
+		{
+			File.WriteAllBytes(Path.Combine(_dir, (string)theNode["id"] + ".data"), theData);
+			theNode["modified"] = DateTime.UtcNow;
+			Put(theNode);
+		}
+
+		public List<JObject> Children(string theParentId)
+		{
+			lock (this) {
+				return Directory.GetFiles(_dir, "*.json").Select(f => JObject.Parse(File.ReadAllText(f)))
+					.Where(n => (string)n["parent"] == theParentId).OrderBy(n => (string)n["name"], StringComparer.Ordinal).ToList();
+			}
+		}
+
+		public long UsedBytes()
+		{
+			return Directory.GetFiles(_dir, "*.data").Sum(f => new FileInfo(f).Length);
+		}
+
+		public void Remove(JObject theNode)
+		{
+			foreach (JObject child in Children((string)theNode["id"])) {
+				Remove(child);
+			}
+			lock (this) {
+				File.Delete(Path.Combine(_dir, (string)theNode["id"] + ".json"));
+				File.Delete(Path.Combine(_dir, (string)theNode["id"] + ".data"));
+			}
+		}
+
+		public static string MD5Hex(byte[] theData)
+		{
+			using (MD5 md5 = MD5.Create()) {
+				return string.Concat(md5.ComputeHash(theData).Select(b => b.ToString("x2")));
+			}
+		}
+	}
+
+	// Folders and files under a root folder; a service path "/a/b" is <root>/a/b.
+	public class PathStore
+	{
+		public readonly string Root;
+
+		public PathStore(string theRoot)
+		{
+			Root = theRoot;
+			Directory.CreateDirectory(Root);
+		}
+
+		// The local path of a service path ("" or "/" is the root); null for one that leaves it.
+		public string Local(string thePath)
+		{
+			string[] parts = (thePath ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+			if (parts.Any(p => p == "." || p == "..")) {
+				return null;
+			}
+			return parts.Length == 0 ? Root : Path.Combine(Root, Path.Combine(parts));
+		}
+
+		public static string Normal(string thePath)
+		{
+			return "/" + string.Join("/", (thePath ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
+		}
+
+		public long UsedBytes()
+		{
+			return Directory.GetFiles(Root, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+		}
+
+		// The entries of a folder, folders and files, by name.
+		public static List<string> Entries(string theLocalDir)
+		{
+			return Directory.GetFileSystemEntries(theLocalDir).OrderBy(e => e, StringComparer.Ordinal).ToList();
+		}
+	}
+
+	public partial class Cloud
+	{
+		// A "Range: bytes=FROM-TO" request answered with 206 and that part, else the whole with 200.
+		public static Response RangeResponse(Request theRequest, byte[] theData)
+		{
+			string range = theRequest.Header("Range");
+			if (range != null && range.StartsWith("bytes=")) {
+				string[] fromTo = range.Substring(6).Split('-');
+				long from = fromTo[0] == "" ? Math.Max(0, theData.Length - long.Parse(fromTo[1])) : long.Parse(fromTo[0]);
+				long to = fromTo[0] == "" || fromTo[1] == "" ? theData.Length - 1 : Math.Min(long.Parse(fromTo[1]), theData.Length - 1);
+				if (from >= theData.Length) {
+					Response refused = Response.Text(416, "");
+					refused.Headers["Content-Range"] = "bytes */" + theData.Length;
+					return refused;
+				}
+				byte[] part = new byte[to - from + 1];
+				Array.Copy(theData, from, part, 0, part.Length);
+				Response partial = Response.Bytes(206, part, "application/octet-stream");
+				partial.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + theData.Length;
+				return partial;
+			}
+			return Response.Bytes(200, theData, "application/octet-stream");
+		}
+
+		// The parts of a multipart body (multipart/related or multipart/form-data): each part's
+		// headers (lower-case names) and bytes.
+		public static List<KeyValuePair<Dictionary<string, string>, byte[]>> MultipartParts(Request theRequest)
+		{
+			string contentType = theRequest.Header("Content-Type") ?? "";
+			string boundary = contentType.Split(';').Select(p => p.Trim()).First(p => p.StartsWith("boundary=")).Substring(9).Trim('"');
+			byte[] body = theRequest.Body;
+			byte[] delimiter = Encoding.ASCII.GetBytes("--" + boundary);
+			List<KeyValuePair<Dictionary<string, string>, byte[]>> parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
+			int start = IndexOf(body, delimiter, 0);
+			while (start >= 0) {
+				int lineEnd = IndexOf(body, new[] { (byte)'\r', (byte)'\n' }, start);
+				if (lineEnd < 0 || body[start + delimiter.Length] == '-') {
+					break;
+				}
+				int headersEnd = IndexOf(body, Encoding.ASCII.GetBytes("\r\n\r\n"), lineEnd);
+				Dictionary<string, string> headers = new Dictionary<string, string>();
+				foreach (string line in Encoding.UTF8.GetString(body, lineEnd + 2, headersEnd - lineEnd - 2).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)) {
+					int colon = line.IndexOf(':');
+					headers[line.Substring(0, colon).Trim().ToLowerInvariant()] = line.Substring(colon + 1).Trim();
+				}
+				int next = IndexOf(body, Encoding.ASCII.GetBytes("\r\n--" + boundary), headersEnd + 4);
+				byte[] data = new byte[next - headersEnd - 4];
+				Array.Copy(body, headersEnd + 4, data, 0, data.Length);
+				parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, data));
+				start = next + 2;
+			}
+			return parts;
+		}
+
+		private static int IndexOf(byte[] theData, byte[] thePattern, int theStart)
+		{
+			for (int i = theStart; i <= theData.Length - thePattern.Length; i++) {
+				int j = 0;
+				while (j < thePattern.Length && theData[i + j] == thePattern[j]) {
+					j++;
+				}
+				if (j == thePattern.Length) {
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		public static string IsoDate(DateTime theDate)
+		{
+			return theDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+		}
+	}
+}
