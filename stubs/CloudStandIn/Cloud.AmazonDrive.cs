@@ -120,7 +120,7 @@ namespace Selrinor
 				}
 				if (theRequest.Method == "GET") {
 					List<JObject> children = _amazon.Children(parts[1]).Where(n => (bool?)n["trashed"] != true).ToList();
-					int limit = query.ContainsKey("limit") ? Math.Min(200, int.Parse(query["limit"])) : 200;
+					int limit = query.ContainsKey("limit") ? Math.Min(3, int.Parse(query["limit"])) : 3;
 					int start = query.ContainsKey("startToken") ? int.Parse(query["startToken"]) : 0;
 					JObject page = new JObject { ["count"] = children.Count, ["data"] = new JArray(children.Skip(start).Take(limit).Select(AmazonNode)) };
 					if (start + limit < children.Count) {

@@ -18,7 +18,7 @@ namespace Selrinor
 {
 	public partial class Cloud
 	{
-		private const int DropboxPageSize = 100;
+		private const int DropboxPageSize = 3;
 		private PathStore _dropbox;
 
 		private void RegisterDropbox()
@@ -88,7 +88,8 @@ namespace Selrinor
 					case "files/create_folder":
 					case "files/create_folder_v2":
 						if (File.Exists(local) || Directory.Exists(local)) {
-							return DropboxPathError("path", "conflict");
+							string kind = Directory.Exists(local) ? "folder" : "file";
+							return DropboxError(409, "path/conflict/" + kind + "/", new JObject { [".tag"] = "path", ["path"] = new JObject { [".tag"] = "conflict", ["conflict"] = new JObject { [".tag"] = kind } } });
 						}
 						Directory.CreateDirectory(local);
 						return Response.Json(200, call.EndsWith("v2") ? new JObject { ["metadata"] = DropboxMetadata(path) } : DropboxMetadata(path));

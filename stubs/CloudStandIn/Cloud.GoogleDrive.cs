@@ -106,7 +106,7 @@ namespace Selrinor
 			string parentId = Regex.Unescape(parent.Groups[1].Value);
 			string prefix = title.Success ? Regex.Replace(title.Groups[1].Value, @"\\(.)", "$1") : "";
 			List<JObject> children = _drive.Children(parentId).Where(n => ((string)n["name"]).StartsWith(prefix, StringComparison.Ordinal)).ToList();
-			int maxResults = query.ContainsKey("maxResults") ? Math.Min(1000, int.Parse(query["maxResults"])) : 100;
+			int maxResults = query.ContainsKey("maxResults") ? Math.Min(3, int.Parse(query["maxResults"])) : 3;
 			int start = query.ContainsKey("pageToken") ? int.Parse(query["pageToken"]) : 0;
 			JObject result = new JObject { ["kind"] = "drive#fileList", ["items"] = new JArray(children.Skip(start).Take(maxResults).Select(DriveFile)) };
 			if (start + maxResults < children.Count) {

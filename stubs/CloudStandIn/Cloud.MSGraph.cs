@@ -16,7 +16,7 @@ namespace Selrinor
 {
 	public partial class Cloud
 	{
-		private const int GraphPageSize = 100;
+		private const int GraphPageSize = 3;
 		private readonly Dictionary<string, PathStore> _graphDrives = new Dictionary<string, PathStore>();
 
 		private void RegisterMSGraph()
