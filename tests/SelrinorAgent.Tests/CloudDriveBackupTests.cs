@@ -39,9 +39,16 @@ public class CloudDriveBackupTests : IDisposable
         return source;
     }
 
-    // Runs the due backup with the trial on; restores it and compares the bytes.
-    static void BackUpAndRestore(ScheduledBackup theBackup, Dictionary<string, byte[]> theFiles)
+    // Runs the due backup with the trial on; restores it and compares the bytes. With
+    // theChangedSource, a file there is changed and it all runs again (the second backup
+    // overwrites stored files, which the id-addressed services do by a call of their own).
+    static void BackUpAndRestore(ScheduledBackup theBackup, Dictionary<string, byte[]> theFiles, string theChangedSource = null)
     {
+        if (theChangedSource != null) {
+            BackUpAndRestore(theBackup, theFiles);
+            theFiles["a.txt"] = Encoding.UTF8.GetBytes("changed file\n");
+            File.WriteAllBytes(Path.Combine(theChangedSource, "a.txt"), theFiles["a.txt"]);
+        }
         FError error = null;
         Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
         string log = theBackup.RunBackup();
@@ -71,7 +78,7 @@ public class CloudDriveBackupTests : IDisposable
         string source = WriteSource(files);
         using (CloudStandInProcess cloud = StartCloud())
         using (ScheduledBackup backup = new ScheduledBackup(new Uri("googledrive://user%40example.com@www.googleapis.com/Selrinor+Backup+Data"), RefreshToken, source)) {
-            BackUpAndRestore(backup, files);
+            BackUpAndRestore(backup, files, source);
         }
     }
 
@@ -127,7 +134,7 @@ public class CloudDriveBackupTests : IDisposable
         string source = WriteSource(files);
         using (CloudStandInProcess cloud = StartCloud())
         using (ScheduledBackup backup = new ScheduledBackup(new Uri("amazondrive://user%40example.com@drive.amazonaws.com/Selrinor%20Backup%20Data"), RefreshToken, source)) {
-            BackUpAndRestore(backup, files);
+            BackUpAndRestore(backup, files, source);
         }
     }
 }
