@@ -69,10 +69,22 @@ public class B2
 	}
 
 	/// <summary>
-	/// Lists a directory; "/bucketName" lists the top of the bucket.
+	/// Lists a directory; "/" lists the buckets (RemoteFS finds "/bucketName" there), "/bucketName"
+	/// lists the top of the bucket.
 	/// </summary>
 	public Dictionary<string, Item> GetItemsByName (string thePath, TargetConnectionDelegate theTCD, ref FError error)
 	{
+		if (thePath.Equals ("/")) {
+			List<B2Bucket> buckets = GetBuckets (theTCD, ref error);
+			if (buckets == null) {
+				return null;
+			}
+			Dictionary<string, Item> ret = new Dictionary<string, Item> ();
+			foreach (B2Bucket bucket in buckets) {
+				ret [bucket.BucketName] = new Item () { Name = bucket.BucketName, IsDirectory = true };
+			}
+			return ret;
+		}
 		string bucketName = null;
 		string fileName = null;
 		if (!SplitPath (thePath, ref bucketName, ref fileName, ref error)) {
