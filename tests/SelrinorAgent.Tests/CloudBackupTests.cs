@@ -43,4 +43,13 @@ public class CloudBackupTests : IDisposable
                 "The applicationKeyId and/or the applicationKey are wrong.");
         }
     }
+
+    [Fact]
+    public void GoogleCloudStorageBackupRestoresAndARevokedTokenIsReported()
+    {
+        using (new CloudStandInProcess("--refresh-token", "1//refresh-token-of-the-account", "--gcs-bucket", "123456789012/selrinor-backups")) {
+            BackUpRestoreAndRefuseAWrongSecret(new Uri("googlecloudstorage://" + Uri.EscapeDataString("backup@example.com") + "@www.googleapis.com/123456789012/selrinor-backups"),
+                "1//refresh-token-of-the-account", "1//another-token", "Google Cloud Storage account 'backup@example.com' was revoked");
+        }
+    }
 }
