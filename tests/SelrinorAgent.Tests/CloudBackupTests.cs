@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Selrinor;
 using Xunit;
 
@@ -50,6 +52,46 @@ public class CloudBackupTests : IDisposable
         using (new CloudStandInProcess("--refresh-token", "1//refresh-token-of-the-account", "--gcs-bucket", "123456789012/selrinor-backups")) {
             BackUpRestoreAndRefuseAWrongSecret(new Uri("googlecloudstorage://" + Uri.EscapeDataString("backup@example.com") + "@www.googleapis.com/123456789012/selrinor-backups"),
                 "1//refresh-token-of-the-account", "1//another-token", "Google Cloud Storage account 'backup@example.com' was revoked");
+        }
+    }
+
+    // The agent's update check (AutoUpdater, on at start when auto-update is set) against the
+    // update feed's stand-in: the same version is no update, a newer one is (its installer is for
+    // Windows: the download that follows fails here, see the README).
+    [Fact]
+    public void UpdateCheckFindsANewerVersionOnly()
+    {
+        FError error = null;
+        Assert.True(AppConfig.Shared.SetAutoUpdate(true, ref error), "" + error);
+        string current = FileVersionInfo.GetVersionInfo(typeof(AgentAppController).Assembly.Location).FileVersion;
+        string[] newer = current.Split('.');
+        newer[newer.Length - 1] = "" + (int.Parse(newer[newer.Length - 1]) + 1);
+        using (CloudStandInProcess cloud = new CloudStandInProcess("--appcast-version", current))
+        using (ScheduledBackup agent = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", null)) {
+            Assert.Contains("no update available", RunUpdateCheck(agent));
+            File.WriteAllText(Path.Combine(cloud.Dir, "appcast", "version"), string.Join(".", newer));
+            Assert.Contains("update available; applying update", RunUpdateCheck(agent));
+        }
+    }
+
+    // Starts the agent and returns what its log gained once the update check has answered.
+    static string RunUpdateCheck(ScheduledBackup theAgent)
+    {
+        string log = Path.Combine(UserLibrary.GetArqUserLibraryPath(), "log", "SelrinorAgentLog.txt");
+        long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+        theAgent.StartAgent();
+        try {
+            string text = "";
+            for (int i = 0; i < 600 && !text.Contains("update available") && !text.Contains("error checking for update"); i++) {
+                Thread.Sleep(100);
+                using (FileStream stream = new FileStream(log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
+                    stream.Position = Math.Min(start, stream.Length);
+                    text = new StreamReader(stream).ReadToEnd();
+                }
+            }
+            return text;
+        } finally {
+            theAgent.StopAgent();
         }
     }
 }
