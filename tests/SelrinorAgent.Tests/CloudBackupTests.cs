@@ -32,8 +32,13 @@ public class CloudBackupTests : IDisposable
             Assert.Empty(backup.Restore(restored));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(restored, "nested", "a.bin")));
 
-            Assert.True(backup.Target.SetSecret(theWrongSecret, ref error), "" + error);
-            Assert.Contains(theRefusal, backup.RunBackup());
+            if (theWrongSecret != null) {
+                // A new file to upload, so the backup has to reach the service.
+                new Random().NextBytes(data);
+                File.WriteAllBytes(Path.Combine(source, "b.bin"), data);
+                Assert.True(backup.Target.SetSecret(theWrongSecret, ref error), "" + error);
+                Assert.Contains(theRefusal, backup.RunBackup());
+            }
         }
     }
 
@@ -52,6 +57,19 @@ public class CloudBackupTests : IDisposable
         using (new CloudStandInProcess("--refresh-token", "1//refresh-token-of-the-account", "--gcs-bucket", "123456789012/selrinor-backups")) {
             BackUpRestoreAndRefuseAWrongSecret(new Uri("googlecloudstorage://" + Uri.EscapeDataString("backup@example.com") + "@www.googleapis.com/123456789012/selrinor-backups"),
                 "1//refresh-token-of-the-account", "1//another-token", "Google Cloud Storage account 'backup@example.com' was revoked");
+        }
+    }
+
+    // Wasabi's hosts are handed on to s3rver (taking them as its service's hosts, path-style). No
+    // wrong secret here: s3rver takes any signature of version 4, and refused the agent's version-2
+    // signatures even with the right secret (the string to sign it computed for "GET /backups"
+    // has no date line).
+    [Fact]
+    public void WasabiBackupRestores()
+    {
+        using (LocalServer s3rver = LocalServer.StartS3rver("backups", "--service-endpoint wasabisys.com"))
+        using (new CloudStandInProcess("--forward", "*.wasabisys.com=" + s3rver.Port)) {
+            BackUpRestoreAndRefuseAWrongSecret(new Uri("https://S3RVER@s3.wasabisys.com/backups/selrinor"), "S3RVER", null, null);
         }
     }
 

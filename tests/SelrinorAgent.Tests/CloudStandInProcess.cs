@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 // Runs stubs/CloudStandIn (the stand-in for the cloud hosts the agent names) for one test on a free
@@ -19,7 +18,7 @@ public sealed class CloudStandInProcess : IDisposable
     public CloudStandInProcess(params string[] theOptions)
     {
         Dir = Path.Combine(AgentTestLibrary.Root, "cloud-" + Guid.NewGuid().ToString("N"));
-        Port = FreePort();
+        Port = LocalServer.FreePort();
         // <root>/tests/SelrinorAgent.Tests/bin/<configuration>/net48/ -> <root>/stubs/CloudStandIn/bin/<configuration>/net48/
         DirectoryInfo output = new FileInfo(typeof(CloudStandInProcess).Assembly.Location).Directory;
         string exe = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "CloudStandIn", "bin", output.Parent.Name, output.Name, "CloudStandIn.exe");
@@ -56,15 +55,6 @@ public sealed class CloudStandInProcess : IDisposable
         Environment.SetEnvironmentVariable("http_proxy", theProxy);
         Environment.SetEnvironmentVariable("no_proxy", theProxy == null ? null : "127.0.0.1,localhost");
         WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
-    }
-
-    private static int FreePort()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     public void Dispose()

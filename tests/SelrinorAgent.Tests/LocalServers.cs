@@ -62,12 +62,12 @@ public class LocalServer : IDisposable
     }
 
     // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
-    // takes the access key ID "S3RVER" with the secret "S3RVER".
-    public static LocalServer StartS3rver(string theBucket)
+    // takes the access key ID "S3RVER" with the secret "S3RVER". theOptions go to s3rver as well.
+    public static LocalServer StartS3rver(string theBucket, string theOptions = "")
     {
         LocalServer server = new LocalServer("s3rver");
         string script = Path.Combine(TestProjectDir(), "node_modules", "s3rver", "bin", "s3rver.js");
-        server.Start("node", "\"" + script + "\" -d \"" + server.Dir + "\" -a 127.0.0.1 -p " + server.Port + " --configure-bucket " + theBucket);
+        server.Start("node", "\"" + script + "\" -d \"" + server.Dir + "\" -a 127.0.0.1 -p " + server.Port + " --configure-bucket " + theBucket + " " + theOptions);
         return server;
     }
 
