@@ -44,7 +44,7 @@ public class LocalServer : IDisposable
         process.ErrorDataReceived += (s, e) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        for (int i = 0; i < 100; i++) {
+        for (int i = 0; i < 300; i++) {
             try {
                 using (TcpClient client = new TcpClient()) {
                     client.Connect(IPAddress.Loopback, Port);
@@ -59,6 +59,15 @@ public class LocalServer : IDisposable
         }
         Dispose();
         throw new Exception(theFileName + " did not start listening on port " + Port);
+    }
+
+    // Debian's aiosmtpd (python3-aiosmtpd, for the system's python3), keeping each message it
+    // receives in the maildir <Dir>/mail.
+    public static LocalServer StartSmtp()
+    {
+        LocalServer server = new LocalServer("smtp");
+        server.Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + server.Port + " -c aiosmtpd.handlers.Mailbox \"" + server.Dir + "/mail\"");
+        return server;
     }
 
     // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
