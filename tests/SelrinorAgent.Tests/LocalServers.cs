@@ -61,8 +61,6 @@ public class LocalServer : IDisposable
         throw new Exception(theFileName + " did not start listening on port " + Port);
     }
 
-    // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
-    // takes the access key ID "S3RVER" with the secret "S3RVER".
     // Debian's aiosmtpd (python3-aiosmtpd, for the system's python3), keeping each message it
     // receives in the maildir <Dir>/mail.
     public static LocalServer StartSmtp()
@@ -72,11 +70,13 @@ public class LocalServer : IDisposable
         return server;
     }
 
-    public static LocalServer StartS3rver(string theBucket)
+    // npm's s3rver (installed by `npm ci` in this project's folder) holding the given bucket; it
+    // takes the access key ID "S3RVER" with the secret "S3RVER". theOptions go to s3rver as well.
+    public static LocalServer StartS3rver(string theBucket, string theOptions = "")
     {
         LocalServer server = new LocalServer("s3rver");
         string script = Path.Combine(TestProjectDir(), "node_modules", "s3rver", "bin", "s3rver.js");
-        server.Start("node", "\"" + script + "\" -d \"" + server.Dir + "\" -a 127.0.0.1 -p " + server.Port + " --configure-bucket " + theBucket);
+        server.Start("node", "\"" + script + "\" -d \"" + server.Dir + "\" -a 127.0.0.1 -p " + server.Port + " --configure-bucket " + theBucket + " " + theOptions);
         return server;
     }
 
