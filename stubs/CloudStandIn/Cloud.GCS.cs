@@ -167,12 +167,12 @@ namespace Selrinor
 			string contentType = theRequest.Header("Content-Type") ?? "application/octet-stream";
 			byte[] data = theRequest.Body;
 			if (query.ContainsKey("uploadType") && query["uploadType"] == "multipart") {
-				List<KeyValuePair<string, byte[]>> bodyParts = MultipartParts(theRequest.Body, contentType);
+				List<KeyValuePair<Dictionary<string, string>, byte[]>> bodyParts = MultipartParts(theRequest);
 				if (bodyParts.Count != 2) {
 					return GCSError(400, "invalid", "Multipart upload must have two parts");
 				}
 				name = (string)JObject.Parse(Encoding.UTF8.GetString(bodyParts[0].Value))["name"];
-				contentType = bodyParts[1].Key;
+				bodyParts[1].Key.TryGetValue("content-type", out contentType);
 				data = bodyParts[1].Value;
 			}
 			if (string.IsNullOrEmpty(name)) {
@@ -181,13 +181,15 @@ namespace Selrinor
 			return Response.Json(200, GCSObjectJson(bucket, store.Put(name, data, new JObject { ["contentType"] = contentType })));
 		}
 
-		// The parts of a multipart body (lines ending in "\n" or "\r\n"): each one's Content-Type
-		// and bytes.
-		private static List<KeyValuePair<string, byte[]>> MultipartParts(byte[] theBody, string theContentType)
+		// The parts of a multipart body (multipart/related or multipart/form-data, lines ending in "\n"
+		// or "\r\n"): each part's headers (lower-case names) and bytes.
+		public static List<KeyValuePair<Dictionary<string, string>, byte[]>> MultipartParts(Request theRequest)
 		{
+			byte[] theBody = theRequest.Body;
+			string theContentType = theRequest.Header("Content-Type") ?? "";
 			string boundary = theContentType.Substring(theContentType.IndexOf("boundary=") + 9).Trim('"');
 			byte[] delimiter = Encoding.ASCII.GetBytes("--" + boundary);
-			List<KeyValuePair<string, byte[]>> parts = new List<KeyValuePair<string, byte[]>>();
+			List<KeyValuePair<Dictionary<string, string>, byte[]>> parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
 			int start = IndexOf(theBody, delimiter, 0);
 			while (start >= 0) {
 				int headersStart = start + delimiter.Length;
@@ -201,7 +203,7 @@ namespace Selrinor
 				// After the delimiter's line: headers up to an empty line, then the bytes up to the line break before the next delimiter.
 				bool crlf = theBody[headersStart] == '\r';
 				int position = Array.IndexOf(theBody, (byte)'\n', headersStart) + 1;
-				string contentType = null;
+				Dictionary<string, string> headers = new Dictionary<string, string>();
 				while (true) {
 					int lineEnd = Array.IndexOf(theBody, (byte)'\n', position);
 					string line = Encoding.UTF8.GetString(theBody, position, lineEnd - position).TrimEnd('\r');
@@ -209,14 +211,13 @@ namespace Selrinor
 					if (line.Length == 0) {
 						break;
 					}
-					if (line.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase)) {
-						contentType = line.Substring(13).Trim();
-					}
+					int colon = line.IndexOf(':');
+					headers[line.Substring(0, colon).Trim().ToLowerInvariant()] = line.Substring(colon + 1).Trim();
 				}
 				int dataEnd = end - (crlf ? 2 : 1);
 				byte[] data = new byte[Math.Max(0, dataEnd - position)];
 				Array.Copy(theBody, position, data, 0, data.Length);
-				parts.Add(new KeyValuePair<string, byte[]>(contentType, data));
+				parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, data));
 				start = end;
 			}
 			return parts;

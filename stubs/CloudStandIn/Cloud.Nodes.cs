@@ -158,50 +158,6 @@ namespace Selrinor
 			return Response.Bytes(200, theData, "application/octet-stream");
 		}
 
-		// The parts of a multipart body (multipart/related or multipart/form-data): each part's
-		// headers (lower-case names) and bytes.
-		public static List<KeyValuePair<Dictionary<string, string>, byte[]>> MultipartParts(Request theRequest)
-		{
-			string contentType = theRequest.Header("Content-Type") ?? "";
-			string boundary = contentType.Split(';').Select(p => p.Trim()).First(p => p.StartsWith("boundary=")).Substring(9).Trim('"');
-			byte[] body = theRequest.Body;
-			byte[] delimiter = Encoding.ASCII.GetBytes("--" + boundary);
-			List<KeyValuePair<Dictionary<string, string>, byte[]>> parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
-			int start = IndexOf(body, delimiter, 0);
-			while (start >= 0) {
-				int lineEnd = IndexOf(body, new[] { (byte)'\r', (byte)'\n' }, start);
-				if (lineEnd < 0 || body[start + delimiter.Length] == '-') {
-					break;
-				}
-				int headersEnd = IndexOf(body, Encoding.ASCII.GetBytes("\r\n\r\n"), lineEnd);
-				Dictionary<string, string> headers = new Dictionary<string, string>();
-				foreach (string line in Encoding.UTF8.GetString(body, lineEnd + 2, headersEnd - lineEnd - 2).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)) {
-					int colon = line.IndexOf(':');
-					headers[line.Substring(0, colon).Trim().ToLowerInvariant()] = line.Substring(colon + 1).Trim();
-				}
-				int next = IndexOf(body, Encoding.ASCII.GetBytes("\r\n--" + boundary), headersEnd + 4);
-				byte[] data = new byte[next - headersEnd - 4];
-				Array.Copy(body, headersEnd + 4, data, 0, data.Length);
-				parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, data));
-				start = next + 2;
-			}
-			return parts;
-		}
-
-		private static int IndexOf(byte[] theData, byte[] thePattern, int theStart)
-		{
-			for (int i = theStart; i <= theData.Length - thePattern.Length; i++) {
-				int j = 0;
-				while (j < thePattern.Length && theData[i + j] == thePattern[j]) {
-					j++;
-				}
-				if (j == thePattern.Length) {
-					return i;
-				}
-			}
-			return -1;
-		}
-
 		public static string IsoDate(DateTime theDate)
 		{
 			return theDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
