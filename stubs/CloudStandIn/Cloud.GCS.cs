@@ -185,28 +185,28 @@ namespace Selrinor
 		// or "\r\n"): each part's headers (lower-case names) and bytes.
 		public static List<KeyValuePair<Dictionary<string, string>, byte[]>> MultipartParts(Request theRequest)
 		{
-			byte[] theBody = theRequest.Body;
-			string theContentType = theRequest.Header("Content-Type") ?? "";
-			string boundary = theContentType.Substring(theContentType.IndexOf("boundary=") + 9).Trim('"');
+			byte[] body = theRequest.Body;
+			string contentType = theRequest.Header("Content-Type") ?? "";
+			string boundary = contentType.Substring(contentType.IndexOf("boundary=") + 9).Trim('"');
 			byte[] delimiter = Encoding.ASCII.GetBytes("--" + boundary);
 			List<KeyValuePair<Dictionary<string, string>, byte[]>> parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
-			int start = IndexOf(theBody, delimiter, 0);
+			int start = IndexOf(body, delimiter, 0);
 			while (start >= 0) {
 				int headersStart = start + delimiter.Length;
-				if (headersStart + 1 < theBody.Length && theBody[headersStart] == '-' && theBody[headersStart + 1] == '-') {
+				if (headersStart + 1 < body.Length && body[headersStart] == '-' && body[headersStart + 1] == '-') {
 					break;
 				}
-				int end = IndexOf(theBody, delimiter, headersStart);
+				int end = IndexOf(body, delimiter, headersStart);
 				if (end < 0) {
 					break;
 				}
 				// After the delimiter's line: headers up to an empty line, then the bytes up to the line break before the next delimiter.
-				bool crlf = theBody[headersStart] == '\r';
-				int position = Array.IndexOf(theBody, (byte)'\n', headersStart) + 1;
+				bool crlf = body[headersStart] == '\r';
+				int position = Array.IndexOf(body, (byte)'\n', headersStart) + 1;
 				Dictionary<string, string> headers = new Dictionary<string, string>();
 				while (true) {
-					int lineEnd = Array.IndexOf(theBody, (byte)'\n', position);
-					string line = Encoding.UTF8.GetString(theBody, position, lineEnd - position).TrimEnd('\r');
+					int lineEnd = Array.IndexOf(body, (byte)'\n', position);
+					string line = Encoding.UTF8.GetString(body, position, lineEnd - position).TrimEnd('\r');
 					position = lineEnd + 1;
 					if (line.Length == 0) {
 						break;
@@ -216,7 +216,7 @@ namespace Selrinor
 				}
 				int dataEnd = end - (crlf ? 2 : 1);
 				byte[] data = new byte[Math.Max(0, dataEnd - position)];
-				Array.Copy(theBody, position, data, 0, data.Length);
+				Array.Copy(body, position, data, 0, data.Length);
 				parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, data));
 				start = end;
 			}
