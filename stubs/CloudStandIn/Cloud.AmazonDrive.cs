@@ -192,7 +192,7 @@ namespace Selrinor
 				return AmazonError(404, "NOT_FOUND", "Node not found: " + theRequest.Path);
 			}
 			if (theRequest.Method == "GET") {
-				return RangeResponse(theRequest, _amazon.Data(node));
+				return ObjectStore.Content(theRequest, _amazon.Data(node), "application/octet-stream");
 			}
 			if (theRequest.Method == "PUT") {
 				_amazon.SetData(node, MultipartParts(theRequest).First(p => p.Key["content-disposition"].Contains("name=\"content\"")).Value);

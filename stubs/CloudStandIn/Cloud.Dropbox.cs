@@ -123,7 +123,7 @@ namespace Selrinor
 						if (!File.Exists(local)) {
 							return DropboxPathError("path", "not_found");
 						}
-						Response download = RangeResponse(theRequest, File.ReadAllBytes(local));
+						Response download = ObjectStore.Content(theRequest, File.ReadAllBytes(local), "application/octet-stream");
 						download.Headers["Dropbox-API-Result"] = DropboxMetadata(path).ToString(Formatting.None);
 						return download;
 					case "files/move":

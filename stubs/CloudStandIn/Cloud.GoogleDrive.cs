@@ -86,7 +86,7 @@ namespace Selrinor
 				return Response.Text(204, "");
 			}
 			if (theRequest.Method == "GET" && theRequest.QueryParams.ContainsKey("alt")) {
-				return RangeResponse(theRequest, _drive.Data(item));
+				return ObjectStore.Content(theRequest, _drive.Data(item), "application/octet-stream");
 			}
 			if (theRequest.Method == "GET") {
 				return Response.Json(200, DriveFile(item));

@@ -138,7 +138,7 @@ namespace Selrinor
 					return Response.Json(201, GraphItem(drive, newPath));
 				}
 				if (action == "content" && theRequest.Method == "GET") {
-					return File.Exists(local) ? RangeResponse(theRequest, File.ReadAllBytes(local)) : GraphError(404, "itemNotFound", "Item does not exist");
+					return File.Exists(local) ? ObjectStore.Content(theRequest, File.ReadAllBytes(local), "application/octet-stream") : GraphError(404, "itemNotFound", "Item does not exist");
 				}
 				if (action == "createUploadSession" && theRequest.Method == "POST") {
 					if (Directory.Exists(local)) {

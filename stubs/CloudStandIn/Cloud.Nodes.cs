@@ -136,28 +136,6 @@ namespace Selrinor
 
 	public partial class Cloud
 	{
-		// A "Range: bytes=FROM-TO" request answered with 206 and that part, else the whole with 200.
-		public static Response RangeResponse(Request theRequest, byte[] theData)
-		{
-			string range = theRequest.Header("Range");
-			if (range != null && range.StartsWith("bytes=")) {
-				string[] fromTo = range.Substring(6).Split('-');
-				long from = fromTo[0] == "" ? Math.Max(0, theData.Length - long.Parse(fromTo[1])) : long.Parse(fromTo[0]);
-				long to = fromTo[0] == "" || fromTo[1] == "" ? theData.Length - 1 : Math.Min(long.Parse(fromTo[1]), theData.Length - 1);
-				if (from >= theData.Length) {
-					Response refused = Response.Text(416, "");
-					refused.Headers["Content-Range"] = "bytes */" + theData.Length;
-					return refused;
-				}
-				byte[] part = new byte[to - from + 1];
-				Array.Copy(theData, from, part, 0, part.Length);
-				Response partial = Response.Bytes(206, part, "application/octet-stream");
-				partial.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + theData.Length;
-				return partial;
-			}
-			return Response.Bytes(200, theData, "application/octet-stream");
-		}
-
 		public static string IsoDate(DateTime theDate)
 		{
 			return theDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -25,7 +23,7 @@ public sealed class AgentStandInProcess : IDisposable
     {
         Dir = Path.Combine(Path.GetTempPath(), "agentstandin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
-        int requestPort = FreePort(), webSocketPort = FreePort();
+        int requestPort = CloudStandInProcess.FreePort(), webSocketPort = CloudStandInProcess.FreePort();
         // The app's config there: the stand-in's ports, and the licence agreement accepted on an earlier run.
         File.WriteAllText(Path.Combine(Dir, "arqconfig.json"), "{\"agentRequestPort\":" + requestPort + ",\"webSocketPort\":" + webSocketPort + ",\"acceptedLicenseAgreementV5\":true}");
 
@@ -106,15 +104,6 @@ public sealed class AgentStandInProcess : IDisposable
             Thread.Sleep(100);
         }
         Assert.Fail("the " + theType + " did not finish");
-    }
-
-    public static int FreePort()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     public void Dispose()

@@ -160,4 +160,48 @@ public class AppJobTests : System.IDisposable
         _app.UI.Call("ShowNetworkVolumes");
         _app.UI.SelectListItem("NetworkVolumesForm", "listView", listed);
     }
+
+    // A removed backup plan, then its removed storage location, leave the sidebar at once.
+    [Fact]
+    public void RemovesAPlanAndAStorageLocation()
+    {
+        _agent.SavePlan(_agent.AddStorageLocation(), _agent.Folder("source"));
+        _app.UI.Select("Backup", "Docs");
+        _app.UI.Click("MainForm", "removeBackupPlanButton");
+        _app.UI.Click("AlertForm", "Remove");
+        _app.UI.WaitUntilGone("Backup", "Docs");
+        _app.UI.Select("Storage Locations", "Target");
+        _app.UI.Click("MainForm", "removeStorageLocationButton");
+        _app.UI.Click("AlertForm", "Remove");
+        _app.UI.WaitUntilGone("Storage Locations", "Target");
+    }
+
+    // A file restored to its original location, replacing the file there: it keeps its contents.
+    [Fact]
+    public void RestoresAFileOverItself()
+    {
+        string source = _agent.Folder("source");
+        _agent.BackUp(_agent.SavePlan(_agent.AddStorageLocation(), source));
+        _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
+        _app.UI.SelectRecordItem("source", "sub", "b.txt");
+        _app.UI.Click("MainForm", "backupRecordRestoreButton");
+        _app.UI.Check("Restore", "Its original location");
+        _app.UI.Check("Restore", "Replace existing files");
+        _app.UI.Click("Restore", "Restore");
+        _agent.WaitForActivity("restore");
+        Assert.Equal("world", File.ReadAllText(Path.Combine(source, "sub", "b.txt")));
+    }
+
+    // Send Agent Log to Support: the app says it was sent, and the stand-in holds the log it sent.
+    [Fact]
+    public void SendsTheAgentLog()
+    {
+        _app.UI.Call("SendAgentLogToSupport");
+        _app.UI.Click("Send Agent Log to Support", "OK"); // the "only when directed" message box
+        _app.UI.Type("Send Agent Log to Support", "", "me@example.com"); // its one text box, still empty
+        _app.UI.Click("Send Agent Log to Support", "Send");
+        Assert.Contains("Your agent log was sent to support.", _app.UI.Texts("AlertForm"));
+        string[] sent = Directory.GetFiles(Path.Combine(_agent.Dir, "AgentStandIn", "sent"));
+        Assert.StartsWith("Reply to: me@example.com", File.ReadAllText(sent.Single()));
+    }
 }

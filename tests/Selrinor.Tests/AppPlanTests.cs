@@ -68,7 +68,7 @@ public class AppPlanTests : System.IDisposable
         string source = _agent.Folder("source");
         _agent.SavePlan(_agent.AddStorageLocation(), source, "Docs", "secret");
         string mail = Path.Combine(_agent.Dir, "mail"); // aiosmtpd makes the Maildir
-        int port = AgentStandInProcess.FreePort();
+        int port = CloudStandInProcess.FreePort();
         Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox \"" + mail + "\"") { UseShellExecute = false });
         try {
             const string W = "EditBackupPlanForm";

@@ -58,7 +58,7 @@ public sealed class CloudStandInProcess : IDisposable
         WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -14,15 +14,6 @@ public class LocalServer : IDisposable
     public string Dir;
     int pid;
 
-    public static int FreePort()
-    {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     static string TestProjectDir([CallerFilePath] string thePath = "")
     {
         return Path.GetDirectoryName(thePath);
@@ -30,7 +21,7 @@ public class LocalServer : IDisposable
 
     LocalServer(string theName)
     {
-        Port = FreePort();
+        Port = CloudStandInProcess.FreePort();
         Dir = Path.Combine(Path.GetTempPath(), theName + "-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Dir);
     }
