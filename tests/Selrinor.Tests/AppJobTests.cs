@@ -96,14 +96,8 @@ public class AppJobTests : System.IDisposable
         _app.UI.Select("Storage Locations", "Target", "Docs", "source", "");
         _app.UI.SelectRecordItem("source", "sub", "b.txt");
         _app.UI.Click("MainForm", "backupRecordRestoreButton");
-        _app.UI.Click("Restore", "Choose Folder...");
-        _app.UI.ChooseFolder(restored);
-        _app.UI.Click("Restore", "Restore");
-        string file = Path.Combine(restored, "b.txt");
-        for (int i = 0; i < 100 && !File.Exists(file); i++) {
-            Thread.Sleep(100);
-        }
-        Assert.Equal("world", File.ReadAllText(file));
+        RestoreIntoAnotherFolder(restored);
+        Assert.Equal("world", File.ReadAllText(Path.Combine(restored, "b.txt")));
     }
 
     // A file found by its name through the search box, restored into another folder.
@@ -117,14 +111,8 @@ public class AppJobTests : System.IDisposable
         _app.UI.Text("MainForm", "statusLabel", "1 item found.");
         _app.UI.SelectListItem("MainForm", "resultsListView", "b.txt");
         _app.UI.Click("MainForm", "Restore...");
-        _app.UI.Click("Restore", "Choose Folder...");
-        _app.UI.ChooseFolder(restored);
-        _app.UI.Click("Restore", "Restore");
-        string file = Path.Combine(restored, "b.txt");
-        for (int i = 0; i < 100 && !File.Exists(file); i++) {
-            Thread.Sleep(100);
-        }
-        Assert.Equal("world", File.ReadAllText(file));
+        RestoreIntoAnotherFolder(restored);
+        Assert.Equal("world", File.ReadAllText(Path.Combine(restored, "b.txt")));
     }
 
     // A licence code entered in the app: the agent refuses it, the app shows why and stays in
@@ -203,5 +191,16 @@ public class AppJobTests : System.IDisposable
         Assert.Contains("Your agent log was sent to support.", _app.UI.Texts("AlertForm"));
         string[] sent = Directory.GetFiles(Path.Combine(_agent.Dir, "AgentStandIn", "sent"));
         Assert.StartsWith("Reply to: me@example.com", File.ReadAllText(sent.Single()));
+    }
+
+    // In the open Restore window: another folder, theFolder, chosen and restored into; waits for b.txt there.
+    private void RestoreIntoAnotherFolder(string theFolder)
+    {
+        _app.UI.Click("Restore", "Choose Folder...");
+        _app.UI.ChooseFolder(theFolder);
+        _app.UI.Click("Restore", "Restore");
+        for (int i = 0; i < 100 && !File.Exists(Path.Combine(theFolder, "b.txt")); i++) {
+            Thread.Sleep(100);
+        }
     }
 }
