@@ -289,7 +289,8 @@ namespace Selrinor
 		}
 
 		// Restores the selected item of a commit (the one with the given tree) with
-		// StandardRestorer: the tree holding it and its name, or the whole tree for "/".
+		// StandardRestorer: a file as the tree holding it and its name, a folder (or "/") as its
+		// own tree.
 		private JObject Arq5Restore(Request r)
 		{
 			Agent5.Bucket bucket;
@@ -318,23 +319,21 @@ namespace Selrinor
 					if (node == null) {
 						throw AgentError.NotFound(selected);
 					}
-					if (i < names.Count - 1) {
+					if (i < names.Count - 1 || node.IsTree) {
 						treeBlobKey = node.TreeBlobKey;
+					} else {
+						nodeName = names[i];
 					}
 				}
-				nodeName = names.LastOrDefault();
 			}
 			string destination = JObjects.StringValue(r.Params["destinationParams"], "path");
 			if (destination == null) {
 				throw new AgentError(-1, "missing destination path");
 			}
-			StoredActivity a = NewActivity("restore", "", "Restoring " + JoinPath(bucket.LocalPath, selected), null, JObjects.StringValue(r.Params, "planUUID"));
-			lock (_lock) {
-				a.JSON["restoreFromDate"] = r.Params["restoreFromDate"];
-				a.JSON["selectedKeys"] = new JArray(JoinPath(bucket.LocalPath, selected));
-				a.JSON["restoreOption"] = JObjects.StringValue(r.Params["destinationParams"], "restoreOption");
-				a.JSON["restoreDestination"] = destination;
-			}
+			StoredActivity a = NewActivity("restore", "", "Restoring " + JoinPath(bucket.LocalPath, selected), null, JObjects.StringValue(r.Params, "planUUID"), new JObject {
+				["restoreFromDate"] = r.Params["restoreFromDate"], ["selectedKeys"] = new JArray(JoinPath(bucket.LocalPath, selected)),
+				["restoreOption"] = JObjects.StringValue(r.Params["destinationParams"], "restoreOption"), ["restoreDestination"] = destination
+			});
 			Run(a, "Restored", delegate {
 				using (Agent5.StandardRestorer restorer = new Agent5.StandardRestorer(new Agent5.RestorerParamSet(bucket, commitBlobKey, treeBlobKey, nodeName, destination, 0, Agent5.GlacierRetrievalTier.Standard), new Arq5Restorer { Agent = this, Activity = a })) {
 					restorer.Restore();

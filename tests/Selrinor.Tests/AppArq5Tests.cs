@@ -3,6 +3,7 @@ extern alias v5;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 using Agent5 = v5::Selrinor;
@@ -28,7 +29,8 @@ public class AppArq5Tests : IDisposable
     // The earlier agent backs up a folder with a nested folder (behind its licence check, through
     // its own trial); the app imports its settings from the File menu (the location and the plan
     // appear), opens that backup set (a wrong encryption password is asked again), browses its
-    // backup and restores a file with the same bytes.
+    // backup and restores a folder below its top, holding a file and an empty file, with the same
+    // bytes.
     [Fact]
     public void ImportsEarlierSettingsAndRestoresFromTheirBackup()
     {
@@ -40,6 +42,7 @@ public class AppArq5Tests : IDisposable
         Directory.CreateDirectory(restored);
         File.WriteAllText(Path.Combine(source, "a.txt"), "first file\n");
         File.WriteAllBytes(Path.Combine(source, "nested", "b.bin"), nested);
+        File.WriteAllBytes(Path.Combine(source, "nested", "empty.dat"), new byte[0]);
         BackUpWithTheEarlierAgent(source, dest);
 
         using (AgentStandInProcess agent = new AgentStandInProcess(Path.Combine(_dir, "config")))
@@ -57,16 +60,18 @@ public class AppArq5Tests : IDisposable
             app.UI.Type("Encryption Password", "", "correct horse");
             app.UI.Click("Encryption Password", "OK");
             app.UI.Select("Storage Locations", "earlier", ": " + Environment.UserName, "source", "");
-            app.UI.SelectTreeListItem("arq5CommitTreeListView", "source", "nested", "b.bin");
+            app.UI.SelectTreeListItem("arq5CommitTreeListView", "source", "nested");
             app.UI.Click("MainForm", "arq5CommitRestoreButton");
             app.UI.Click("Restore", "Choose Folder...");
             app.UI.ChooseFolder(restored);
             app.UI.Click("Restore", "Restore");
-            string file = Path.Combine(restored, "b.bin");
-            for (int i = 0; i < 100 && !(File.Exists(file) && new FileInfo(file).Length == nested.Length); i++) {
+            string folder = Path.Combine(restored, "nested"), file = Path.Combine(folder, "b.bin"), empty = Path.Combine(folder, "empty.dat");
+            for (int i = 0; i < 100 && !(File.Exists(empty) && File.Exists(file) && new FileInfo(file).Length == nested.Length); i++) {
                 Thread.Sleep(100);
             }
+            Assert.Equal(new[] { file, empty }, Directory.GetFiles(folder).OrderBy(f => f));
             Assert.Equal(nested, File.ReadAllBytes(file));
+            Assert.Equal(0, new FileInfo(empty).Length);
         }
     }
 
