@@ -72,12 +72,13 @@ namespace Selrinor
 		
 		/// <summary>
 		/// Checks what is already loaded first. It then reloads, doubling the limit after each
-		/// pass, until the activity is found or a load fails. Example: loads run at 10, then 20,
-		/// then 40.
+		/// pass, until the activity is found, a load fails or a load in this call finds all
+		/// activities loaded. Example: loads run at 10, then 20, then 40.
 		/// </summary>
 		public void SelectActivityWithUUID(String theUUID)
 		{
 			// select the node if it already exists
+			bool loaded = false;
 			while (true) {
 				foreach (OutlineViewNode node in this._children) {
 					if (node is ActivityOVN) {
@@ -89,10 +90,14 @@ namespace Selrinor
 						}
 					}
 				}
+				if (loaded && this._allActivitiesLoaded) {
+					break;
+				}
 				bool success = this.Load();
 				if (!success) {
 					break;
 				}
+				loaded = true;
 				this._limit *= 2;
 			}
 		}
@@ -224,7 +229,7 @@ namespace Selrinor
 		}
 		
 		private MainWindowController _mainWindowController;
-		private List<OutlineViewNode> _children;
+		private List<OutlineViewNode> _children = new List<OutlineViewNode>();
 		private long _limit;
 		private bool _allActivitiesLoaded;
 		private TreeNode _treeNode;
