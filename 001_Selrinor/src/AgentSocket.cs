@@ -113,9 +113,12 @@ namespace Selrinor
 
 		public void Disconnect()
 		{
-			// This throws if the socket was never created or has already closed, because OnClose
-			// sets _socket to null.
-			_socket.Close();
+			// This does nothing if the socket was never created or has already closed, because
+			// OnClose sets _socket to null. The field is read once, since OnClose runs on another thread.
+			WebSocketSharp.WebSocket socket = _socket;
+			if (socket != null) {
+				socket.Close();
+			}
 		}
 
 		private bool ProcessMessage(byte[] data, ref FError error)
