@@ -41,9 +41,9 @@ namespace Selrinor {
 				}
 			}
 
-			// Failed files take precedence over incompleteness for the icon; the record must
-			// contain a commitFailedFiles entry, or this line throws.
-			int failedFilesCount = CommitJSON["commitFailedFiles"].Count();
+			// Failed files take precedence over incompleteness for the icon; a record without
+			// a commitFailedFiles entry counts as having no failed files.
+			int failedFilesCount = CommitJSON["commitFailedFiles"]?.Count() ?? 0;
 			TreeViewIcon theIcon = TreeViewIcon.CheckCircle;
 			if (failedFilesCount > 0) {
 				theIcon = TreeViewIcon.ExclamationCircle;

@@ -282,7 +282,7 @@ namespace Selrinor {
             _location = JObjects.StringValue(json, "location");
             _creationDateUtc = Dates.UtcDateWithTimeIntervalSince1970(JObjects.DoubleValue(json, "creationDate"));
             _commitFailedFiles = new List<CommitFailedFile>();
-            foreach (JToken token in json["commitFailedFiles"] as JArray) {
+            foreach (JToken token in (json["commitFailedFiles"] as JArray) ?? new JArray()) {
                 _commitFailedFiles.Add(new CommitFailedFile(token as JObject));
             }
             _hasMissingNodes = JObjects.BoolValue(json, "hasMissingNodes");
