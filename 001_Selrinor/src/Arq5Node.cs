@@ -423,12 +423,12 @@ namespace Selrinor
 
         /// <summary>
         /// This stays consistent with Equals only when browseDigest is not in play, since
-        /// digest-equal nodes may differ in treeVersion. List.GetHashCode is based on reference, so
-        /// equal nodes with separate lists usually hash differently.
+        /// digest-equal nodes may differ in treeVersion. Only the key count of the list is used, so
+        /// equal nodes with separate lists hash the same.
         /// </summary>
         public override int GetHashCode()
         {
-            return treeVersion + dataBlobKeys.GetHashCode();
+            return treeVersion + dataBlobKeys.Count;
         }
 
         protected int treeVersion;
