@@ -45,7 +45,7 @@ namespace Selrinor {
 		}
 		
 		public bool IsWiFi() {
-			return InterfaceType.Equals(NetworkInterfaceType.Wireless80211);
+			return string.Equals(InterfaceType, NetworkInterfaceType.Wireless80211.ToString());
 		}
 
 		/// <summary>
