@@ -25,8 +25,8 @@ namespace Selrinor
 
         public override int GetHashCode()
         {
-            // The hash uses the list's reference, so arrays that are Equal can hash differently.
-            return list.GetHashCode();
+            // The hash combines the element hashes in order, so arrays that are Equal hash alike.
+            return list.Aggregate(17, (h, n) => unchecked(h * 31 + (n == null ? 0 : n.GetHashCode())));
         }
 
         public int Size { get { return list.Count; } }
