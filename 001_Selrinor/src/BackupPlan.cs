@@ -41,9 +41,9 @@ namespace Selrinor
                 _containsWildCards = _stringValue.Contains("*") || _stringValue.Contains("?");
                 if (_containsWildCards) {
                     // Only * and ? become wildcards; every other character is escaped first, so
-                    // "*.tmp" becomes ".*\.tmp". The regex has no anchors, so IsMatch finds it
-                    // anywhere in the text: "*.tmp" also matches "a.tmp.bak".
-                    _regex = Regex.Escape(_stringValue).Replace("\\*", ".*").Replace("\\?", ".");
+                    // "*.tmp" becomes "^.*\.tmp$". The regex is anchored, so IsMatch needs the
+                    // whole text to match: "*.tmp" does not match "a.tmp.bak".
+                    _regex = "^" + Regex.Escape(_stringValue).Replace("\\*", ".*").Replace("\\?", ".") + "$";
                 }
             }
 
@@ -248,8 +248,8 @@ namespace Selrinor
 			}
 
 			this.IncludeNetworkInterfaces = theJSON.BoolValue ("includeNetworkInterfaces");
-			// When the key is absent, ExcludedNetworkInterfaces stays null, and ToJSON then throws
-			// while enumerating it.
+			// When the key is absent, ExcludedNetworkInterfaces becomes an empty list, so ToJSON
+			// can enumerate it.
 			if (theJSON ["excludedNetworkInterfaces"] != null) {
                 List<ArqNetworkInterface> nis = new List<ArqNetworkInterface> ();
 				foreach (JToken jt in (JArray)theJSON ["excludedNetworkInterfaces"]) {
@@ -257,6 +257,8 @@ namespace Selrinor
 					nis.Add (ni);
 				}
                 this.ExcludedNetworkInterfaces = nis;
+			} else {
+				this.ExcludedNetworkInterfaces = new List<ArqNetworkInterface> ();
 			}
 
 			this.IncludeWiFiNetworks = theJSON.BoolValue ("includeWiFiNetworks");
