@@ -263,6 +263,7 @@ namespace Selrinor {
 				_storageLocation.DbId.Value, _encryptionPassword, ref error);
 			MainForm.Shared.BeginInvoke (new Action (delegate() {
 				_loadingWindowController.HideModalDialog ();
+				CachingPackIndexes = false;
 				if (tree == null) {
 					// That didn't work.
 					string desc = "(missing error information)";

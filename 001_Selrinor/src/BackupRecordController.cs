@@ -440,6 +440,7 @@ namespace Selrinor
                 (Action)(() =>
                 {
                     _loadingWindowController.HideModalDialog();
+                    CachingPackIndexes = false;
                     if (arq5Tree == null)
                     {
                         // Code -46 is handled as a prompt for the encryption password, after which
