@@ -189,7 +189,7 @@ namespace Selrinor
 			if (_loadingNode == null) {
 				foreach (OutlineViewNode ovn in _children) {
 					BackupFolderOVN bfOVN = ovn as BackupFolderOVN;
-					if (JObjects.StringValue(bfOVN.JSON, "uuid").Equals(theBackupFolderUUID)) {
+					if (bfOVN != null && JObjects.StringValue(bfOVN.JSON, "uuid").Equals(theBackupFolderUUID)) {
 						bfOVN.BackupRecordWasDeletedForBackupFolderUUID(theBackupFolderUUID, theCreationDateUtc);
 						break;
 					}
@@ -199,7 +199,7 @@ namespace Selrinor
 		public void BackupFolderWasDeletedForBackupFolderUUID(string theBackupFolderUUID) {
 			if (_loadingNode == null) {
 				for (int i = 0; i < _children.Count; i++) {
-					if (JObjects.StringValue((_children[i] as BackupFolderOVN).JSON, "uuid").Equals(theBackupFolderUUID)) {
+					if (_children[i] is BackupFolderOVN && JObjects.StringValue((_children[i] as BackupFolderOVN).JSON, "uuid").Equals(theBackupFolderUUID)) {
 						_treeNode.Nodes.RemoveAt(i);
 						_children.RemoveAt(i);
 						break;
