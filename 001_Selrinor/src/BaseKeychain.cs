@@ -88,10 +88,21 @@ namespace Selrinor {
 			if (!FileManager.SharedFileManager.EnsureParentPathExistsForPath(itemPath, ref error)) {
 				return null;
 			}
+			byte[] oldEntropy = null;
+			using (MemoryStream oldStream = new MemoryStream()) {
+				FError readError = null;
+				if (FileManager.SharedFileManager.GetContentsOfFile(itemPath + ".entropy", oldStream, ref readError)) {
+					oldEntropy = oldStream.ToArray();
+				}
+			}
 			if (!FileManager.SharedFileManager.WriteDataAtomicallyToFile(tempDirPath, entropy, "keychain item", itemPath + ".entropy", ref error)) {
 				return null;
 			}
 			if (!FileManager.SharedFileManager.WriteDataAtomicallyToFile(tempDirPath, encryptedData, "keychain item", itemPath + ".key", ref error)) {
+				if (oldEntropy != null) {
+					FError restoreError = null;
+					FileManager.SharedFileManager.WriteDataAtomicallyToFile(tempDirPath, oldEntropy, "keychain item", itemPath + ".entropy", ref restoreError);
+				}
 				return null;
 			}
 			return new KeychainItem(theLabel, theAccount, thePasswordData);
