@@ -51,8 +51,8 @@ namespace Selrinor
         {            
             try
             {                
-                // Matches only when the whole array decodes to exactly those four characters.
-                return System.Text.Encoding.UTF8.GetString(data).Equals("ARQO");
+                // Matches when the first four bytes decode to exactly those four characters.
+                return System.Text.Encoding.UTF8.GetString(data, 0, 4).Equals("ARQO");
             }
             catch (Exception e)
             {
