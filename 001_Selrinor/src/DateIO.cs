@@ -32,9 +32,9 @@ namespace Selrinor
             }
             if (hasValue)
             {
-                // Fractions of a millisecond are truncated by the cast to ulong. A date before
-                // 1970 gives a negative value, which does not fit in a ulong.
-                if (!IntegerIO.WriteUInt64((ulong) (Dates.TimeIntervalSince1970(theDateTime.Value) * 1000), stream, ref error))
+                // Fractions of a millisecond are truncated by the cast to long. A date before
+                // 1970 gives a negative value, which is stored as its two's complement bits.
+                if (!IntegerIO.WriteUInt64(unchecked((ulong) (long) (Dates.TimeIntervalSince1970(theDateTime.Value) * 1000)), stream, ref error))
                 {
                     return false;
                 }

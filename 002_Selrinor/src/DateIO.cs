@@ -25,9 +25,9 @@ namespace Selrinor
 			if ( !BooleanIO.Write( dateExists, stream, ref error ) ) {
 				return false;
 			}
-			// The count is stored as unsigned. Dates before 1970 produce a negative double, and
-			// its cast to ulong is not defined, so they are not preserved.
-			if ( dateExists && !IntegerIO.WriteUInt64( (ulong)( Dates.TimeIntervalSince1970( theDateTime.Value ) * 1000.0 ), stream, ref error ) ) {
+			// The count is stored as unsigned. Dates before 1970 produce a negative value, which is
+			// stored as its two's complement bits.
+			if ( dateExists && !IntegerIO.WriteUInt64( unchecked( (ulong)(long)( Dates.TimeIntervalSince1970( theDateTime.Value ) * 1000.0 ) ), stream, ref error ) ) {
 				return false;
 			}
 			return true;
