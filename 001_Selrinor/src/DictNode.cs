@@ -86,9 +86,8 @@ namespace Selrinor
     public override int GetHashCode()
     {
       int result = 1;
-      // Hashes use collection references, so Equal dictionaries can hash differently.
-      result = 31 * result + dict.GetHashCode();
-      result = 31 * result + orderedKeys.GetHashCode();
+      // Hashes the keys in order, so Equal dictionaries hash alike.
+      foreach (string key in orderedKeys) result = 31 * result + key.GetHashCode();
       return result;
     }
 
