@@ -109,6 +109,9 @@ namespace Selrinor
 			};
 
 			showHiddenFilesCheckBox.Checked = theWC.ShowHiddenFiles;
+			showHiddenFilesCheckBox.CheckedChanged += delegate(object a, System.EventArgs b) {
+				theWC.ShowHiddenFiles = showHiddenFilesCheckBox.Checked;
+			};
 			wildcardExcludesTextBox.Text = theWC.WildcardExcludes;
 			regexExcludesTextBox.Text = theWC.RegexExcludes;
 			alwaysSkipCheckBox.Checked = theWC.SkipDuringBackup;
@@ -275,6 +278,7 @@ namespace Selrinor
 		void ApplyStateToChildren (FolderNode theFN)
 		{
 			theFN.TreeNode.Checked = (theFN.CheckedState == 1);
+			theFN.TreeNode.StateImageIndex = (theFN.CheckedState == -1) ? 2 : theFN.CheckedState;
 
 			if (theFN.Children != null) {
 				foreach (FolderNode child in theFN.Children) {
