@@ -1831,9 +1831,9 @@ namespace Selrinor
                         lwc.HideModalDialog();
                         if (updated == null) {
                             MessageBox.Show(myError.Description, "Error");
-                            // Cancel uses _form, which Initialize has not yet created on this
-                            // path.
-                            Cancel();
+                            // Initialize has not created _form on this path, so only the
+                            // handler is told.
+                            _handler(ModalResponse.Cancel);
                         } else {
                             _backupPlan = updated;
                             Initialize();
