@@ -184,9 +184,8 @@ namespace Selrinor
         }
         public FileStream CreateFileOutputStream(string thePath, bool append, ref FError error)
         {
-            // OpenOrCreate does not truncate, so a new write that is shorter than the existing
-            // file leaves its old tail in place.
-            FileMode fileMode = (append ? FileMode.Append : FileMode.OpenOrCreate);
+            // Create truncates an existing file, so a new write replaces all of its old content.
+            FileMode fileMode = (append ? FileMode.Append : FileMode.Create);
             return _localFileManagerImpl.OpenFile (thePath, fileMode, ref error);
         }
         public bool TouchFile (string thePath, ref FError error)
@@ -335,9 +334,8 @@ namespace Selrinor
 
 						// read the start of the input stream into "readInData"
 						byte[] readInData = new byte[confirmLength];
-						// The comparison reads the input from position 0, not from offset, so the
-						// check only matches when offset is 0.
-						theInputStream.Position = 0;
+						// The comparison reads the input from offset, where the copied data began.
+						theInputStream.Position = offset;
 						theInputStream.Read (readInData, 0, (int)confirmLength);
 
 						// is every element in readInData equal to every element in fileData

@@ -204,6 +204,10 @@ public class BackupAndRestoreTests : IDisposable
         new BucketValidator(savedBucket, fsd, null).Validate();
         Assert.True(fsd.Errors.Count == 0, string.Join("\n", fsd.Errors));
         string restoreDir = Path.Combine(AgentTestLibrary.NewDir("restore"), "restored");
+        // An older, longer file already there is overwritten whole.
+        Directory.CreateDirectory(restoreDir);
+        File.WriteAllText(Path.Combine(restoreDir, "a.txt"), new string('x', 1000));
+        File.SetLastWriteTimeUtc(Path.Combine(restoreDir, "a.txt"), new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc));
         RecordingDelegate srd = new RecordingDelegate();
         using (StandardRestorer restorer = new StandardRestorer(new RestorerParamSet(savedBucket, head, commit.TreeBlobKey, null, restoreDir, 0, GlacierRetrievalTier.Standard), srd)) {
             restorer.Restore();
