@@ -52,6 +52,7 @@ namespace Selrinor {
 			// SelectedBackupFolderIndex indexes _ovns, because BackupFolderNames was built from
 			// _ovns in the same order.
 			_selectedBackupFolderOVN = _ovns[SelectedBackupFolderIndex];
+			_mainWindowController.SelectedOVN = _selectedBackupFolderOVN;
 			
 			_wc = new LoadingWindowController(_parentForm, "Loading backup data...");
 			new Thread(delegate() {
@@ -59,7 +60,6 @@ namespace Selrinor {
 			}).Start();
 			_wc.ShowModalDialog();
 			
-			SelectOVNInTree();
 		}
 		public void Cancel() {
 			_form.Visible = false;
