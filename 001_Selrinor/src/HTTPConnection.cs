@@ -511,7 +511,7 @@ namespace Selrinor
                 // If there is no response, report the error
                 if (webResponse == null)
                 {
-                    error = new FError(GetErrorDomain(), -1, uri.ToString() + ": " + ex.Message);
+                    error = new FError(GetErrorDomain(), ex.Status == WebExceptionStatus.ConnectFailure ? -138 : -1, uri.ToString() + ": " + ex.Message);
                     return false;
                 }
             }
