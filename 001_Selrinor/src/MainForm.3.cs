@@ -183,7 +183,7 @@ namespace Selrinor {
                                 // "Backing up" message), the label reads "Scanning". A message
                                 // starting with "Paused" leaves it blank instead.
                                 if(currentFile.Length == 0 && (theActivity.CountOfBytes > 0 || (theActivity.Message != null && theActivity.Message.StartsWith("Backing up")))) {
-                                    if(theActivity.Message.StartsWith("Paused")) {
+                                    if(theActivity.Message != null && theActivity.Message.StartsWith("Paused")) {
                                         backupPlanCurrentFileLabel.Text = "";
                                     } else {
                                         backupPlanCurrentFileLabel.Text = "Scanning";
