@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -1576,8 +1577,8 @@ namespace Selrinor {
                 if (_loginError.Code == ERROR_CODE_INVALID_PASSWORD) {
                     EnterAppPasswordWindowController wc = new EnterAppPasswordWindowController(_mainForm);
                     wc.ShowModalDialogWithCompletionHandler(delegate (string theEnteredPassword) {
-                        // Only the field changes here. The next LogIn still uses the password held
-                        // by ArqAgentAPI.Shared, which was set in the constructor.
+                        // EnterAppPasswordWindowController.OK has already given the password to
+                        // ArqAgentAPI.Shared, so the next LogIn uses it.
                         _appPassword = theEnteredPassword;
                         StartUp();
                     });
@@ -1794,9 +1795,9 @@ namespace Selrinor {
             }
 
             // On a reconnect, every window except the main one is closed, because it may hold
-            // objects from before the agent restarted. The loop closes forms while it iterates
-            // Application.OpenForms.
-            foreach (Form frm in Application.OpenForms) {
+            // objects from before the agent restarted. The loop iterates a copy of
+            // Application.OpenForms, so closing forms does not disturb it.
+            foreach (Form frm in Application.OpenForms.Cast<Form>().ToList()) {
                 if (frm != _mainForm) {
                     frm.Visible = false;
                     frm.Close();
