@@ -472,18 +472,18 @@ namespace Selrinor {
         }
 
         /// <summary>
-        /// A node counts as a reparse point if it has any nonzero reparse tag, or if its mode
-        /// equals the symlink type value exactly.
+        /// A node counts as a reparse point if it has any nonzero reparse tag, or if the file-type
+        /// bits of its mode equal the symlink type value.
         /// </summary>
         public bool IsReparsePoint() {
             if (this.ReparseTag != 0) {
                 return true;
             }
-            // Parses the octal text "0120000", giving 40960 (0xA000). The whole mode is compared
-            // with it, not just the file-type bits, so a symlink mode that includes permission
-            // bits such as 0120755 does not match here.
+            // Parses the octal text "0120000", giving 40960 (0xA000). Only the file-type bits of
+            // the mode are compared with it, so a symlink mode that includes permission bits such
+            // as 0120755 also matches here.
             ushort S_IFLNK = System.Convert.ToUInt16("0120000", 8);
-            return (Mac_st_mode == S_IFLNK);
+            return ((Mac_st_mode & System.Convert.ToUInt16("0170000", 8)) == S_IFLNK);
         }
 
         // “Private”:
@@ -748,7 +748,11 @@ namespace Selrinor {
         /// </summary>
         public override int GetHashCode() {
             if (!this.IsTree) {
-                return this.DataBlobLocs.GetHashCode();
+                int hash = 17;
+                foreach (BlobLoc loc in this.DataBlobLocs) {
+                    hash = unchecked(hash * 31 + loc.GetHashCode());
+                }
+                return hash;
             }
             return this.TreeBlobLoc.GetHashCode();
         }

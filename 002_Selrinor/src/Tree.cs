@@ -243,8 +243,8 @@ namespace Selrinor {
         /// </summary>
         public bool CtimeMatchesStat(Stat info) {
             double ctimeUTC = this.Ctime_sec + (this.Ctime_nsec / (double)1000000000.0);
-            double lastWriteTimeUTC = Dates.TimeIntervalSince1970(info.LastWriteTimeUtc);
-            return lastWriteTimeUTC == ctimeUTC;
+            double creationTimeUTC = Dates.TimeIntervalSince1970(info.CreationTimeUtc);
+            return creationTimeUTC == ctimeUTC;
         }
 
         // [magic: "TreeVxxx"][xattrsCompression][aclCompression][xattrsBlobKey][xattrsSize][aclBlobKey][uid][gid][mode]
