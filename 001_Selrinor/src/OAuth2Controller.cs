@@ -124,7 +124,7 @@ namespace Selrinor {
 			string[] components = theQueryString.Split('&');
 			foreach (string component in components) {
 				if (component.StartsWith("code=")) {
-					string theCode = component.Substring(5);
+					string theCode = System.Uri.UnescapeDataString(component.Substring(5));
 					HandleCode(theCode);
 				}
 			}
@@ -218,6 +218,7 @@ namespace Selrinor {
 											// The segment arrives without base64 padding, so '='
 											// is appended to a multiple of four, e.g. length 10
 											// becomes 12.
+											theIdTokenPart2 = theIdTokenPart2.Replace('-', '+').Replace('_', '/');
 											while (theIdTokenPart2.Length % 4 != 0) {
 												theIdTokenPart2 += "=";
 											}
