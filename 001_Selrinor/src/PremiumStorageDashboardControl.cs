@@ -558,6 +558,7 @@ namespace Selrinor
 				if (response != ModalResponse.OK) return;
 
 				List<BackupPlan> savedPlans = new List<BackupPlan>();
+				double lastSavedBudgetGB = 0;
 				// Suggested UUIDs with no local plan are skipped. Plans that fail to save are
 				// logged and left out of savedPlans.
 				foreach (KeyValuePair<string, double> kvp in _recommendation.SuggestedBudgetsByUUID)
@@ -576,6 +577,7 @@ namespace Selrinor
 							if (savedPlan != null)
 							{
 								savedPlans.Add(savedPlan);
+								lastSavedBudgetGB = budgetGB;
 							}
 							else
 							{
@@ -607,7 +609,12 @@ namespace Selrinor
 				{
 					promptText = "Storage budgets have been set to total " + totalDescription + ". Arq will enforce these limits during the next backup, unless errors occur during backup.";
 				}
-				ShowBudgetSetSuccess(promptText, savedPlans);
+				if (savedPlans.Count == 0)
+				{
+					new AlertWindowController("Error", "Failed to save storage budgets.").ShowModalDialog(MainForm.Shared, null);
+					return;
+				}
+				ShowBudgetSetSuccess(savedPlans.Count == 1 ? ((int)lastSavedBudgetGB) + " GB" : promptText, savedPlans);
 			});
 		}
 
