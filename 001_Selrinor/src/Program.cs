@@ -81,9 +81,9 @@ namespace Selrinor
                 // There's only one Arq per user.
                 string username = Environment.UserName;
                 bool alreadyRunning = false;
-                // Looks for processes named "_ArqMonitor", not "ArqMonitor", whatever their owner,
+                // Looks for processes named "ArqMonitor", whatever their owner,
                 // so any match counts as running.
-                Process[] processes = Process.GetProcessesByName("_ArqMonitor");
+                Process[] processes = Process.GetProcessesByName("ArqMonitor");
                 for (int i = 0; i < processes.Length; i++)
                 {
                     Process process = processes [i];
