@@ -314,9 +314,9 @@ namespace Selrinor {
             ret.Add("commitFailedFiles", failedFileMaps);
             ret.Add("hasMissingNodes", _hasMissingNodes);
             ret.Add("isComplete", _isComplete);
-            // Assumes _bucketXMLData is non-null; commits parsed from versions below 5 leave it
-            // null, and GetString throws on null.
-            ret.Add("bucketXML", Encoding.UTF8.GetString(_bucketXMLData));
+            // Commits parsed from versions below 5 leave _bucketXMLData null; it is written as an
+            // empty string so the JSON constructor can still read it.
+            ret.Add("bucketXML", _bucketXMLData != null ? Encoding.UTF8.GetString(_bucketXMLData) : "");
             if (_selrinorVersion != null) {
                 ret.Add("selrinorVersion", _selrinorVersion);
             }
