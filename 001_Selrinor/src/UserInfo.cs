@@ -79,9 +79,9 @@ namespace Selrinor
                     {
                         return null;
                     }
-                    // Stored as UInt32, which GetInt, GetLong and GetULong do not match, so such
-                    // values read back as 0 through them.
-                    _values.Add(key, intval);
+                    // Stored as int, the type WriteToStream writes and GetInt reads; the UInt32
+                    // bit pattern is restored to its signed value.
+                    _values.Add(key, unchecked((int)intval));
                 }
             }
 
