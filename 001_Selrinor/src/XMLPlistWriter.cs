@@ -152,9 +152,9 @@ namespace Selrinor
         private void WriteReal(RealNode realNode, XmlElement elem, string indent)
         {
             XmlElement real = doc.CreateElement("real");
-            // Uses the current culture's number format, so the decimal separator can vary by
-            // locale.
-            real.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString()));
+            // Uses the invariant culture's number format, so the decimal separator is always a
+            // period.
+            real.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString(System.Globalization.CultureInfo.InvariantCulture)));
             AddText(elem, indent);
             elem.AppendChild(real);
             AddNewline(elem);
