@@ -330,8 +330,8 @@ namespace Selrinor
                 return false;
             }
             
-            // A move adds theToDirectoryItem as a parent and removes fromParent in one call. The
-            // new name is not sent.
+            // A move adds theToDirectoryItem as a parent and removes fromParent in one call. A
+            // different new name is sent afterwards in a separate request.
             string body = JsonConvert.SerializeObject(new Dictionary<string, object>{{"fromParent", theFromDirectoryItem.ItemId}, {"childId", theItem.ItemId}});
             byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
 
@@ -350,6 +350,20 @@ namespace Selrinor
                         if (error.Code == 400 && error.Description.Contains("already has parent")) {
                             log.Debug(theItem.Name + " is already moved to " + theToDir);
                         } else {
+                            return false;
+                        }
+                    }
+                }
+            }
+            if (theNewName != null && !theNewName.Equals(theItem.Name)) {
+                string renameBody = JsonConvert.SerializeObject(new Dictionary<string, object>{{"name", theNewName}});
+                Uri renameUrl = new Uri(metadataUri.ToString() + "nodes/" + Uri.EscapeDataString(theItem.ItemId));
+                AmazonDriveRequest renameRequest = new AmazonDriveRequest("PATCH", renameUrl, refreshToken);
+                renameRequest.SetRequestHeader("Content-Type", "application/json");
+                using (MemoryStream renameStream = new MemoryStream(Encoding.UTF8.GetBytes(renameBody)))
+                {
+                    using (MemoryStream renameResponse = new MemoryStream()) {
+                        if (!renameRequest.Execute(renameStream, 0, renameStream.Length, renameResponse, null, theTCD, ref error)) {
                             return false;
                         }
                     }
