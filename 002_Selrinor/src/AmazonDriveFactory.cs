@@ -29,14 +29,16 @@ namespace Selrinor {
         /// </summary>
         public string GetAmazonDriveAccessTokenForRefreshToken (string theRefreshToken) {
             string accessToken = null;
-            if (this.expiringAccessTokensByRefreshToken.ContainsKey (theRefreshToken)) {
-                ExpiringAccessToken eat = this.expiringAccessTokensByRefreshToken [theRefreshToken];
-                // A token whose expiry equals the current time still counts as valid; only
-                // strictly earlier expiry times are discarded.
-                if (eat.ExpirationDateUtc.CompareTo (DateTime.UtcNow) < 0) {
-                    this.expiringAccessTokensByRefreshToken.Remove (theRefreshToken);
-                } else {
-                    accessToken = eat.AccessToken;
+            lock (this) {
+                if (this.expiringAccessTokensByRefreshToken.ContainsKey (theRefreshToken)) {
+                    ExpiringAccessToken eat = this.expiringAccessTokensByRefreshToken [theRefreshToken];
+                    // A token whose expiry equals the current time still counts as valid; only
+                    // strictly earlier expiry times are discarded.
+                    if (eat.ExpirationDateUtc.CompareTo (DateTime.UtcNow) < 0) {
+                        this.expiringAccessTokensByRefreshToken.Remove (theRefreshToken);
+                    } else {
+                        accessToken = eat.AccessToken;
+                    }
                 }
             }
             return accessToken;
@@ -44,22 +46,24 @@ namespace Selrinor {
         
         /// <summary>
         /// A null access token clears the cached entry; otherwise the entry is replaced, so the
-        /// latest report wins. Unlike the folder-id methods, this map is used without the lock.
+        /// latest report wins. Like the folder-id methods, this map is used under the lock.
         /// </summary>
         public void AmazonDriveDidChangeAccessTokenForRefreshToken (string theAccessToken, string theRefreshToken, DateTime theExpirationDateUtc) {
-            if (theAccessToken == null) {
-                if (this.expiringAccessTokensByRefreshToken.ContainsKey (theRefreshToken)) {
-                    this.expiringAccessTokensByRefreshToken.Remove (theRefreshToken);
+            lock (this) {
+                if (theAccessToken == null) {
+                    if (this.expiringAccessTokensByRefreshToken.ContainsKey (theRefreshToken)) {
+                        this.expiringAccessTokensByRefreshToken.Remove (theRefreshToken);
+                    }
+                } else {
+                    ExpiringAccessToken eat = new ExpiringAccessToken (theAccessToken, theExpirationDateUtc);
+                    this.expiringAccessTokensByRefreshToken [theRefreshToken] = eat;
                 }
-            } else {
-                ExpiringAccessToken eat = new ExpiringAccessToken (theAccessToken, theExpirationDateUtc);
-                this.expiringAccessTokensByRefreshToken [theRefreshToken] = eat;
             }
         }
 
         public void AmazonDriveDidFindFolderIdForPath (string theFolderId, string thePath, string theRefreshToken) {
             // Both folder-id methods lock the factory instance, so they serialize with each other
-            // but not with the token methods.
+            // and with the token methods.
             lock (this) {
                 System.Collections.Generic.Dictionary<string, string> dict = null;
                 if (this.folderIdDictionariesByRefreshToken.ContainsKey (theRefreshToken)) {
