@@ -34,8 +34,12 @@ namespace Selrinor
 			{
 			  data = GetSaltDataFromTargetConnection(theTarget, theComputerUUID, theTCD, ref error);
 			}
-			// Data can be null when both sources fail; the ArqSalt is still built, and error holds
+			// Data can be null when both sources fail; then null is returned, and error holds
 			// the target failure.
+			if (data == null)
+			{
+			  return null;
+			}
 			return new ArqSalt(theTarget, theComputerUUID, data);
 		}
 
