@@ -44,12 +44,19 @@ namespace Selrinor
         }
 
         /// <summary>
-        /// This hash is the list object's own reference hash, so it is not derived from the
-        /// elements that Equals compares.
+        /// This hash is combined from the hashes of the elements, in order, matching Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return this.list.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                foreach (PListNode node in this.list)
+                {
+                    hash = hash * 31 + (node == null ? 0 : node.GetHashCode());
+                }
+                return hash;
+            }
         }
     }
 }
