@@ -43,7 +43,7 @@ namespace Selrinor {
 
             FError error = null;
             // The log file is named by whole seconds since the reference date. Pruning later
-            // parses each name back into a number, so nothing else may be put in this directory.
+            // parses each name back into a number and skips names that are not numbers.
             this.logPath = UserLibrary.GetArqUserLibraryPath() + "/session_logs/" + (long)Dates.TimeIntervalSinceReferenceDate(DateTime.UtcNow);
             if (!FileManager.SharedFileManager.EnsureParentPathExistsForPath(this.logPath, ref error)) {
                 log.Error("failed to create directory for " + this.logPath + ": " + error);
@@ -382,9 +382,11 @@ namespace Selrinor {
 
             var mtimes = new List<Int64>();
             foreach (String filename in filenames) {
-                // Convert.ToInt64 throws on any name that is not a number. A stray file in the
-                // directory makes the constructor throw.
-                mtimes.Add(Convert.ToInt64(filename));
+                // Names that are not numbers are skipped and left in place.
+                long mtime;
+                if (Int64.TryParse(filename, out mtime)) {
+                    mtimes.Add(mtime);
+                }
             }
 
             // Sort descending by mtime

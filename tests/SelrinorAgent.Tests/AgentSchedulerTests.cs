@@ -38,6 +38,8 @@ public class AgentSchedulerTests : IDisposable
         using (ScheduledBackup backup = new ScheduledBackup(new Uri("file://" + AgentTestLibrary.NewDir("dest")), "folder", source)) {
             ForgetTrial();
             Assert.Contains("Not licensed", backup.RunBackup());
+            // A file of the user's own among the session logs does not stop the backup.
+            File.WriteAllText(Path.Combine(UserLibrary.GetArqUserLibraryPath(), "session_logs", "notes.txt"), "mine");
 
             FError error = null;
             Assert.True(AppConfig.Shared.StartTrial(null, null, false, ref error), "" + error);
