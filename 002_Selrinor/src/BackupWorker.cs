@@ -216,26 +216,28 @@ namespace Selrinor
 
 		/// <summary>
 		/// Starts a backup of the target, optionally followed by budget enforcement. It returns
-		/// false with an error if a job is already running and not paused, or if the target has no
-		/// computer UUID.
+		/// false with an error if a job is already running, unless it is a paused backup of the same
+		/// target, or if the target has no computer UUID.
 		/// </summary>
 		public bool StartWorkOnTarget(Target theTarget, bool doEnforceBudget, ref FError error) {
 			lock (syncLock) {
 				ResetPausedAndPauseReason();
 				if (activityType != BackupWorkerActivityType.kBackupWorkerActivityIdle) {
-					// If the running job is paused, clearing the resume date lifts the pause, and
-					// the job state is then overwritten with the new request instead of being
-					// refused.
+					// If the running job is paused, clearing the resume date lifts the pause. A
+					// request for the same target is then served by the resumed backup; any other
+					// request is refused.
 					if (Paused) {
 						PauseConfig.SharedPauseConfig.SetResumeDate(DateTime.MinValue.ToUniversalTime());
-					} else {
-						if (timeToCleanUp) {
-							error = new FError(GetErrorDomain(), -1, "Already removing unreferenced objects at " + nextTarget.ToString());
-							return false;
+						if (!timeToCleanUp && nextTarget != null && nextTarget.UUID == theTarget.UUID) {
+							return true;
 						}
-						error = new FError(GetErrorDomain(), -1, "Already backing up to " + nextTarget.ToString());
+					}
+					if (timeToCleanUp) {
+						error = new FError(GetErrorDomain(), -1, "Already removing unreferenced objects at " + nextTarget.ToString());
 						return false;
 					}
+					error = new FError(GetErrorDomain(), -1, "Already backing up to " + nextTarget.ToString());
+					return false;
 				}
 
 				if (log.IsDebugEnabled) log.Debug("startWorkOnTarget:" + theTarget + " enforceBudget:" + (doEnforceBudget ? "true" : "false"));
@@ -528,7 +530,11 @@ namespace Selrinor
 				// The fixed 5 second pause comes before the idle reset, so status and the
 				// scheduler see the finished job only after the delay, even when the job threw.
 				Thread.Sleep (5000);
-				activityType = BackupWorkerActivityType.kBackupWorkerActivityIdle;
+				lock (syncLock) {
+					timeToBackUp = false;
+					timeToCleanUp = false;
+					activityType = BackupWorkerActivityType.kBackupWorkerActivityIdle;
+				}
 				// This can start the same target again when a restart was requested, so it must
 				// run after activityType is set to idle; otherwise StartWorkOnTarget would reject
 				// it as already busy.
@@ -543,9 +549,6 @@ namespace Selrinor
 
 		void BackupWorkerDidFinish() {
 			ResetPausedAndPauseReason ();
-			activityType = BackupWorkerActivityType.kBackupWorkerActivityIdle;
-			timeToBackUp = false;
-			timeToCleanUp = false;
 
 			backupScheduler.BackupWorkerDidFinish (this, nextTarget);
 
@@ -692,7 +695,7 @@ namespace Selrinor
 			}
 
 			if (!RemoveUnreferencedObjects(ref error)) {
-				backupFSD.FileScannerDelegateAddToLog("Error: " + error.Description + "\n");
+				backupFSD.FileScannerErrorWasAdded(error, null, ref addError);
 			}
 			if (!restartRequested) {
 				ArqMailer arqMailer = new ArqMailer(backupFSD.Errors.Count, nextTarget, bucketBackupResults, backupFSD.LogPath);
