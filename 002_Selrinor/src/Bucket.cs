@@ -260,12 +260,12 @@ namespace Selrinor
 					break;
 				}
 				// Example with ignored "/a/b": relative "/a" gives Mixed, "/a/b/c" gives Off,
-				// "/ab" stays On. The loop stops at the first entry matching either rule.
+				// "/ab" stays On. The loop stops at the first entry that gives Off.
 				if (ignoredRelativePath.StartsWith(relativePath) || relativePath.Length == 0) {
 					if (ignoredRelativePath.Length > relativePath.Length) {
 						if (relativePath.Equals("") || relativePath.Equals("/") || (ignoredRelativePath[relativePath.Length] == '/')) {
 							state = PathState.Mixed;
-							break;
+							continue;
 						}
 					}
 				}
