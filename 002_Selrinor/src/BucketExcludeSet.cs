@@ -101,11 +101,13 @@ namespace Selrinor
 						break;
 					}
 					// ObjectTypeId 2 turns the built regex into a path rule; any other value keeps
-					// the name rule with the raw MatchText. An unlisted MatchTypeId leaves type 0
-					// there.
+					// the name rule with the MatchText, lowercased for contains, starts and ends
+					// rules. An unlisted MatchTypeId leaves type 0 there.
 					if (objectType == 2) {
 						type = BucketExclude.Type.PatchMatchesRegex;
 						matchText = regex;
+					} else if (type == BucketExclude.Type.FileNameContains || type == BucketExclude.Type.FileNameStartsWith || type == BucketExclude.Type.FileNameEndsWith) {
+						matchText = matchText.ToLower();
 					}
 					BucketExclude newExclude = new BucketExclude(type, matchText);
 					bucketExcludes.Add(newExclude);
