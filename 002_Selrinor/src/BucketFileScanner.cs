@@ -1260,7 +1260,7 @@ namespace Selrinor {
 				Node childNode = theTree.GetChildNodeWithName (component);
 				// The path is followed one directory at a time. Each rewritten subtree is stored
 				// and linked back into its parent.
-				if (childNode.IsTree) {
+				if (childNode != null && childNode.IsTree) {
 					string subPath = theRelativePath.Substring (nextSlashIndex);
 					BlobKey newTreeBlobKey = GetTreeBlobKeyFromTreeBlobKeyWithPathRemoved (childNode.TreeBlobKey, subPath, ref error);
 					if (newTreeBlobKey == null) {
