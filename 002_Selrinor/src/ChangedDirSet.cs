@@ -36,7 +36,7 @@ namespace Selrinor {
 				this.set.Remove(path);
 			}
 			
-			this.set.Add(theDir);
+			this.set.Add(theDirNoSlash.Length > 0 ? theDirNoSlash : theDir);
 		}
 
 		public bool IsChangedDir(string theDir) {
