@@ -230,7 +230,8 @@ namespace Selrinor {
 			this.parentCommitBlobKey = theParentCommitBlobKey;
 			this.treeBlobKey = theTreeBlobKey;
 			this.location = theLocation;
-			this.computer = theComment;
+			Match locationMatch = theLocation == null ? Match.Empty : Regex.Match(theLocation, @"^file://([^/]+)/");
+			this.computer = locationMatch.Success ? HttpUtility.UrlDecode(locationMatch.Groups[1].Value) : null;
 			this.creationDateUtc = theCreationDateUtc;
 			this.commitFailedFiles = theCommitFailedFiles;
 			this.hasMissingNodes = theHasMissingNodes;
