@@ -275,7 +275,7 @@ namespace Selrinor
 			}
 
 			WinFileInfo dirWinFileInfo = WinFileManager.Instance.GetWinFileInfo(thePath, ref error);
-			if (dirInfo == null)
+			if (dirWinFileInfo == null)
 			{
 				return false;
 			}
