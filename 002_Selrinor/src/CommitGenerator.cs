@@ -311,6 +311,7 @@ namespace Selrinor
 							if (myerr.Code == -7) {
 								// Backup aborted by user.
 								error = myerr;
+								ret = false;
 								break;
 							} else {
 								FError ignore = null;
@@ -365,6 +366,7 @@ namespace Selrinor
 							if (myerr.Code == -7) {
 								// Backup aborted.
 								error = myerr;
+								ret = false;
 								break;
 							} else {
 								FError ignore = null;
