@@ -148,8 +148,15 @@ namespace Selrinor
         {
             int hash = 31;
             int ret = 1;
-            ret = hash * ret + dict.GetHashCode();
-            ret = hash * ret + orderedKeys.GetHashCode();
+            unchecked
+            {
+                foreach (string key in orderedKeys)
+                {
+                    object value = dict[key];
+                    ret = hash * ret + key.GetHashCode();
+                    ret = hash * ret + (value == null ? 0 : value.GetHashCode());
+                }
+            }
             return ret;
         }
     }
