@@ -315,9 +315,7 @@ namespace Selrinor
             item.ParentId = theDirectoryItem.ItemId;
             item.Name = theName;
             item.IsDirectory = false;
-            // FileSize is the length of the whole stream, not of the uploaded slice, so the two
-            // differ when offset or length do not cover the whole stream.
-            item.FileSize = (ulong)stream.Length;
+            item.FileSize = (ulong)length;
             item.UtcFileLastModified = DateTime.UtcNow;
             if (md5 != null) {
                 item.Checksum = "md5:" + md5;

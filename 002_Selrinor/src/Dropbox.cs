@@ -193,7 +193,7 @@ namespace Selrinor
                 return new Item() {
                     Name = theName,
                     IsDirectory = false,
-                    FileSize = (ulong)stream.Length,
+                    FileSize = (ulong)length,
                     UtcFileLastModified = DateTime.UtcNow,
                     Checksum = "dropbox:" + dropboxContentHash
                 };

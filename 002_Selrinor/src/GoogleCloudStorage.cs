@@ -230,8 +230,7 @@ namespace Selrinor
 					item.Name = Strings.GetLastPathComponent(tree["name"].Value<string>());
 					item.IsDirectory = false;
 					item.UtcFileLastModified = DateTime.UtcNow;
-					// FileSize is the full stream length, not the length uploaded.
-					item.FileSize = (ulong)stream.Length;
+					item.FileSize = (ulong)length;
 					
 					try {
 						string hex = Strings.HexStringWithBytes(Convert.FromBase64String(tree.Value<string>("md5Hash")));

@@ -263,8 +263,7 @@ namespace Selrinor
 						NEW_ITEM.Name = theName;
 						NEW_ITEM.IsDirectory = false;
 						NEW_ITEM.UtcFileLastModified = DateTime.UtcNow;
-						// The size is taken from the whole stream, not from length.
-						NEW_ITEM.FileSize = (ulong)stream.Length;
+						NEW_ITEM.FileSize = (ulong)length;
 						// Hash
 						try {
 							// sha1Hash is checked first. If it is missing, the lookup throws and

@@ -312,8 +312,7 @@ namespace Selrinor {
 				Item item = new Item();
 				item.Name = Strings.GetLastPathComponent(theFullPath);
 				item.IsDirectory = false;
-				// The recorded size is the whole stream's length, not the length argument.
-				item.FileSize = (ulong)stream.Length;
+				item.FileSize = (ulong)length;
 				item.UtcFileLastModified = DateTime.UtcNow;
 				item.Checksum = "md5:" + md5b64;
 				return item;

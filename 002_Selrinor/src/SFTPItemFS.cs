@@ -291,9 +291,7 @@ namespace Selrinor
             // The modification time is the local UTC clock after upload, not a time read back from
             // the server.
             item.UtcFileLastModified = DateTime.UtcNow;
-            // FileSize is the whole stream length, not the length argument, while the checksum
-            // covers only offset..offset+length.
-            item.FileSize = (ulong)stream.Length;
+            item.FileSize = (ulong)length;
             item.Checksum = "md5:" + Strings.HexStringWithBytes(MD5Hash.ComputeHash(stream, offset, length));
             return item;
         }
