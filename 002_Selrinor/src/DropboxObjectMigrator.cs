@@ -119,8 +119,8 @@ namespace Selrinor
                     if (!MigrateObject(this.objectsDir, item.Name, ref error))
                     {
                         ret = false;
-                        // After the first failed move, the loop stops. The version file is still
-                        // written below, so later runs treat the migration as done.
+                        // After the first failed move, the loop stops. The version file is then
+                        // not written below, so later runs retry the migration.
                         break;
                     }
                 }
@@ -131,7 +131,7 @@ namespace Selrinor
             }
 
             // Write the objectsversion.json.
-            if (!StoreObjectsVersion(ref error))
+            if (ret && !StoreObjectsVersion(ref error))
             {
                 return false;
             }
