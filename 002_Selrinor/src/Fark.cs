@@ -96,11 +96,12 @@ namespace Selrinor {
                             if(error.Code == -2) {
                                 error = new FError(GetErrorDomain(), -2, "head blob key not found for bucket " + theBucketUUID);
                             }
+                            return null;
                         }
+                    } else {
+                        // Reached after any failure of the first read other than not-found.
+                        return null;
                     }
-                    // Reached after any failure, including a second read that succeeded: the
-                    // method only returns a key when the very first read worked.
-                    return null;
                 }
                 string sha1 = Encoding.UTF8.GetString(md.ToArray());
                 bool stretchEncryptionKey = false;
