@@ -135,9 +135,9 @@ namespace Selrinor {
             return GetDelegate(thePath).CreateFileInputStream(thePath, ref err);
         }
         public FileStream CreateFileOutputStream(string thePath, bool append, ref FError err) {
-            // OpenOrCreate does not truncate. Writing fewer bytes into an existing longer file
-            // leaves its old tail in place.
-            FileMode fileMode = append ? FileMode.Append : FileMode.OpenOrCreate;
+            // Create truncates an existing file, so writing fewer bytes into an existing longer
+            // file leaves no old tail in place.
+            FileMode fileMode = append ? FileMode.Append : FileMode.Create;
             return GetDelegate(thePath).OpenFile(thePath, fileMode, ref err);
         }
         public bool TouchFile(String thePath, ref FError err) {
