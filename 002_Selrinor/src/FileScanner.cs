@@ -304,6 +304,7 @@ namespace Selrinor
                 {
                     ((FileScannerDelegate)fileScannerDelegate.Target).FileScannerDelegateAddToLog("Failed to execute  " + thePath + " " + theArgs + ": " + e.Message + "\n");
                 }
+                error = new FError(GetErrorDomain(), -1, "error executing script " + thePath + ": " + e.Message);
                 return false;
             }
         }
