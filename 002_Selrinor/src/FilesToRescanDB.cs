@@ -22,9 +22,16 @@ namespace Selrinor
             this.dbPath = UserLibrary.GetArqUserLibraryPath() + "/Cache/" + theTargetUUID + "/" + theName + "_files_to_rescan.db";
             if (FileManager.SharedFileManager.ItemExistsAtPath(this.dbPath))
             {
-                // The handle made here is not opened with Open, unlike the ones made in the count
+                // The handle made here is opened with Open, like the ones made in the count
                 // and add methods.
                 this.db = new HSDatabase(this.dbPath);
+                FError error = null;
+                if (!this.db.Open(ref error))
+                {
+                    log.Error("open db: " + (error != null ? error.Description : this.dbPath));
+                    this.db.Dispose();
+                    this.db = null;
+                }
             }
         }
 
@@ -159,6 +166,7 @@ namespace Selrinor
                 // process is assumed to already have it.
                 if (!this.db.ExecuteUpdate("CREATE TABLE IF NOT EXISTS paths (path TEXT NOT NULL PRIMARY KEY, date_added REAL NOT NULL)"))
                 {
+                    error = new FError(ItemsDB.GetErrorDomain(), db.LastErrorCode, "create table paths: " + db.LastErrorMessage);
                     this.db.Dispose();
                     this.db = null;
                     return false;
