@@ -25,8 +25,8 @@ namespace Selrinor {
         }
 
         /// <summary>
-        /// Returns null unless the content type starts with application/json. If the JSON has no
-        /// "error" object, the code below throws rather than returning null.
+        /// Returns null unless the content type starts with application/json. If the JSON cannot be
+        /// parsed or has no "error" object, it also returns null.
         /// </summary>
         private FError GCSError(String theAction, byte[] theData, String theContentType, int theHTTPStatusCode) {
             if (theContentType != null
@@ -35,9 +35,19 @@ namespace Selrinor {
                 string json = Encoding.UTF8.GetString(theData);
                 log.Debug("google cloud storage response json: " + json);
 
-                JToken errorToken = JObject.Parse(json)["error"];
-                string message = errorToken.Value<string>("message");
-                int code = errorToken.Value<int>("code");
+                string message;
+                int code;
+                try {
+                    JToken errorToken = JObject.Parse(json)["error"];
+                    if (errorToken == null) {
+                        return null;
+                    }
+                    message = errorToken.Value<string>("message");
+                    code = errorToken.Value<int>("code");
+                } catch (Exception e) {
+                    log.Debug("could not read google cloud storage error json", e);
+                    return null;
+                }
 
                 // Translate code to ENOPERM or ENOENT where appropriate so FenneDor will recognize it.
                 if (theHTTPStatusCode == 403) {

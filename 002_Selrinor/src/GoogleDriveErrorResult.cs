@@ -35,12 +35,18 @@ namespace Selrinor
 
         private FError GoogleDriveError(string theAction, byte[] theData, string theContentType, int theHTTPStatusCode) {
             FError error = null;
-            // Only JSON bodies are parsed; a JSON content type with a malformed body makes
-            // JObject.Parse throw out of the constructor.
+            // Only JSON bodies are parsed; a JSON content type with a malformed body falls back
+            // to the HTTP status like a non-JSON reply.
             if (theContentType != null && theContentType.StartsWith("application/json")) {
                 string jsonResponse = Encoding.UTF8.GetString(theData);
                 log.Debug("google drive response json: " + jsonResponse);
-                JObject obj = JObject.Parse(jsonResponse);
+                JObject obj;
+                try {
+                    obj = JObject.Parse(jsonResponse);
+                } catch (Exception e) {
+                    log.Debug("could not read google drive error json", e);
+                    return null;
+                }
                 // If no usable "error" member exists, the whole JSON text becomes the description.
                 string description = jsonResponse;
                 int errorCode = -1;

@@ -40,7 +40,13 @@ namespace Selrinor
 			if (theContentType != null && theContentType.StartsWith ("application/json")) {
 				string responseString = Encoding.UTF8.GetString(theData);
 				log.Debug ("MSGraph response json: " + responseString);
-				JObject responseObj = JObject.Parse (responseString);
+				JObject responseObj;
+				try {
+					responseObj = JObject.Parse (responseString);
+				} catch (Exception e) {
+					log.Debug ("could not read MSGraph error json", e);
+					return null;
+				}
 				int errorCode = theHTTPStatusCode;
 				JToken error = responseObj ["error"];
 				if (error != null && error is JObject) {
