@@ -63,7 +63,7 @@ namespace Selrinor {
                 
                 // Each part is escaped separately, so a bucket named "a b" becomes "a%20b" and a
                 // "/" in a name cannot add a path segment.
-                Uri endpoint = new Uri("googlecloudstorage://" + Uri.EscapeDataString(theTarget.Endpoint.UserInfo) + "@www.googleapis.com/" + Uri.EscapeDataString(projectId) + "/" + Uri.EscapeDataString(bucketName));
+                Uri endpoint = new Uri("googlecloudstorage://" + Uri.EscapeDataString(Uri.UnescapeDataString(theTarget.Endpoint.UserInfo)) + "@www.googleapis.com/" + Uri.EscapeDataString(projectId) + "/" + Uri.EscapeDataString(bucketName));
                 
                 Target expandedTarget = new Target(targetUUID, endpoint, theTarget.TargetSchedule, theTarget.AWSRequestSignatureVersion);
                 expandedTargets.Add(expandedTarget);
