@@ -115,7 +115,7 @@ namespace Selrinor {
                             if (!myError.IsTransientError()) {
                                 log.Error("error getting S3 pack index " + s3Path + ": " + myError);
                                 error = myError;
-                                break;
+                                return false;
                             } else {
                                 log.Warn("network error making pack index " + s3Path + " local (retrying): " + myError);
                                 // A leftover partial file is removed before retrying, so a later
@@ -127,7 +127,9 @@ namespace Selrinor {
                                 continue;
                             }
                         }
-                        SavePackIndex(stream, 0, stream.Length, ref error);
+                        if (!SavePackIndex(stream, 0, stream.Length, ref error)) {
+                            return false;
+                        }
                         break;
                     }
                 }
