@@ -107,7 +107,11 @@ namespace Selrinor {
                         BlobKey dataBlobKey = node.DataBlobKeys[dataBlobKeyIndex];
                         log.Debug("requesting data blob " + (dataBlobKeyIndex+1) + " of " + node.DataBlobKeys.Count + " for " + path);
                         if (!theRestorer.RequestBlobKey (dataBlobKey, ref error)) {
-                            return null;
+                            if (error.Code == -2){
+                                log.Debug ("object not found for " + path);
+                            } else {
+                                return null;
+                            }
                         }
                         // With 3 blobs, index 1 queues index 2, and index 2 queues nothing.
                         if (node.DataBlobKeys.Count > dataBlobKeyIndex + 1) {
