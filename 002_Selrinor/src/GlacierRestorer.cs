@@ -605,6 +605,17 @@ namespace Selrinor {
 	                error = new FError(GetErrorDomain(), NSErrorCode.Generic, "node can't be null");
 	                return false;
 	            }
+	            if (node.IsTree) {
+	                var nodeTree = repo.GetTree(node.TreeBlobKey, ref error);
+	                if (nodeTree == null) {
+	                    return false;
+	                }
+	                if (!FindNeededGlacierPacksForTree(nodeTree, paramSet.DestinationPath, ref error)) {
+	                    return false;
+	                }
+	            } else if (!FindNeededGlacierPacksForNode(node, paramSet.DestinationPath, ref error)) {
+	                return false;
+	            }
 	        } else {
 	            if (!FindNeededGlacierPacksForTree(rootTree, paramSet.DestinationPath, ref error)) {
 	                return false;
