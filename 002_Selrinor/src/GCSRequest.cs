@@ -150,8 +150,8 @@ namespace Selrinor
 					} // else retry
 				}
 				
-				// give up after MAX_RETRIES Google Cloud Storage errors
-				if (error.Domain.Equals(GoogleCloudStorage.GetErrorDomain())) {
+				// give up after MAX_RETRIES Google Cloud Storage or short-body (-35) errors
+				if (error.Domain.Equals(GoogleCloudStorage.GetErrorDomain()) || isUnexpectedS3EOF) {
 					retryCount++;
 				}
 				if (retryCount > MAX_RETRIES) {

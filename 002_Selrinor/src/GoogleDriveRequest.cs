@@ -46,10 +46,10 @@ namespace Selrinor
 			using ( MemoryStream request = new MemoryStream( Encoding.UTF8.GetBytes( body ) ) ) {
 				using ( MemoryStream response = new MemoryStream() ) {
 					if ( conn.ExecuteRequest( request, 0, request.Length, response, null, ref error ) ) {
-						// The body is parsed as JSON before the status is checked, so a non-JSON
-						// reply throws here instead of producing an FError.
-						JToken json = JToken.Parse( Encoding.UTF8.GetString( response.ToArray() ) );
+						// The body is parsed as JSON only after a 200 status, so a non-JSON
+						// error reply produces an FError.
 						if ( conn.ResponseCode == 200 ) {
+							JToken json = JToken.Parse( Encoding.UTF8.GetString( response.ToArray() ) );
 							theAccessToken = json[ "access_token" ].Value<string>();			
 							theRefreshToken = json[ "refresh_token" ].Value<string>();				
 
@@ -75,7 +75,7 @@ namespace Selrinor
 		private const double RETRY_SLEEP_GROWTH_FACTOR = 2;
 		private const double MAX_RETRY_SLEEP = 16;
 		/// <summary>
-		/// Only errors in the Google Drive domain count toward this limit, so the seventh such
+		/// Only errors in the Google Drive domain and short-body (-35) errors count toward this limit, so the seventh such
 		/// retry gives up.
 		/// </summary>
 		private const int MAX_RETRIES = 6;
@@ -195,9 +195,9 @@ namespace Selrinor
 					}
 				}
 				
-				// Retries for errors outside the Google Drive domain, such as -35 from
-				// HTTPConnection, are not counted, so they are not bounded by MAX_RETRIES.
-				if ( error.Domain.Equals( GoogleDrive.GetErrorDomain() ) ) {
+				// Retries for errors outside the Google Drive domain are not counted, except
+				// -35 from HTTPConnection, which is bounded by MAX_RETRIES.
+				if ( error.Domain.Equals( GoogleDrive.GetErrorDomain() ) || isBadContentLengthError ) {
 					numberOfRetries++;
 				}
 				// transient error and retry is requested	

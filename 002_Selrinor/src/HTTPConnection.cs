@@ -441,7 +441,7 @@ namespace Selrinor
 					else if ( totalTransferred < totalToTransfer ) {
 						log.Error( "Incomplete HTTP response: expected " + totalToTransfer + " bytes; received " + totalTransferred + " bytes" );
 						// Code -35 marks a short body. GoogleDriveRequest retries it at once,
-						// without counting it against MAX_RETRIES.
+						// counting it against MAX_RETRIES.
 						error = new FError( GetErrorDomain(), -35, "expected " + totalToTransfer + " bytes but received " + totalTransferred + " bytes" );
 						ret = false;
 					}
