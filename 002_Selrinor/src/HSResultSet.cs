@@ -126,12 +126,15 @@ namespace Selrinor
         }
         
         /// <summary>
-        /// Accepts only DBNull, a boxed int or a boxed bool. A boxed Int64 throws.
+        /// Accepts only DBNull, a boxed int, a boxed Int64 or a boxed bool.
         /// </summary>
         private bool BoolValue (object value)
         {
             if (value is DBNull) {
                 return false;
+            }
+            if (value is Int64) {
+                return ((Int64)value != 0);
             }
             if (value is int) {
                 int i = (int)value;
