@@ -438,7 +438,7 @@ namespace Selrinor
 					if ( totalTransferred > totalToTransfer ) {
 						log.Warn( "got more bytes than expected from " + uri + ": expected " + totalToTransfer + ", got " + totalTransferred );
 					}
-					else if ( totalTransferred < totalToTransfer ) {
+					else if ( ret && totalTransferred < totalToTransfer ) {
 						log.Error( "Incomplete HTTP response: expected " + totalToTransfer + " bytes; received " + totalTransferred + " bytes" );
 						// Code -35 marks a short body. GoogleDriveRequest retries it at once,
 						// counting it against MAX_RETRIES.
