@@ -230,6 +230,14 @@ namespace Selrinor
 						// Every chunk except the last must be exactly UPLOAD_SESSION_CHUNK_SIZE
 						// (640 KiB). A 1,500,000-byte file goes up as 655360 + 655360 + 189280
 						// bytes.
+						// An empty file has no chunks to send, so its content is written with one
+						// simple PUT whose reply is the finished item.
+						if (length == 0) {
+							MSGraphRequest emptyRequest = new MSGraphRequest("PUT", "https://graph.microsoft.com/v1.0", (isSharePoint ? "" : "/me") + "/drive/root:" + theFullPath + ":/content", null, refreshToken);
+							if (!emptyRequest.Execute(stream, offset, 0, chunkResponseBodyStream, theDTD, theTCD, ref error)) {
+								return null;
+							}
+						}
 						for (long chunkOffset = 0; chunkOffset < length; chunkOffset += UPLOAD_SESSION_CHUNK_SIZE) {
 							long chunkLen = length - chunkOffset;
 							if (chunkLen > UPLOAD_SESSION_CHUNK_SIZE) {
