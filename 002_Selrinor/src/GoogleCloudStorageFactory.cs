@@ -21,22 +21,26 @@ namespace Selrinor {
 
         /// <summary>
         /// Returns null when no access token is cached for this refresh token. This and the setter
-        /// below take no lock, unlike the folder-id methods.
+        /// below take the lock, like the folder-id methods.
         /// </summary>
         public String GetGoogleCloudStorageAccessTokenForRefreshToken(String theRefreshToken) {
-            if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
-                return accessTokensByRefreshToken[theRefreshToken];
+            lock (this) {
+                if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
+                    return accessTokensByRefreshToken[theRefreshToken];
+                }
+                return null;
             }
-            return null;
         }
         public void GoogleCloudStorageDidChangeAccessTokenForRefreshToken(String theAccessToken, String theRefreshToken) {
-            // A null access token drops the cached entry instead of storing null.
-            if (theAccessToken == null) {
-                if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
-                    accessTokensByRefreshToken.Remove(theRefreshToken);
+            lock (this) {
+                // A null access token drops the cached entry instead of storing null.
+                if (theAccessToken == null) {
+                    if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
+                        accessTokensByRefreshToken.Remove(theRefreshToken);
+                    }
+                } else {
+                    accessTokensByRefreshToken[theRefreshToken] = theAccessToken;
                 }
-            } else {
-                accessTokensByRefreshToken[theRefreshToken] = theAccessToken;
             }
         }
 

@@ -20,22 +20,26 @@ namespace Selrinor
 		}
 
 		/// <summary>
-		/// The access token maps are read and written without the lock that guards the folder id
+		/// The access token maps are read and written under the same lock that guards the folder id
 		/// maps.
 		/// </summary>
 		public string GetMSGraphAccessTokenForRefreshToken(string theRefreshToken) {
-			if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
-				return accessTokensByRefreshToken[theRefreshToken];
+			lock (this) {
+				if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
+					return accessTokensByRefreshToken[theRefreshToken];
+				}
+				return null;
 			}
-			return null;
 		}
 		public void MSGraphDidChangeAccessTokenForRefreshToken(string theAccessToken, string theRefreshToken) {
-			if (theAccessToken == null) {
-				if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
-					accessTokensByRefreshToken.Remove (theRefreshToken);
+			lock (this) {
+				if (theAccessToken == null) {
+					if (accessTokensByRefreshToken.ContainsKey(theRefreshToken)) {
+						accessTokensByRefreshToken.Remove (theRefreshToken);
+					}
+				} else {
+					accessTokensByRefreshToken[theRefreshToken] = theAccessToken;
 				}
-			} else {
-				accessTokensByRefreshToken[theRefreshToken] = theAccessToken;
 			}
 		}
 
