@@ -280,11 +280,11 @@ namespace Selrinor {
 
         /// <summary>
         /// The stored ctime is truncated to whole seconds the same way, then compared with the
-        /// Stat's LastWriteTimeUtc.
+        /// Stat's CreationTimeUtc.
         /// </summary>
         public bool CtimeMatchesStat(Stat info) {
             long my_ctime = (long)(this.Ctime_sec + this.Ctime_nsec / 1000000000.0);
-            long their_ctime = (long)Dates.TimeIntervalSince1970(info.LastWriteTimeUtc);
+            long their_ctime = (long)Dates.TimeIntervalSince1970(info.CreationTimeUtc);
             return their_ctime == my_ctime;
         }
 
