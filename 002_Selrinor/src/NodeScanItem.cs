@@ -40,11 +40,11 @@ namespace Selrinor {
             Node node = this.GetUpdatedNode(theFSD, theFTR, ref err);
             if (node == null) {
                 // Code -34 turns this entry into a tree scan queued ahead of the remaining items,
-                // reusing the old tree key when the old node was a tree. oldNode is dereferenced
-                // here, so this branch expects a non-null oldNode.
+                // reusing the old tree key when the old node was a tree. A missing oldNode
+                // queues the tree scan without an old tree key.
                 if (err.Code == -34) {
                     BlobKey oldTreeBlobKey = null;
-                    if (oldNode.IsTree) {
+                    if (oldNode != null && oldNode.IsTree) {
                         oldTreeBlobKey = oldNode.TreeBlobKey;
                     }
                     TreeScanItem treeItem = new TreeScanItem(this.bucketFileScanner, this.path, oldTreeBlobKey, this.parentMutableTree, false);
