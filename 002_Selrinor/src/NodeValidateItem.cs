@@ -163,6 +163,11 @@ namespace Selrinor {
                                 break;
                             }
                             log.Debug("got next chunk: " + compressedMS.Length + " bytes");
+                            if (i >= this.node.DataBlobKeys.Count) {
+                                error = new FError(GetErrorDomain(), -36, "blob key #" + i + " for " + this.path + " doesn't match");
+                                ret = false;
+                                break;
+                            }
                             BlobKey theBlobKey = null;
                             // Version 1 keys are computed over compressed then encrypted bytes
                             // using each stored key's compression type. Version 2 keys are
