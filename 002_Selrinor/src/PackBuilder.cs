@@ -156,12 +156,14 @@ namespace Selrinor
 					// New data is always appended at the end, so the offsets of earlier entries
 					// stay valid.
 					buffer.Position = buffer.Length;
-					// The entry is recorded before the copy, so a failed copy leaves the entry in
-					// place with a partial or missing tail.
-					entriesBySHA1[theSHA1] = new PackBuilderEntry(buffer.Position, length);
+					// The entry is recorded only after the copy succeeds, and a failed copy's
+					// partial tail is trimmed from the buffer.
+					long entryOffset = buffer.Position;
 					if (!Streams.CopyFromStreamToStream(stream, offset, length, buffer, ref error)) {
+						buffer.SetLength(entryOffset);
 						return false;
 					}
+					entriesBySHA1[theSHA1] = new PackBuilderEntry(entryOffset, length);
 					modified = true;
 				}
 			}
