@@ -159,9 +159,9 @@ namespace Selrinor
 					error = new FError(SqliteConstants.ErrorDomain, hsdb.LastErrorCode, "db select from packs: " + hsdb.LastErrorMessage);
 					return false;
 				}
-				// This reads column 0, pack_sha1, of the current row without first calling Next on
-				// the result set.
-				contains = rs.GetBoolForColumnIndex(0);
+				// This calls Next on the result set, which finds a row only when the pack is
+				// present.
+				contains = rs.Next();
 			}
 			return true;
 		}
