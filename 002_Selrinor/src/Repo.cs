@@ -502,7 +502,7 @@ namespace Selrinor
                     }
 
                     // Translate "abort-requested" into a target conn delegate should abort request.
-                    if (targetConnectionDelegate != null && !(targetConnectionDelegate.Target as TargetConnectionDelegate).TargetConnectionShouldRetryOnTransientError(ref error))
+                    if (targetConnectionDelegate != null && targetConnectionDelegate.Target is TargetConnectionDelegate tcd && !tcd.TargetConnectionShouldRetryOnTransientError(ref error))
                     {
                         error = new FError(GetErrorDomain(), (int)RepoErrorCode.RepoAbortRequested, "abort requested");
                         ret = false;
@@ -1507,6 +1507,7 @@ namespace Selrinor
                         // master IV and data IV should give bytes identical to the stored object
                         // when the content matches. This is what makes a whole-object MD5
                         // comparison meaningful; a fresh random IV would make every check fail.
+                        theEncryptedBuffer.SetLength(0);
                         if (!encryptor.WriteV2EncryptedObjectFromDataIntoBuffer(theCompressedBuffer, offset, length, masterIV, encryptedObjectIV, theEncryptedBuffer, ref error))
                         {
                             return false;
@@ -1570,6 +1571,7 @@ namespace Selrinor
                         // With the stored IVs reused, theEncryptedBuffer should match the stored
                         // object byte for byte, so its hash can be compared with the checksum the
                         // storage reports.
+                        theEncryptedBuffer.SetLength(0);
                         if (!encryptor.WriteV2EncryptedObjectFromDataIntoBuffer(theCompressedBuffer, offset, length, masterIV, encryptedObjectIV, theEncryptedBuffer, ref error))
                         {
                             return false;
