@@ -564,6 +564,7 @@ namespace Selrinor
 			else
 			{
 				log.Info("skipped restoring " + path);
+				dataBlobKeyIndex = node.DataBlobKeys.Count;
 			}
 
 			return true;
