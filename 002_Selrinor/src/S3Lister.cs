@@ -151,6 +151,7 @@ namespace Selrinor
                     foreach (object obj2 in document.SelectNodes("//a:ListBucketResult/a:CommonPrefixes/a:Prefix", nsmgr))
                     {
                         string name = ((XmlNode) obj2).InnerText;
+                        marker = "/" + this.s3BucketName + "/" + name;
                         // Drops the trailing delimiter before taking the last component, e.g.
                         // "a/b/c/" becomes "c". This assumes a one-character delimiter.
                         name = name.Substring(0, name.Length - 1);
@@ -167,9 +168,13 @@ namespace Selrinor
                     foreach (XmlNode node in list3)
                     {
                         string str4 = node["Key"].InnerText;
-                        // Ends up as the last key on the page, which becomes the marker for the
-                        // next request.
-                        marker = "/" + this.s3BucketName + "/" + str4;
+                        // Ends up as the greatest key or prefix on the page, which becomes the
+                        // marker for the next request.
+                        string keyMarker = "/" + this.s3BucketName + "/" + str4;
+                        if (marker == null || string.CompareOrdinal(keyMarker, marker) > 0)
+                        {
+                            marker = keyMarker;
+                        }
                         string s = node["LastModified"].InnerText;
                         DateTime utcFileLastModified = DateTime.UtcNow;
                         // One unparseable date fails the whole page.
@@ -204,7 +209,7 @@ namespace Selrinor
                         list.Add(item2);
                     }
                 }
-                // A page with only CommonPrefixes leaves the previous marker in place.
+                // A page with neither keys nor CommonPrefixes leaves the previous marker in place.
                 if (marker != null)
                 {
                     this.marker = marker.Substring(1);
