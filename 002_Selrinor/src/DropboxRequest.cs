@@ -129,7 +129,7 @@ namespace Selrinor {
             connection.SetRequestDateUtc(date);
 
             if (theRequestBody != null) {
-                connection.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+                connection.SetRequestHeader("Content-Length", length.ToString());
             }
 
             foreach(string name in extraRequestHeaders.Keys) {

@@ -188,7 +188,7 @@ namespace Selrinor
             string payloadHash = null;
             if (theRequestBody != null)
             {
-                connection.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+                connection.SetRequestHeader("Content-Length", length.ToString());
                 // Hashes the whole stream when the full body is sent; otherwise it hashes only the
                 // offset/length slice, so the hash covers exactly the bytes sent.
                 if ((offset == 0L) && (length == theRequestBody.Length))
