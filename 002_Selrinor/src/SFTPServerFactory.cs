@@ -150,6 +150,7 @@ namespace Selrinor
 		private SFTPServerFactory()
 		{
 			cleanupThread = new Thread(new ThreadStart(this.CleanUpMain));
+			cleanupThread.IsBackground = true;
 			cleanupThread.Start();
 		}
 
