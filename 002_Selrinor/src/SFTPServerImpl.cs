@@ -292,6 +292,9 @@ namespace Selrinor
 								readLen = BUFSIZE;
 							}
 							int n = stream.Read(buf, 0, (int)readLen);
+							if(n <= 0){
+								break;
+							}
 							theOutBuffer.Write(buf, 0, n);
 							nRead += n;
 						}
@@ -339,7 +342,7 @@ namespace Selrinor
 			bool retval;
 			while(true){
 				try{
-					SftpFileStream sfStream = sftpClient.OpenWrite(theFullPath);
+					SftpFileStream sfStream = sftpClient.Open(theFullPath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 					using(sfStream){
 						if(!Streams.CopyFromStreamToStream(stream, offset, length, sfStream, ref error)){
 							retval = false;
@@ -450,6 +453,10 @@ namespace Selrinor
 				}catch(SshException e){
 					log.Debug("RenameFile: " + e.ToString());
 					try{
+						if(!sftpClient.Exists(theFromPath) || !sftpClient.Exists(theToPath)){
+							error = new FError(GetErrorDomain(), -1, "RenameFile(" + theFromPath + "," + theToPath + "): " + e.Message);
+							return false;
+						}
 						sftpClient.DeleteFile(theToPath);
 					}catch(SshException e2){
 						log.Debug("failed to delete existing file " + theToPath + ": " + e2.Message);
