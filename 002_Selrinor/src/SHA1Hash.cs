@@ -16,14 +16,14 @@ namespace Selrinor {
 				stream.Position = offset;
 				Int32 blockSize = 64;
 				byte[] tmp = new byte[blockSize];
-				int read = 0;
+				long read = 0;
 				for(; length - read >= blockSize; read += blockSize) {
 					if(stream.Read(tmp, 0, blockSize) < blockSize) {
 						throw new Exception("unexpected read result in SHA1Hash.ComputeHash");
 					}
 					sha.TransformBlock(tmp, 0, blockSize, tmp, 0);
 				}
-				int remain = (int)length - read;
+				int remain = (int)(length - read);
 				if(remain > 0 && stream.Read(tmp, 0, remain) < remain) {
 					throw new Exception("unexpected read result in SHA1Hash.ComputeHash final read");
 				}
