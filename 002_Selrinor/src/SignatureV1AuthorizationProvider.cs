@@ -87,7 +87,7 @@ namespace Selrinor {
 
 			// The x-amz- entries are sorted as whole "name:value" lines, so ordering is by
 			// lowercase name first.
-			amzHeaders.Sort();
+			amzHeaders.Sort(StringComparer.Ordinal);
 
 			foreach (string s in amzHeaders) {
 				sb.Append(s);

@@ -132,7 +132,7 @@ namespace Selrinor {
 				headers.Add(key.ToLower(), theConn.GetRequestHeader(key));
 			}
 			List<string> allHeaders = new List<string>(headers.Keys);
-			allHeaders.Sort();
+			allHeaders.Sort(StringComparer.Ordinal);
 			foreach (string key in allHeaders) {
 				sb.Append(key.ToLower());
 				sb.Append(":");
