@@ -49,6 +49,11 @@ namespace Selrinor {
         /// Once set, GetNextItem hands out nothing more, so the workers drain and exit.
         /// </summary>
         private bool cancelRequested = false;
+        
+        /// <summary>
+        /// Set under syncObject when a subtree's children could not be loaded.
+        /// </summary>
+        private FError loadError = null;
         #endregion
 
         public StandardRestorer(RestorerParamSet theParamSet, StandardRestorerDelegate theDelegate) {
@@ -92,6 +97,9 @@ namespace Selrinor {
                     List<StandardRestoreItem> newItems = ret.GetNextItems(ref itemError);
                     if (newItems == null) {
                         log.Error("failed to load next items for " + ret.Path + ": " + itemError);
+                        if (loadError == null) {
+                            loadError = itemError ?? new FError(GetErrorDomain(), -1, "failed to load next items for " + ret.Path);
+                        }
                     } else {
                         standardRestoreItems.InsertRange(0, newItems);
                     }
@@ -196,6 +204,12 @@ namespace Selrinor {
             for (int i = 0; i < NUM_WORKER_THREADS; i++) {
                 workerThreadSemaphore.WaitOne();
             }
+            lock (syncObject) {
+                if (loadError != null) {
+                    error = loadError;
+                    return false;
+                }
+            } // unlock
             return true;
         }
         
