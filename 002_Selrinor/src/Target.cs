@@ -318,7 +318,7 @@ namespace Selrinor
 				}
 				return null;
 			}
-			return System.Text.Encoding.Default.GetString(item.PasswordData);
+			return System.Text.Encoding.UTF8.GetString(item.PasswordData);
 		}
 
 		/// <summary>
@@ -357,7 +357,7 @@ namespace Selrinor
 			if (item == null) {
 				return null;
 			}
-			return Encoding.Default.GetString(item.PasswordData);
+			return Encoding.UTF8.GetString(item.PasswordData);
 		}
 
 		public bool SetPassphrase(string thePassphrase, ref FError error) {
