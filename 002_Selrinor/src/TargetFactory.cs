@@ -236,13 +236,12 @@ namespace Selrinor {
                 }
                 log.Debug("got " + newSortedTargets.Count + " targets");
 
-                // Dictionary.Add throws on a duplicate key, so two files holding the same UUID
-                // would throw here, inside the watcher callback.
+                // Two files holding the same UUID map to one entry; the last one read is kept.
                 foreach (var target in sortedTargets) {
-                    oldUUIDsToTargets.Add(target.UUID, target);
+                    oldUUIDsToTargets[target.UUID] = target;
                 }
                 foreach (var target in newSortedTargets) {
-                    newUUIDsToTargets.Add(target.UUID, target);
+                    newUUIDsToTargets[target.UUID] = target;
                 }
                 sortedTargets.Clear();
                 sortedTargets.AddRange(newSortedTargets);
