@@ -216,14 +216,15 @@ namespace Selrinor {
 
         /// <summary>
         /// Sums sizes of referenced items anywhere under theDirectory, subdirectories included,
-        /// because the pattern is a prefix. For example, "/a" becomes "/a/%", which matches rows in
+        /// because the match is on the prefix. For example, "/a" becomes "/a/", which matches rows in
         /// "/a/" and "/a/b/".
         /// </summary>
         public bool GetTotalSizeOfReferencedFilesInDirectory(string theDirectory, ref ulong outSize, ref FError error) {
-            string query = "SELECT SUM(file_size) FROM items WHERE refcount > 0 AND slashed_directory LIKE ?";
+            string query = "SELECT SUM(file_size) FROM items WHERE refcount > 0 AND substr(slashed_directory, 1, length(?)) = ?";
             List<object> qargs = new List<object>();
             string slashedPath = Strings.GetStringByAppendingTrailingSlash(theDirectory);
-            qargs.Add(slashedPath + "%");
+            qargs.Add(slashedPath);
+            qargs.Add(slashedPath);
             using (HSResultSet rs = this.db.ExecuteQuery(query, qargs)) {
                 if (rs == null) {
                     error = new FError(SqliteConstants.ErrorDomain, this.db.LastErrorCode, "db select sum(file_size): " + this.db.LastErrorMessage);
@@ -569,8 +570,10 @@ namespace Selrinor {
         /// </summary>
         public List<string> GetPathsOfUnreferencedFilesInDirectory(string dir, ref FError error) {
             List<object> qargs = new List<object>();
-            qargs.Add(Strings.GetStringByAppendingTrailingSlash(dir) + "%");
-            using (HSResultSet rs = this.db.ExecuteQuery("SELECT path FROM items WHERE refcount = 0 AND is_directory = 0 AND slashed_directory LIKE ?", qargs)) {
+            string slashedDir = Strings.GetStringByAppendingTrailingSlash(dir);
+            qargs.Add(slashedDir);
+            qargs.Add(slashedDir);
+            using (HSResultSet rs = this.db.ExecuteQuery("SELECT path FROM items WHERE refcount = 0 AND is_directory = 0 AND substr(slashed_directory, 1, length(?)) = ?", qargs)) {
                 
                 if (rs == null) {
                     error = new FError(SqliteConstants.ErrorDomain, this.db.LastErrorCode, "db select paths: " + this.db.LastErrorMessage);
