@@ -151,11 +151,10 @@ namespace Selrinor {
             return true;
         }
         /// <summary>
-        /// Inherits reference hashing, so two trees that are Equals can still hash differently;
-        /// avoid using trees as dictionary keys.
+        /// Uses only the version and the child count, so two trees that are Equals hash the same.
         /// </summary>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return (int)_version + _childNodesByName.Count;
         }
 
         private Tree() {}

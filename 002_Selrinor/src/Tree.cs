@@ -342,7 +342,7 @@ namespace Selrinor {
                 );
         }
         public override int GetHashCode() {
-            return treeVersion + nodes.GetHashCode();
+            return treeVersion + nodes.Count;
         }
 
         /// <summary>
