@@ -180,6 +180,7 @@ namespace Selrinor
 				log.Debug("exception in UNCFileManagerImpl.DoListDirectory: " + e.Message + "; " + e.StackTrace);
 				int code = System.Runtime.InteropServices.Marshal.GetHRForException(e);
 				error = new FError(global::Selrinor.FileManager.GetErrorDomain(), code, e.Message);
+				return null;
 			}
 			return ret;
 		}
