@@ -164,11 +164,12 @@ namespace Selrinor
         {
             FError error1 = null;
             FError error2 = null;
-            // Even when already validating, the semaphore is still released below; the
-            // SemaphoreFullException handler absorbs the extra release.
+            // When already validating, the running validation absorbs the request and the
+            // semaphore is not released.
             if (validating)
             {
                 log.Debug("already validating");
+                return;
             }
             else
             {
@@ -179,7 +180,7 @@ namespace Selrinor
                     // "No folders configured".
                     if (!AppConfig.Shared.GetComputerUUIDForTargetUUID(theTarget.UUID, ref computerUUID, ref error1))
                     {
-                        backupFSD.FileScannerErrorWasAdded(error1, null, ref error2);
+                        log.Error("failed to get computer UUID for target: " + error1.Description);
                     }
                 }
                 nextTarget = theTarget;
