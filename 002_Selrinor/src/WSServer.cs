@@ -421,6 +421,7 @@ namespace Selrinor
             AppConfig.Shared.RemoveListener(this);
             RestoreJobFactory.SharedFactory.RemoveListener(this);
             TargetFactory.SharedTargetFactory.RemoveListener(this);
+            NetworkVolumeFactory.SharedNetworkVolumeFactory.RemoveListener(this);
             agentAppController.RemoveWSServer(this);
         }
         #endregion
