@@ -48,11 +48,21 @@ namespace Selrinor
                                 currentString = "";
                                 if (r.Name.Equals("dict"))
                                 {
-                                    objects.Add(new DictNode());
+                                    if (r.IsEmptyElement)
+                                    {
+                                        if (objects.Count == 0) return new DictNode();
+                                        pln = new DictNode();
+                                    }
+                                    else objects.Add(new DictNode());
                                 }
                                 else if (r.Name.Equals("array"))
                                 {
-                                    objects.Add(new ArrayNode());
+                                    if (r.IsEmptyElement) pln = new ArrayNode();
+                                    else objects.Add(new ArrayNode());
+                                }
+                                else if (r.Name.Equals("string") && r.IsEmptyElement)
+                                {
+                                    pln = new StringNode("");
                                 }
                                 else if (r.Name.Equals("true"))
                                 {
@@ -89,7 +99,8 @@ namespace Selrinor
                                     }
                                     else if (r.Name.Equals("real"))
                                     {
-                                        pln = new RealNode(Convert.ToDouble(currentString));
+                                        // Reals written earlier in a culture with a decimal comma read the same.
+                                        pln = new RealNode(Convert.ToDouble(currentString.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
                                     }
                                     else if (r.Name.Equals("dict"))
                                     {
