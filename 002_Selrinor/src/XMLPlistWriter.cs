@@ -1,4 +1,5 @@
 using System.Xml.Schema;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using log4net;
@@ -176,9 +177,9 @@ namespace Selrinor
         private void WriteReal(RealNode realNode, XmlElement elem, string indent)
         {
             XmlElement realElement = doc.CreateElement("real");
-            // double.ToString uses the current culture and default precision, so the decimal
-            // separator and the round-trip value depend on the machine.
-            realElement.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString()));
+            // Written with the invariant culture in round-trip format, so the decimal separator
+            // and the value do not depend on the machine.
+            realElement.AppendChild(doc.CreateTextNode(realNode.DoubleValue().ToString("R", CultureInfo.InvariantCulture)));
             AddText(elem, indent);
             elem.AppendChild(realElement);
             AddNewline(elem);
