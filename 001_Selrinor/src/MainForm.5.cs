@@ -1,9 +1,0 @@
-using System.Reflection;
-using log4net;
-
-namespace Selrinor
-{
-    public partial class MainForm : ArqForm
-    {
-    }
-}
