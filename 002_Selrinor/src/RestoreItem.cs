@@ -384,9 +384,9 @@ namespace Selrinor
                     }
 
                     bool success = true;
-                    // Mode 120000 marks a symbolic link; its decompressed data is the UTF-8 link
-                    // target, not file content.
-                    if (node.Mode == 120000)
+                    // Mode Node.S_IFLNK (120000) marks a symbolic link; its decompressed data is the
+                    // UTF-8 link target, not file content.
+                    if (node.Mode == Node.S_IFLNK)
                     {
                         try
                         {

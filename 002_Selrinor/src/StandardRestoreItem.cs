@@ -111,11 +111,11 @@ namespace Selrinor {
         }
         
         /// <summary>
-        /// The mode is compared as the decimal literal 120000, so Mode must hold that same number
-        /// for a link to take the link branch.
+        /// The mode is compared with Node.S_IFLNK, the decimal 120000, so Mode must hold that same
+        /// number for a link to take the link branch.
         /// </summary>
         private bool RestoreNode(ref FError error) {
-            if (node.Mode == 120000) {
+            if (node.Mode == Node.S_IFLNK) {
                 if (!RestoreLink(ref error)) {
                     log.Debug("failed to restore symbolic link " + path + ": " + error.Description);
                     return false;
