@@ -18,9 +18,9 @@ namespace Selrinor
             // name. Example: 1700000000 becomes "001700000000", so the path ends
             // "/backuprecords/00170/0000000.backuprecord". The fractional part of the seconds is
             // dropped by the cast.
-            string ticks = ((UInt64)Dates.TimeIntervalSince1970(theCreationDateUtc)).ToString("D12");
-            string thousands = ticks.Substring(0, 5);
-            string ones = ticks.Substring(5);
+            string seconds = ((UInt64)Dates.TimeIntervalSince1970(theCreationDateUtc)).ToString("D12");
+            string thousands = seconds.Substring(0, 5);
+            string ones = seconds.Substring(5);
             return "/" + theBackupPlanUUID + "/backupfolders/" + theBackupFolderUUID + "/backuprecords/" + thousands + "/" + ones + ".backuprecord";
         }
 

@@ -306,8 +306,8 @@ namespace Selrinor
                         wc.ShowModalDialogWithCompletionHandler(delegate (ModalResponse response) {
                             if (response == ModalResponse.OK) {
                                 string emailAddress = JObjects.StringValue(this._arqLicenseJSON, "emailAddress");
-                                bool err;
-                                bool? emailVerificationRequired = ArqAgentAPI.Shared.EmailVerificationRequiredForEmailAddress(emailAddress, out err, ref myError);
+                                bool twoFactorAuthenticationRequired;
+                                bool? emailVerificationRequired = ArqAgentAPI.Shared.EmailVerificationRequiredForEmailAddress(emailAddress, out twoFactorAuthenticationRequired, ref myError);
                                 if (emailVerificationRequired == null) {
                                     new AlertWindowController("Error", myError.Description).ShowModalDialog(this._form);
                                     this._accountPassword = null;
@@ -323,7 +323,7 @@ namespace Selrinor
                                             }
                                         });
                                     } else {
-                                        EnterArqPasswordWindowController wc1 = new EnterArqPasswordWindowController(this._form, emailAddress, err);
+                                        EnterArqPasswordWindowController wc1 = new EnterArqPasswordWindowController(this._form, emailAddress, twoFactorAuthenticationRequired);
                                         wc1.ShowModalDialogWithCompletionHandler(delegate (ModalResponse response1) {
                                             if (response1 == ModalResponse.OK) {
                                                 this._accountPassword = wc1.Password;
@@ -558,9 +558,9 @@ namespace Selrinor
 
             StorageLocation sl = this.StorageLocations[this.SelectedStorageLocationIndex];
             // Regions are shown only for a premium location with a null username (a trial not yet
-            // converted). The variable holds the opposite of its name, hence the negation.
-            bool hideRegions = sl.ProviderType.Equals(ProviderType.ARQ_PREMIUM) && sl.Username == null;
-            this.HideRegions = !hideRegions;
+            // converted).
+            bool showRegions = sl.ProviderType.Equals(ProviderType.ARQ_PREMIUM) && sl.Username == null;
+            this.HideRegions = !showRegions;
         }
     }
 }

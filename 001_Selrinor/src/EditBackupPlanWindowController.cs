@@ -1942,12 +1942,12 @@ namespace Selrinor
         /// ImportFromFile reads. The file is written atomically into its own parent directory.
         /// </summary>
         bool ExportToFile(string thePath, ref FError error) {
-            Dictionary<string, object> filterDictionariesBySha1 = new Dictionary<string, object>();
+            Dictionary<string, object> backupFolderPlansByUUID = new Dictionary<string, object>();
             foreach (BackupFolderPlan bfp in _sortedBFPArray.SortedBackupFolderPlans()) {
-                filterDictionariesBySha1[bfp.BackupFolderUUID] = bfp.ToJSON();
+                backupFolderPlansByUUID[bfp.BackupFolderUUID] = bfp.ToJSON();
             }
 
-            byte[] outData = JSONSerialization.DataWithObject(filterDictionariesBySha1, ref error);
+            byte[] outData = JSONSerialization.DataWithObject(backupFolderPlansByUUID, ref error);
             if (outData == null) {
                 return false;
             }

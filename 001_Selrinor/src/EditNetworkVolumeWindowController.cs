@@ -23,13 +23,13 @@ namespace Selrinor
 			_parentForm = theParentForm;
 			this.UNCPath = (theNetworkVolumeJSON["uncPath"] as string).Replace('/', '\\');
 			this.Domain = Dictionaries.GetStringValue(theNetworkVolumeJSON, "domain", "");
-			string junkDomain = "";
+			string domain = "";
 			string username = Dictionaries.GetStringValue(theNetworkVolumeJSON, "username", "");
 			if (username.Contains("\\")) {
-				junkDomain = username.Substring(0, username.IndexOf('\\'));
+				domain = username.Substring(0, username.IndexOf('\\'));
 				username = username.Substring(username.IndexOf('\\') + 1);
 			}
-			this.Domain = junkDomain;
+			this.Domain = domain;
 			this.Username = username;
 			this.Password = Dictionaries.GetStringValue(theNetworkVolumeJSON, "password", "");
 			_form = new EditNetworkVolumeForm(this);

@@ -49,8 +49,8 @@ namespace Selrinor
         }
         public bool PathIsRemote(ref bool isRemote, string thePath, ref FError error)
         {
-            string windowsTempPath = Strings.GetWindowsPath(thePath, ref error);
-            if (windowsTempPath == null)
+            string windowsPath = Strings.GetWindowsPath(thePath, ref error);
+            if (windowsPath == null)
             {
                 return false;
             }
@@ -59,9 +59,9 @@ namespace Selrinor
             {
                 // A path starting with a slash after conversion is taken as UNC and so as remote;
                 // otherwise the drive type of its root decides.
-                if (!(windowsTempPath.StartsWith("/") || windowsTempPath.StartsWith("\\")))
+                if (!(windowsPath.StartsWith("/") || windowsPath.StartsWith("\\")))
                 {
-                    DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(windowsTempPath));
+                    DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(windowsPath));
                     isRemote = (driveInfo.DriveType == DriveType.Network);
                 }
                 else

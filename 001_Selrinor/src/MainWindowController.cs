@@ -1440,15 +1440,15 @@ namespace Selrinor {
                 string emailAddress = JObjects.StringValue(_arqLicenseJSON, "emailAddress") ?? "";
 
                 FError error = null;
-                bool emailVerificationRequired;
-                // A null return means the check itself failed. emailVerificationRequired is used
+                bool twoFactorAuthenticationRequired;
+                // A null return means the check itself failed. twoFactorAuthenticationRequired is used
                 // only after a non-null return.
-                if (ArqAgentAPI.Shared.EmailVerificationRequiredForEmailAddress(emailAddress, out emailVerificationRequired, ref error) == null) {
+                if (ArqAgentAPI.Shared.EmailVerificationRequiredForEmailAddress(emailAddress, out twoFactorAuthenticationRequired, ref error) == null) {
                     ShowErrorSheetWithMessageTextAndInformativeText("Error", error.Description);
                     return;
                 }
 
-                EnterArqPasswordWindowController wc = new EnterArqPasswordWindowController(_mainForm, emailAddress, emailVerificationRequired);
+                EnterArqPasswordWindowController wc = new EnterArqPasswordWindowController(_mainForm, emailAddress, twoFactorAuthenticationRequired);
                 wc.ShowModalDialogWithCompletionHandler(delegate (ModalResponse response) {
                     if (response == ModalResponse.OK) {
                         FError myError = null;

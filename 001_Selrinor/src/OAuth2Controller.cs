@@ -154,11 +154,11 @@ namespace Selrinor {
 			// see https://developers.google.com/accounts/docs/OAuth2InstalledApp
 			HTTPConnection theConn = new HTTPConnection(authentication.TokenUri, "POST");
 			theConn.SetRequestHeader("Content-Type", "application/x-www-form-urlencoded");
-			string theBoundary = "client_id=" + System.Web.HttpUtility.UrlEncode(authentication.ClientId) + "&client_secret=" + System.Web.HttpUtility.UrlEncode(authentication.ClientSecret) + "&code=" + System.Web.HttpUtility.UrlEncode(theCode) + "&grant_type=authorization_code&redirect_uri=" + System.Web.HttpUtility.UrlEncode(authentication.RedirectUri.ToString());
+			string formBody = "client_id=" + System.Web.HttpUtility.UrlEncode(authentication.ClientId) + "&client_secret=" + System.Web.HttpUtility.UrlEncode(authentication.ClientSecret) + "&code=" + System.Web.HttpUtility.UrlEncode(theCode) + "&grant_type=authorization_code&redirect_uri=" + System.Web.HttpUtility.UrlEncode(authentication.RedirectUri.ToString());
 			if (authentication.Scope != null) {
-				theBoundary = theBoundary + "&scope=" + System.Web.HttpUtility.UrlEncode(authentication.Scope);
+				formBody = formBody + "&scope=" + System.Web.HttpUtility.UrlEncode(authentication.Scope);
 			}
-			byte[] stringBytes = Encoding.UTF8.GetBytes(theBoundary);
+			byte[] stringBytes = Encoding.UTF8.GetBytes(formBody);
 			FError theError = null;
 			byte[] responseData = null;
 			using (MemoryStream mStream = new MemoryStream(stringBytes)) {
