@@ -170,8 +170,8 @@ public class AWSRegion {
             return USEast1;
         }
         foreach (AWSRegion r in AllRegions) {
-            foreach (string constrnt in r.S3LocationConstraints) {
-                if (constrnt.Equals(theLocation, StringComparison.InvariantCultureIgnoreCase)) {
+            foreach (string constraint in r.S3LocationConstraints) {
+                if (constraint.Equals(theLocation, StringComparison.InvariantCultureIgnoreCase)) {
                     return r;
                 }
             }

@@ -144,14 +144,14 @@ namespace Selrinor
 				this.EnableUseExistingBucket = bucketNames.Count > 0;
 				this.ExistingWasabiBucketNames = bucketNames;
 				List<string> displayNames = new List<string>();
-				List<string> regionNamess = new List<string>();
+				List<string> regionNames = new List<string>();
 				List<WasabiRegion> regions = WasabiRegion.AllRegions;
 				for (int i = 0; i < regions.Count; i++) {
 					WasabiRegion region = regions[i];
-					regionNamess.Add(region.RegionName);
+					regionNames.Add(region.RegionName);
 					displayNames.Add(region.ToString());
 				}
-				this.RegionNames = regionNamess;
+				this.RegionNames = regionNames;
 				this.RegionDisplayNames = displayNames;
 				// The default new name is the lowercased key id plus "-arq", with a numeric suffix
 				// until it is not in the list. For key "ABC" with "abc-arq" and "abc-arq-1" taken,

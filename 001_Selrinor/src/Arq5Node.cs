@@ -61,9 +61,9 @@ namespace Selrinor
                 // no other field.
                 return;
             }
-            var timeIntervalSince197 = Dates.TimeIntervalSince1970(dt.Value);
-            this.ctime_sec = (long)timeIntervalSince197;
-            this.ctime_nsec = (long)((timeIntervalSince197 - this.ctime_sec) * 1e9);
+            var ctimeIntervalSince1970 = Dates.TimeIntervalSince1970(dt.Value);
+            this.ctime_sec = (long)ctimeIntervalSince1970;
+            this.ctime_nsec = (long)((ctimeIntervalSince1970 - this.ctime_sec) * 1e9);
         }
 
         public int TreeVersion { get { return treeVersion; } }

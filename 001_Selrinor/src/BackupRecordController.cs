@@ -509,7 +509,7 @@ namespace Selrinor
             List<DisplayNode> children = new List<DisplayNode>();
             // Holds the names already added from the current tree, so names from the previous tree
             // are not added twice.
-            HashSet<String> normalized = new HashSet<string>();
+            HashSet<String> seenNames = new HashSet<string>();
             if (theDN.Node != null)
             {
                 Tree tree = ArqAgentAPI.Shared.Tree(theDN.Node.TreeBlobLoc, _backupPlanUUID, _storageLocation.DbId.Value, _encryptionPassword, ref error);
@@ -519,7 +519,7 @@ namespace Selrinor
                 }
                 foreach (String childNodeName in tree.ChildNodeNames)
                 {
-                    normalized.Add(childNodeName);
+                    seenNames.Add(childNodeName);
                     Node node = tree.ChildNodeWithName(childNodeName);
                     Node previousNode = (previousTree != null ? previousTree.ChildNodeWithName(childNodeName) : null);
                     BlobKey arq5BlobKey = null;
@@ -552,7 +552,7 @@ namespace Selrinor
                 }
                 foreach (String childNodeName in arq5Tree.ChildNodeNames)
                 {
-                    normalized.Add(childNodeName);
+                    seenNames.Add(childNodeName);
                     Arq5Node node = arq5Tree.GetChildNodeWithName(childNodeName);
                     BlobKey arq5BlobKey = null;
                     if (node.IsTree)
@@ -578,7 +578,7 @@ namespace Selrinor
             {
                 foreach (String childNodeName in previousTree.ChildNodeNames)
                 {
-                    if (!normalized.Contains(childNodeName))
+                    if (!seenNames.Contains(childNodeName))
                     {
                         DisplayNode dn = new DisplayNode(childNodeName, true, theDN.IsInitialBackupRecord, theDN.DiskIdentifier, Strings.GetStringByAppendingPathComponent(theDN.RelativePath, childNodeName), false, null, (previousTree != null ? previousTree.ChildNodeWithName(childNodeName) : null), null, null, null, null);
                         children.Add(dn);
@@ -589,7 +589,7 @@ namespace Selrinor
             {
                 foreach (String childNodeName in previousArq5Tree.ChildNodeNames)
                 {
-                    if (!normalized.Contains(childNodeName))
+                    if (!seenNames.Contains(childNodeName))
                     {
                         BlobKey arq5BlobKey = null;
                         Arq5Node arq5PreviousNode = null;

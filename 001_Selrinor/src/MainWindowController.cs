@@ -430,11 +430,11 @@ namespace Selrinor {
                         if (errorsJSON.Count > 0) {
                             string errorMessage = "";
                             foreach (JToken errorJSON in errorsJSON) {
-                                string error2 = (string)errorJSON;
+                                string errorText = (string)errorJSON;
                                 if (errorMessage.Length > 0) {
                                     errorMessage += "\r\n";
                                 }
-                                errorMessage += error2;
+                                errorMessage += errorText;
                             }
                             new AlertWindowController("Error", errorMessage).ShowModalDialog(MainForm.Shared);
                             return;

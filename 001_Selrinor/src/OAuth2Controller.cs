@@ -161,13 +161,13 @@ namespace Selrinor {
 			byte[] stringBytes = Encoding.UTF8.GetBytes(formBody);
 			FError theError = null;
 			byte[] responseData = null;
-			using (MemoryStream mStream = new MemoryStream(stringBytes)) {
-				using (MemoryStream mStream2 = new MemoryStream()) {
+			using (MemoryStream requestStream = new MemoryStream(stringBytes)) {
+				using (MemoryStream responseStream = new MemoryStream()) {
 
-					if (!theConn.ExecuteRequest(mStream, 0, mStream.Length, mStream2, null, ref theError)) {
+					if (!theConn.ExecuteRequest(requestStream, 0, requestStream.Length, responseStream, null, ref theError)) {
 						log.Error("HandleCode request failed: " + theError);
 					} else {
-						responseData = mStream2.ToArray();
+						responseData = responseStream.ToArray();
 					}
 
 					// The dialog is closed before the response is parsed, so a failure is reported

@@ -184,12 +184,12 @@ namespace Selrinor
 			//
 			// snapshotVolumesByDiskIdentifier
 			//
-			Dictionary<string, object> vbdis = new Dictionary<string, object>();
+			Dictionary<string, object> volumesByDiskIdentifier = new Dictionary<string, object>();
 			foreach (string diskIdentifier in this._snapshotVolumesByDiskIdentifier.Keys) {
 				SnapshotVolume sv = this._snapshotVolumesByDiskIdentifier[diskIdentifier];
-				vbdis.Add(diskIdentifier, sv.ToJSON());
+				volumesByDiskIdentifier.Add(diskIdentifier, sv.ToJSON());
 			}
-			ret.Add("snapshotVolumesByDiskIdentifier", vbdis);
+			ret.Add("snapshotVolumesByDiskIdentifier", volumesByDiskIdentifier);
 
 			ret.Add("creationDate", Dates.TimeIntervalSince1970(this._creationDateUtc));
 			ret.Add("name", this._name);
@@ -217,11 +217,11 @@ namespace Selrinor
 			//
 			// snapshotErrors
 			//
-			List<Dictionary<string, object>> serrs = new List<Dictionary<string, object>>();
+			List<Dictionary<string, object>> snapshotErrors = new List<Dictionary<string, object>>();
 			foreach (SnapshotError se in this._snapshotErrors) {
-				serrs.Add(se.ToJSON());
+				snapshotErrors.Add(se.ToJSON());
 			}
-			ret.Add("snapshotErrors", serrs);
+			ret.Add("snapshotErrors", snapshotErrors);
 
 			ret.Add("relativePath", this._relativePath);
 			return ret;
