@@ -154,7 +154,7 @@ namespace Selrinor
 		        	return false;
 		        }
 		        
-		        string command = (string)(obj["command"].Value<string>());
+		        string command = obj["command"].Value<string>();
 	        	log.Debug("incoming web socket message: " + command);
 		        if (command.Equals("arqServerActivityDidUpdate")) {
 		            Selrinor.Activity theActivity = new Selrinor.Activity(obj["activity"] as JObject);
@@ -178,7 +178,7 @@ namespace Selrinor
 		        	log.Debug("received command: arqServerBackupPlanNoBackupsForDays");
 		            Selrinor.BackupPlan theBackupPlan = new Selrinor.BackupPlan(obj["backupPlan"] as JObject);
 		            log.Debug("backup plan: " + theBackupPlan.PlanUUID);
-		            uint days = (uint)(obj["days"].Value<uint>());
+		            uint days = obj["days"].Value<uint>();
 		            log.Debug("days: " + days.ToString());
 		            this.Listener.AgentSocketBackupPlanNoBackups(this, theBackupPlan, days);
 		        } else if (command.Equals("arqAgentConfigDidChange")) {
@@ -189,15 +189,15 @@ namespace Selrinor
 		            this.Listener.AgentSocketLogLevelDidChange(logLevel);
 		        } else if (command.Equals("arqServerBackupRecordWasDeleted")) {
 		            JObject jsonObject = obj as JObject;
-		            long databaseRowId = (long)(obj["storageLocationDbId"].Value<long>());
-		            string backupSetUUID = (string)(obj["backupSetUUID"].Value<string>());
-		            string backupFolderUUID = (string)(obj["backupFolderUUID"].Value<string>());
+		            long databaseRowId = obj["storageLocationDbId"].Value<long>();
+		            string backupSetUUID = obj["backupSetUUID"].Value<string>();
+		            string backupFolderUUID = obj["backupFolderUUID"].Value<string>();
 		            // DateValue returns a nullable value, and .Value throws when creationDate is
 		            // missing or cannot be parsed.
 		            DateTime creationDate = JObjects.DateValue(jsonObject, "creationDate").Value;
 		            this.Listener.AgentSocketBackupRecordWasDeleted(this, databaseRowId, backupSetUUID, backupFolderUUID, creationDate);
 		        } else if (command.Equals("arqServerBackupRecordWasCreated")) {
-		            long databaseRowId = (long)(obj["storageLocationDbId"].Value<long>());
+		            long databaseRowId = obj["storageLocationDbId"].Value<long>();
 		            JObject jsonObject = obj["json"] as JObject;
 		            this.Listener.AgentSocketBackupRecordWasCreated(this, databaseRowId, jsonObject);
 		        } else if (command.Equals("arqServerArq7UpdateAvailable")) {
@@ -209,14 +209,14 @@ namespace Selrinor
 		            bool suppressAllUserNotifications = JObjects.BoolValue(obj as JObject, "suppressAllUserNotifications");
 		            this.Listener.AgentSocketSuppressAllUserNotificationsDidChange(suppressAllUserNotifications);
 		        } else if (command.Equals("arqServerBackupFolderWasDeleted")) {
-		            long databaseRowId = (long)(obj["storageLocationDbId"].Value<long>());
-		            string backupSetUUID = (string)(obj["backupSetUUID"].Value<string>());
-		            string backupFolderUUID = (string)(obj["backupFolderUUID"].Value<string>());
+		            long databaseRowId = obj["storageLocationDbId"].Value<long>();
+		            string backupSetUUID = obj["backupSetUUID"].Value<string>();
+		            string backupFolderUUID = obj["backupFolderUUID"].Value<string>();
 		            this.Listener.AgentSocketBackupFolderWasDeleted(this, databaseRowId, backupSetUUID, backupFolderUUID);
 		        } else if (command.Equals("arqServerComputerRemovedFromSubscription")) {
 		            // Only this command treats storageLocationDbId as optional, and uses 0 when it
 		            // is absent.
-		            long databaseRowId = obj["storageLocationDbId"] != null ? (long)(obj["storageLocationDbId"].Value<long>()) : 0;
+		            long databaseRowId = obj["storageLocationDbId"] != null ? obj["storageLocationDbId"].Value<long>() : 0;
 		            string storageLocationName = JObjects.StringValue(obj as JObject, "storageLocationName");
 		            this.Listener.AgentSocketComputerRemovedFromSubscription(this, databaseRowId, storageLocationName);
 		        } else if (command.Equals("arqServerCacheUsageReportSendDidFail")) {

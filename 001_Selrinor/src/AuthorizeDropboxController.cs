@@ -154,11 +154,11 @@ namespace Selrinor {
                         reply = JObject.Parse(Encoding.UTF8.GetString(response.ToArray()));
 
                         if (reply.ContainsKey("error")) {
-                            error = new FError(GetErrorDomain(), -1, (String)reply["error_description"].Value<String>());
+                            error = new FError(GetErrorDomain(), -1, reply["error_description"].Value<String>());
                             return null;
                         }
 
-                        String accessToken = (String)reply["access_token"].Value<String>();
+                        String accessToken = reply["access_token"].Value<String>();
                         // A reply without an error key whose access_token is null returns null
                         // with an error set, so the caller shows a message instead of treating
                         // null as success.

@@ -30,7 +30,7 @@ namespace Selrinor
                     // Index 0 maps to INFO and every other index to DEBUG, the reverse of the
                     // mapping LoadSettings and ArqAgentConfigDidChange use when reading logLevel
                     // back.
-                    HSLogLevel logLevel = (HSLogLevel) (value == 0 ? HSLogLevel.INFO : HSLogLevel.DEBUG);
+                    HSLogLevel logLevel = value == 0 ? HSLogLevel.INFO : HSLogLevel.DEBUG;
                     FError error = null;
                     // The field is assigned before the agent call, so on failure the getter keeps
                     // returning the new index while no change event fires and the UI is left

@@ -167,7 +167,7 @@ namespace Selrinor
 			{
 				// When the total exceeds 1 TB the scale is the total itself, so the line sits at
 				// ONE_TB / total of the width.
-				float oneTBLineX = (float)(1000000000000.0 * pixelsPerByte);
+				float oneTBLineX = (float)(ONE_TB * pixelsPerByte);
 				using (Pen linePen = new Pen(Color.FromArgb(60, 60, 60), 2))
 				{
 					g.DrawLine(linePen, oneTBLineX, barY, oneTBLineX, barY + BAR_HEIGHT);
