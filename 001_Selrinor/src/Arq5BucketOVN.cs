@@ -201,7 +201,7 @@ namespace Selrinor {
 		/// </summary>
 		bool BackgroundLoad(ref FError error) {
 			JObject result = LoadData(ref error);
-			if (result != null && result.ContainsKey("error") && FError.NewFError(result["error"] as JObject).Code == -2 && !_indexesCached) {
+			if (result != null && result.ContainsKey("error") && FError.NewFError(result["error"] as JObject).Code == FError.ERROR_NOT_FOUND && !_indexesCached) {
 				// error=-2 means must-cache-pack-indexes-first
 				MainForm.Shared.Invoke(new Action(() => {
 					_loadingNode.GetTreeNode().Text = "Caching pack indexes...";

@@ -476,25 +476,25 @@ namespace Selrinor
             string headerString = Encoding.UTF8.GetString(headerBytes);
             Match match = Regex.Match(headerString, "^TreeV(\\d+)$");
             if (!match.Success) {
-                error = new FError(GetErrorDomain(), -3, "invalid Tree header: " + headerString);
+                error = new FError(GetErrorDomain(), FError.ERROR_INVALID_OBJECT_VERSION, "invalid Tree header: " + headerString);
                 return null;
             }
             
             _treeVersion = int.Parse(match.Groups[1].Value);
             if (_treeVersion > CURRENT_TREE_VERSION) {
-                error = new FError(GetErrorDomain(), -3, "invalid Tree version: " + _treeVersion);
+                error = new FError(GetErrorDomain(), FError.ERROR_INVALID_OBJECT_VERSION, "invalid Tree version: " + _treeVersion);
                 return null;
             }
 
             // Only versions 10 to CURRENT_TREE_VERSION are accepted, and 13 is refused.
             if (_treeVersion < 10) {
-                error = new FError(GetErrorDomain(), -3, "invalid Tree version: " + _treeVersion);
+                error = new FError(GetErrorDomain(), FError.ERROR_INVALID_OBJECT_VERSION, "invalid Tree version: " + _treeVersion);
                 return null;
             }
 
             if (_treeVersion == 13) {
                 // We never saved trees as v13.
-                error = new FError(GetErrorDomain(), -3, "invalid Tree version: " + _treeVersion);
+                error = new FError(GetErrorDomain(), FError.ERROR_INVALID_OBJECT_VERSION, "invalid Tree version: " + _treeVersion);
                 return null;
             }
             

@@ -122,7 +122,7 @@ namespace Selrinor {
 				path = GetLegacyPath(); // Pre-Arq5.0.2 path for arqconfig.json
 				log.Info ("trying " + path);
 				if (!FileManager.SharedFileManager.ItemExistsAtPath (path)) {
-					error = new FError (GetErrorDomain (), -2, path + " not found");
+					error = new FError (GetErrorDomain (), FError.ERROR_NOT_FOUND, path + " not found");
                     return null;
 				}
             }

@@ -52,7 +52,7 @@ namespace Selrinor {
 					if (oauthCode == null) {
 						// Code -2 means no code has arrived yet, so polling continues; any other
 						// error is reported and ends polling.
-						if (error.Code == -2) {
+						if (error.Code == FError.ERROR_NOT_FOUND) {
 							continue;
                         }
 						_form.BeginInvoke (new Action (delegate () {

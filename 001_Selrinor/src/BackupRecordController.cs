@@ -446,7 +446,7 @@ namespace Selrinor
                         // Code -46 is handled as a prompt for the encryption password, after which
                         // the load is retried. The password entered is kept even when the prompt
                         // is cancelled.
-                        if (myError != null && myError.Code == -46)
+                        if (myError != null && myError.Code == FError.ERROR_INVALID_PASSWORD)
                         {
                             EnterEncryptionPasswordWindowController wc = new EnterEncryptionPasswordWindowController(MainForm.Shared);
                             wc.ShowModalWindowWithCompletionHandler((response) =>

@@ -250,7 +250,7 @@ namespace Selrinor
 							// handler.
 							if (error.Code == 403) {
 								log.Debug ("not displaying access-denied error because our socket will get closed and we'll reauthenticate");
-							} else if (error.Code == -46) {
+							} else if (error.Code == FError.ERROR_INVALID_PASSWORD) {
 								EnterEncryptionPasswordWindowController wc = new EnterEncryptionPasswordWindowController (MainForm.Shared);
 								wc.ShowModalWindowWithCompletionHandler (new Action<ModalResponse>((response) => {
 									if (response == ModalResponse.OK) {
@@ -259,7 +259,7 @@ namespace Selrinor
 									}
 								}));
 
-							} else if (error.Code == -26) {
+							} else if (error.Code == FError.ERROR_ACCESS_REVOKED) {
 								// The user must have altered the ACLs on the remote directory
 								_mwc.AccessWasRevokedForStorageLocation (this.StorageLocation, this._treeNode, error);
 							} else {

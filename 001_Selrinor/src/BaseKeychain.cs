@@ -28,7 +28,7 @@ namespace Selrinor {
 				if (!FileManager.SharedFileManager.GetContentsOfFile(itemPath + ".key", baos, ref error)) {
 					// Code -2 is reported as "not found" in the keychain domain so callers can
 					// tell a missing item apart. Other read errors are logged.
-					if (error.Code == -2) {
+					if (error.Code == FError.ERROR_NOT_FOUND) {
 						error = new FError(GetErrorDomain(), -2, "keychain item not found for " + theLabel + ":" + theAccount);
 					}
 					else {
@@ -41,7 +41,7 @@ namespace Selrinor {
 				baos.SetLength(0);
 				
 				if (!FileManager.SharedFileManager.GetContentsOfFile(itemPath + ".entropy", baos, ref error)) {
-					if (error.Code == -2) {
+					if (error.Code == FError.ERROR_NOT_FOUND) {
 						error = new FError(GetErrorDomain(), -2, error.Description);
 					}
 					return null;

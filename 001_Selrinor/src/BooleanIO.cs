@@ -44,7 +44,7 @@ namespace Selrinor
                 byte[] buf = new byte[1];
                 if (stream.Read(buf, 0, 1) < 1)
                 {
-                    error = new FError(GetErrorDomain(), -4, "EOF trying to read 1 byte");
+                    error = new FError(GetErrorDomain(), FError.ERROR_EOF, "EOF trying to read 1 byte");
                     return false;
                 }
 

@@ -303,7 +303,7 @@ namespace Selrinor
 
                 if ((e is WebException) && ((e as WebException).Status == WebExceptionStatus.ConnectFailure))
                 {
-                    error = new FError(GetErrorDomain(), -138, uri.ToString() + ": " + e.Message);
+                    error = new FError(GetErrorDomain(), FError.ERROR_CONNECTION, uri.ToString() + ": " + e.Message);
                 }
                 else
                 {
@@ -511,7 +511,7 @@ namespace Selrinor
                 // If there is no response, report the error
                 if (webResponse == null)
                 {
-                    error = new FError(GetErrorDomain(), ex.Status == WebExceptionStatus.ConnectFailure ? -138 : -1, uri.ToString() + ": " + ex.Message);
+                    error = new FError(GetErrorDomain(), ex.Status == WebExceptionStatus.ConnectFailure ? FError.ERROR_CONNECTION : -1, uri.ToString() + ": " + ex.Message);
                     return false;
                 }
             }
@@ -566,7 +566,7 @@ namespace Selrinor
                         else if (totalBytesRead < numBytesExpected)
                         {
                             log.Error("Incomplete HTTP response: expected " + numBytesExpected + " bytes; received " + totalBytesRead + " bytes");
-                            error = new FError(GetErrorDomain(), -135, "expected " + numBytesExpected + " bytes but received " + totalBytesRead + " bytes");
+                            error = new FError(GetErrorDomain(), FError.ERROR_INCOMPLETE_HTTP_RESPONSE, "expected " + numBytesExpected + " bytes but received " + totalBytesRead + " bytes");
                             ret = false;
                         }
                     }

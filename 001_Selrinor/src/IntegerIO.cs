@@ -88,7 +88,7 @@ namespace Selrinor
                     int bytesRead = stream.Read(buf, totalBytesRead, 4 - totalBytesRead);
                     if (bytesRead <= 0)
                     {
-                        error = new FError(GetErrorDomain(), -4, "EOF after receiving " + totalBytesRead + " of 4 bytes");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "EOF after receiving " + totalBytesRead + " of 4 bytes");
                         return false;
                     }
                     totalBytesRead += bytesRead;
@@ -120,7 +120,7 @@ namespace Selrinor
                     int bytesRead = stream.Read(buf, totalBytesRead, 8 - totalBytesRead);
                     if (bytesRead <= 0)
                     {
-                        error = new FError(GetErrorDomain(), -4, "EOF after receiving " + totalBytesRead + " of 8 bytes");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "EOF after receiving " + totalBytesRead + " of 8 bytes");
                         return false;
                     }
                     totalBytesRead += bytesRead;

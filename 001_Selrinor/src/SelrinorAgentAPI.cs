@@ -931,7 +931,7 @@ namespace Selrinor {
             byte[] jsonData = ExecuteRequest("/api/v1/selrinor5Tree", "POST", parms, ref jsonFErr);
             // Only code -2 triggers the rebuild. Any other failure is passed straight to the
             // caller below.
-            if (jsonData == null && jsonFErr.Code == -2) {
+            if (jsonData == null && jsonFErr.Code == FError.ERROR_NOT_FOUND) {
                 log.Info("tree not found; refreshing cache and then trying again");
                 if (!StartCachingPackIndexes(theStorageLocationDbId, theEncryptionPassword, theBackupPlanUUID, theBackupFolderUUID, ref error)) {
                     return null;

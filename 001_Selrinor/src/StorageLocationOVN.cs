@@ -415,13 +415,13 @@ namespace Selrinor
                                 // error sheet.
                                 if (error.IsErrorWithDomainAndCode(GoogleCloudStorageConstants.ErrorDomain, 401))
                                 {
-                                    error = new FError(GoogleCloudStorageConstants.ErrorDomain, -26, "Google Cloud Storage access is invalid");
+                                    error = new FError(GoogleCloudStorageConstants.ErrorDomain, FError.ERROR_ACCESS_REVOKED, "Google Cloud Storage access is invalid");
                                 }
-                                if (error.IsErrorWithDomainAndCode(GoogleCloudStorageConstants.ErrorDomain, -12))
+                                if (error.IsErrorWithDomainAndCode(GoogleCloudStorageConstants.ErrorDomain, FError.ERROR_ACCESS_DENIED))
                                 {
-                                    error = new FError(GoogleCloudStorageConstants.ErrorDomain, -26, "Google Cloud Storage access has insufficient permission");
+                                    error = new FError(GoogleCloudStorageConstants.ErrorDomain, FError.ERROR_ACCESS_REVOKED, "Google Cloud Storage access has insufficient permission");
                                 }
-                                if (error.Code == -26)
+                                if (error.Code == FError.ERROR_ACCESS_REVOKED)
                                 {
                                     this._mwc.AccessWasRevokedForStorageLocation(this._storageLocation, this._treeNode, error);
                                 }

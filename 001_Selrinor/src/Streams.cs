@@ -59,7 +59,7 @@ namespace Selrinor
                         {
                             log.Debug(exception2.ToString());
                         }
-                        error = new FError(GetErrorDomain(), -4, "failed to read " + length.ToString() + " bytes from stream (received " + totalBytesRead.ToString() + ")");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "failed to read " + length.ToString() + " bytes from stream (received " + totalBytesRead.ToString() + ")");
                         return null;
                     }
                     totalBytesRead += bytesRead;
@@ -113,7 +113,7 @@ namespace Selrinor
                     if (bytesRead <= 0)
                     {
                         log.Debug("Stream.Read returned " + bytesRead.ToString() + " from " + theFrom);
-                        error = new FError(GetErrorDomain(), -4, "failed to read " + length.ToString() + " bytes from stream '" + theFromStreamDescription + "' (received " + totalBytesRead.ToString() + ")");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "failed to read " + length.ToString() + " bytes from stream '" + theFromStreamDescription + "' (received " + totalBytesRead.ToString() + ")");
                         return false;
                     }
 

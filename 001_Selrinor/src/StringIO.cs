@@ -64,7 +64,7 @@ namespace Selrinor
                 if (length > 2147483648)
                 {
                     // Complain for 2G strings (at this time there's no reason for strings that big)
-                    error = new FError(GetErrorDomain(), -28, "absurd string length " + length.ToString() + " in StringIO.Read");
+                    error = new FError(GetErrorDomain(), FError.ERROR_ABSURD_STRING_LENGTH, "absurd string length " + length.ToString() + " in StringIO.Read");
                     return false;
                 }
 
