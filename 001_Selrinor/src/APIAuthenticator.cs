@@ -110,7 +110,6 @@ namespace Selrinor
 		{
 			try {
 				byte[] salt = APIAuthenticator.Salt;
-				byte[] resBytes = Encoding.UTF8.GetBytes(thePassword);
 
 				DerivedKeyPairCache.KeyPair derivedKeys = DerivedKeyPairCache.Shared.GetPBKDF2SHA256DerivedKeys(thePassword, salt, APP_PASSWORD_DERIVATION_ROUNDS);
 				this._encryptionKey = derivedKeys.EncryptionKey;

@@ -50,8 +50,7 @@ namespace Selrinor {
             if (resp == null) {
                 return null;
             }
-            JObject ret = JSONSerialization.JObjectWithData(resp, ref error);
-            return ret;
+            return JSONSerialization.JObjectWithData(resp, ref error);
         }
         public JToken CombinedInfo(ref FError error) {
             return ExecuteJSONGetRequest("/api/v1/combinedInfo", ref error);
@@ -757,8 +756,7 @@ namespace Selrinor {
             if (jsonData == null) {
                 return null;
             }
-            JArray a = JSONSerialization.JArrayWithData(jsonData, ref error);
-            return a;
+            return JSONSerialization.JArrayWithData(jsonData, ref error);
         }
         public JArray FolderNodesJSON(string theDiskIdentifier, string theMountPoint, string theRelativePath, string thePath, ref FError error) {
             Dictionary<string, object> parms = new Dictionary<string, object>();
@@ -1529,8 +1527,7 @@ namespace Selrinor {
                 // Any other status has its body parsed as an agent error object, and no decryption
                 // or HMAC check is attempted on it.
                 if (conn.ResponseCode != 200) {
-                    FError e = ErrorFromResponse(resp);
-                    error = e;
+                    error = ErrorFromResponse(resp);
                     return null;
                 }
                 if (theEncrypt) {
@@ -1607,8 +1604,7 @@ namespace Selrinor {
                 }
                 // Unlike the POST path, any status from 200 to 299 is treated as success.
                 if (conn.ResponseCode < 200 || conn.ResponseCode > 299) {
-                    FError e = ErrorFromResponse(resp);
-                    error = e;
+                    error = ErrorFromResponse(resp);
                     return null;
                 }
                 if (theEncrypt) {

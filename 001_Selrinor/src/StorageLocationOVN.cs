@@ -471,8 +471,7 @@ namespace Selrinor
         // privates
         private JObject Load(ref FError error)
         {
-            long sldbid = this._storageLocation.DbId.Value;
-            return ArqAgentAPI.Shared.BackupSummariesByPlanUUIDForStorageLocationDbId(sldbid, ref error);
+            return ArqAgentAPI.Shared.BackupSummariesByPlanUUIDForStorageLocationDbId(this._storageLocation.DbId.Value, ref error);
         }
         
         private MainWindowController _mwc;
