@@ -51,7 +51,7 @@ namespace Selrinor
             {
                 // An endpoint path of "/" becomes empty, so the paths built below start
                 // "/uuid/..." rather than "//uuid/...".
-                thePath = "";	// Fix for PHASE-120
+                thePath = "";
             }
             this.objectsDir = thePath + "/" + theComputerUUID + "/objects";
             this.objectsVersionPath = thePath + "/" + theComputerUUID + "/objectsversion.json";

@@ -256,7 +256,7 @@ namespace Selrinor
                         RedirectStandardOutput = true
                     }
                 };
-                // connect the pipes (PHASE-153)
+                // connect the pipes
                 process.OutputDataReceived += new DataReceivedEventHandler(
                     (sender, eventArgs) =>
                     {

@@ -107,7 +107,7 @@ namespace Selrinor {
                         break;
                     }
                 } else {
-                    // Baffling occurrence...PF #514.
+                    // A reset connection is always retried.
                     if (myError.IsConnectionResetError()) {
                         doRetry = true;
                     } else if (doRetryOnTransientError && myError.IsTransientError()) {
