@@ -269,13 +269,13 @@ namespace Selrinor
                 log.Debug ("get_space_usage response: " + jsonStr);
 
                 try {
-                    JToken decryptedStats = JToken.Parse (jsonStr);
-                    long total = decryptedStats["used"].Value<long>();
-                    long quota = decryptedStats["allocation"]["allocated"].Value<long>();
+                    JToken spaceUsage = JToken.Parse (jsonStr);
+                    long used = spaceUsage["used"].Value<long>();
+                    long allocated = spaceUsage["allocation"]["allocated"].Value<long>();
                     // Free space is allocated minus used, so allocated 2000 and used 500 give
                     // 1500. A missing key throws and is returned as an error.
-                    long free = quota - total;
-                    log.Info ("Dropbox usage: used=" + total + " allocated=" + quota + "; free=" + free);
+                    long free = allocated - used;
+                    log.Info ("Dropbox usage: used=" + used + " allocated=" + allocated + "; free=" + free);
                     return (ulong)free;
                 } catch (Exception e) {
                     error = new FError (GetErrorDomain(), -1, e.Message);

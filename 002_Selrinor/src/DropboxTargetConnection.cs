@@ -93,7 +93,7 @@ namespace Selrinor
             {
                 return null;
             }
-            Dictionary<string, S3ObjectMetadata> metadatum = new Dictionary<string, S3ObjectMetadata>();
+            Dictionary<string, S3ObjectMetadata> metadataBySHA1 = new Dictionary<string, S3ObjectMetadata>();
             foreach (S3ObjectMetadata metadata in metadataArray)
             {
                 // Objects may be stored flat or split into two-character directories. The hash is
@@ -106,7 +106,7 @@ namespace Selrinor
                 {
                     // Dictionary.Add throws ArgumentException if two paths resolve to the same
                     // hash, which ends the whole build.
-                    metadatum.Add(last, metadata);
+                    metadataBySHA1.Add(last, metadata);
                 }
                 else if (last.Length == 38)
                 {
@@ -115,7 +115,7 @@ namespace Selrinor
                     // 40.
                     string first = comps[comps.Length - 2];
                     string sha1 = first + last;
-                    metadatum.Add(sha1, metadata);
+                    metadataBySHA1.Add(sha1, metadata);
                 }
                 else if (last.Length == 36)
                 {
@@ -127,7 +127,7 @@ namespace Selrinor
                     string firstLast = comps[comps.Length - 2];
                     string lastLast = comps[comps.Length - 1];
                     string sha1 = firstFirst + firstLast + lastLast;
-                    metadatum.Add(sha1, metadata);
+                    metadataBySHA1.Add(sha1, metadata);
                 }
                 else
                 {
@@ -136,7 +136,7 @@ namespace Selrinor
                     log.Warn("unexpected last path component " + last + " of path " + metadata.Path);
                 }
             }
-            return metadatum;
+            return metadataBySHA1;
         }
 
         public List<string> GetPathsWithPrefix(string thePrefix, TargetConnectionDelegate theTCD, ref FError error)

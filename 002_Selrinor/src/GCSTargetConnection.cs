@@ -89,7 +89,7 @@ namespace Selrinor
             {
                 return null;
             }
-            Dictionary<string, S3ObjectMetadata> metadatum = new Dictionary<string, S3ObjectMetadata>();
+            Dictionary<string, S3ObjectMetadata> metadataBySHA1 = new Dictionary<string, S3ObjectMetadata>();
             foreach (S3ObjectMetadata metadata in metadataArray)
             {
                 // Unlike the Dropbox and OneDrive versions, the key is the bare last component. No
@@ -98,9 +98,9 @@ namespace Selrinor
                 string last = Strings.GetLastPathComponent(metadata.Path);
                 // Dictionary.Add throws ArgumentException when two listed paths share a last
                 // component, which ends the whole build.
-                metadatum.Add(last, metadata);
+                metadataBySHA1.Add(last, metadata);
             }
-            return metadatum;
+            return metadataBySHA1;
         }
 
         public List<string> GetPathsWithPrefix(string thePrefix, TargetConnectionDelegate theTCD, ref FError error)

@@ -87,7 +87,7 @@ namespace Selrinor
             {
                 return null;
             }
-            Dictionary<string, S3ObjectMetadata> metadatum = new Dictionary<string, S3ObjectMetadata>();
+            Dictionary<string, S3ObjectMetadata> metadataBySHA1 = new Dictionary<string, S3ObjectMetadata>();
             foreach (S3ObjectMetadata metadata in metadataArray)
             {
                 // The key is taken as-is, with no length check or joining of parent directories.
@@ -95,7 +95,7 @@ namespace Selrinor
                 // Names in this store can repeat, so a second item with the same name is logged
                 // and dropped. Only the first one listed is kept, and the build never throws on a
                 // duplicate.
-                if (metadatum.ContainsKey(last))
+                if (metadataBySHA1.ContainsKey(last))
                 {
                     log.Warn("multiple items named " + last + " in " + objectsPath);
                 }
@@ -103,10 +103,10 @@ namespace Selrinor
                 {
                     // This recomputes the same value as last, so the key always matches the one
                     // just checked.
-                    metadatum.Add(Strings.GetLastPathComponent(metadata.Path), metadata);
+                    metadataBySHA1.Add(Strings.GetLastPathComponent(metadata.Path), metadata);
                 }
             }
-            return metadatum;
+            return metadataBySHA1;
         }
 
         public List<string> GetPathsWithPrefix(string thePrefix, TargetConnectionDelegate theTCD, ref FError error)

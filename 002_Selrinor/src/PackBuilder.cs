@@ -264,7 +264,7 @@ namespace Selrinor
 					}
 
 					// fanout
-					uint[] fantOutputs = new uint[256];
+					uint[] fanout = new uint[256];
 					for (int i = 0; i < objectSHA1s.Count; i++) {
 						// take first byte
 						byte[] sha1Bytes = Strings.HexStringToByteArray(objectSHA1s[i], ref error);
@@ -272,15 +272,15 @@ namespace Selrinor
 							return false;
 						}
 						byte firstByte = sha1Bytes[0];
-						fantOutputs[firstByte]++;
+						fanout[firstByte]++;
 					}
 					uint objectsBefore = 0;
 					for (int i = 0; i < 256; i++) {
-						objectsBefore += fantOutputs[i];
-						fantOutputs[i] = objectsBefore;
+						objectsBefore += fanout[i];
+						fanout[i] = objectsBefore;
 					}
 					for (int i = 0; i < 256; i++) {
-						if (!IntegerIO.WriteUInt32(fantOutputs[i], indexStream, ref error)) {
+						if (!IntegerIO.WriteUInt32(fanout[i], indexStream, ref error)) {
 							return false;
 						}
 					}

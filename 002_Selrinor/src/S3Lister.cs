@@ -136,21 +136,21 @@ namespace Selrinor
                 // The namespace the server answered in: AWS's is "http://s3.amazonaws.com/doc/2006-03-01/",
                 // some S3-compatible servers use another URI.
                 nsmgr.AddNamespace("a", document.DocumentElement.NamespaceURI);
-                XmlNodeList list2 = document.SelectNodes("//a:ListBucketResult/a:IsTruncated", nsmgr);
+                XmlNodeList isTruncatedNodes = document.SelectNodes("//a:ListBucketResult/a:IsTruncated", nsmgr);
                 // A missing IsTruncated element ends the paging loop.
-                if (list2.Count == 0)
+                if (isTruncatedNodes.Count == 0)
                 {
                     this.isTruncated = false;
                 }
                 else
                 {
-                    this.isTruncated = list2.Item(0).InnerText.Equals("true");
+                    this.isTruncated = isTruncatedNodes.Item(0).InnerText.Equals("true");
                 }
                 if (this.delimiter != null)
                 {
-                    foreach (object obj2 in document.SelectNodes("//a:ListBucketResult/a:CommonPrefixes/a:Prefix", nsmgr))
+                    foreach (object prefixNode in document.SelectNodes("//a:ListBucketResult/a:CommonPrefixes/a:Prefix", nsmgr))
                     {
-                        string name = ((XmlNode) obj2).InnerText;
+                        string name = ((XmlNode) prefixNode).InnerText;
                         marker = "/" + this.s3BucketName + "/" + name;
                         // Drops the trailing delimiter before taking the last component, e.g.
                         // "a/b/c/" becomes "c". This assumes a one-character delimiter.
@@ -162,15 +162,15 @@ namespace Selrinor
                         list.Add(item);
                     }
                 }
-                XmlNodeList list3 = document.SelectNodes("//a:ListBucketResult/a:Contents", nsmgr);
-                if (list3.Count > 0)
+                XmlNodeList contentsNodes = document.SelectNodes("//a:ListBucketResult/a:Contents", nsmgr);
+                if (contentsNodes.Count > 0)
                 {
-                    foreach (XmlNode node in list3)
+                    foreach (XmlNode node in contentsNodes)
                     {
-                        string str4 = node["Key"].InnerText;
+                        string key = node["Key"].InnerText;
                         // Ends up as the greatest key or prefix on the page, which becomes the
                         // marker for the next request.
-                        string keyMarker = "/" + this.s3BucketName + "/" + str4;
+                        string keyMarker = "/" + this.s3BucketName + "/" + key;
                         if (marker == null || string.CompareOrdinal(keyMarker, marker) > 0)
                         {
                             marker = keyMarker;
@@ -182,31 +182,31 @@ namespace Selrinor
                         {
                             return null;
                         }
-                        long num = Convert.ToInt64(node["Size"].InnerText);
-                        string str5 = "STANDARD";
+                        long size = Convert.ToInt64(node["Size"].InnerText);
+                        string storageClass = "STANDARD";
                         if (node["StorageClass"] != null)
                         {
-                            str5 = node["StorageClass"].InnerText;
+                            storageClass = node["StorageClass"].InnerText;
                         }
-                        Item item2 = new Item {
+                        Item fileItem = new Item {
                             IsDirectory = false,
-                            Name = Strings.GetLastPathComponent(str4),
+                            Name = Strings.GetLastPathComponent(key),
                             UtcFileLastModified = utcFileLastModified,
-                            FileSize = (ulong) num,
-                            StorageClass = str5
+                            FileSize = (ulong) size,
+                            StorageClass = storageClass
                         };
-                        string str7 = node["ETag"].InnerText;
-                        if (str7 != null)
+                        string eTag = node["ETag"].InnerText;
+                        if (eTag != null)
                         {
                             // ETags arrive quoted; the quotes are stripped before storing with an
                             // "md5:" prefix.
-                            if (str7.StartsWith("\"") && str7.EndsWith("\""))
+                            if (eTag.StartsWith("\"") && eTag.EndsWith("\""))
                             {
-                                str7 = str7.Substring(1, str7.Length - 2);
+                                eTag = eTag.Substring(1, eTag.Length - 2);
                             }
-                            item2.Checksum = "md5:" + str7;
+                            fileItem.Checksum = "md5:" + eTag;
                         }
-                        list.Add(item2);
+                        list.Add(fileItem);
                     }
                 }
                 // A page with neither keys nor CommonPrefixes leaves the previous marker in place.
