@@ -222,22 +222,22 @@ namespace Selrinor
                 requestBuilder.Append("Content-Disposition: form-data; name=\"content\"; filename=\"" + theName + "\"\r\n");
                 requestBuilder.Append("Content-Type: application/octet-stream\r\n");
                 requestBuilder.Append("\r\n");
-                byte[] data0 = Encoding.UTF8.GetBytes(requestBuilder.ToString());
+                byte[] headerBytes = Encoding.UTF8.GetBytes(requestBuilder.ToString());
 
                 StringBuilder footer = new StringBuilder();
                 footer.Append("\r\n");
                 footer.Append("--" + uuid + "--\r\n");
-                byte[] data1 = Encoding.UTF8.GetBytes(footer.ToString());
+                byte[] footerBytes = Encoding.UTF8.GetBytes(footer.ToString());
 
                 // The whole multipart body is built in memory. The 6000000-byte initial capacity
                 // only presizes the buffer; larger bodies still grow it.
                 using (MemoryStream requestStream = new MemoryStream(6000000))
                 {
-                    requestStream.Write(data0, 0, data0.Length);
+                    requestStream.Write(headerBytes, 0, headerBytes.Length);
                     if (!Streams.CopyFromStreamToStream(stream, offset, length, requestStream, ref error)) {
                         return null;
                     }
-                    requestStream.Write(data1, 0, data1.Length);
+                    requestStream.Write(footerBytes, 0, footerBytes.Length);
                     request.SetRequestHeader("Content-Type", "multipart/form-data; boundary=" + uuid);
                     FError dupError = null;
                     using (MemoryStream uploadStream = new MemoryStream())
@@ -475,19 +475,19 @@ namespace Selrinor
             requestBuilder.Append("Content-Disposition: form-data; name=\"content\"; filename=\"" + Strings.GetLastPathComponent(thePath) + "\"\r\n");
             requestBuilder.Append("Content-Type: application/octet-stream\r\n");
             requestBuilder.Append("\r\n");
-            byte[] data0 = Encoding.UTF8.GetBytes(requestBuilder.ToString());
+            byte[] headerBytes = Encoding.UTF8.GetBytes(requestBuilder.ToString());
 
             StringBuilder footer = new StringBuilder();
             footer.Append("\r\n");
             footer.Append("--" + uuid + "--\r\n");
-            byte[] data1 = Encoding.UTF8.GetBytes(footer.ToString());
+            byte[] footerBytes = Encoding.UTF8.GetBytes(footer.ToString());
             using (MemoryStream requestStream = new MemoryStream(6000000))
             {
-                requestStream.Write(data0, 0, data0.Length);
+                requestStream.Write(headerBytes, 0, headerBytes.Length);
                 if (!Streams.CopyFromStreamToStream(stream, offset, length, requestStream, ref error)) {
                     return null;
                 }
-                requestStream.Write(data1, 0, data1.Length);
+                requestStream.Write(footerBytes, 0, footerBytes.Length);
                 request.SetRequestHeader("Content-Type", "multipart/form-data; boundary=" + uuid);
 
                 using (MemoryStream responseStream = new MemoryStream())

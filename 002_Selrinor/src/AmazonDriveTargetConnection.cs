@@ -75,8 +75,8 @@ namespace Selrinor
 		{
 		  // This uses the raw endpoint path, not the prefix BaseTargetConnection stores. For
 		  // endpoint path "/" that gives "//CUID/objects/".
-		  string base2_dataset = Uris.GetPath(theEndpoint) + "/" + (isGlacier ? "glacier/" : "") + theComputerUUID + "/objects/";
-		  List<S3ObjectMetadata> matchingEntries = baseTargetConnection.GetObjectsWithPrefix(base2_dataset, theTCD, ref error);
+		  string objectsPrefix = Uris.GetPath(theEndpoint) + "/" + (isGlacier ? "glacier/" : "") + theComputerUUID + "/objects/";
+		  List<S3ObjectMetadata> matchingEntries = baseTargetConnection.GetObjectsWithPrefix(objectsPrefix, theTCD, ref error);
 		  if (matchingEntries == null)
 		  {
 			return null;

@@ -81,17 +81,17 @@ namespace Selrinor
             string[] currentVersionComps = currentVersion.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
 
             try {
-                byte[] str = null;
+                byte[] appcastData = null;
                 Uri uri = new Uri(AppcastUriBuilder.AppcastUriString);
                 using (WebClient client = new WebClient()) {
-                    str = client.DownloadData(uri);
+                    appcastData = client.DownloadData(uri);
                 }
-                using (MemoryStream mem = new MemoryStream(str)) {
-                    string str2 = System.Text.Encoding.UTF8.GetString(str);
-                    log.Debug("arq5win.xml: " + str2);
-                    XmlDocument docs = new XmlDocument();
-                    docs.Load(mem);
-                    XmlNode node = docs.SelectNodes("rss/channel/item/enclosure")[0];
+                using (MemoryStream mem = new MemoryStream(appcastData)) {
+                    string appcastXml = System.Text.Encoding.UTF8.GetString(appcastData);
+                    log.Debug("arq5win.xml: " + appcastXml);
+                    XmlDocument doc = new XmlDocument();
+                    doc.Load(mem);
+                    XmlNode node = doc.SelectNodes("rss/channel/item/enclosure")[0];
                     version = node.Attributes["sparkle:version"].InnerText;
                     log.Debug("current version: " + currentVersion);
                     log.Debug("available update: " + version);

@@ -368,11 +368,11 @@ namespace Selrinor {
             log.Debug("no work to do; next backup date = " + overallNextBackupDateUtc + " UTC");
             this.StatusMessage = "Next backup: " + overallNextBackupDateUtc.ToLocalTime().ToString("g");
             agentAppController.BackupSchedulerStatusDidChange();
-            TimeSpan coundownTimeSpan = overallNextBackupDateUtc - DateTime.UtcNow;
-            coundownTimeSpan = coundownTimeSpan.Add(TimeSpan.FromSeconds(5)); // Add 5 seconds otherwise we may start to try to start a backup before the nextBackupDateUtc has arrived!
+            TimeSpan countdownTimeSpan = overallNextBackupDateUtc - DateTime.UtcNow;
+            countdownTimeSpan = countdownTimeSpan.Add(TimeSpan.FromSeconds(5)); // Add 5 seconds otherwise we may start to try to start a backup before the nextBackupDateUtc has arrived!
             // For example, a backup due in 2 s gives 7 s. A date already due would have gone to
             // the branch above, so the result is positive.
-            long timerSeconds = (Int64)(coundownTimeSpan.TotalMilliseconds / 1000);
+            long timerSeconds = (Int64)(countdownTimeSpan.TotalMilliseconds / 1000);
             log.Debug("timerSeconds = " + timerSeconds);
             if (timerSeconds > MAX_TIMER_SECONDS) {
                 timerSeconds = MAX_TIMER_SECONDS;

@@ -65,10 +65,10 @@ namespace Selrinor
 
 		public List<string> GetBucketUUIDs(string theComputerUUID, bool theIsDeleted, TargetConnectionDelegate theTCD, ref FError error)
 		{
-			string bucketsc = theIsDeleted ? "deletedbuckets" : "buckets";
+			string bucketsDirName = theIsDeleted ? "deletedbuckets" : "buckets";
 			// The trailing slash marks a directory listing. The plist paths below name a single
 			// bucket file and have none.
-			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsc + "/";
+			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsDirName + "/";
 			List<string> paths = remoteFS.GetContentsOfDirectory(path, theTCD, ref error);
 			if (paths == null)
 			{
@@ -89,22 +89,22 @@ namespace Selrinor
 
 		public byte[] GetBucketPlistData(string theComputerUUID, string theBucketUUID, bool theIsDeleted, TargetConnectionDelegate theTCD, ref FError error)
 		{
-			string bucketsc = theIsDeleted ? "deletedbuckets" : "buckets";
-			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsc + @"/" + theBucketUUID;
+			string bucketsDirName = theIsDeleted ? "deletedbuckets" : "buckets";
+			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsDirName + @"/" + theBucketUUID;
 			return remoteFS.GetContentsOfFile(path, null, theTCD, ref error);
 		}
 
 		public bool SaveBucketPlistData(byte[] theData, string theComputerUUID, string theBucketUUID, bool theIsDeleted, TargetConnectionDelegate theTCD, ref FError error)
 		{
-			string bucketsc = theIsDeleted ? "deletedbuckets" : "buckets";
-			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsc + @"/" + theBucketUUID;
+			string bucketsDirName = theIsDeleted ? "deletedbuckets" : "buckets";
+			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsDirName + @"/" + theBucketUUID;
 			return remoteFS.Write(theData, path, null, theTCD, ref error);
 		}
 
 		public bool DeleteBucketPlistData(string theComputerUUID, string theBucketUUID, bool theIsDeleted, TargetConnectionDelegate theTCD, ref FError error)
 		{
-			string bucketsc = theIsDeleted ? "deletedbuckets" : "buckets";
-			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsc + @"/" + theBucketUUID;
+			string bucketsDirName = theIsDeleted ? "deletedbuckets" : "buckets";
+			string path = pathPrefix + @"/" + theComputerUUID + @"/" + bucketsDirName + @"/" + theBucketUUID;
 			return remoteFS.Delete(path, theTCD, ref error);
 		}
 

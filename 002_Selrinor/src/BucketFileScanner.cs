@@ -1179,8 +1179,8 @@ namespace Selrinor {
 			}
 
 			log.Info ("waiting for upload queue to clear");
-			UploadQueueItem ssi = UploadQueueItem.NewSentinelItem ();
-			if (!AddToQueue (ssi, ref error)) {
+			UploadQueueItem sentinelItem = UploadQueueItem.NewSentinelItem ();
+			if (!AddToQueue (sentinelItem, ref error)) {
 				return false;
 			}
 

@@ -93,8 +93,8 @@ namespace Selrinor {
             // Walks from thePath up to the bucket root, collecting each path whose parent reports
             // UpToDate, and stops at the first parent that does not.
             for (string p = thePath; !p.Equals(theBucket.LocalPath); p = Strings.GetStringByDeletingLastPathComponent(p)) {
-                string psp = Strings.GetStringByDeletingLastPathComponent(p);
-                if (theBucket.GetStateForPath(psp, true) != Bucket.PathState.Off) {
+                string parentPath = Strings.GetStringByDeletingLastPathComponent(p);
+                if (theBucket.GetStateForPath(parentPath, true) != Bucket.PathState.Off) {
                     break;
                 }
                 toAdd.Add(p);

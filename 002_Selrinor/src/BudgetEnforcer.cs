@@ -88,14 +88,14 @@ namespace Selrinor {
 			}
 			// For example "<endpoint path>/<computer UUID>/packsets"; the size covers every pack
 			// set of this computer.
-			string peefixCloudEndpointPath = Uris.GetPath(this.bps.Target.Endpoint) + "/" + this.bps.ComputerUUID + "/packsets";	// No trailing slash.
-			if (!conn.GetAggregateSizeOfItemAtPath(ref this.s3PacksSize, peefixCloudEndpointPath, this, ref error)) {
+			string packsetsPath = Uris.GetPath(this.bps.Target.Endpoint) + "/" + this.bps.ComputerUUID + "/packsets";	// No trailing slash.
+			if (!conn.GetAggregateSizeOfItemAtPath(ref this.s3PacksSize, packsetsPath, this, ref error)) {
 				return null;
 			}
 			// Glacier pack sets sit under a separate "glacier" segment and are sized apart from
 			// the S3 ones.
-			string glacierPeefixCloudEndpointPath = Uris.GetPath(this.bps.Target.Endpoint) + "/glacier/" + this.bps.ComputerUUID + "/packsets";	// No trailing slash.
-			if (!conn.GetAggregateSizeOfItemAtPath(ref this.s3GlacierPacksSize, glacierPeefixCloudEndpointPath, this, ref error)) {
+			string glacierPacksetsPath = Uris.GetPath(this.bps.Target.Endpoint) + "/glacier/" + this.bps.ComputerUUID + "/packsets";	// No trailing slash.
+			if (!conn.GetAggregateSizeOfItemAtPath(ref this.s3GlacierPacksSize, glacierPacksetsPath, this, ref error)) {
 				return null;
 			}
 			

@@ -560,8 +560,8 @@ namespace Selrinor
 				if (bytesProcessedThisFile < processedBytes + chunkLength) {
 					ulong diff = (processedBytes + chunkLength) - bytesProcessedThisFile;
 
-					HTTPThrottle myth = null;
-					if (!commitGeneratorDelegate.CommitGeneratorAddedProgress (diff, false, ref myth, ref error)) {
+					HTTPThrottle unusedThrottle = null;
+					if (!commitGeneratorDelegate.CommitGeneratorAddedProgress (diff, false, ref unusedThrottle, ref error)) {
 						ret = null;
 						break;
 					}

@@ -32,25 +32,25 @@ namespace Selrinor
 				return false;
 			}
 			string restOfPath = thePath.Substring(1);
-			int pips = restOfPath.IndexOf('/');
-			if (pips < 0) {
+			int slashIndex = restOfPath.IndexOf('/');
+			if (slashIndex < 0) {
 				error = new FError(GetErrorDomain(), -1, "path must contain project number plus bucket name plus object path");
 				return false;
 			}
-			theProjectNumber = restOfPath.Substring(0, pips);
-			// This check can never fail, because pips is an index inside restOfPath.
-			if (restOfPath.Length < pips+1) {
+			theProjectNumber = restOfPath.Substring(0, slashIndex);
+			// This check can never fail, because slashIndex is an index inside restOfPath.
+			if (restOfPath.Length < slashIndex+1) {
 				error = new FError(GetErrorDomain(), -1, "path must contain project number plus bucket name plus object path");
 				return false;
 			}
-			restOfPath = restOfPath.Substring(pips+1);
-			pips = restOfPath.IndexOf('/');
-			if (pips < 0) {
+			restOfPath = restOfPath.Substring(slashIndex+1);
+			slashIndex = restOfPath.IndexOf('/');
+			if (slashIndex < 0) {
 				theBucketName = restOfPath;
 				theObjectPath = "/";
 			} else {
-				theBucketName = restOfPath.Substring(0, pips);
-				theObjectPath = restOfPath.Substring(pips);
+				theBucketName = restOfPath.Substring(0, slashIndex);
+				theObjectPath = restOfPath.Substring(slashIndex);
 			}
 			return true;
 		}

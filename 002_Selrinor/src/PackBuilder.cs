@@ -146,8 +146,8 @@ namespace Selrinor
 								stream.Position = offset;
 								stream.Read(data, 0, (int)length);
 								log.Debug("data: " + Strings.HexStringWithBytes(data));
-							} catch (Exception blah) {
-								log.Debug("failed to read problem data: " + blah.ToString());
+							} catch (Exception ex) {
+								log.Debug("failed to read problem data: " + ex.ToString());
 							}
 							return false;
 						}

@@ -77,37 +77,37 @@ namespace Selrinor
                                 }
                             }
                         }
-                        string s = null;
+                        string message = null;
                         // Message is preferred over Code; with neither, only the status code is
                         // reported, e.g. "S3 error 403".
                         if (this.values.ContainsKey("AmazonMessage"))
                         {
-                            s = this.values["AmazonMessage"];
+                            message = this.values["AmazonMessage"];
                         }
                         else if (this.values.ContainsKey("AmazonCode"))
                         {
-                            s = "S3 error " + theHTTPStatusCode + ": " + this.values["AmazonCode"];
+                            message = "S3 error " + theHTTPStatusCode + ": " + this.values["AmazonCode"];
                         }
                         else
                         {
-                            s = "S3 error " + theHTTPStatusCode;
+                            message = "S3 error " + theHTTPStatusCode;
                         }
-                        if (s == null)
+                        if (message == null)
                         {
-                            s = "unknown error";
+                            message = "unknown error";
                         }
-                        this.myError = new FError(S3Service.GetErrorDomain(), -51002, s);
+                        this.myError = new FError(S3Service.GetErrorDomain(), -51002, message);
                         // S3Request reads HTTPStatusCode and AmazonCode from UserInfo to decide
                         // whether to retry.
                         this.myError.UserInfo.Put("HTTPStatusCode", theHTTPStatusCode);
-                        foreach (string str2 in this.values.Keys)
+                        foreach (string key in this.values.Keys)
                         {
-                            this.myError.UserInfo.Put(str2, this.values[str2]);
+                            this.myError.UserInfo.Put(key, this.values[key]);
                         }
                     }
-                    catch (Exception exception2)
+                    catch (Exception ex)
                     {
-                        log.Error("failed to parse amazon error response: " + exception2);
+                        log.Error("failed to parse amazon error response: " + ex);
                     }
                 }
             }
@@ -123,18 +123,18 @@ namespace Selrinor
                 }
                 else
                 {
-                    string s = null;
+                    string message = null;
                     try
                     {
                         // When theData is null, GetString throws and the catch supplies the
                         // "missing or unreadable" message.
-                        s = theAction + ": " + theHTTPStatusCode + " error '" + Encoding.UTF8.GetString(theData) + "'";
+                        message = theAction + ": " + theHTTPStatusCode + " error '" + Encoding.UTF8.GetString(theData) + "'";
                     }
                     catch (Exception)
                     {
-                        s = theAction + ": " + theHTTPStatusCode + " error (missing or unreadable error details)";
+                        message = theAction + ": " + theHTTPStatusCode + " error (missing or unreadable error details)";
                     }
-                    this.myError = new FError(S3Service.GetErrorDomain(), -51002, s);
+                    this.myError = new FError(S3Service.GetErrorDomain(), -51002, message);
                     this.myError.UserInfo.Put("HTTPStatusCode", theHTTPStatusCode);
                     this.myError.UserInfo.Put("AmazonCode", "InternalError");
                 }

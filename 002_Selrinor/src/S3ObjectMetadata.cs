@@ -35,12 +35,12 @@ namespace Selrinor
         /// </summary>
         public S3ObjectMetadata Init(Stream theStream, ref FError error)
         {
-            ulong num = 0L;
-            if (!((StringIO.Read(ref this.path, theStream, ref error) && DateIO.Read(ref this.lastModifiedUtc, theStream, ref error)) && (IntegerIO.ReadUInt64(ref num, theStream, ref error) && StringIO.Read(ref this.storageClass, theStream, ref error)) ? StringIO.Read(ref this.itemId, theStream, ref error) : false))
+            ulong size = 0L;
+            if (!((StringIO.Read(ref this.path, theStream, ref error) && DateIO.Read(ref this.lastModifiedUtc, theStream, ref error)) && (IntegerIO.ReadUInt64(ref size, theStream, ref error) && StringIO.Read(ref this.storageClass, theStream, ref error)) ? StringIO.Read(ref this.itemId, theStream, ref error) : false))
             {
                 return null;
             }
-            this.size = (long) num;
+            this.size = (long) size;
             return this;
         }
 

@@ -252,9 +252,9 @@ namespace Selrinor
                 return false;
             }
             this.responseHeaders.Clear();
-            foreach (string str3 in connection.GetResponseHeaderKeys())
+            foreach (string headerKey in connection.GetResponseHeaderKeys())
             {
-                this.responseHeaders.Add(str3, connection.GetResponseHeaderForKey(str3));
+                this.responseHeaders.Add(headerKey, connection.GetResponseHeaderForKey(headerKey));
             }
             this.httpResponseCode = connection.ResponseCode;
             if ((this.httpResponseCode >= 200) && (this.httpResponseCode <= 299))
@@ -279,13 +279,13 @@ namespace Selrinor
             if (this.httpResponseCode == 307)
             {
                 // Throws KeyNotFoundException if a 307 arrives without a Location header.
-                string str4 = this.responseHeaders["Location"];
+                string location = this.responseHeaders["Location"];
                 error = new FError(S3Service.GetErrorDomain(), -16, "redirect");
-                error.UserInfo.Put("location", str4);
+                error.UserInfo.Put("location", location);
                 return false;
             }
-            S3ErrorResult result2 = new S3ErrorResult(this.method + " " + this.uri.ToString(), theResponseBody.ToArray(), this.httpResponseCode);
-            error = result2.Error;
+            S3ErrorResult errorResult = new S3ErrorResult(this.method + " " + this.uri.ToString(), theResponseBody.ToArray(), this.httpResponseCode);
+            error = errorResult.Error;
             return false;
         }
 

@@ -94,8 +94,8 @@ namespace Selrinor
 				// The objects listed here share the two-character prefix named by the last path
 				// component. Stripping it gives the names callers use in that subdirectory; for
 				// example, a 40-character key yields a 38-character name.
-				S3Lister sss = new S3Lister (sap, endpoint, theDirectoryPath, "/");
-				Dictionary<string, Item> names = sss.GetItemsByName (theTCD, ref error);
+				S3Lister lister = new S3Lister (sap, endpoint, theDirectoryPath, "/");
+				Dictionary<string, Item> names = lister.GetItemsByName (theTCD, ref error);
 				// A null result means the listing failed, and error was already set by the lister.
 				if (names == null) {
 					return null;
