@@ -381,141 +381,141 @@ namespace Selrinor {
             // Versions 12 to 18 store each compression as a boolean: true maps to type 1, false to
             // none. Before 12, both stay None.
             if (this.treeVersion >= 12 && this.treeVersion <= 18) {
-                bool b1 = false;
-                bool b2 = false;
-                if (!BooleanIO.Read(ref b1, theStream, ref error)) {
+                bool xattrsCompressed = false;
+                bool aclCompressed = false;
+                if (!BooleanIO.Read(ref xattrsCompressed, theStream, ref error)) {
                     return null;
                 }
-                if (!BooleanIO.Read(ref b2, theStream, ref error)) {
+                if (!BooleanIO.Read(ref aclCompressed, theStream, ref error)) {
                     return null;
                 }
-                xattrsCompression = (BlobKey.BlobKeyCompressionType)(b1 ? 1 : 0);
-                aclCompression = (BlobKey.BlobKeyCompressionType)(b2 ? 1 : 0);
+                xattrsCompression = (BlobKey.BlobKeyCompressionType)(xattrsCompressed ? 1 : 0);
+                aclCompression = (BlobKey.BlobKeyCompressionType)(aclCompressed ? 1 : 0);
             }
             // From 19 the compression type is a raw UInt32, cast to the enum as read.
             if (this.treeVersion >= 19) {
-                uint ux = 0;
-                uint ua = 0;
-                if (!IntegerIO.ReadUInt32(ref ux, theStream, ref error) || !IntegerIO.ReadUInt32(ref ua, theStream, ref error)) {
+                uint xattrsCompressionType = 0;
+                uint aclCompressionType = 0;
+                if (!IntegerIO.ReadUInt32(ref xattrsCompressionType, theStream, ref error) || !IntegerIO.ReadUInt32(ref aclCompressionType, theStream, ref error)) {
                     return null;
                 }
-                xattrsCompression = (BlobKey.BlobKeyCompressionType)ux;
-                aclCompression = (BlobKey.BlobKeyCompressionType)ua;
+                xattrsCompression = (BlobKey.BlobKeyCompressionType)xattrsCompressionType;
+                aclCompression = (BlobKey.BlobKeyCompressionType)aclCompressionType;
             }
 
             // The version is passed on because the blob key layout depends on it.
             if (!BlobKeyIO.Read(ref xattrsBlobKey, theStream, (int)this.treeVersion, xattrsCompression, ref error)) {
                 return null;
             }
-            ulong l = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l, theStream, ref error)) {
+            ulong xattrsSize = 0;
+            if (!IntegerIO.ReadUInt64(ref xattrsSize, theStream, ref error)) {
                 return null;
             }
-            this.xattrsSize = l;
+            this.xattrsSize = xattrsSize;
             if (!BlobKeyIO.Read(ref aclBlobKey, theStream, (int)this.treeVersion, aclCompression, ref error)) {
                 return null;
             }
-            uint u = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u, theStream, ref error)) {
+            uint uid = 0;
+            if (!IntegerIO.ReadUInt32(ref uid, theStream, ref error)) {
                 return null;
             }
             // Unsigned values are cast back to the signed fields, undoing the casts in
             // WriteToStream. In the default unchecked context, values above int.MaxValue come back
             // negative.
-            this.uid = (int)u;
-            uint u2 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u2, theStream, ref error)) {
+            this.uid = (int)uid;
+            uint gid = 0;
+            if (!IntegerIO.ReadUInt32(ref gid, theStream, ref error)) {
                 return null;
             }
-            this.gid = (int)u2;
-            uint u3 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u3, theStream, ref error)) {
+            this.gid = (int)gid;
+            uint mode = 0;
+            if (!IntegerIO.ReadUInt32(ref mode, theStream, ref error)) {
                 return null;
             }
-            this.mode = (int)u3;
-            ulong l2 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l2, theStream, ref error)) {
+            this.mode = (int)mode;
+            ulong mtimeSec = 0;
+            if (!IntegerIO.ReadUInt64(ref mtimeSec, theStream, ref error)) {
                 return null;
             }
-            this.mtime_sec = (long)l2;
-            ulong l3 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l3, theStream, ref error)) {
+            this.mtime_sec = (long)mtimeSec;
+            ulong mtimeNsec = 0;
+            if (!IntegerIO.ReadUInt64(ref mtimeNsec, theStream, ref error)) {
                 return null;
             }
-            this.mtime_nsec = (long)l3;
-            ulong l4 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l4, theStream, ref error)) {
+            this.mtime_nsec = (long)mtimeNsec;
+            ulong flags = 0;
+            if (!IntegerIO.ReadUInt64(ref flags, theStream, ref error)) {
                 return null;
             }
-            this.flags = (long)l4;
-            uint u4 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u4, theStream, ref error)) {
+            this.flags = (long)flags;
+            uint finderFlags = 0;
+            if (!IntegerIO.ReadUInt32(ref finderFlags, theStream, ref error)) {
                 return null;
             }
-            this.finderFlags = (int)u4;
-            uint u5 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u5, theStream, ref error)) {
+            this.finderFlags = (int)finderFlags;
+            uint extendedFinderFlags = 0;
+            if (!IntegerIO.ReadUInt32(ref extendedFinderFlags, theStream, ref error)) {
                 return null;
             }
-            this.extendedFinderFlags = (int)u5;
-            uint u6 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u6, theStream, ref error)) {
+            this.extendedFinderFlags = (int)extendedFinderFlags;
+            uint stDev = 0;
+            if (!IntegerIO.ReadUInt32(ref stDev, theStream, ref error)) {
                 return null;
             }
-            this.st_dev = (int)u6;
-            uint u7 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u7, theStream, ref error)) {
+            this.st_dev = (int)stDev;
+            uint stIno = 0;
+            if (!IntegerIO.ReadUInt32(ref stIno, theStream, ref error)) {
                 return null;
             }
-            this.st_ino = (int)u7;
-            uint u8 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u8, theStream, ref error)) {
+            this.st_ino = (int)stIno;
+            uint stNlink = 0;
+            if (!IntegerIO.ReadUInt32(ref stNlink, theStream, ref error)) {
                 return null;
             }
-            this.st_nlink = (int)u8;
-            uint u9 = (uint)0;
-            if (!IntegerIO.ReadUInt32(ref u9, theStream, ref error)) {
+            this.st_nlink = (int)stNlink;
+            uint stRdev = 0;
+            if (!IntegerIO.ReadUInt32(ref stRdev, theStream, ref error)) {
                 return null;
             }
-            this.st_rdev = (int)u9;
-            ulong l5 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l5, theStream, ref error)) {
+            this.st_rdev = (int)stRdev;
+            ulong ctimeSec = 0;
+            if (!IntegerIO.ReadUInt64(ref ctimeSec, theStream, ref error)) {
                 return null;
             }
-            this.ctime_sec = (long)l5;
-            ulong l6 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l6, theStream, ref error)) {
+            this.ctime_sec = (long)ctimeSec;
+            ulong ctimeNsec = 0;
+            if (!IntegerIO.ReadUInt64(ref ctimeNsec, theStream, ref error)) {
                 return null;
             }
-            this.ctime_nsec = (long)l6;
-            ulong l7 = (ulong)0;
-            if (!IntegerIO.ReadUInt64(ref l7, theStream, ref error)) {
+            this.ctime_nsec = (long)ctimeNsec;
+            ulong stBlocks = 0;
+            if (!IntegerIO.ReadUInt64(ref stBlocks, theStream, ref error)) {
                 return null;
             }
-            this.st_blocks = (long)l7;
+            this.st_blocks = (long)stBlocks;
             if (!IntegerIO.ReadUInt32(ref this.st_blksize, theStream, ref error)) {
                 return null;
             }
             // Versions 11 to 16 carry one extra 8-byte value here, which is read and discarded.
             if (this.treeVersion >= 11 && this.treeVersion <= 16) {
-                ulong l8 = (ulong)0;
-                if (!IntegerIO.ReadUInt64(ref l8, theStream, ref error)) {
+                ulong unusedValue = 0;
+                if (!IntegerIO.ReadUInt64(ref unusedValue, theStream, ref error)) {
                     return null;
                 }
             }
 
             // Creation time exists only from version 15. Older trees leave both parts at 0.
             if (this.treeVersion >= 15) {
-                ulong l8 = (ulong)0;
-                if (!IntegerIO.ReadUInt64(ref l8, theStream, ref error)) {
+                ulong createTimeSec = 0;
+                if (!IntegerIO.ReadUInt64(ref createTimeSec, theStream, ref error)) {
                     return null;
                 }
-                this.createTime_sec = (long)l8;
-                ulong l9 = (ulong)0;
-                if (!IntegerIO.ReadUInt64(ref l9, theStream, ref error)) {
+                this.createTime_sec = (long)createTimeSec;
+                ulong createTimeNsec = 0;
+                if (!IntegerIO.ReadUInt64(ref createTimeNsec, theStream, ref error)) {
                     return null;
                 }
-                this.createTime_nsec = (long)l9;
+                this.createTime_nsec = (long)createTimeNsec;
             }
 
             // The missing-children list exists only from version 18. A duplicate name makes
