@@ -67,7 +67,7 @@ namespace Selrinor {
             lock (this) {
                 System.Collections.Generic.Dictionary<string, string> dict = null;
                 if (this.folderIdDictionariesByRefreshToken.ContainsKey (theRefreshToken)) {
-                    dict = (System.Collections.Generic.Dictionary<string, string>)this.folderIdDictionariesByRefreshToken [theRefreshToken];
+                    dict = this.folderIdDictionariesByRefreshToken [theRefreshToken];
                 } else {
                     dict = this.NewDefaultPathsDictionary ();
                     this.folderIdDictionariesByRefreshToken.Add (theRefreshToken, dict);
@@ -83,9 +83,9 @@ namespace Selrinor {
             lock (this) {
                 System.Collections.Generic.Dictionary<string, string> dict = null;
                 if (this.folderIdDictionariesByRefreshToken.ContainsKey (theRefreshToken)) {
-                    dict = (System.Collections.Generic.Dictionary<string, string>)this.folderIdDictionariesByRefreshToken [theRefreshToken];
+                    dict = this.folderIdDictionariesByRefreshToken [theRefreshToken];
                     if (dict.ContainsKey (thePath)) {
-                        folderId = (string)dict [thePath];
+                        folderId = dict [thePath];
                     }
                 } else {
                     // A miss for an unknown refresh token still creates an empty dictionary for

@@ -356,7 +356,7 @@ namespace Selrinor {
                 d.PutString(CODET_KEY, Codet);
 
                 d.PutInt(SELECTED_THROTTLE_TYPE_KEY, (int)(this.SelectedThrottleType));
-                d.PutInt(THROTTLE_KBPS_KEY, (int)(this.ThrottleKBPS));
+                d.PutInt(THROTTLE_KBPS_KEY, this.ThrottleKBPS);
 
                 d.PutInt(CPU_USAGE_KEY, this.CpuUsage);
                 d.PutBoolean(EMAIL_ENABLED_KEY, this.EmailConfig.SendEmail);

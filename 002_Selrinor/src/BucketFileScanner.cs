@@ -744,7 +744,7 @@ namespace Selrinor {
 			// Index 0 is the "/" root marker. Each following component is looked up in the
 			// previous tree and must exist and be a directory.
 			for (int i = 0; i < pathComponents.Count; i++) {
-				string component = (string)pathComponents [i];
+				string component = pathComponents [i];
 				if (i == 0) {
 					// The first component in the relative path will be "/" because the parentRelativePath is expected to be absolute.
 					if (!component.Equals ("/")) {

@@ -319,7 +319,7 @@ namespace Selrinor
 			request.SetRequestHeader("Content-Type", "application/json");
 			using (MemoryStream requestBodyStream = new MemoryStream(requestBodyData)) {
 				using (MemoryStream responseBodyStream = new MemoryStream()) {
-					if (!request.Execute(requestBodyStream, 0, (long)requestBodyStream.Length, responseBodyStream, null, theTCD, ref error)) {
+					if (!request.Execute(requestBodyStream, 0, requestBodyStream.Length, responseBodyStream, null, theTCD, ref error)) {
 						// A -2 error (not found) counts as success, so moving an item that is
 						// already gone does not fail.
 						if (!error.IsErrorWithDomainAndCode(GetErrorDomain(), -2)) {

@@ -242,7 +242,7 @@ namespace Selrinor {
         /// ctime_sec 1500000000 with ctime_nsec 250000000 gives 1500000000.25.
         /// </summary>
         public bool CtimeMatchesStat(Stat info) {
-            double ctimeUTC = this.Ctime_sec + (this.Ctime_nsec / (double)1000000000.0);
+            double ctimeUTC = this.Ctime_sec + (this.Ctime_nsec / 1000000000.0);
             double creationTimeUTC = Dates.TimeIntervalSince1970(info.CreationTimeUtc);
             return creationTimeUTC == ctimeUTC;
         }
@@ -404,7 +404,7 @@ namespace Selrinor {
             }
 
             // The version is passed on because the blob key layout depends on it.
-            if (!BlobKeyIO.Read(ref xattrsBlobKey, theStream, (int)this.treeVersion, xattrsCompression, ref error)) {
+            if (!BlobKeyIO.Read(ref xattrsBlobKey, theStream, this.treeVersion, xattrsCompression, ref error)) {
                 return null;
             }
             ulong xattrsSize = 0;
@@ -412,7 +412,7 @@ namespace Selrinor {
                 return null;
             }
             this.xattrsSize = xattrsSize;
-            if (!BlobKeyIO.Read(ref aclBlobKey, theStream, (int)this.treeVersion, aclCompression, ref error)) {
+            if (!BlobKeyIO.Read(ref aclBlobKey, theStream, this.treeVersion, aclCompression, ref error)) {
                 return null;
             }
             uint uid = 0;

@@ -37,7 +37,7 @@ namespace Selrinor
 					}
 					// Example: 1,000,000 then 6,000,000 bytes, 10 seconds apart, gives 500,000
 					// bytes per second.
-					return (ulong)((double)(lastSample.Uploaded - firstSample.Uploaded) / (double)(lastSample.TimeInterval - firstSample.TimeInterval));
+					return (ulong)((double)(lastSample.Uploaded - firstSample.Uploaded) / (lastSample.TimeInterval - firstSample.TimeInterval));
 				} catch (Exception) {
 					return 0;
 				}
