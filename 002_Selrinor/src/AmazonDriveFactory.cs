@@ -19,8 +19,7 @@ namespace Selrinor {
         }
         
         public AmazonDrive GetAmazonDrive (string theTargetUUID, string theRefreshToken) {
-            AmazonDrive ad = new AmazonDrive (theTargetUUID, theRefreshToken);
-            return ad;
+            return new AmazonDrive (theTargetUUID, theRefreshToken);
         }
 
         /// <summary>

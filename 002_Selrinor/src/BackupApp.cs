@@ -10,8 +10,7 @@ namespace Selrinor {
         public static string AppVersion {
             get {
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
-                string version = versionInfo.FileVersion;
-                return version;
+                return versionInfo.FileVersion;
             }
         }
     }

@@ -110,8 +110,7 @@ namespace Selrinor
         private static string GetCachePath(string theTargetUUID, string theComputerUUID)
         {
             // Example: <library>/Cache/<targetUUID>/<computerUUID>/totalsize.json.
-            string ret = UserLibrary.GetArqUserLibraryPath() + "/Cache" + "/" + theTargetUUID + "/" + theComputerUUID + "/totalsize.json";
-            return ret;
+            return UserLibrary.GetArqUserLibraryPath() + "/Cache" + "/" + theTargetUUID + "/" + theComputerUUID + "/totalsize.json";
         }
     }
 }

@@ -66,8 +66,7 @@ namespace Selrinor
 
 		public static string GetSessionLogsDir() {
 			string userLibPath = UserLibrary.GetArqUserLibraryPath();
-			string result = userLibPath + "/session_logs";
-			return result;
+			return userLibPath + "/session_logs";
 		}
 
 		public BackupWorker(AgentAppController theAgentAppController) {

@@ -296,8 +296,7 @@ namespace Selrinor {
         /// </summary>
         private string GetPacksetDir(string thePackSetName, Bucket.StorageType theStorageType) {
             string glacierDir = theStorageType == Bucket.StorageType.S3Glacier ? "glacier/" : "";
-            string packsetDir = GetPathPrefix() + "/" + glacierDir + this.computerUUID + "/packsets/" + thePackSetName;
-            return packsetDir;
+            return GetPathPrefix() + "/" + glacierDir + this.computerUUID + "/packsets/" + thePackSetName;
         }
 
         /// <summary>

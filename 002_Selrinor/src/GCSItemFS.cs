@@ -57,11 +57,7 @@ namespace Selrinor
 		private string Translate(string theFullPath) {
 			Match match = Regex.Match(theFullPath, OBJECTS_FILE_REGEX);
 			if (match.Success) {
-				string p1 = match.Groups[1].Value;
-				string p2 = match.Groups[2].Value;
-				string p3 = match.Groups[3].Value;
-				string path = p1 + p2 + p3;
-				return path;
+				return match.Groups[1].Value + match.Groups[2].Value + match.Groups[3].Value;
 			}
 			return theFullPath;
 		}

@@ -238,8 +238,7 @@ namespace Selrinor {
                 }
             }
 
-            FError error = new FError(GlacierService.GetErrorDomain(), -51002, glacierMessage, userInfo);
-            return error;
+            return new FError(GlacierService.GetErrorDomain(), -51002, glacierMessage, userInfo);
         }
     }
 }

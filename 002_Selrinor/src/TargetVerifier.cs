@@ -209,8 +209,7 @@ namespace Selrinor {
             if (thePath.StartsWith("//")) {
                 urlstr = "file:" + thePath;
             }
-            Uri uri = new Uri(urlstr);
-            return uri;
+            return new Uri(urlstr);
         }
         public Uri VerifyMSGraphTarget(string theRefreshToken, bool isSharePoint, ref FError error) {
             var ms = new MSGraph(theRefreshToken, isSharePoint);
@@ -299,8 +298,7 @@ namespace Selrinor {
 
         public List<B2Bucket> VerifyB2Target(string theKeyId, string theKey, ref FError error) {
             var b2 = new B2(theKeyId, theKey);
-            var buckets = b2.GetBuckets(null, ref error);
-            return buckets;
+            return b2.GetBuckets(null, ref error);
         }
         public Uri VerifyAmazonDriveTarget(string theRefreshToken, ref FError error) {
 
@@ -354,8 +352,7 @@ namespace Selrinor {
 
         public List<GCSBucket> VerifyGoogleCloudStorageTarget(string theEmailAddress, string theProjectNumber, string theRefreshToken, ref FError error) {
             var gcs = new GoogleCloudStorage(theEmailAddress, theProjectNumber, theRefreshToken);
-            var buckets = gcs.GetBuckets(null, ref error);
-            return buckets;
+            return gcs.GetBuckets(null, ref error);
         }
 
         public List<string> VerifyWasabiTarget(string theAccessKey, string theSecretKey, ref FError error) {

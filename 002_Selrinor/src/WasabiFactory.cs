@@ -38,8 +38,7 @@ namespace Selrinor
 			}
 
 			// Now we have the bucket's location use that endpoint.
-		    Uri ret = WasabiRegion.GetWasabiRegionWithLocation(location).GetS3Endpoint();
-			return ret;
+			return WasabiRegion.GetWasabiRegionWithLocation(location).GetS3Endpoint();
 		}
 	}
 }

@@ -187,9 +187,9 @@ namespace Selrinor
 			System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match (theFullPath, BARE_BUCKET_UUID_PACK_FILE_RE_PATTERN);
 			if (m.Success) {
 				string dir = m.Groups [1].Value;
-				string dir1 = m.Groups [3].Value;
+				string sha1Prefix = m.Groups [3].Value;
 				string filename = m.Groups [4].Value;
-				return dir + dir1 + filename;
+				return dir + sha1Prefix + filename;
 			}
 			return theFullPath;
 		}
