@@ -23,7 +23,7 @@ namespace Selrinor
         public Uri GetEndpointForS3BucketName(string theS3BucketName, string accessKey, string secretKey, ref FError error)
         {
             Uri endpoint = AWSRegion.USEast1.GetS3EndpointWithSSL(/* useSSL */ true);
-            S3Service s3 = new S3Service(S3AuthorizationProviderFactory.GetProvider(endpoint, accessKey, secretKey, 4, AWSRegion.USEast1.RegionName), endpoint);
+            S3Service s3 = new S3Service(S3AuthorizationProviderFactory.GetProvider(endpoint, accessKey, secretKey, Constants.kSignerTypeAWS4, AWSRegion.USEast1.RegionName), endpoint);
             string location = s3.GetLocationOfS3Bucket(theS3BucketName, null, ref error);
             if (location == null) {
                 return null;

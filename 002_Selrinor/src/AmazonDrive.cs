@@ -231,7 +231,7 @@ namespace Selrinor
 
                 // The whole multipart body is built in memory. The 6000000-byte initial capacity
                 // only presizes the buffer; larger bodies still grow it.
-                using (MemoryStream requestStream = new MemoryStream(6000000))
+                using (MemoryStream requestStream = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE))
                 {
                     requestStream.Write(headerBytes, 0, headerBytes.Length);
                     if (!Streams.CopyFromStreamToStream(stream, offset, length, requestStream, ref error)) {
@@ -481,7 +481,7 @@ namespace Selrinor
             footer.Append("\r\n");
             footer.Append("--" + uuid + "--\r\n");
             byte[] footerBytes = Encoding.UTF8.GetBytes(footer.ToString());
-            using (MemoryStream requestStream = new MemoryStream(6000000))
+            using (MemoryStream requestStream = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE))
             {
                 requestStream.Write(headerBytes, 0, headerBytes.Length);
                 if (!Streams.CopyFromStreamToStream(stream, offset, length, requestStream, ref error)) {

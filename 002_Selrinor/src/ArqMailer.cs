@@ -135,7 +135,7 @@ namespace Selrinor
             FError error = null;
             byte[] logData = null;
             if (this.logPath != null) {
-                using (MemoryStream ms = new MemoryStream(6000000)) {
+                using (MemoryStream ms = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                     if (FileManager.SharedFileManager.GetContentsOfFile(logPath, ms, ref error)) {
                         logData = ms.ToArray();
                     }

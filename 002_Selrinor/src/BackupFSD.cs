@@ -86,7 +86,7 @@ namespace Selrinor {
         public bool FileScannerErrorWasAdded(FError theError, String thePath, ref FError error) {
             // Code -7 is this class's own abort error, coming back from a scanner that is
             // unwinding. It gets logged once per session and is not counted as an error.
-            if (theError.Code == -7) {
+            if (theError.Code == FError.ERROR_ABORT_REQUESTED) {
                 if (!this.loggedAbortRequestedError) {
                     if (this.agentWorkerThread.AWTRestartRequested()) {
                         FileScannerDelegateAddToLog("\nRestarting.\n");
@@ -133,7 +133,7 @@ namespace Selrinor {
             // This check comes after the branches, so any error that led to a stop or restart,
             // including one requested elsewhere, returns false with -7 and halts the caller.
             if (this.agentWorkerThread.AWTRestartRequested() || this.agentWorkerThread.AWTStopRequested()) {
-                error = new FError(this.GetErrorDomain(), -7, "abort requested");
+                error = new FError(this.GetErrorDomain(), FError.ERROR_ABORT_REQUESTED, "abort requested");
                 return false;
             }
             return true;
@@ -220,7 +220,7 @@ namespace Selrinor {
         /// </summary>
         public bool TargetConnectionShouldRetryOnTransientError(ref FError error) {
             if (this.agentWorkerThread.AWTRestartRequested() || this.agentWorkerThread.AWTStopRequested()) {
-                error = new FError(this.GetErrorDomain(), -7, "abort requested");
+                error = new FError(this.GetErrorDomain(), FError.ERROR_ABORT_REQUESTED, "abort requested");
                 return false;
             }
             return true;

@@ -349,7 +349,7 @@ namespace Selrinor
 		/// </summary>
 		public bool AWTFileScannerStatusDidChange(string theStatusMessage, string theCurrentDirectory, ulong theScanned, bool isScanComplete, ulong theUploaded, ulong theTotalToUpload, ref HTTPThrottle theHTTPThrottle, ref FError error) {
 			if (restartRequested || stopRequested) {
-				error = new FError(GetErrorDomain(), -7, "abort requested");
+				error = new FError(GetErrorDomain(), FError.ERROR_ABORT_REQUESTED, "abort requested");
 				return false;
 			}
 
@@ -374,7 +374,7 @@ namespace Selrinor
 		/// </summary>
 		public bool AWTFileScannerPauseWasRequested(ref bool isPauseRequested, ref string thePauseReason, ref int theCpuUsage, ref FError error) {
 			if (restartRequested || stopRequested) {
-				error = new FError(GetErrorDomain(), -7, "abort requested");
+				error = new FError(GetErrorDomain(), FError.ERROR_ABORT_REQUESTED, "abort requested");
 				return false;
 			}
 
@@ -402,7 +402,7 @@ namespace Selrinor
 
 		public bool AWTDataDidTransfer(ref HTTPThrottle theHTTPThrottle, ref FError error) {
 			if (restartRequested || stopRequested) {
-				error = new FError(GetErrorDomain(), -7, "abort requested");
+				error = new FError(GetErrorDomain(), FError.ERROR_ABORT_REQUESTED, "abort requested");
 				return false;
 			}
 

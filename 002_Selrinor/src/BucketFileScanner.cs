@@ -91,9 +91,9 @@ namespace Selrinor {
 
 			// Three 6,000,000-byte buffers are reused for every chunk. Methods that use them clear
 			// them with SetLength(0) first.
-			fileDataBuffer = new MemoryStream (6000000);
-			compressedDataBuffer = new MemoryStream (6000000);
-			encryptedDataBuffer = new MemoryStream (6000000);
+			fileDataBuffer = new MemoryStream (Streams.STANDARD_LOH_BUFFER_SIZE);
+			compressedDataBuffer = new MemoryStream (Streams.STANDARD_LOH_BUFFER_SIZE);
+			encryptedDataBuffer = new MemoryStream (Streams.STANDARD_LOH_BUFFER_SIZE);
 			ftrdb = new FilesToRescanDB (theBucket.Target.UUID, "backup");
 		}
 
@@ -594,7 +594,7 @@ namespace Selrinor {
 					// -7 means an abort was requested and stops the queue. -30 means the file is
 					// in use, which is left for the second pass without being reported. Both still
 					// mark the path for rescan below.
-					if (error.Code == -7) {
+					if (error.Code == FError.ERROR_ABORT_REQUESTED) {
 						log.Debug ("abort requested; not processing remaining scan queue items");
 						break;
 					} else if (error.Code == -30) {
@@ -686,7 +686,7 @@ namespace Selrinor {
 					return false;
 				}
 			}
-			if (uqi.Path != null && theWorkerError.Code != -7) {
+			if (uqi.Path != null && theWorkerError.Code != FError.ERROR_ABORT_REQUESTED) {
 				lock (filesToRescan) {
 					if (!filesToRescan.Contains (uqi.Path)) {
 						log.Debug ("file " + uqi.Path + " had error and will be rescanned: " + (theWorkerError != null ? theWorkerError.Description : "(unknown error)"));
@@ -1056,7 +1056,7 @@ namespace Selrinor {
 							return null;
 						}
 						if (!fsdMux.FileScannerShouldContinue ()) {
-							error = new FError (GetErrorDomain (), -7, "file scanner abort requested");
+							error = new FError (GetErrorDomain (), FError.ERROR_ABORT_REQUESTED, "file scanner abort requested");
 							return null;
 						}
 					}
@@ -1092,7 +1092,7 @@ namespace Selrinor {
 			// Free space is checked at most once every 900 seconds. Less than 1,000,000,000 free
 			// bytes fails the check, and the timestamp is left unchanged so the next call checks
 			// again.
-			if (timeInterval - lastFreeSpaceCheck > MIN_SECONDS_BETWEEN_COMMITS) {
+			if (timeInterval - lastFreeSpaceCheck > MAX_FREE_SPACE_CHECK_INTERVAL) {
 				TargetConnection conn = TargetConnection.NewTargetConnection (bucket.Target, ref error);
 				if (conn == null) {
 					return false;

@@ -308,7 +308,7 @@ namespace Selrinor
 							// Code -7 means the user aborted, which stops the loop and passes the
 							// error up. Any other error is recorded as a failed file and the walk
 							// continues, so one unreadable file does not fail the backup.
-							if (myerr.Code == -7) {
+							if (myerr.Code == FError.ERROR_ABORT_REQUESTED) {
 								// Backup aborted by user.
 								error = myerr;
 								ret = false;
@@ -363,7 +363,7 @@ namespace Selrinor
 						Node oldNode = (theOldTree == null) ? null : theOldTree.GetChildNodeWithName(childBaseName);
 						Node newNode = NewDirectoryNodeForOldNode(oldNode, childPath, subDir, ref myerr);
 						if (newNode == null) {
-							if (myerr.Code == -7) {
+							if (myerr.Code == FError.ERROR_ABORT_REQUESTED) {
 								// Backup aborted.
 								error = myerr;
 								ret = false;

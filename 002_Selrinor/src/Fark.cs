@@ -256,7 +256,7 @@ namespace Selrinor {
                 // restored; this is turned into code -24 so callers can tell "needs restore" apart
                 // from other S3 failures.
                 if(error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -51002) && error.UserInfo.GetString("AmazonCode") != null && error.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState")) {
-                    error = new FError(GetErrorDomain(), -24, "s3 object " + theSHA1 + " not downloadable");
+                    error = new FError(GetErrorDomain(), FError.ERROR_NOT_DOWNLOADABLE, "s3 object " + theSHA1 + " not downloadable");
                 }
             }
             return ret;
@@ -405,7 +405,7 @@ namespace Selrinor {
             bool ret = false;
             log.Debug("getting pack data for " + thePIE.PackId);
 
-            using(MemoryStream packData = new MemoryStream(6000000)) {
+            using(MemoryStream packData = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                 if(!GetPackData(thePIE.PackId, theStorageType, packData, true, ref error)) {
                     return false;
                 }
@@ -684,7 +684,7 @@ namespace Selrinor {
                     error = new FError(GetErrorDomain(), -2, "object not found at target for SHA1 " + theSHA1);
                 }
                 if(error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -51002) && error.UserInfo.GetString("AmazonCode") != null && error.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState")) {
-                    error = new FError(GetErrorDomain(), -24, "S3 object " + theSHA1 + " not downloadable");
+                    error = new FError(GetErrorDomain(), FError.ERROR_NOT_DOWNLOADABLE, "S3 object " + theSHA1 + " not downloadable");
                 }
             }
             return ret;
@@ -949,7 +949,7 @@ namespace Selrinor {
                         error = new FError(GetErrorDomain(), -2, thePackId + " not found at destination");
                     }
                     if(error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -51002) && error.UserInfo.GetString("AmazonCode") != null && error.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState")) {
-                        error = new FError(GetErrorDomain(), -24, "pack " + thePackId + " not downloadable");
+                        error = new FError(GetErrorDomain(), FError.ERROR_NOT_DOWNLOADABLE, "pack " + thePackId + " not downloadable");
                     }
                 }
             }

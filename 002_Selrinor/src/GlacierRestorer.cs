@@ -193,7 +193,7 @@ namespace Selrinor {
                         }
                         // The capacity of 6,000,000 is only a starting size; the stream grows for
                         // larger data.
-                        using (var data = new MemoryStream(6000000)) {
+                        using (var data = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
 	                        if (!glacier.GetData(paramSet.Bucket.VaultName, packFilePath, MAX_GLACIER_RETRIES, data, this, ref error)) {
 	                            ret = false;
 	                            break;
@@ -353,7 +353,7 @@ namespace Selrinor {
                 theBlobKey = theBlobKey.MakeCopyWithStorageType(Bucket.StorageType.S3Glacier);
             }
             if (theBlobKey.StorageType == Bucket.StorageType.S3Glacier) {
-                using (var encrypted = new MemoryStream(6000000)) {
+                using (var encrypted = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                     if (!repo.GetData(theBlobKey, encrypted, ref error)) {
                         return false;
                     }
@@ -370,7 +370,7 @@ namespace Selrinor {
                 return true;
             }
 	        var ret = true;
-            using (var encrypted = new MemoryStream(6000000)) {
+            using (var encrypted = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                 if (theBlobKey.ArchiveId == null) {
                     var entry = glacierPackSet.GetPackIndexEntry(theBlobKey.SHA1, this, ref error);
                     if (entry == null) {

@@ -190,7 +190,7 @@ namespace Selrinor
 			string theBoundary = Strings.StringWithRandomUUID();
 			gcs.SetRequestHeader("Content-Type", "multipart/related; boundary=\"" + theBoundary + "\"");
 			
-			using (MemoryStream requestBodyStream = new MemoryStream(6000000)) {
+			using (MemoryStream requestBodyStream = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
 				StringBuilder builder = new StringBuilder();
 				
 				//  objectInfo part

@@ -119,9 +119,9 @@ namespace Selrinor {
             
             SynchronousChunker chunker = new SynchronousChunker(theFileStream);
             int i = 0;
-            using (MemoryStream chunkMS = new MemoryStream(6000000)) {
-                using (MemoryStream compressedMS = new MemoryStream(6000000)) {
-                    using (MemoryStream cryptedMS = new MemoryStream(6000000)) {
+            using (MemoryStream chunkMS = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
+                using (MemoryStream compressedMS = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
+                    using (MemoryStream cryptedMS = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                         while (true) {
                             bool theShouldPause = false;
                             string theStatusString = null;

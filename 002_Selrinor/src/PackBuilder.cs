@@ -16,7 +16,7 @@ namespace Selrinor
 		bool savePacksToCache;
 		PackId sourcePackId;
 		bool modified;
-		MemoryStream buffer = new MemoryStream(6000000);
+		MemoryStream buffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE);
 		Dictionary<string,PackBuilderEntry> entriesBySHA1 = new Dictionary<string, PackBuilderEntry>();
 
 		public PackBuilder(Fark theFark, Bucket.StorageType theStorageType, string thePackSetName, bool theSavePacksToCache)
@@ -337,12 +337,12 @@ namespace Selrinor
 		/// the index is missing (code -2) and storage is S3, it is rebuilt from the pack first.
 		/// </summary>
 		bool AddSourcePackEntries(ObjectEncryptor theObjectEncryptor, ref FError error) {
-			using (MemoryStream packData = new MemoryStream(6000000)) {
+			using (MemoryStream packData = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
 				if (!fark.GetPackData(sourcePackId, storageType, packData, false, ref error)) {
 					log.Error("failed to get source pack " + sourcePackId + ": " + error.Description);
 					return false;
 				}
-				using (MemoryStream packIndexData = new MemoryStream(6000000)) {
+				using (MemoryStream packIndexData = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
 					if (!fark.GetIndexData(sourcePackId, packIndexData, ref error)) {
 						if (error.Code != -2) {
 							log.Error("failed to get source pack index " + sourcePackId + ": " + error.Description);

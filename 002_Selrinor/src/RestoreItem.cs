@@ -317,7 +317,7 @@ namespace Selrinor
 		{
 			if (!DoRestoreFileData(theRestorer, ref error))
 			{
-				if (error.Code == -24)
+				if (error.Code == FError.ERROR_NOT_DOWNLOADABLE)
 				{
 					log.Debug("object #" + dataBlobKeyIndex + " not available yet");
 				}
@@ -346,7 +346,7 @@ namespace Selrinor
 			{
 				if (!theRestorer.GetDataForBlobKey(blobKey, completeDataBlobData, ref error))
 				{
-					if (error.Code == -24)
+					if (error.Code == FError.ERROR_NOT_DOWNLOADABLE)
 					{
 						error = new FError(GetErrorDomain(), -24, blobKey.SHA1 + " not downloadable");
 						return false;

@@ -171,8 +171,8 @@ namespace Selrinor {
         /// UTF-8 text becomes the reparse point target.
         /// </summary>
         private bool RestoreLink(ref FError error) {
-            using (MemoryStream downloadedCompressedBuf = new MemoryStream(6000000))
-            using (MemoryStream uncompressedBuf = new MemoryStream(6000000)) {
+            using (MemoryStream downloadedCompressedBuf = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE))
+            using (MemoryStream uncompressedBuf = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                 BlobKey dataBlobKey = node.DataBlobKeys[0];
                 log.Debug("restoring symbolic link " + dataBlobKey + " to " + path);
                 downloadedCompressedBuf.SetLength(0);
@@ -218,8 +218,8 @@ namespace Selrinor {
                         if (node.UncompressedDataSize > 0) {
                             // Both buffers are reused for every blob and reset with SetLength(0),
                             // so no bytes from a previous blob leak into the next one.
-                            using (MemoryStream downloadedCompressedBuf = new MemoryStream(6000000))
-                            using (MemoryStream uncompressedBuf = new MemoryStream(6000000)) {
+                            using (MemoryStream downloadedCompressedBuf = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE))
+                            using (MemoryStream uncompressedBuf = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE)) {
                                 foreach (BlobKey dataBlobKey in node.DataBlobKeys) {
                                     log.Debug("appending " + dataBlobKey + " to " + winPath);
                                     downloadedCompressedBuf.SetLength(0);

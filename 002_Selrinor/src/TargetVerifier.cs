@@ -358,7 +358,7 @@ namespace Selrinor {
         public List<string> VerifyWasabiTarget(string theAccessKey, string theSecretKey, ref FError error) {
             // Wasabi is always checked against the us-east-1 endpoint, using signature version 4.
             var endpoint = WasabiRegion.USEast1.GetS3Endpoint();
-            var s3service = new S3Service(S3AuthorizationProviderFactory.GetProvider(endpoint, theAccessKey, theSecretKey, 4, WasabiRegion.USEast1.RegionName), endpoint);
+            var s3service = new S3Service(S3AuthorizationProviderFactory.GetProvider(endpoint, theAccessKey, theSecretKey, Constants.kSignerTypeAWS4, WasabiRegion.USEast1.RegionName), endpoint);
 
             List<string> retval = null;
             retval = s3service.GetBucketNames(null, ref error);

@@ -25,9 +25,9 @@ namespace Selrinor
 		/// <summary>
 		/// Buffers are reused for each chunk and cleared with SetLength(0) before each use.
 		/// </summary>
-		private MemoryStream			fileDataBuffer = new MemoryStream(6000000); // Hard-code 6MB buffer sizes
-		private MemoryStream			compressedDataBuffer = new MemoryStream(6000000);
-		private MemoryStream			encryptedDataBuffer = new MemoryStream(6000000);
+		private MemoryStream			fileDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE); // Hard-code 6MB buffer sizes
+		private MemoryStream			compressedDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE);
+		private MemoryStream			encryptedDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE);
 		
 		public UploadQueueWorker(BucketFileScanner theBFS, UploadQueueReader theUploadQueueReader, Repo theRepo, FileScannerDelegate theFSD, string theThreadName) {
 			this.bucketFileScanner = theBFS;
