@@ -75,8 +75,8 @@ namespace Selrinor
 		private const double RETRY_SLEEP_GROWTH_FACTOR = 2;
 		private const double MAX_RETRY_SLEEP = 16;
 		/// <summary>
-		/// Only errors in the Google Drive domain and short-body (-35) errors count toward this limit, so the seventh such
-		/// retry gives up.
+		/// Only errors in the Google Drive domain and short-body (-35) errors count toward this
+		/// limit, so the seventh such retry gives up.
 		/// </summary>
 		private const int MAX_RETRIES = 6;
 		
