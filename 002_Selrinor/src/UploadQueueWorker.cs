@@ -25,7 +25,7 @@ namespace Selrinor
 		/// <summary>
 		/// Buffers are reused for each chunk and cleared with SetLength(0) before each use.
 		/// </summary>
-		private MemoryStream			fileDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE); // Hard-code 6MB buffer sizes
+		private MemoryStream			fileDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE); // 6MB buffers
 		private MemoryStream			compressedDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE);
 		private MemoryStream			encryptedDataBuffer = new MemoryStream(Streams.STANDARD_LOH_BUFFER_SIZE);
 		
