@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using System.IO;
 
@@ -17,7 +18,12 @@ namespace Selrinor
             {
                 return false;
             }
-            d = Convert.ToDouble(str);
+            // A decimal comma, written under another culture, reads the same as a point.
+            if (!double.TryParse(str.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+            {
+                error = new FError("DoubleIOErrorDomain", -1, "invalid double " + str);
+                return false;
+            }
             return true;
         }
         public static void Write(double d, MemoryStream stream)

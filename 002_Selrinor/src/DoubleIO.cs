@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace Selrinor
@@ -11,7 +12,11 @@ namespace Selrinor
 			if ( !StringIO.Read( ref s, stream, ref error ) ) {
 				return false;
 			}
-			d = Convert.ToDouble( s );
+			// A decimal comma, written under another culture, reads the same as a point.
+			if ( !double.TryParse( s.Replace( ',', '.' ), NumberStyles.Float, CultureInfo.InvariantCulture, out d ) ) {
+				error = new FError( "DoubleIOErrorDomain", -1, "invalid double " + s );
+				return false;
+			}
 			return true;
 		}
 		
