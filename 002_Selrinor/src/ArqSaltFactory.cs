@@ -108,9 +108,8 @@ namespace Selrinor
 
 		private string GetLocalPath(Target theTarget, string theComputerUUID)
 		{
-			// The local path does not depend on the target, so every target for one computer UUID
-			// shares one salt.dat.
-			return UserLibrary.GetArqUserLibraryPath() + @"/Cache/" + theComputerUUID + @"/salt.dat";
+			// One salt.dat per target and computer UUID, the same path ArqSalt uses.
+			return UserLibrary.GetArqUserLibraryPath() + @"/Cache/" + theTarget.UUID + @"/" + theComputerUUID + @"/salt.dat";
 		}
 	}
 }
