@@ -43,7 +43,12 @@ namespace Selrinor {
 		/// folder's record list cannot be set up.
 		/// </summary>
 		public static BudgetEnforcer NewBudgetEnforcer(BackupParamSet theBPS, bool doEnforceBudget, FileScannerDelegate theFSD, ref FError error) {
-			return new BudgetEnforcer().Init(theBPS, doEnforceBudget, theFSD, ref error);
+			BudgetEnforcer enforcer = new BudgetEnforcer();
+			if (enforcer.Init(theBPS, doEnforceBudget, theFSD, ref error) == null) {
+				enforcer.Dispose();
+				return null;
+			}
+			return enforcer;
 		}
 
 		private BudgetEnforcer() {
@@ -57,11 +62,12 @@ namespace Selrinor {
 			Dispose(false);
 		}
 		/// <summary>
-		/// Only the calculator is released, and only on explicit Dispose; the finalizer path frees
-		/// nothing.
+		/// The target listener and the calculator are released only on explicit Dispose; the
+		/// finalizer path frees nothing.
 		/// </summary>
 		protected virtual void Dispose(bool disposing) {
             if (disposing) {
+                TargetFactory.SharedTargetFactory.RemoveListener(this);
                 this.calculator?.Dispose();
                 this.calculator = null;
             }
