@@ -247,13 +247,13 @@ namespace Selrinor
                     error = new FError(GetErrorDomain(), -1, "LZ4 inflate failed");
                     return false;
                 }
-                // The inflated size must equal the size recorded in the header. Otherwise the
-                // whole call fails and nothing is copied.
-                if (originalSize != size) {
-                    error = new FError(GetErrorDomain(), -1, "LZ4 inflate failed: expected " + originalSize + " bytes; got " + size + " bytes");
-                    return false;
-                }
                 try {
+                    // The inflated size must equal the size recorded in the header. Otherwise the
+                    // whole call fails and nothing is copied.
+                    if (originalSize != size) {
+                        error = new FError(GetErrorDomain(), -1, "LZ4 inflate failed: expected " + originalSize + " bytes; got " + size + " bytes");
+                        return false;
+                    }
                     try {
                         CopyFromIntPtrToMemoryStream(dst, theOutBuffer, size);
                     } catch (Exception e) {
