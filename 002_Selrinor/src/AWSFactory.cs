@@ -29,6 +29,10 @@ namespace Selrinor
                 return null;
             }
             AWSRegion awsRegion = AWSRegion.GetAWSRegionWithLocation(location);
+            if (awsRegion == null) {
+                error = new FError("AWSFactoryErrorDomain", -1, "no AWS region found for location " + location);
+                return null;
+            }
             return awsRegion.GetS3EndpointWithSSL(/* useSSL */ true);
         }
 

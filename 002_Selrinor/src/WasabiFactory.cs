@@ -24,8 +24,8 @@ namespace Selrinor
 
 		/// <summary>
 		/// Asks the us-east-1 endpoint, signing AWS4 for that region, where the bucket lives, then
-		/// returns that region's endpoint. A failed lookup returns null, with error set by
-		/// GetLocationOfS3Bucket.
+		/// returns that region's endpoint. A failed lookup or a location of no known region returns
+		/// null, with error set.
 		/// </summary>
 		public Uri GetEndpointForS3BucketName(string theS3BucketName, string accessKey, string secretKey, ref FError error) {
 			// Get the bucket's location using the default wasabi endpoint
@@ -38,7 +38,12 @@ namespace Selrinor
 			}
 
 			// Now we have the bucket's location use that endpoint.
-			return WasabiRegion.GetWasabiRegionWithLocation(location).GetS3Endpoint();
+			WasabiRegion region = WasabiRegion.GetWasabiRegionWithLocation(location);
+			if (region == null) {
+				error = new FError("WasabiFactoryErrorDomain", -1, "no Wasabi region found for location " + location);
+				return null;
+			}
+			return region.GetS3Endpoint();
 		}
 	}
 }
