@@ -284,10 +284,10 @@ namespace Selrinor
 			}
 			else {
 				log.Debug( "HTTPConnection: " + method + " " + uri + " (no request body; ContentLength=" + webRequest.ContentLength + ")" );
-				// -1 means no Content-Length header, so a body-less request does not announce a
-				// length left over from an earlier setting.
+				// A length left over from an earlier setting is reset to 0, so a body-less request
+				// does not announce it (HttpWebRequest refuses -1).
 				if ( webRequest.ContentLength != -1 ) {
-					webRequest.ContentLength = -1;
+					webRequest.ContentLength = 0;
 					log.Debug( "reset ContentLength to " + webRequest.ContentLength );
 				}
 				if ( !ReadResponse( theOutBuffer, theDTD, ref error ) ) {
