@@ -66,23 +66,26 @@ namespace Selrinor {
         public void RefreshTargetList() {
             log.Debug("refreshing target list");
             HashSet<TargetFactoryChangeListener> listenersCopy = new HashSet<TargetFactoryChangeListener>();
+            List<Target> sortedTargetsCopy;
             lock (this.syncLock) {
                 foreach (TargetFactoryChangeListener listener in this.changeListeners) {
                     listenersCopy.Add(listener);
                 }
+                sortedTargetsCopy = new List<Target>(sortedTargets);
             }
-            List<Target> sortedTargetsCopy = new List<Target>(sortedTargets);
             foreach (TargetFactoryChangeListener listener in listenersCopy) {
                 listener.TargetFactoryTargetListWasRefreshed(sortedTargetsCopy);
             }
         }
 
         /// <summary>
-        /// Returns the live list, which TargetFilesChanged clears and refills under the lock, so a
-        /// caller that keeps it sees later changes and may iterate during a refill.
+        /// Returns a copy taken under the lock, so a refill by TargetFilesChanged cannot change it
+        /// while a caller iterates.
         /// </summary>
         public List<Target> GetSortedTargets() {
-            return sortedTargets;
+            lock (this.syncLock) {
+                return new List<Target>(sortedTargets);
+            }
         }
         #endregion
 
