@@ -74,11 +74,8 @@ namespace Selrinor
                                 }
                                 break;
                             case XmlNodeType.Text:
-                                // Text is decoded as HTML on top of the XML reader's own decoding,
-                                // and &apos; is handled separately.
-                                string text = HttpUtility.HtmlDecode(r.Value);
-                                text = text.Replace("&apos;", "'");
-                                currentString += text;
+                                // The XML reader has already decoded the text's entities.
+                                currentString += r.Value;
                                 break;
                             case XmlNodeType.EndElement:
                                 if (r.Name.Equals("key"))
