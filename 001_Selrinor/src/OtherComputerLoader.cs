@@ -51,6 +51,9 @@ namespace Selrinor {
 		/// can update the tree directly.
 		/// </summary>
 		public void RunCompleted (object sender, RunWorkerCompletedEventArgs eventArgs) {
+			if (eventArgs.Error != null) {
+				this.myError = new FError ("OtherComputerLoaderErrorDomain", -1, eventArgs.Error.Message);
+			}
 			this.sourceOutlineController.OtherComputerLoaderDidFinish (otherComputer, this);
 		}
 		
