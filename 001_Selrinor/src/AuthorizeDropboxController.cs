@@ -78,10 +78,9 @@ namespace Selrinor {
             FError error = null;
             String token = GetAccessToken(ref error);
             // On failure the form stays open, so the user can correct the pasted code and press OK
-            // again. The handler still gets null each time, so it may run more than once.
+            // again. The handler runs once, when the form closes.
             if (token == null) {
                 MessageBox.Show(error.Description, "Error");
-                _handler(null);
                 return;
             }
             // The form is hidden and closed before the handler runs, so the handler never runs

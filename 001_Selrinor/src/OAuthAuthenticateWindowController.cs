@@ -30,8 +30,8 @@ namespace Selrinor
 		public void ShowModalWindowWithCompletionHandler(Action<bool, FError, string, string> theHandler) {
 			if (_isDropbox) {
 				string accessToken = null;
-				// The Dropbox dialog reports null for a failed code and stays open for another
-				// try, so only a token counts; it has closed by the time ShowModal... returns.
+				// The Dropbox dialog stays open after a failed code for another try and reports
+				// once, a token or null for Cancel; it has closed by the time ShowModal... returns.
 				new AuthorizeDropboxController(_parentForm).ShowModalWindowWithCompletionHandler(delegate (string theToken) {
 					if (theToken != null) {
 						accessToken = theToken;
